@@ -1,0 +1,336 @@
+using System.Collections.Generic;
+using FishNet.Connection;
+using FishNet.Managing;
+using FishNet.Object;
+using FishNet.Object.Synchronizing;
+using FishNet.Serializing;
+using FishNet.Transporting;
+using UnityEngine;
+
+public class CompanyPrinterBehavior : NetworkBehaviour
+{
+	public readonly SyncVar<bool> playerNearby = new SyncVar<bool>();
+
+	public Transform detectionArea;
+
+	private Animator animator;
+
+	public AudioSource audioSourcePrint;
+
+	public AudioSource audioSourceClips;
+
+	public AudioSource audioSourceBuzzing;
+
+	public Transform headTransform;
+
+	private float lastIdleAnimTime;
+
+	private int lastIdleAnim = 2;
+
+	public Transform printSpot;
+
+	public CarbonBlobEmitter emitterL;
+
+	public CarbonBlobEmitter emitterR;
+
+	private bool lastLookPosOverriden;
+
+	public readonly SyncVar<int> lookAtPlayerId = new SyncVar<int>();
+
+	public List<NetworkConnection> playersInTheTank = new List<NetworkConnection>();
+
+	public readonly SyncVar<NetworkObject> printObject = new SyncVar<NetworkObject>();
+
+	private float lastWaveTime = -9999f;
+
+	private int localLookAtPlayerId;
+
+	private float lastLookChange;
+
+	public readonly SyncVar<bool> printRunning = new SyncVar<bool>();
+
+	private float localPrintStartTime = -1000f;
+
+	private int localPrintState = -1;
+
+	private Vector3 lastLookAtDir;
+
+	public Renderer readyLightRenderer;
+
+	public Light readyLight;
+
+	private void OnEnable()
+	{
+		animator = GetComponentInChildren<Animator>();
+		playerNearby.OnChange += delegate(bool pval, bool nval, bool asServer)
+		{
+			if (!asServer)
+			{
+				animator.SetBool("_PlayerNearby", nval);
+			}
+		};
+		readyLightRenderer.material = Object.Instantiate(readyLightRenderer.material);
+		lastIdleAnimTime = Time.time;
+		printRunning.OnChange += delegate(bool pval, bool nval, bool asServer)
+		{
+			if (!base.IsController)
+			{
+				localPrintStartTime = (nval ? Time.time : (-9999f));
+			}
+		};
+		printObject.OnChange += delegate(NetworkObject pval, NetworkObject nval, bool asServer)
+		{
+			// The body that was being printed is made fully visible again when it is replaced or
+			// cleared.
+			if ((bool)pval)
+			{
+				Material[] clonedChildMaterials = pval.gameObject.GetClonedChildMaterials();
+				foreach (Material material in clonedChildMaterials)
+				{
+					material.SetInt("_PrintYCutoffSet", 0);
+					material.SetFloat("_PrintYCutoff", 1000000000f);
+				}
+			}
+		};
+		lookAtPlayerId.OnChange += delegate(int pval, int nval, bool asServer)
+		{
+			if (!asServer && nval == -1)
+			{
+				animator.ResetTrigger("Wave");
+			}
+		};
+	}
+
+	public bool Ready => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle");
+
+	private void FixedUpdate()
+	{
+		// Fades the buzz in at 0.25 per second when a player is nearby and out at twice that rate,
+		// then halves the result; it runs on every peer, not just the controller.
+		audioSourceBuzzing.volume = 0.5f * Mathf.Clamp01(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1));
+		if (!base.IsController)
+		{
+			return;
+		}
+		// Walks backwards so RemoveAt does not skip the entry after a removed connection.
+		for (int num = playersInTheTank.Count - 1; num >= 0; num--)
+		{
+			if (!playersInTheTank[num].IsActive)
+			{
+				playersInTheTank.RemoveAt(num);
+			}
+		}
+		bool flag = playersInTheTank.Count > 0;
+		bool flag2 = false;
+		float num2 = 100f;
+		int num3 = -1;
+		foreach (PControllerManager aLL_PLAYER_BODY in PControllerManager.ALL_PLAYER_BODIES)
+		{
+			if (aLL_PLAYER_BODY.Owner == null)
+			{
+				continue;
+			}
+			Vector3 vector = detectionArea.worldToLocalMatrix.MultiplyPoint(aLL_PLAYER_BODY.transform.position);
+			// The detection area is a unit cube in its own local space, so a body counts as nearby
+			// only when every local axis lies within plus or minus 0.5.
+			if (!(Mathf.Abs(vector.x) > 0.5f) && !(Mathf.Abs(vector.y) > 0.5f) && !(Mathf.Abs(vector.z) > 0.5f))
+			{
+				flag = true;
+				float magnitude = (aLL_PLAYER_BODY.transform.position - base.transform.position).magnitude;
+				if (magnitude < num2)
+				{
+					num2 = magnitude;
+					num3 = aLL_PLAYER_BODY.OwnerId;
+				}
+				// A dot product above 0.98 means the watched player is looking almost straight at
+				// the printer head, which makes a wave possible.
+				if (aLL_PLAYER_BODY.OwnerId == localLookAtPlayerId && aLL_PLAYER_BODY.TryGetComponent<PController_PlayerHeadTiltSync>(out var component) && Vector3.Dot((headTransform.position - component.HeadPosWorld).normalized, component.LookDirectionWorld) > 0.98)
+				{
+					flag2 = true;
+				}
+			}
+		}
+		// Waves only within 3 seconds of choosing a player, at most once per 5 seconds, and only
+		// from Idle. After 5 seconds the look is dropped, and a new target is chosen only 15
+		// seconds after the last change.
+		if (localLookAtPlayerId >= 0 && Time.time - lastLookChange < 3f && flag2 && Time.time - lastWaveTime > 5f && NoAnimPlaying)
+		{
+			lastWaveTime = Time.time;
+			TriggerAnim("Wave");
+		}
+		else if (localLookAtPlayerId >= 0 && Time.time - lastLookChange > 5f)
+		{
+			lookAtPlayerId.Value = (localLookAtPlayerId = -1);
+			lastLookChange = Time.time;
+		}
+		else if (localLookAtPlayerId == -1 && num3 >= 0 && Time.time - lastLookChange > 15f)
+		{
+			lookAtPlayerId.Value = (localLookAtPlayerId = num3);
+			lastLookChange = Time.time;
+		}
+		if (flag != playerNearby.Value)
+		{
+			playerNearby.Value = flag;
+		}
+		if (!printRunning.Value && Time.time - lastIdleAnimTime > 30f)
+		{
+			lastIdleAnimTime = Time.time;
+			// Range(0, 2) gives 0 or 1; bumping a repeat yields 1 or 2, so two idles in a row
+			// always differ, and the trigger names run from Idle_1 to Idle_3.
+			int num4 = Random.Range(0, 2);
+			if (num4 == lastIdleAnim)
+			{
+				num4++;
+			}
+			lastIdleAnim = num4;
+			TriggerAnim($"Idle_{num4 + 1}");
+		}
+	}
+
+	private void LateUpdate()
+	{
+		// Clients set the start time from the printRunning change; the controller sets it in
+		// StartPrintServer.
+		float num = Time.time - localPrintStartTime;
+		if (SettingsManager.Get("debug_fastspawn", "false") == "true")
+		{
+			num *= 10f;
+			animator.speed = 10f;
+		}
+		// Print phases: -1 idle, 0 for the first 3 s (emitting), 1 until 5 s (ending), 2 when
+		// done.
+		int num2 = ((!printRunning.Value) ? (-1) : ((num < 3f) ? 0 : ((num < 5f) ? 1 : 2)));
+		// Reveal fraction: at 1.75 s it is 0.5, so the cutoff sits 0.875 above printSpot; it
+		// reaches 1 at 3.5 s.
+		float num3 = Mathf.Clamp01(num / 3.5f);
+		if (printObject.Value != null)
+		{
+			printObject.Value.transform.position = printSpot.transform.position;
+			Material[] clonedChildMaterials = printObject.Value.gameObject.GetClonedChildMaterials();
+			foreach (Material material in clonedChildMaterials)
+			{
+				// Once fully revealed, the cutoff is switched off and pushed far above the body so
+				// nothing is clipped.
+				if (num3 == 1f)
+				{
+					material.SetInt("_PrintYCutoffSet", 0);
+					material.SetFloat("_PrintYCutoff", 1000000000f);
+				}
+				else
+				{
+					material.SetInt("_PrintYCutoffSet", 1);
+					material.SetFloat("_PrintYCutoff", printSpot.transform.position.y + 1.75f * num3);
+				}
+			}
+		}
+		emitterL.emitting = num2 == 0;
+		emitterR.emitting = num2 == 0;
+		if (num2 != localPrintState)
+		{
+			// Runs every phase skipped since the last frame, so a late frame still fires
+			// PrintPerform before PrintEnd.
+			for (int j = localPrintState + 1; j <= num2; j++)
+			{
+				if (j == 0)
+				{
+					animator.SetTrigger("PrintPerform");
+					audioSourcePrint.Play();
+				}
+				if (j == 1)
+				{
+					animator.SetTrigger("PrintEnd");
+					// Jumps the print sound to its last second so the end part plays with
+					// PrintEnd.
+					audioSourcePrint.time = audioSourcePrint.clip.length - 1f;
+				}
+				if (j == 2 && base.IsController)
+				{
+					PrintFinished();
+					// Phase 2 is reached only by the controller; clients keep localPrintState at 2
+					// until printRunning turns false and drops the phase back to -1.
+					localPrintState = -1;
+				}
+			}
+			localPrintState = num2;
+		}
+		animator.SetBool("_PlayerNearby", playerNearby.Value);
+		if (localLookAtPlayerId != lookAtPlayerId.Value)
+		{
+			localLookAtPlayerId = lookAtPlayerId.Value;
+			lastLookChange = Time.time;
+		}
+		// Any head turn away from the body, such as one from an animation, restarts the blend
+		// timer and stores the head direction it starts from.
+		bool flag = Vector3.Dot(headTransform.forward, base.transform.forward) < 0.9975f;
+		if (flag != lastLookPosOverriden)
+		{
+			lastLookPosOverriden = flag;
+			lastLookChange = Time.time;
+			lastLookAtDir = headTransform.forward;
+		}
+		// Blend weight goes from 0 to 1 over half a second after the last look change.
+		float num4 = Mathf.Clamp01(2f * (Time.time - lastLookChange));
+		if (!flag && !printRunning.Value && lookAtPlayerId.Value >= 0 && PControllerManager.TryGet(lookAtPlayerId.Value, out var mgr))
+		{
+			// Aims one unit above the player's position.
+			lastLookAtDir = (Vector3.up + mgr.transform.position - headTransform.position).normalized;
+			headTransform.rotation = Quaternion.Lerp(headTransform.rotation, Quaternion.LookRotation(lastLookAtDir), num4);
+		}
+		else if (num4 < 1f && lastLookAtDir != Vector3.zero)
+		{
+			// Eases the head from the stored direction back toward its animated pose.
+			headTransform.rotation = Quaternion.Lerp(Quaternion.LookRotation(lastLookAtDir), headTransform.rotation, num4);
+		}
+	}
+
+	public bool NoAnimPlaying => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle");
+
+	[ObserversRpc]
+	private void TriggerAnim(string s)
+	{
+		animator.SetTrigger(s);
+	}
+
+	public bool StartPrintServer()
+	{
+		if (printRunning.Value)
+		{
+			return false;
+		}
+		// Refuses while any non-Idle animation runs, so callers retry.
+		if (!NoAnimPlaying)
+		{
+			return false;
+		}
+		printRunning.Value = true;
+		localPrintStartTime = Time.time;
+		return true;
+	}
+
+	[ServerRpc(RequireOwnership = false)]
+	public void UpdatePlayerInTank(bool inTank, NetworkConnection conn = null)
+	{
+		if (inTank)
+		{
+			// Duplicates are possible; Remove drops only one entry per call.
+			playersInTheTank.Add(conn);
+		}
+		else
+		{
+			playersInTheTank.Remove(conn);
+		}
+	}
+
+	public void SetPrintObjectServer(NetworkObject nob)
+	{
+		printObject.Value = nob;
+	}
+
+	private void PrintFinished()
+	{
+		printRunning.Value = false;
+		// Clearing printObject ends the position lock and, through its OnChange, reveals the whole
+		// body.
+		printObject.Value = null;
+	}
+}

@@ -1,0 +1,49 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+/// <summary>
+/// Settings tab: mouse sensitivity slider, saved between sessions.
+/// </summary>
+public class EscapeMenuSettingsPage : MonoBehaviour
+{
+    public static EscapeMenuSettingsPage instance;
+    /// <summary>
+    /// Without a page instance the default 0.1 gives 0.05; the lower clamp keeps sensitivity above
+    /// zero.
+    /// </summary>
+    public static float sense => Mathf.Clamp(instance?.senseSlider.t ?? 0.1f, 0.0001f, 1) * 0.5f;
+
+    public SliderBar senseSlider;
+    public TMPro.TMP_Text txtPct;
+
+    bool initializing;
+
+    int lastPct = -1;
+
+    void OnEnable()
+    {
+        instance = this;
+        // The flag skips saving and label updates while the stored value is loaded into the
+        // slider.
+        initializing = true;
+
+        senseSlider.t = Mathf.Clamp(SettingsManager.Get("mouse_sensitivity", 0.1f), 0.0001f, 1) * 0.5f;
+        senseSlider.OnChange = SenseChanged;
+
+        initializing = false;
+    }
+
+    void SenseChanged()
+    {
+        if (initializing) { return; }
+        // Slider value in tenths of a percent, so 0.0523 shows "5.2%".
+        int pct = Mathf.RoundToInt(senseSlider.t * 1000);
+        if (pct != lastPct)
+        {
+            lastPct = pct;
+            txtPct.text = $"{pct * 0.1f}%";
+        }
+        SettingsManager.Set("mouse_sensitivity", senseSlider.t);
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class HitBox : MonoBehaviour
+{
+    public virtual int damage => 1;
+}
