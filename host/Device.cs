@@ -1,0 +1,87 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>The device: one command a line, as README lists them.</summary>
+    public static class Device
+    {
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        public static void Execute(string line)
+        {
+            var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            string Arg(int i) => words.Length > i ? words[i] : throw new ArgumentException($"{words[0]}: argument {i} is missing");
+            switch (words[0])
+            {
+                case "frames": Engine.RunFrames(int.Parse(Arg(1))); break;
+                case "action":
+                    InputSystem.actions.FindAction(Arg(1)).Hold(new Vector2(words.Length > 2 ? F(words[2]) : 1, words.Length > 3 ? F(words[3]) : 0));
+                    break;
+                case "release": InputSystem.actions.FindAction(Arg(1)).Release(); break;
+                case "key": Press(Keyboard.current[ParseKey(Arg(1))]); break;
+                case "mouse": Mouse.current.position.Set(new Vector2(F(Arg(1)), F(Arg(2)))); break;
+                case "click": Press(Mouse.current.leftButton); break;
+                case "screen": Console.Write(ScreenText()); break;
+                case "steam-friend": SteamStandIn.AddFriend(Arg(1), ulong.Parse(Arg(2)), Arg(3)); break;
+                case "steam-unavailable": SteamStandIn.available = false; break;
+                case "quit": Application.Quit(); break;
+                default: throw new ArgumentException($"unknown command '{words[0]}'");
+            }
+        }
+
+        /// <summary>Presses a key or button for one frame.</summary>
+        static void Press(ButtonControl button)
+        {
+            button.SetPressed(true);
+            Engine.RunFrame();
+            button.SetPressed(false);
+        }
+
+        static Key ParseKey(string name)
+        {
+            if (name.Length == 1 && char.IsDigit(name[0])) name = "Digit" + name;
+            return Enum.TryParse<Key>(name, true, out var key) ? key : throw new ArgumentException($"unknown key '{name}'");
+        }
+
+        /// <summary>What a person would see: the camera, the visible texts and images with their screen rectangles, and the debug GUI's lines.</summary>
+        public static string ScreenText()
+        {
+            var sb = new System.Text.StringBuilder();
+            var cam = Camera.main;
+            sb.AppendLine(cam == null ? "camera: none" : $"camera: {cam.name} at {cam.transform.position} looking {cam.transform.forward}");
+            foreach (var g in UnityEngine.Object.FindObjectsOfType<Graphic>())
+            {
+                if (!g.enabled || g.canvas == null) continue;
+                var r = ScreenRect(g.rectTransform, g.canvas, cam);
+                if (r == null) continue;
+                var rect = r.Value;
+                string what = g is TMPro.TMP_Text t ? $"text \"{t.text}\"" : $"{(g is RawImage ? "raw image" : "image")} {g.name}";
+                sb.AppendLine(FormattableString.Invariant($"{what} at ({rect.x:0}, {rect.y:0}) size ({rect.width:0}, {rect.height:0})"));
+            }
+            foreach (var l in GUI.lines) sb.AppendLine("gui: " + l);
+            return sb.ToString();
+        }
+
+        /// <summary>The element's rectangle in screen pixels (origin bottom left); null when it is behind the camera.</summary>
+        public static Rect? ScreenRect(RectTransform rt, Canvas canvas, Camera cam)
+        {
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            if (canvas.rootCanvas.renderMode == RenderMode.WorldSpace)
+            {
+                if (cam == null) return null;
+                corners = corners.Select(cam.WorldToScreenPoint).ToArray();
+                if (corners.Any(c => c.z <= 0)) return null;
+            }
+            float xMin = corners.Min(c => c.x), yMin = corners.Min(c => c.y);
+            return new Rect(xMin, yMin, corners.Max(c => c.x) - xMin, corners.Max(c => c.y) - yMin);
+        }
+    }
+}

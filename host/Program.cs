@@ -1,0 +1,33 @@
+using System;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>The start: it does the engine host's part. It registers the scene builders, loads "MainMenu", and runs
+    /// the frame loop headless while it reads the device's commands from standard input.</summary>
+    public static class Program
+    {
+        public static int Main()
+        {
+            Game.Start();
+            string line;
+            while (!Application.QuitRequested && (line = Console.ReadLine()) != null)
+            {
+                try { Device.Execute(line); }
+                catch (ArgumentException e) { Console.WriteLine("? " + e.Message); }
+            }
+            return 0;
+        }
+    }
+
+    public static class Game
+    {
+        /// <summary>Clears the engine, registers the scene builders and loads the main menu.</summary>
+        public static void Start()
+        {
+            Engine.Reset();
+            Scenes.Register();
+            UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");
+        }
+    }
+}

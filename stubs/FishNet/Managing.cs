@@ -1,0 +1,232 @@
+// Networking replacement for FishNet: one process is server and client at once (host mode). The server and the
+// local client start and stop here and report their connection states through FishNet's events; a client pointed
+// at an address outside this process cannot reach it and reports Stopped.
+using System;
+using System.Collections.Generic;
+using FishNet.Connection;
+using FishNet.Managing;
+using FishNet.Managing.Client;
+using FishNet.Managing.Server;
+using FishNet.Managing.Transporting;
+using FishNet.Transporting;
+using UnityEngine;
+
+namespace FishNet
+{
+    public static class InstanceFinder
+    {
+        static NetworkManager networkManager;
+        static InstanceFinder() => Engine.OnReset += () => networkManager = null;
+        public static NetworkManager NetworkManager { get => networkManager != null ? networkManager : null; internal set => networkManager = value; }
+        public static ServerManager ServerManager => NetworkManager?.ServerManager;
+        public static ClientManager ClientManager => NetworkManager?.ClientManager;
+        public static TransportManager TransportManager => NetworkManager?.TransportManager;
+        public static bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
+        public static bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
+        public static bool IsHostStarted => IsServerStarted && IsClientStarted;
+        public static bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
+        public static bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
+    }
+}
+
+namespace FishNet.Transporting
+{
+    public enum LocalConnectionState : byte { Stopped = 0, Starting = 1, Started = 2, Stopping = 3 }
+    public enum RemoteConnectionState : byte { Stopped = 0, Started = 2 }
+
+    public struct ClientConnectionStateArgs
+    {
+        public LocalConnectionState ConnectionState;
+        public int TransportIndex;
+        public ClientConnectionStateArgs(LocalConnectionState state, int transportIndex) { ConnectionState = state; TransportIndex = transportIndex; }
+    }
+    public struct ServerConnectionStateArgs
+    {
+        public LocalConnectionState ConnectionState;
+        public int TransportIndex;
+        public ServerConnectionStateArgs(LocalConnectionState state, int transportIndex) { ConnectionState = state; TransportIndex = transportIndex; }
+    }
+    public struct RemoteConnectionStateArgs
+    {
+        public RemoteConnectionState ConnectionState;
+        public int ConnectionId;
+        public int TransportIndex;
+        public RemoteConnectionStateArgs(RemoteConnectionState state, int connectionId, int transportIndex) { ConnectionState = state; ConnectionId = connectionId; TransportIndex = transportIndex; }
+    }
+
+    /// <summary>A transport here only answers whether its client address reaches the server in this process.</summary>
+    public abstract class Transport : MonoBehaviour
+    {
+        public virtual bool ReachesLocalServer() => true;
+        public virtual string GetClientAddress() => "localhost";
+        public virtual void SetClientAddress(string address) { }
+    }
+}
+
+namespace FishNet.Transporting.Multipass
+{
+    public class Multipass : Transport
+    {
+        public List<Transport> Transports = new List<Transport>();
+        Transport clientTransport;
+        public Transport ClientTransport => clientTransport;
+        public T SetClientTransport<T>() where T : Transport
+        {
+            var t = GetComponent<T>() ?? Transports.Find(x => x is T) as T;
+            clientTransport = t;
+            return t;
+        }
+        public override bool ReachesLocalServer() => clientTransport == null || clientTransport.ReachesLocalServer();
+        public override string GetClientAddress() => clientTransport?.GetClientAddress() ?? base.GetClientAddress();
+        public override void SetClientAddress(string address) => clientTransport?.SetClientAddress(address);
+    }
+}
+
+namespace FishNet.Managing.Transporting
+{
+    public class TransportManager : MonoBehaviour
+    {
+        public Transport Transport;
+        public T GetTransport<T>() where T : Transport => Transport as T ?? GetComponent<T>();
+    }
+}
+
+namespace FishNet.Managing.Server
+{
+    public class ServerManager : MonoBehaviour
+    {
+        public event Action<ServerConnectionStateArgs> OnServerConnectionState;
+        public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
+        public bool Started { get; private set; }
+        public NetworkManager NetworkManager => GetComponent<NetworkManager>();
+        public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
+        int nextClientId;
+
+        public bool StartConnection()
+        {
+            if (Started) return false;
+            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Starting, 0));
+            Started = true;
+            Debug.Log("Server started");
+            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Started, 0));
+            return true;
+        }
+
+        public bool StopConnection(bool sendDisconnectMessage)
+        {
+            if (!Started) return false;
+            NetworkManager.ClientManager.StopConnection();
+            foreach (var c in new List<NetworkConnection>(Clients.Values)) RemoveConnection(c);
+            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopping, 0));
+            Started = false;
+            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopped, 0));
+            return true;
+        }
+
+        /// <summary>A client connects to this server: the local client, or a remote one that a test or the host's `peer` command adds.</summary>
+        public NetworkConnection AddConnection(bool isLocalClient)
+        {
+            var conn = new NetworkConnection(NetworkManager, nextClientId++, isLocalClient);
+            Clients[conn.ClientId] = conn;
+            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Started, conn.ClientId, 0));
+            return conn;
+        }
+
+        public void RemoveConnection(NetworkConnection conn)
+        {
+            if (!Clients.Remove(conn.ClientId)) return;
+            conn.IsActive = false;
+            OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId, 0));
+        }
+    }
+}
+
+namespace FishNet.Managing.Client
+{
+    public class ClientManager : MonoBehaviour
+    {
+        public event Action<ClientConnectionStateArgs> OnClientConnectionState;
+        public bool Started { get; private set; }
+        public NetworkConnection Connection { get; private set; } = NetworkConnection.Empty;
+        public NetworkManager NetworkManager => GetComponent<NetworkManager>();
+
+        public bool StartConnection()
+        {
+            if (Started) return false;
+            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Starting, 0));
+            var transport = NetworkManager.TransportManager.Transport;
+            if (!NetworkManager.ServerManager.Started || transport != null && !transport.ReachesLocalServer())
+            {
+                Debug.Log($"Client could not reach {transport?.GetClientAddress()}");
+                OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
+                return false;
+            }
+            Connection = NetworkManager.ServerManager.AddConnection(true);
+            Started = true;
+            Debug.Log("Client started");
+            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
+            return true;
+        }
+
+        public bool StopConnection()
+        {
+            if (!Started) return false;
+            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
+            Started = false;
+            NetworkManager.ServerManager.RemoveConnection(Connection);
+            Connection = NetworkConnection.Empty;
+            OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
+            return true;
+        }
+    }
+}
+
+namespace FishNet.Managing
+{
+    public class NetworkManager : MonoBehaviour
+    {
+        T Part<T>() where T : Component => GetComponent<T>() ?? gameObject.AddComponent<T>();
+        public ServerManager ServerManager => Part<ServerManager>();
+        public ClientManager ClientManager => Part<ClientManager>();
+        public TransportManager TransportManager => Part<TransportManager>();
+        public bool IsServerStarted => ServerManager.Started;
+        public bool IsClientStarted => ClientManager.Started;
+        public bool IsHostStarted => IsServerStarted && IsClientStarted;
+        public bool IsOffline => !IsServerStarted && !IsClientStarted;
+
+        void Awake()
+        {
+            if (InstanceFinder.NetworkManager != null && InstanceFinder.NetworkManager != this) { Destroy(gameObject); return; }
+            InstanceFinder.NetworkManager = this;
+            DontDestroyOnLoad(gameObject);
+        }
+    }
+}
+
+namespace FishNet.Connection
+{
+    public class NetworkConnection : IEquatable<NetworkConnection>
+    {
+        public static readonly NetworkConnection Empty = new NetworkConnection(null, -1, false) { IsActive = false };
+        public int ClientId { get; }
+        public bool IsActive { get; internal set; } = true;
+        public bool IsValid => ClientId >= 0 && IsActive;
+        public bool IsLocalClient { get; }
+        public bool IsHost => IsLocalClient;
+        public NetworkManager NetworkManager { get; }
+        public NetworkConnection(NetworkManager manager, int clientId, bool isLocalClient) { NetworkManager = manager; ClientId = clientId; IsLocalClient = isLocalClient; }
+        public void Disconnect(bool immediately) => NetworkManager?.ServerManager.RemoveConnection(this);
+        public bool Equals(NetworkConnection other) => other is not null && other.ClientId == ClientId;
+        public override bool Equals(object obj) => obj is NetworkConnection c && Equals(c);
+        public override int GetHashCode() => ClientId;
+        public static bool operator ==(NetworkConnection a, NetworkConnection b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(NetworkConnection a, NetworkConnection b) => !(a == b);
+        public override string ToString() => $"Id [{ClientId}]";
+    }
+}
+
+namespace FishNet.Object
+{
+    /// <summary>The networked object; spawning and ownership come with the networking issue.</summary>
+    public class NetworkObject : MonoBehaviour { }
+}

@@ -1,0 +1,342 @@
+// Engine stand-in: the frame loop as the engine runs it (Awake/OnEnable on activation, Start, FixedUpdate at a
+// fixed step, Update, LateUpdate, then pending destroys and scene loads), with Time, Application, Debug,
+// Cursor, Screen and SceneManager.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public static class Engine
+    {
+        public const float FrameTime = 1f / 60f;
+        static readonly List<GameObject> objects = new List<GameObject>();
+        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
+        static readonly List<Component> pendingActivation = new List<Component>();
+        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+        static int suspended;
+        static float fixedAccumulator;
+
+        /// <summary>Raised after each FixedUpdate pass (physics) and after each Update pass (network ticks).</summary>
+        public static event Action OnFixedStep, OnUpdated;
+        /// <summary>Raised by Reset so every stand-in clears its static state.</summary>
+        public static event Action OnReset;
+
+        public static IEnumerable<GameObject> Objects => objects.Where(o => !o.destroyed);
+
+        public static void Reset()
+        {
+            objects.Clear(); behaviours.Clear(); pendingDestroys.Clear(); pendingActivation.Clear();
+            suspended = 0; fixedAccumulator = 0;
+            Time.Reset();
+            Application.isPlaying = true; Application.quitRequested = false;
+            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+            Debug.errors.Clear();
+            OnReset?.Invoke();
+        }
+
+        internal static void Register(GameObject go) => objects.Add(go);
+
+        public static void Suspend() => suspended++;
+        public static void Resume()
+        {
+            if (--suspended > 0) return;
+            var pending = pendingActivation.ToArray();
+            pendingActivation.Clear();
+            foreach (var c in pending) Activate(c);
+        }
+
+        internal static void ComponentAdded(Component c)
+        {
+            if (c is MonoBehaviour mb) behaviours.Add(mb);
+            if (suspended > 0) pendingActivation.Add(c);
+            else Activate(c);
+        }
+
+        static void Activate(Component c)
+        {
+            if (c.destroyed || !c.gameObject.activeInHierarchy) return;
+            if (c is not MonoBehaviour mb) { if (c is Behaviour b && b.enabled) c.OnEngineActivate(); return; }
+            if (!mb.awoken) { mb.awoken = true; Send(mb, "Awake"); }
+            if (mb.enabled && !mb.onEnableCalled && mb.gameObject.activeInHierarchy && !mb.destroyed)
+            {
+                mb.onEnableCalled = true;
+                Send(mb, "OnEnable");
+            }
+        }
+
+        static void Deactivate(Component c)
+        {
+            if (c is MonoBehaviour mb && mb.onEnableCalled)
+            {
+                mb.onEnableCalled = false;
+                Send(mb, "OnDisable");
+            }
+        }
+
+        static List<Component> Subtree(GameObject go)
+        {
+            var list = new List<Component>();
+            void Walk(Transform t)
+            {
+                list.AddRange(t.gameObject.components);
+                foreach (var child in t.children.ToArray()) Walk(child);
+            }
+            Walk(go.transform);
+            return list;
+        }
+
+        internal static void HierarchyActiveChanged(GameObject go, bool nowActive)
+        {
+            foreach (var c in Subtree(go))
+            {
+                if (!nowActive) Deactivate(c);
+                else if (suspended > 0) pendingActivation.Add(c);
+                else Activate(c);
+            }
+        }
+
+        internal static void EnabledChanged(Behaviour b)
+        {
+            if (b.enabled) { if (suspended > 0) pendingActivation.Add(b); else Activate(b); }
+            else Deactivate(b);
+        }
+
+        internal static void Destroy(Object obj, float delay) => pendingDestroys.Add((obj, Time.time + delay));
+
+        internal static void DestroyNow(Object obj)
+        {
+            if (obj.destroyed) return;
+            if (obj is GameObject go)
+            {
+                var all = Subtree(go);
+                foreach (var c in all) Deactivate(c);
+                foreach (var c in all) if (c is MonoBehaviour mb && mb.awoken) Send(mb, "OnDestroy");
+                foreach (var c in all) { c.destroyed = true; c.gameObject.destroyed = true; }
+                go.transform.DetachFromParent();
+            }
+            else if (obj is Component c && !(c is Transform))
+            {
+                Deactivate(c);
+                if (c is MonoBehaviour mb && mb.awoken) Send(mb, "OnDestroy");
+                c.destroyed = true;
+                c.gameObject.components.Remove(c);
+            }
+            else if (!(obj is Component)) { Send(obj, "OnDestroy"); obj.destroyed = true; }
+        }
+
+        public static T[] FindAll<T>(bool includeInactive) where T : Object
+        {
+            var list = new List<T>();
+            foreach (var go in objects.ToArray())
+            {
+                if (go.destroyed || !includeInactive && !go.activeInHierarchy) continue;
+                if (go is T g) list.Add(g);
+                foreach (var c in go.components) if (c is T t && !c.destroyed) list.Add(t);
+            }
+            return list.ToArray();
+        }
+
+        static MethodInfo Method(Type type, string name)
+        {
+            if (methods.TryGetValue((type, name), out var m)) return m;
+            for (var t = type; t != null && m == null; t = t.BaseType)
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            return methods[(type, name)] = m;
+        }
+
+        /// <summary>Calls the message method of that name, at any access level; an exception is logged as the engine does.</summary>
+        public static void Send(Object target, string message)
+        {
+            var m = Method(target.GetType(), message);
+            if (m == null) return;
+            try { m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
+
+        static void Phase(string message, bool needsStart = true)
+        {
+            foreach (var mb in behaviours.ToArray())
+                if (mb.isActiveAndEnabled && (mb.started || !needsStart)) Send(mb, message);
+        }
+
+        public static void RunFrame()
+        {
+            Time.BeginFrame(FrameTime);
+            UnityEngine.InputSystem.InputSystem.BeginFrame();
+            foreach (var mb in behaviours.ToArray())
+                if (mb.isActiveAndEnabled && !mb.started) { mb.started = true; Send(mb, "Start"); }
+            fixedAccumulator += FrameTime;
+            while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6f)
+            {
+                fixedAccumulator -= Time.fixedDeltaTime;
+                Time.AdvanceFixed();
+                Time.inFixedStep = true;
+                Phase("FixedUpdate");
+                OnFixedStep?.Invoke();
+                Time.inFixedStep = false;
+            }
+            Phase("Update");
+            OnUpdated?.Invoke();
+            Phase("LateUpdate");
+            GUI.RunOnGUI(behaviours.Where(b => b.isActiveAndEnabled).ToArray());
+            foreach (var d in pendingDestroys.ToArray())
+                if (d.time <= Time.time) { pendingDestroys.Remove(d); DestroyNow(d.obj); }
+            behaviours.RemoveAll(b => b.destroyed);
+            objects.RemoveAll(o => o.destroyed);
+            SceneManager.FinishPendingLoad();
+        }
+
+        public static void RunFrames(int n)
+        {
+            for (int i = 0; i < n && !Application.quitRequested; i++) RunFrame();
+        }
+    }
+
+    public static class Time
+    {
+        static float frameTime, fixedStepTime;
+        internal static bool inFixedStep;
+        public static float time => inFixedStep ? fixedStepTime : frameTime;
+        public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
+        static float frameDelta;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float unscaledTime => frameTime;
+        public static float unscaledDeltaTime => frameDelta;
+        public static float realtimeSinceStartup => frameTime;
+        public static float timeSinceLevelLoad => frameTime - levelLoadTime;
+        internal static float levelLoadTime;
+        public static float fixedTime => fixedStepTime;
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static double timeAsDouble => time;
+
+        internal static void Reset() { frameTime = fixedStepTime = frameDelta = levelLoadTime = 0; frameCount = 0; fixedDeltaTime = 0.02f; timeScale = 1; }
+        internal static void BeginFrame(float dt)
+        {
+            frameDelta = dt;
+            frameTime += dt;
+            frameCount++;
+        }
+        internal static void AdvanceFixed() => fixedStepTime += fixedDeltaTime;
+    }
+
+    public static class Application
+    {
+        public static bool isPlaying { get; internal set; } = true;
+        internal static bool quitRequested;
+        public static bool QuitRequested => quitRequested;
+        public static int targetFrameRate { get; set; } = -1;
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SubGame");
+        public static string dataPath => AppContext.BaseDirectory;
+        public static string version => "1.0";
+        public static bool isFocused => true;
+        public static event Action quitting;
+        public static void Quit()
+        {
+            if (quitRequested) return;
+            quitRequested = true;
+            Debug.Log("Application.Quit");
+            quitting?.Invoke();
+        }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        internal static readonly List<string> errors = new List<string>();
+        /// <summary>The errors and exceptions logged since the last Engine.Reset.</summary>
+        public static IReadOnlyList<string> Errors => errors;
+        public static bool isDebugBuild => true;
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) { errors.Add(message?.ToString()); Console.WriteLine("Error: " + message); }
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogException(Exception e) { errors.Add(e.ToString()); Console.WriteLine("Exception: " + e); }
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+        public static void Assert(bool condition, object message = null) { if (!condition) LogError("Assertion failed: " + message); }
+        public static void DrawLine(Vector3 a, Vector3 b, Color color = default, float duration = 0, bool depthTest = true) { }
+        public static void DrawRay(Vector3 a, Vector3 dir, Color color = default, float duration = 0, bool depthTest = true) { }
+        public static void Break() { }
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorMode { Auto, ForceSoftware }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+        public static Texture2D texture { get; private set; }
+        public static Vector2 hotspot { get; private set; }
+        public static void SetCursor(Texture2D tex, Vector2 hotSpot, CursorMode mode) { texture = tex; hotspot = hotSpot; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static float dpi => 96;
+        public static bool fullScreen { get; set; }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; internal set; }
+        public bool isLoaded => name != null;
+        public int buildIndex => 0;
+        public GameObject[] GetRootGameObjects() => Engine.Objects.Where(o => o.transform.parent == null && !o.dontDestroyOnLoad).ToArray();
+    }
+
+    public enum LoadSceneMode { Single, Additive }
+
+    public static class SceneManager
+    {
+        static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>();
+        static string active, pending;
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+
+        static SceneManager() => Engine.OnReset += () => { active = pending = null; };
+
+        /// <summary>The start registers here what builds each scene's objects.</summary>
+        public static void RegisterBuilder(string name, Action build) => builders[name] = build;
+
+        public static Scene GetActiveScene() => new Scene { name = active };
+        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
+        public static void LoadScene(string name, LoadSceneMode mode)
+        {
+            if (!builders.ContainsKey(name)) { Debug.LogError($"Scene '{name}' couldn't be loaded"); return; }
+            pending = name;
+        }
+
+        /// <summary>Loads a requested scene at the end of the frame: what is not DontDestroyOnLoad goes, then the scene's builder runs.</summary>
+        internal static void FinishPendingLoad()
+        {
+            if (pending == null) return;
+            var name = pending;
+            pending = null;
+            LoadNow(name);
+        }
+
+        public static void LoadNow(string name)
+        {
+            foreach (var root in GetActiveScene().GetRootGameObjects()) Engine.DestroyNow(root);
+            active = name;
+            Time.levelLoadTime = Time.time;
+            Debug.Log($"Loaded scene {name}");
+            Engine.Suspend();
+            try { builders[name](); }
+            finally { Engine.Resume(); }
+            sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+        }
+    }
+}

@@ -1,0 +1,187 @@
+// Engine stand-in: Canvas, the UI graphics (Graphic, Image, RawImage, VertexHelper), TextMeshPro's text
+// components holding their text, and GUI/GUILayout writing what the debug sections draw into lines the host prints.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode;
+        public int sortingOrder;
+        public bool overrideSorting;
+        public Camera worldCamera;
+        public float scaleFactor = 1;
+        public float planeDistance = 100;
+        public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha = 1;
+        public bool interactable = true, blocksRaycasts = true;
+    }
+
+    public static class GUI
+    {
+        static readonly List<string> frameLines = new List<string>();
+        /// <summary>What the debug GUI drew on the last frame.</summary>
+        public static IReadOnlyList<string> lines { get; private set; } = new List<string>();
+        /// <summary>The label of the GUILayout.Button the host clicks on the next frame.</summary>
+        public static string clickedLabel;
+        static string clickingNow;
+
+        internal static void RunOnGUI(MonoBehaviour[] active)
+        {
+            frameLines.Clear();
+            clickingNow = clickedLabel;
+            clickedLabel = null;
+            foreach (var mb in active) Engine.Send(mb, "OnGUI");
+            lines = frameLines.ToList();
+            clickingNow = null;
+        }
+        internal static void Add(string line) => frameLines.Add(line);
+        internal static bool Clicked(string label) => label != null && label == clickingNow;
+        public static Color color { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+    }
+
+    public class GUILayoutOption { }
+
+    public static class GUILayout
+    {
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Add(text);
+        public static bool Button(string text, params GUILayoutOption[] options) { GUI.Add("[" + text + "]"); return GUI.Clicked(text); }
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
+        {
+            GUI.Add((value ? "[x] " : "[ ] ") + text);
+            return GUI.Clicked(text) ? !value : value;
+        }
+        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options) { GUI.Add($"<{value}>"); return value; }
+        public static string TextField(string text, params GUILayoutOption[] options) { GUI.Add(text); return text; }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static void Space(float pixels) { }
+        public static GUILayoutOption Width(float w) => new GUILayoutOption();
+        public static GUILayoutOption Height(float h) => new GUILayoutOption();
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public struct UIVertex
+    {
+        public Vector3 position;
+        public Vector3 normal;
+        public Color32 color;
+        public Vector4 uv0;
+        public static UIVertex simpleVert => new UIVertex { color = Color.white };
+    }
+
+    /// <summary>The mesh a Graphic fills in OnPopulateMesh: vertices and triangles, kept for reading.</summary>
+    public class VertexHelper
+    {
+        public readonly List<UIVertex> vertices = new List<UIVertex>();
+        public readonly List<int> indices = new List<int>();
+        public int currentVertCount => vertices.Count;
+        public int currentIndexCount => indices.Count;
+        public void Clear() { vertices.Clear(); indices.Clear(); }
+        public void AddVert(UIVertex v) => vertices.Add(v);
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
+        public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
+        public void AddUIVertexQuad(UIVertex[] quad)
+        {
+            int start = vertices.Count;
+            vertices.AddRange(quad);
+            AddTriangle(start, start + 1, start + 2);
+            AddTriangle(start + 2, start + 3, start);
+        }
+        public void PopulateUIVertex(ref UIVertex v, int i) => v = vertices[i];
+        public void SetUIVertex(UIVertex v, int i) => vertices[i] = v;
+    }
+
+    [RequireComponent(typeof(RectTransform))]
+    public class Graphic : MonoBehaviour
+    {
+        public Color m_Color = Color.white;
+        public Material m_Material;
+        public bool raycastTarget = true;
+        [NonSerialized] public readonly VertexHelper mesh = new VertexHelper();
+        public virtual Color color { get => m_Color; set => m_Color = value; }
+        public virtual Material material { get => m_Material ??= new Material((Shader)null) { name = "Default UI Material" }; set => m_Material = value; }
+        public RectTransform rectTransform => (RectTransform)transform;
+        public Canvas canvas => GetComponentInParent<Canvas>(true);
+        public virtual void SetVerticesDirty() { }
+        public virtual void SetAllDirty() { }
+        public virtual void SetMaterialDirty() { }
+        /// <summary>Fills the mesh as the canvas would when it redraws.</summary>
+        public void Rebuild() { mesh.Clear(); OnPopulateMesh(mesh); }
+        protected virtual void OnPopulateMesh(VertexHelper vh)
+        {
+            var r = rectTransform.rect;
+            vh.Clear();
+            vh.AddVert(new Vector3(r.xMin, r.yMin), color, Vector4.zero);
+            vh.AddVert(new Vector3(r.xMin, r.yMax), color, new Vector4(0, 1));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), color, new Vector4(1, 1));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), color, new Vector4(1, 0));
+            vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
+        }
+    }
+
+    public class MaskableGraphic : Graphic { }
+
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public Sprite sprite;
+        public Type type;
+        public FillMethod fillMethod;
+        public float fillAmount = 1;
+        public bool preserveAspect;
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture;
+        public Rect uvRect = new Rect(0, 0, 1, 1);
+    }
+}
+
+namespace TMPro
+{
+    using UnityEngine;
+    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Center = 514, Left = 513, Right = 516 }
+
+    public class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        public string m_text = "";
+        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public float fontSize = 36;
+        public TextAlignmentOptions alignment;
+        public bool enableWordWrapping = true;
+        public float alpha { get => color.a; set => color = color.WithAlpha(value); }
+        public void SetText(string t) => text = t;
+        public void SetText(string format, float a) => text = format.Replace("{0}", a.ToString());
+    }
+    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshPro : TMP_Text { }
+    public class TMP_FontAsset : Object { }
+}
+
+namespace UnityEngine
+{
+    static class ColorAlpha
+    {
+        public static Color WithAlpha(this Color c, float a) => new Color(c.r, c.g, c.b, a);
+    }
+}

@@ -1,0 +1,92 @@
+using System.Linq;
+using FishNet;
+using Host;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+public class MainMenuTests
+{
+    public MainMenuTests() { Game.Start(); Play.Run("frames 2"); }
+
+    [Fact]
+    public void Host_starts_server_and_client_and_loads_the_game()
+    {
+        Assert.NotNull(Play.Find("Host"));
+        Assert.NotNull(Play.Find("Join"));
+        Assert.NotNull(Play.Find("Exit"));
+        Play.Click("Host");
+        Assert.True(InstanceFinder.IsServerStarted);
+        Assert.True(InstanceFinder.IsClientStarted);
+        Assert.Equal("Game", SceneManager.GetActiveScene().name);
+        Assert.Null(Play.Find("Host"));
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Join_shows_the_join_content_and_back_returns()
+    {
+        Play.Click("Join");
+        Assert.NotNull(Play.Find("Back"));
+        Assert.Null(Play.Find("Host"));
+        Play.Click("Back");
+        Assert.NotNull(Play.Find("Host"));
+        Assert.Null(Play.Find("Back"));
+    }
+
+    [Fact]
+    public void Join_lists_only_friends_in_this_game_and_an_unreachable_one_stays_on_the_menu()
+    {
+        Play.Run("steam-friend Alice 480 90000001", "steam-friend Bob 730 90000002");
+        Play.Click("Join");
+        Assert.NotNull(Play.Find("Alice"));
+        Assert.Null(Play.Find("Bob"));
+        Play.Click("Alice");
+        Assert.False(InstanceFinder.IsClientStarted);
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Play.Click("Back");
+        Play.Click("Join");
+        Assert.Single(Object.FindObjectOfType<MainMenu>().joinButtons);
+    }
+
+    [Fact]
+    public void Without_steam_host_and_join_are_disabled_and_the_warning_shows()
+    {
+        Assert.DoesNotContain("Steam is not running", Device.ScreenText());
+        Play.Run("steam-unavailable", "frames 1");
+        var menu = Object.FindObjectOfType<MainMenu>();
+        Assert.False(menu.buttonHost.enabled);
+        Assert.False(menu.buttonJoin.enabled);
+        Assert.Contains("Steam is not running", Device.ScreenText());
+        Play.Click("Host");
+        Assert.False(InstanceFinder.IsServerStarted);
+    }
+
+    [Fact]
+    public void Exit_ends_the_program()
+    {
+        Play.Click("Exit");
+        Assert.True(Application.QuitRequested);
+    }
+
+    [Fact]
+    public void Fish_swim_within_their_bounds_and_glow_worms_light_at_trigger_times()
+    {
+        var fish = Object.FindObjectsOfType<FishBehavior>();
+        var worm = Object.FindObjectsOfType<GlowWormBehavior>().First();
+        var wormLight = worm.GetComponentInChildren<Light>();
+        var start = fish.Select(f => f.transform.position).ToArray();
+        Assert.Equal(0, wormLight.range);
+        for (int frame = 0; frame < 60 * 12; frame++)
+        {
+            Engine.RunFrame();
+            foreach (var f in fish)
+                Assert.InRange(f.transform.localPosition.x, f.xOffset - f.swimDist - 3, f.xOffset + f.swimDist + 3);
+        }
+        Assert.All(fish.Zip(start), p => Assert.NotEqual(p.Second.x, p.First.transform.position.x));
+        Assert.True(fish.Any(f => f.goingRight) || fish.Any(f => !f.goingRight));
+        Assert.True(wormLight.range > 0);
+        Assert.True(worm.debug_wiggleT > 0);
+    }
+}

@@ -1,0 +1,31 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Host;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Drives the start's device as a player would and reads the screen.</summary>
+static class Play
+{
+    public static void Run(params string[] commands)
+    {
+        foreach (var c in commands) Device.Execute(c);
+    }
+
+    /// <summary>The centre of the visible text's rectangle, as `screen` prints it; null when it is not shown.</summary>
+    public static Vector2? Find(string text)
+    {
+        var m = Regex.Match(Device.ScreenText(), $"text \"{Regex.Escape(text)}\" at \\((-?\\d+), (-?\\d+)\\) size \\((\\d+), (\\d+)\\)");
+        if (!m.Success) return null;
+        float F(int i) => float.Parse(m.Groups[i].Value);
+        return new Vector2(F(1) + F(3) / 2, F(2) + F(4) / 2);
+    }
+
+    public static void Click(string text)
+    {
+        var p = Find(text) ?? throw new Xunit.Sdk.XunitException($"\"{text}\" is not on the screen");
+        Run($"mouse {p.x} {p.y}", "frames 2", "click", "frames 2");
+    }
+}
