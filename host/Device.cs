@@ -36,12 +36,13 @@ namespace Host
             }
         }
 
-        /// <summary>Presses a key or button for one frame.</summary>
+        /// <summary>Presses a key or button for one frame, and lets go of it in the next.</summary>
         static void Press(ButtonControl button)
         {
             button.SetPressed(true);
             Engine.RunFrame();
             button.SetPressed(false);
+            Engine.RunFrame();
         }
 
         static Key ParseKey(string name)

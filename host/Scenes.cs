@@ -146,6 +146,11 @@ namespace Host
         static void BuildGame()
         {
             MainCamera(new Vector3(0, 1, -10));
+            var hud = Canvas("HUD Canvas", null, 10).transform;
+            var fade = Stretch("Fade To Black", hud).gameObject.AddComponent<RawImage>().gameObject.AddComponent<ScreenFadeToBlack>();
+            var cursor = Stretch("Cursor", hud).gameObject.AddComponent<CursorManager>();
+            cursor.cursorDecorator = Rect("Cursor Decorator", hud, Vector2.zero, Vector2.zero, new Vector2(32, 32), typeof(RawImage)).GetComponent<RawImage>();
+            cursor.reticleTexture = new Texture2D(32, 32) { name = "Reticle" };
         }
     }
 }

@@ -71,22 +71,25 @@ public class MainMenuTests
     }
 
     [Fact]
-    public void Fish_swim_within_their_bounds_and_glow_worms_light_at_trigger_times()
+    public void Fish_swim_within_their_bounds_and_turn_and_glow_worms_light_at_trigger_times()
     {
         var fish = Object.FindObjectsOfType<FishBehavior>();
+        var headings = fish.Select(f => f.goingRight).ToArray();
         var worm = Object.FindObjectsOfType<GlowWormBehavior>().First();
         var wormLight = worm.GetComponentInChildren<Light>();
-        var start = fish.Select(f => f.transform.position).ToArray();
+        var music = MainMenuSceneStuff.instance.music;
         Assert.Equal(0, wormLight.range);
-        for (int frame = 0; frame < 60 * 12; frame++)
+        while (music.time < worm.triggerTimes[0] + 0.3f) Engine.RunFrame();
+        Assert.True(wormLight.range > 1.5f && wormLight.intensity > 0.3f);
+        bool turned = false;
+        for (int frame = 0; frame < 60 * 10; frame++)
         {
             Engine.RunFrame();
+            turned |= fish.Where((f, i) => f.goingRight != headings[i]).Any();
             foreach (var f in fish)
                 Assert.InRange(f.transform.localPosition.x, f.xOffset - f.swimDist - 3, f.xOffset + f.swimDist + 3);
         }
-        Assert.All(fish.Zip(start), p => Assert.NotEqual(p.Second.x, p.First.transform.position.x));
-        Assert.True(fish.Any(f => f.goingRight) || fish.Any(f => !f.goingRight));
-        Assert.True(wormLight.range > 0);
-        Assert.True(worm.debug_wiggleT > 0);
+        Assert.True(turned);
+        Assert.Equal(1.5f, wormLight.range, 3);
     }
 }
