@@ -13,7 +13,7 @@ public class AnimationEffects : MonoBehaviour
 
 		public AudioClip clip;
 
-		public SparkEmitter emitter;
+		public CarbonBlobEmitter emitter;
 
 		public int sparkCount;
 

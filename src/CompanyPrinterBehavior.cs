@@ -84,7 +84,7 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 			// cleared.
 			if ((bool)pval)
 			{
-				Material[] clonedChildMaterials = pval.gameObject.GetClonedChildMaterials();
+				var clonedChildMaterials = pval.gameObject.GetClonedChildMaterials();
 				foreach (Material material in clonedChildMaterials)
 				{
 					material.SetInt("_PrintYCutoffSet", 0);
@@ -206,7 +206,7 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		if (printObject.Value != null)
 		{
 			printObject.Value.transform.position = printSpot.transform.position;
-			Material[] clonedChildMaterials = printObject.Value.gameObject.GetClonedChildMaterials();
+			var clonedChildMaterials = printObject.Value.gameObject.GetClonedChildMaterials();
 			foreach (Material material in clonedChildMaterials)
 			{
 				// Once fully revealed, the cutoff is switched off and pushed far above the body so

@@ -1,6 +1,5 @@
 using System.Configuration.Assemblies;
 using TMPro;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

@@ -47,16 +47,12 @@ public class DoorInteractable : NetInteractable
 
 	private bool lastIsOpen = false;
 
-	private bool initializedEarly;
-
-	private bool initializedLate;
-
 	public bool IsOpen => openLocal ?? isOpen.Value;
 
 	[ServerRpc(RequireOwnership = false)]
 	private void SetIsOpen(bool newIsOpen)
 	{
-		RpcWriter___Server_SetIsOpen___1140765316(newIsOpen);
+		isOpen.Value = newIsOpen;
 	}
 
 	private void OnEnable()
@@ -120,7 +116,7 @@ public class DoorInteractable : NetInteractable
 		{
 			lastIsOpen = IsOpen;
 			boxCollider.isTrigger = IsOpen;
-			Material[] clonedChildMaterials = base.gameObject.GetClonedChildMaterials();
+			var clonedChildMaterials = base.gameObject.GetClonedChildMaterials();
 			foreach (Material material in clonedChildMaterials)
 			{
 				material.SetFloat("_PhaseOutAnimDuration", animationDuration);
@@ -156,66 +152,5 @@ public class DoorInteractable : NetInteractable
 		renderedSubTile.Sub.waterGrid.AdjustHole(segmentsBottom.Value.x, segmentsBottom.Value.y, delta);
 		renderedSubTile.Sub.waterGrid.AdjustHole(segmentsTop.Value.x, segmentsTop.Value.y, delta);
 		lastFlow = newAmount;
-	}
-
-	public override void NetworkInitialize___Early()
-	{
-		if (!initializedEarly)
-		{
-			initializedEarly = true;
-			base.NetworkInitialize___Early();
-			((SyncBase)isOpen).InitializeEarly(this, 0u, false);
-			RegisterServerRpc(0u, new ServerRpcDelegate(RpcReader___Server_SetIsOpen___1140765316));
-		}
-	}
-
-	public override void NetworkInitialize___Late()
-	{
-		if (!initializedLate)
-		{
-			initializedLate = true;
-			base.NetworkInitialize___Late();
-			((SyncBase)isOpen).InitializeLate();
-		}
-	}
-
-	public override void NetworkInitializeIfDisabled()
-	{
-		NetworkInitialize___Early();
-		NetworkInitialize___Late();
-	}
-
-	private void RpcWriter___Server_SetIsOpen___1140765316(bool newIsOpen)
-	{
-		if (!base.IsClientInitialized)
-		{
-			base.NetworkManager.LogWarning("Cannot complete action because client is not active. This may also occur if the object is not yet initialized, has deinitialized, or if it does not contain a NetworkObject component.");
-			return;
-		}
-		PooledWriter writer = WriterPool.Retrieve();
-		writer.WriteBoolean(newIsOpen);
-		SendServerRpc(0u, writer, Channel.Reliable, DataOrderType.Default);
-		writer.Store();
-	}
-
-	private void RpcLogic___SetIsOpen___1140765316(bool newIsOpen)
-	{
-		isOpen.Value = newIsOpen;
-	}
-
-	private void RpcReader___Server_SetIsOpen___1140765316(PooledReader reader, Channel channel, NetworkConnection conn)
-	{
-		bool newIsOpen = reader.ReadBoolean();
-		if (base.IsServerInitialized)
-		{
-			RpcLogic___SetIsOpen___1140765316(newIsOpen);
-		}
-	}
-
-	public override void Awake()
-	{
-		NetworkInitialize___Early();
-		base.Awake();
-		NetworkInitialize___Late();
 	}
 }

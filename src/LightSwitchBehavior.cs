@@ -31,10 +31,6 @@ public class LightSwitchBehavior : NetInteractable
 
 	private bool lastDisabled;
 
-	private bool initializedEarly;
-
-	private bool initializedLate;
-
 	private void OnEnable()
 	{
 		source = GetComponent<AudioSource>();
@@ -76,49 +72,6 @@ public class LightSwitchBehavior : NetInteractable
 	[ServerRpc(RequireOwnership = false)]
 	private void SetLightDisabled(bool disabled)
 	{
-		RpcWriter___Server_SetLightDisabled___1140765316(disabled);
-	}
-
-	public override void NetworkInitialize___Early()
-	{
-		if (!initializedEarly)
-		{
-			initializedEarly = true;
-			base.NetworkInitialize___Early();
-			RegisterServerRpc(0u, new ServerRpcDelegate(RpcReader___Server_SetLightDisabled___1140765316));
-		}
-	}
-
-	public override void NetworkInitialize___Late()
-	{
-		if (!initializedLate)
-		{
-			initializedLate = true;
-			base.NetworkInitialize___Late();
-		}
-	}
-
-	public override void NetworkInitializeIfDisabled()
-	{
-		NetworkInitialize___Early();
-		NetworkInitialize___Late();
-	}
-
-	private void RpcWriter___Server_SetLightDisabled___1140765316(bool disabled)
-	{
-		if (!base.IsClientInitialized)
-		{
-			base.NetworkManager.LogWarning("Cannot complete action because client is not active. This may also occur if the object is not yet initialized, has deinitialized, or if it does not contain a NetworkObject component.");
-			return;
-		}
-		PooledWriter writer = WriterPool.Retrieve();
-		writer.WriteBoolean(disabled);
-		SendServerRpc(0u, writer, Channel.Reliable, DataOrderType.Default);
-		writer.Store();
-	}
-
-	private void RpcLogic___SetLightDisabled___1140765316(bool disabled)
-	{
 		if (disabled)
 		{
 			DisabledLightChannels.Add(channel);
@@ -127,21 +80,5 @@ public class LightSwitchBehavior : NetInteractable
 		{
 			DisabledLightChannels.Remove(channel);
 		}
-	}
-
-	private void RpcReader___Server_SetLightDisabled___1140765316(PooledReader reader, Channel channel, NetworkConnection conn)
-	{
-		bool disabled = reader.ReadBoolean();
-		if (base.IsServerInitialized)
-		{
-			RpcLogic___SetLightDisabled___1140765316(disabled);
-		}
-	}
-
-	public override void Awake()
-	{
-		NetworkInitialize___Early();
-		base.Awake();
-		NetworkInitialize___Late();
 	}
 }

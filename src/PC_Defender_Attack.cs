@@ -1,18 +1,14 @@
 using UnityEngine.InputSystem;
 using Steamworks;
 using FishNet.Connection;
-using Unity.VisualScripting;
 using FishNet.Object.Synchronizing;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Transporting;
-using GameKit.DependencyInjection.Generator.Analyzers;
 using System.Collections.Generic;
-using static UnityEngine.GraphicsBuffer;
 using UnityEngine;
 using FishNet.Utility.Performance;
 using FishNet.Managing.Timing;
-using System.Runtime.InteropServices.WindowsRuntime;
 using UnityEngine.SceneManagement;
 
 /// <summary>

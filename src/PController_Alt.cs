@@ -1,6 +1,5 @@
 using FishNet;
 using FishNet.Connection;
-using FishNet.Example.Scened;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
@@ -104,7 +103,7 @@ public class PController_Alt : PController
         // still see IsDragging as true on the frame the button is released.
         if (clearDragSourceNextFrame) { SetDragSourceSlot(null); clearDragSourceNextFrame = false; }
         bool active = mgr.activeLookInputController == this;
-        CursorManager.SetCursorRequested(this, active);
+        CursorManager.SetCursorRequested(this, active, false);
 
         if (active)
         {

@@ -8,7 +8,6 @@ using FishNet.Object.Prediction;
 using FishNet.CodeGenerating;
 using FishNet.Component.Prediction;
 using Unity.Collections;
-using Unity.VisualScripting;
 using FishNet.Object.Synchronizing;
 public class PController_MouthAnimator : PController
 {
@@ -28,8 +27,8 @@ public class PController_MouthAnimator : PController
         for (int iMouth = 0; iMouth < mouthTransforms.Count; iMouth++) {
             Transform mouth = mouthTransforms[iMouth];
             if (mouth.TryGetComponent<SkinnedMeshRenderer>(out var smr)) {
-                MeshRenderer meshRenderer = mouth.AddComponent<MeshRenderer>();
-                MeshFilter meshFilter = mouth.AddComponent<MeshFilter>();
+                MeshRenderer meshRenderer = mouth.gameObject.AddComponent<MeshRenderer>();
+                MeshFilter meshFilter = mouth.gameObject.AddComponent<MeshFilter>();
                 meshFilter.sharedMesh = smr.sharedMesh;
                 meshRenderer.materials = smr.materials;
                 meshRenderer.transform.localPosition = mouthLocalPos;

@@ -7,7 +7,6 @@ using FishNet.Object.Delegating;
 using FishNet.Object.Synchronizing;
 using FishNet.Object.Synchronizing.Internal;
 using FishNet.Serializing;
-using FishNet.Serializing.Generated;
 using FishNet.Serializing.Helping;
 using FishNet.Transporting;
 using GameKit.Dependencies.Utilities;
@@ -66,10 +65,13 @@ public class PController_PneumaticDrill : PController
     /// </summary>
     private float ChargeStartTime => mgr.NotNetOrIsOwner ? ownerChargeStartTime : chargeStartTime.Value;
 
+    /// <summary>
+    /// Drops calls from any connection other than the owner.
+    /// </summary>
     [ServerRpc]
     private void SetChargeStartTime(float f)
     {
-        RpcWriter___Server_SetChargeStartTime___431000436(f);
+        this.chargeStartTime.Value = f;
     }
 
     private Vector3? ReleaseStrikePos => mgr.NotNetOrIsOwner ? ownerReleaseStrikePos : releaseStrikePos.Value;
@@ -77,7 +79,7 @@ public class PController_PneumaticDrill : PController
     [ServerRpc]
     private void SetReleaseStrikePos(Vector3? p)
     {
-        RpcWriter___Server_SetReleaseStrikePos___3996059749(p);
+        this.releaseStrikePos.Value = p;
     }
 
     public override void OnOwnershipClient(NetworkConnection prevOwner)
@@ -105,7 +107,7 @@ public class PController_PneumaticDrill : PController
         GameObject hand = mgr.handSync.rightArmTransforms[2].gameObject;
 
         whirringAudioSource = hand.AddComponent<AudioSource>();
-        whirringAudioSource.generator = whirringSound;
+        whirringAudioSource.clip = whirringSound;
         whirringAudioSource.outputAudioMixerGroup = mixer.FindMatchingGroups("SoundFX")[0];
         whirringAudioSource.spatialBlend = 1f;
         whirringAudioSource.loop = true;
@@ -328,135 +330,5 @@ public class PController_PneumaticDrill : PController
             if (repairable != null)
                 repairable.rst.RepairFailure(repairable.ix);
         }
-    }
-
-
-    private bool networkInitializedEarly;
-    private bool networkInitializedLate;
-    public override void NetworkInitialize___Early()
-    {
-        if (networkInitializedEarly)
-            return;
-
-        networkInitializedEarly = true;
-        base.NetworkInitialize___Early();
-        ((SyncBase)this.releaseStrikePos).InitializeEarly(this, 1U,  false);
-        ((SyncBase)this.chargeStartTime).InitializeEarly(this, 0U,  false);
-        base.RegisterServerRpc(0U, new ServerRpcDelegate(this.RpcReader___Server_SetChargeStartTime___431000436));
-        base.RegisterServerRpc(1U, new ServerRpcDelegate(this.RpcReader___Server_SetReleaseStrikePos___3996059749));
-    }
-
-    public override void NetworkInitialize___Late()
-    {
-        if (networkInitializedLate)
-            return;
-
-        networkInitializedLate = true;
-        base.NetworkInitialize___Late();
-        ((SyncBase)this.releaseStrikePos).InitializeLate();
-        ((SyncBase)this.chargeStartTime).InitializeLate();
-    }
-    public override void NetworkInitializeIfDisabled()
-    {
-        this.NetworkInitialize___Early();
-        this.NetworkInitialize___Late();
-    }
-
-    private void RpcWriter___Server_SetChargeStartTime___431000436(float f)
-    {
-
-        if (!base.IsClientInitialized)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because client is not active. This may also occur i" +
-                    "f the object is not yet initialized, has deinitialized, or if it does not conta" +
-                    "in a NetworkObject component.");
-            return;
-        }
-        if (!base.IsOwner)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because you are not the owner of this object. ." );
-            return;
-        }
-
-        Channel requiredChannel = Channel.Reliable;
-
-        PooledWriter writer = WriterPool.Retrieve();
-        writer.WriteSingle(f);
-        base.SendServerRpc(0U, writer, requiredChannel, DataOrderType.Default);
-        writer.Store();
-
-    }
-
-    private void RpcLogic___SetChargeStartTime___431000436(float a)
-    {
-        this.chargeStartTime.Value = a;
-    }
-
-    /// <summary>
-    /// Drops calls from any connection other than the owner.
-    /// </summary>
-    private void RpcReader___Server_SetChargeStartTime___431000436(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
-    {
-        float f = PooledReader0.ReadSingle();
-
-        if (!base.IsServerInitialized)
-            return;
-        if (!base.OwnerMatches(conn))
-            return;
-
-        this.RpcLogic___SetChargeStartTime___431000436(f);
-    }
-
-    private void RpcWriter___Server_SetReleaseStrikePos___3996059749(Vector3? p)
-    {
-
-        if (!base.IsClientInitialized)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because client is not active. This may also occur i" +
-                    "f the object is not yet initialized, has deinitialized, or if it does not conta" +
-                    "in a NetworkObject component.");
-            return;
-        }
-        if (!base.IsOwner)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because you are not the owner of this object. ." );
-            return;
-        }
-
-        Channel requiredChannel = Channel.Reliable;
-
-        PooledWriter writer = WriterPool.Retrieve();
-        GeneratedWriters___Internal.Write___NullableVector3(writer, p);
-        base.SendServerRpc(1U, writer, requiredChannel, DataOrderType.Default);
-        writer.Store();
-
-    }
-
-    private void RpcLogic___SetReleaseStrikePos___3996059749(Vector3? a)
-    {
-        this.releaseStrikePos.Value = a;
-    }
-
-    private void RpcReader___Server_SetReleaseStrikePos___3996059749(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
-    {
-        Vector3? p = GeneratedReaders___Internal.Read___NullableVector3(PooledReader0);
-
-        if (!base.IsServerInitialized)
-            return;
-        if (!base.OwnerMatches(conn))
-            return;
-
-        this.RpcLogic___SetReleaseStrikePos___3996059749(p);
-    }
-
-
-    /// <summary>
-    /// The sync vars and RPCs must be registered before base Awake runs, and finished after it.
-    /// </summary>
-    public override void Awake()
-    {
-        NetworkInitialize___Early();
-        base.Awake();
-        NetworkInitialize___Late();
     }
 }

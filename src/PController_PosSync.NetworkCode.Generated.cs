@@ -58,8 +58,11 @@ public class PController_PosSync : PController
         }
     }
 
+    /// <summary>
+    /// Only the owner's connection can change the parent id.
+    /// </summary>
     [ServerRpc]
-    void SetParentSubId(int parentSubId) => RpcWriter___Server_SetParentSubId___3316948804(parentSubId);
+    void SetParentSubId(int parentSubId) => this.parentSubId.Value = parentSubId;
 
     public override bool ShouldRun() => true;
 
@@ -165,89 +168,5 @@ public class PController_PosSync : PController
     {
         lastSubId = 0;
         lastSubTime = 0f;
-    }
-
-
-    private bool networkInitializedEarly;
-    private bool networkInitializedLate;
-    public override void NetworkInitialize___Early()
-    {
-        if (networkInitializedEarly)
-            return;
-
-        networkInitializedEarly = true;
-        base.NetworkInitialize___Early();
-        ((SyncBase)this.proxy).InitializeEarly(this, 1U,  false);
-        ((SyncBase)this.parentSubId).InitializeEarly(this, 0U,  false);
-        base.RegisterServerRpc(0U, new ServerRpcDelegate(this.RpcReader___Server_SetParentSubId___3316948804));
-    }
-
-    public override void NetworkInitialize___Late()
-    {
-        if (networkInitializedLate)
-            return;
-
-        networkInitializedLate = true;
-        base.NetworkInitialize___Late();
-        ((SyncBase)this.proxy).InitializeLate();
-        ((SyncBase)this.parentSubId).InitializeLate();
-    }
-    public override void NetworkInitializeIfDisabled()
-    {
-        this.NetworkInitialize___Early();
-        this.NetworkInitialize___Late();
-    }
-
-    private void RpcWriter___Server_SetParentSubId___3316948804( int parentSubId)
-    {
-
-        if (!base.IsClientInitialized)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because client is not active. This may also occur i" +
-                    "f the object is not yet initialized, has deinitialized, or if it does not conta" +
-                    "in a NetworkObject component.");
-            return;
-        }
-        if (!base.IsOwner)
-        {
-            base.NetworkManager.LogWarning("Cannot complete action because you are not the owner of this object. ." );
-            return;
-        }
-
-        Channel requiredChannel = Channel.Reliable;
-
-        PooledWriter writer = WriterPool.Retrieve();
-        writer.WriteInt32(parentSubId);
-        base.SendServerRpc(0U, writer, requiredChannel, DataOrderType.Default);
-        writer.Store();
-
-    }
-
-    private void RpcLogic___SetParentSubId___3316948804(int a)
-    {
-        this.parentSubId.Value = a;
-    }
-
-    /// <summary>
-    /// Only the owner's connection can change the parent id.
-    /// </summary>
-    private void RpcReader___Server_SetParentSubId___3316948804(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
-    {
-        int a = PooledReader0.ReadInt32();
-
-        if (!base.IsServerInitialized)
-            return;
-        if (!base.OwnerMatches(conn))
-            return;
-
-        this.RpcLogic___SetParentSubId___3316948804(a);
-    }
-
-
-    public override void Awake()
-    {
-        NetworkInitialize___Early();
-        base.Awake();
-        NetworkInitialize___Late();
     }
 }

@@ -29,38 +29,4 @@ public class PController_SpawnAnim : PController
         mgr.physicsProxy.transform.position = transform.position;
         mgr.physicsProxy.enabled = true;
     }
-
-    private bool networkInitializedEarly;
-    private bool networkInitializedLate;
-
-    public override void NetworkInitialize___Early()
-    {
-        if (networkInitializedEarly)
-            return;
-
-        networkInitializedEarly = true;
-        base.NetworkInitialize___Early();
-    }
-
-    public override void NetworkInitialize___Late()
-    {
-        if (networkInitializedLate)
-            return;
-
-        networkInitializedLate = true;
-        base.NetworkInitialize___Late();
-    }
-
-    public override void NetworkInitializeIfDisabled()
-    {
-        NetworkInitialize___Early();
-        NetworkInitialize___Late();
-    }
-
-    public override void Awake()
-    {
-        NetworkInitialize___Early();
-        base.Awake();
-        NetworkInitialize___Late();
-    }
 }

@@ -1,6 +1,5 @@
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
-using Unity.VisualScripting;
 using UnityEngine;
 
 public class PController_WaterPhysics : PController

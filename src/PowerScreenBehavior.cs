@@ -3,7 +3,6 @@ using UnityEngine;
 using TMPro;
 using FishNet.Connection;
 using FishNet.Object;
-using HelpfulMethods;
 
 /// <summary>
 /// Every 5 seconds shows the next electrical room, listing its cabinet socket states and a count of

@@ -1,4 +1,3 @@
-using PostProcessing;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using UnityEngine;

@@ -3,7 +3,6 @@ using FishNet;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
-using PostProcessing;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;

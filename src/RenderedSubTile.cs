@@ -123,7 +123,7 @@ public class RenderedSubTile : NetworkBehaviour
                 if (Sub.isPlayerSub.Value)
                 {
                     // Layer 15 is applied to every child of a player sub tile.
-                    gameObject.RecursivelySetLayer(15, useAdditive: false);
+                    gameObject.RecursivelySetLayer(15, onlyIfDefault: false);
                 }
 
                 OnInit?.Invoke();

@@ -1,7 +1,3 @@
-namespace PersistentVessels;
-
-using _Project.Scripts.Player;
-using _Project.Scripts.Shared;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using System.Linq;

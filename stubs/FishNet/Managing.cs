@@ -7,9 +7,12 @@ using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Managing.Client;
 using FishNet.Managing.Server;
+using FishNet.Managing.Timing;
 using FishNet.Managing.Transporting;
+using FishNet.Object;
 using FishNet.Transporting;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace FishNet
 {
@@ -33,6 +36,7 @@ namespace FishNet.Transporting
 {
     public enum LocalConnectionState : byte { Stopped = 0, Starting = 1, Started = 2, Stopping = 3 }
     public enum RemoteConnectionState : byte { Stopped = 0, Started = 2 }
+    public enum Channel : byte { Reliable = 0, Unreliable = 1 }
 
     public struct ClientConnectionStateArgs
     {
@@ -100,7 +104,14 @@ namespace FishNet.Managing.Server
         public bool Started { get; private set; }
         public NetworkManager NetworkManager => GetComponent<NetworkManager>();
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
+        public ServerObjects Objects { get; } = new ServerObjects();
         int nextClientId;
+
+        public bool IsAnyServerStarted() => Started;
+        public void Spawn(GameObject go, NetworkConnection ownerConnection = null, Scene scene = default) => Spawn(go?.GetComponent<NetworkObject>(), ownerConnection, scene);
+        public void Spawn(NetworkObject nob, NetworkConnection ownerConnection = null, Scene scene = default) => Net.Spawn(nob, ownerConnection);
+        public void Despawn(GameObject go, DespawnType? despawnType = null) => Net.Despawn(go?.GetComponent<NetworkObject>());
+        public void Despawn(NetworkObject nob, DespawnType? despawnType = null) => Net.Despawn(nob);
 
         public bool StartConnection()
         {
@@ -109,6 +120,7 @@ namespace FishNet.Managing.Server
             Started = true;
             Debug.Log("Server started");
             OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Started, 0));
+            if (Started) Net.SpawnSceneObjects();
             return true;
         }
 
@@ -118,6 +130,7 @@ namespace FishNet.Managing.Server
             NetworkManager.ClientManager.StopConnection();
             foreach (var c in new List<NetworkConnection>(Clients.Values)) RemoveConnection(c);
             OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopping, 0));
+            Net.StopAll();
             Started = false;
             OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopped, 0));
             return true;
@@ -129,6 +142,7 @@ namespace FishNet.Managing.Server
             var conn = new NetworkConnection(NetworkManager, nextClientId++, isLocalClient);
             Clients[conn.ClientId] = conn;
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Started, conn.ClientId, 0));
+            Net.ConnectionAdded(conn);
             return conn;
         }
 
@@ -137,6 +151,7 @@ namespace FishNet.Managing.Server
             if (!Clients.Remove(conn.ClientId)) return;
             conn.IsActive = false;
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId, 0));
+            Net.ConnectionRemoved(conn);
         }
     }
 }
@@ -149,6 +164,9 @@ namespace FishNet.Managing.Client
         public bool Started { get; private set; }
         public NetworkConnection Connection { get; private set; } = NetworkConnection.Empty;
         public NetworkManager NetworkManager => GetComponent<NetworkManager>();
+        public ClientObjects Objects { get; } = new ClientObjects();
+        /// <summary>The connections this client knows: all of the server's, as it is in this process.</summary>
+        public Dictionary<int, NetworkConnection> Clients => Started ? NetworkManager.ServerManager.Clients : new Dictionary<int, NetworkConnection>();
 
         public bool StartConnection()
         {
@@ -165,6 +183,7 @@ namespace FishNet.Managing.Client
             Started = true;
             Debug.Log("Client started");
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
+            if (Started) foreach (var nob in Net.Spawned()) Net.StartClient(nob);
             return true;
         }
 
@@ -172,6 +191,7 @@ namespace FishNet.Managing.Client
         {
             if (!Started) return false;
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
+            foreach (var nob in Net.Spawned()) Net.StopClient(nob);
             Started = false;
             NetworkManager.ServerManager.RemoveConnection(Connection);
             Connection = NetworkConnection.Empty;
@@ -185,10 +205,11 @@ namespace FishNet.Managing
 {
     public class NetworkManager : MonoBehaviour
     {
-        T Part<T>() where T : Component => GetComponent<T>() ?? gameObject.AddComponent<T>();
+        T Part<T>() where T : UnityEngine.Component => GetComponent<T>() ?? gameObject.AddComponent<T>();
         public ServerManager ServerManager => Part<ServerManager>();
         public ClientManager ClientManager => Part<ClientManager>();
         public TransportManager TransportManager => Part<TransportManager>();
+        public TimeManager TimeManager => Part<TimeManager>();
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
         public bool IsHostStarted => IsServerStarted && IsClientStarted;
@@ -199,6 +220,7 @@ namespace FishNet.Managing
             if (InstanceFinder.NetworkManager != null && InstanceFinder.NetworkManager != this) { Destroy(gameObject); return; }
             InstanceFinder.NetworkManager = this;
             DontDestroyOnLoad(gameObject);
+            Net.Touch();
         }
     }
 }
@@ -225,8 +247,3 @@ namespace FishNet.Connection
     }
 }
 
-namespace FishNet.Object
-{
-    /// <summary>The networked object; spawning and ownership come with the networking issue.</summary>
-    public class NetworkObject : MonoBehaviour { }
-}

@@ -33,6 +33,41 @@ namespace Steamworks
         public CGameID m_gameID;
     }
 
+    public struct GameRichPresenceJoinRequested_t
+    {
+        public CSteamID m_steamIDFriend;
+        public string m_rgchConnect;
+    }
+
+    public enum ESteamNetworkingConnectionState { k_ESteamNetworkingConnectionState_None = 0, k_ESteamNetworkingConnectionState_Connecting = 1, k_ESteamNetworkingConnectionState_Connected = 3, k_ESteamNetworkingConnectionState_ClosedByPeer = 4 }
+    public struct SteamNetConnectionStatusChangedCallback_t
+    {
+        public uint m_hConn;
+        public ESteamNetworkingConnectionState m_eOldState;
+    }
+
+    /// <summary>A handler for the callbacks of type T that the stand-in is told to raise (SteamStandIn.Raise).</summary>
+    public sealed class Callback<T> : IDisposable
+    {
+        public delegate void DispatchDelegate(T param);
+        DispatchDelegate func;
+        public static Callback<T> Create(DispatchDelegate func)
+        {
+            var c = new Callback<T>();
+            c.Register(func);
+            return c;
+        }
+        public void Register(DispatchDelegate f)
+        {
+            Unregister();
+            func = f;
+            SteamStandIn.handlers.Add(this);
+        }
+        public void Unregister() => SteamStandIn.handlers.Remove(this);
+        public void Dispose() => Unregister();
+        internal void Dispatch(object param) => func?.Invoke((T)param);
+    }
+
     /// <summary>What the stand-in is told: whether the client runs, and who the friends are.</summary>
     public static class SteamStandIn
     {
@@ -42,7 +77,17 @@ namespace Steamworks
         internal static readonly List<(CSteamID id, string name, ulong gameId, Dictionary<string, string> presence)> friends = new();
         internal static readonly Dictionary<string, string> richPresence = new Dictionary<string, string>();
 
-        static SteamStandIn() => Engine.OnReset += () => { available = true; friends.Clear(); richPresence.Clear(); };
+        internal static readonly List<object> handlers = new List<object>();
+        static SteamStandIn() => Engine.OnReset += () => { available = true; friends.Clear(); richPresence.Clear(); handlers.Clear(); };
+
+        /// <summary>Runs the handlers registered for this callback type, as the client's callback dispatch does.</summary>
+        public static void Raise<T>(T callback)
+        {
+            foreach (var h in handlers.ToArray())
+                if (h is Callback<T> c)
+                    try { c.Dispatch(callback); }
+                    catch (Exception e) { Debug.LogException(e); }
+        }
 
         public static void AddFriend(string name, ulong gameId, string connect)
             => friends.Add((new CSteamID(localUser.m_SteamID + 1 + (ulong)friends.Count), name, gameId, new Dictionary<string, string> { ["connect"] = connect }));

@@ -16,7 +16,7 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<(Object obj, float time)> pendingDestroys = new List<(Object, float)>();
         static readonly List<Component> pendingActivation = new List<Component>();
-        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<(Type, string, Type), MethodInfo> methods = new Dictionary<(Type, string, Type), MethodInfo>();
         static int suspended;
         static float fixedAccumulator;
 
@@ -29,7 +29,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            objects.Clear(); behaviours.Clear(); pendingDestroys.Clear(); pendingActivation.Clear();
+            objects.Clear(); behaviours.Clear(); pendingDestroys.Clear(); pendingActivation.Clear(); lock (context.posted) context.posted.Clear();
             suspended = 0; fixedAccumulator = 0;
             Time.Reset();
             Application.isPlaying = true; Application.quitRequested = false;
@@ -140,12 +140,12 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        static MethodInfo Method(Type type, string name)
+        static MethodInfo Method(Type type, string name, Type arg = null)
         {
-            if (methods.TryGetValue((type, name), out var m)) return m;
+            if (methods.TryGetValue((type, name, arg), out var m)) return m;
             for (var t = type; t != null && m == null; t = t.BaseType)
-                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            return methods[(type, name)] = m;
+                m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, arg == null ? Type.EmptyTypes : new[] { arg }, null);
+            return methods[(type, name, arg)] = m;
         }
 
         /// <summary>Calls the message method of that name, at any access level; an exception is logged as the engine does.</summary>
@@ -157,13 +157,48 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
+        /// <summary>Calls a one-argument message method (OnTriggerEnter(Collider) ...), or the same method without the argument.</summary>
+        public static void Send<T>(Object target, string message, T arg)
+        {
+            var m = Method(target.GetType(), message, typeof(T));
+            if (m == null) { Send(target, message); return; }
+            try { m.Invoke(target, new object[] { arg }); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
+
         static void Phase(string message, bool needsStart = true)
         {
             foreach (var mb in behaviours.ToArray())
                 if (mb.isActiveAndEnabled && (mb.started || !needsStart)) Send(mb, message);
         }
 
+        /// <summary>The frame loop's synchronization context, as the engine's: what is posted to it (an await's
+        /// continuation, an async void method's exception) runs on the frame loop after the Update pass.</summary>
+        sealed class FrameContext : System.Threading.SynchronizationContext
+        {
+            internal readonly List<(System.Threading.SendOrPostCallback, object)> posted = new List<(System.Threading.SendOrPostCallback, object)>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { lock (posted) posted.Add((d, state)); }
+            public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
+            internal void Run()
+            {
+                (System.Threading.SendOrPostCallback, object)[] now;
+                lock (posted) { now = posted.ToArray(); posted.Clear(); }
+                foreach (var (d, state) in now)
+                    try { d(state); }
+                    catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+        static readonly FrameContext context = new FrameContext();
+
         public static void RunFrame()
+        {
+            var outer = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            try { Frame(); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(outer); }
+        }
+
+        static void Frame()
         {
             Time.BeginFrame(FrameTime);
             UnityEngine.InputSystem.InputSystem.BeginFrame();
@@ -180,8 +215,10 @@ namespace UnityEngine
                 Time.inFixedStep = false;
             }
             Phase("Update");
+            context.Run();
             OnUpdated?.Invoke();
             Phase("LateUpdate");
+            UnityEngine.UI.Graphic.RebuildDirty();
             GUI.RunOnGUI(behaviours.Where(b => b.isActiveAndEnabled).ToArray());
             foreach (var d in pendingDestroys.ToArray())
                 if (d.time <= Time.time) { pendingDestroys.Remove(d); DestroyNow(d.obj); }

@@ -124,6 +124,20 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
 
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString(), typeof(MeshFilter), typeof(MeshRenderer));
+            go.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, type == PrimitiveType.Plane ? new Vector3(10, 0, 10) : type == PrimitiveType.Quad ? new Vector3(1, 1, 0) : new Vector3(1, type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? 2 : 1, 1)) };
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+            }
+            return go;
+        }
+
         public static GameObject Find(string name) => Engine.FindAll<Transform>(false).FirstOrDefault(t => t.name == name)?.gameObject;
         public static GameObject FindWithTag(string tag) => Engine.FindAll<Transform>(false).FirstOrDefault(t => t.gameObject.tag == tag)?.gameObject;
         public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
@@ -261,6 +275,7 @@ namespace UnityEngine
                     var nc = (Component)Activator.CreateInstance(c.GetType(), true);
                     nc.go = go;
                     go.components.Add(nc);
+                    Engine.ComponentAdded(nc);
                     map[c] = nc;
                 }
             foreach (var child in src.transform.children.ToArray())

@@ -28,8 +28,15 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name) => name.GetHashCode();
+        public static void SetGlobalFloat(string n, float v) => globals[n] = v;
+        public static void SetGlobalVector(string n, Vector4 v) => globals[n] = v;
+        public static void SetGlobalTexture(string n, Texture v) => globals[n] = v;
+        public static float GetGlobalFloat(string n) => globals.TryGetValue(n, out var v) && v is float f ? f : 0;
+        public static Vector4 GetGlobalVector(string n) => globals.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
+        public static Texture GetGlobalTexture(string n) => globals.TryGetValue(n, out var v) ? v as Texture : null;
     }
 
     public class Material : Object
@@ -55,6 +62,8 @@ namespace UnityEngine
         public void SetFloatArray(string n, float[] v) => props[n] = v;
         public void SetVectorArray(string n, Vector4[] v) => props[n] = v;
         public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
+        public void SetBuffer(string n, GraphicsBuffer v) => props[n] = v;
+        public int renderQueue { get; set; } = 2000;
         public void EnableKeyword(string k) => props["kw:" + k] = true;
         public void DisableKeyword(string k) => props.Remove("kw:" + k);
     }
@@ -85,6 +94,94 @@ namespace UnityEngine
         public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
     }
 
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
+    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+
+    public class Texture3D : Texture
+    {
+        Array data;
+        public int depth { get; }
+        public Texture3D(int width, int height, int depth, TextureFormat format, bool mipChain) { this.width = width; this.height = height; this.depth = depth; }
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) => this.data = data.Skip(sourceDataStartIndex).ToArray();
+        public T[] GetPixelData<T>(int mipLevel) => data as T[] ?? new T[width * height * depth];
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+    }
+
+    /// <summary>Holds the data set on it; nothing reads it on a GPU.</summary>
+    public class GraphicsBuffer : IDisposable
+    {
+        public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
+        public Target target { get; }
+        public int count { get; }
+        public int stride { get; }
+        internal readonly List<object> data = new List<object>();
+        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; }
+        public void SetData<T>(List<T> items) => SetData(items, 0, 0, items.Count);
+        public void SetData<T>(T[] items) => SetData(items.ToList(), 0, 0, items.Length);
+        public void SetData<T>(List<T> items, int managedBufferStartIndex, int graphicsBufferStartIndex, int n)
+        {
+            while (data.Count < graphicsBufferStartIndex + n) data.Add(null);
+            for (int i = 0; i < n; i++) data[graphicsBufferStartIndex + i] = items[managedBufferStartIndex + i];
+        }
+        public void Release() => data.Clear();
+        public void Dispose() => Release();
+    }
+
+    public struct RenderParams
+    {
+        public RenderParams(Material mat) : this() { material = mat; }
+        public Material material { get; set; }
+        public int layer { get; set; }
+        public Bounds worldBounds { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
+        public Camera camera { get; set; }
+    }
+
+    /// <summary>Draws nothing; drawing and gizmo calls are accepted and dropped.</summary>
+    public static class Graphics
+    {
+        public static void RenderMeshPrimitives(ref RenderParams rparams, Mesh mesh, int submeshIndex, int instanceCount = 1) { }
+    }
+
+    public static class Gizmos
+    {
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static void DrawLine(Vector3 from, Vector3 to) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawCube(Vector3 center, Vector3 size) { }
+        public static void DrawWireCube(Vector3 center, Vector3 size) { }
+    }
+
+    public class Mesh : Object
+    {
+        public Vector3[] vertices = Array.Empty<Vector3>();
+        public int[] triangles = Array.Empty<int>();
+        Bounds? explicitBounds;
+        public Bounds bounds
+        {
+            get
+            {
+                if (explicitBounds is Bounds b) return b;
+                if (vertices.Length == 0) return new Bounds(Vector3.zero, Vector3.one);
+                var r = new Bounds(vertices[0], Vector3.zero);
+                foreach (var v in vertices) r.Encapsulate(v);
+                return r;
+            }
+            set => explicitBounds = value;
+        }
+        public void RecalculateBounds() => explicitBounds = null;
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
     public class Sprite : Object
     {
         public Texture2D texture;
@@ -92,6 +189,7 @@ namespace UnityEngine
     }
 
     public class AudioListener : Behaviour { }
+    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency = 5000, lowpassResonanceQ = 1; }
 
     public class Renderer : Component
     {
@@ -100,7 +198,26 @@ namespace UnityEngine
         public bool enabled { get => isEnabled; set => isEnabled = value; }
         public bool isVisible => isEnabled && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        Bounds? boundsOverride;
+        /// <summary>The world bounds: those set on it, else the mesh's bounds placed by the transform.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                if (boundsOverride is Bounds b) return b;
+                var mesh = (this as SkinnedMeshRenderer)?.sharedMesh ?? GetComponent<MeshFilter>()?.sharedMesh;
+                var local = mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+                var m = transform.localToWorldMatrix;
+                var r = new Bounds(m.MultiplyPoint(local.center), Vector3.zero);
+                var e = local.extents;
+                for (int i = 0; i < 8; i++)
+                    r.Encapsulate(m.MultiplyPoint(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return r;
+            }
+            set => boundsOverride = value;
+        }
+        public void ResetBounds() => boundsOverride = null;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get => mats.FirstOrDefault(); set { if (mats.Count == 0) mats.Add(value); else mats[0] = value; } }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => mats.ToArray(); set => mats = value.ToList(); }
@@ -110,15 +227,17 @@ namespace UnityEngine
         public void GetMaterials(List<Material> m) => GetSharedMaterials(m);
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform rootBone; public Transform[] bones = Array.Empty<Transform>(); }
 
     public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour
     {
         public Color color = Color.white;
         public float intensity = 1;
         public float range = 10;
-        public float spotAngle = 30;
+        public float spotAngle = 30, innerSpotAngle = 21.8f, shadowStrength = 1;
+        public LightShadows shadows;
         public LightType type = LightType.Point;
     }
 
@@ -176,12 +295,22 @@ namespace UnityEngine
             if (orthographic) return ray.origin + ray.direction * (screen.z - nearClipPlane);
             return ray.origin + ray.direction * (screen.z / Vector3.Dot(ray.direction, transform.forward));
         }
+        /// <summary>Renders nothing into the cubemap; reports success as the engine does.</summary>
+        public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63) => cubemap != null;
         public Ray ViewportPointToRay(Vector3 v) => ScreenPointToRay(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
     }
 
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) : this(width, height, depth) { this.format = format; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
+        public bool IsCreated() => created;
+        bool created;
+        public bool Create() => created = true;
+        public void Release() => created = false;
     }
 
     public class AudioClip : Object
@@ -236,4 +365,25 @@ namespace UnityEngine.Audio
         public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path, audioMixer = this } };
     }
     public class AudioMixerGroup : Object { public AudioMixer audioMixer; }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+}
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalAdditionalCameraData : MonoBehaviour
+    {
+        public bool renderShadows = true, renderPostProcessing;
+    }
+
+    public static class CameraExtensions
+    {
+        /// <summary>The camera's URP data, added on first use as the pipeline does.</summary>
+        public static UniversalAdditionalCameraData GetUniversalAdditionalCameraData(this Camera camera)
+            => camera.GetComponent<UniversalAdditionalCameraData>() ?? camera.gameObject.AddComponent<UniversalAdditionalCameraData>();
+    }
 }

@@ -9,6 +9,15 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
+    /// <summary>Holds what a Graphic gives it to draw.</summary>
+    public class CanvasRenderer : Component
+    {
+        public bool cull { get; set; }
+        public void SetAlpha(float a) => alpha = a;
+        public float GetAlpha() => alpha;
+        float alpha = 1;
+    }
+
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
@@ -54,9 +63,19 @@ namespace UnityEngine
 
     public class GUILayoutOption { }
 
+    public class GUIContent
+    {
+        public string text, tooltip;
+        public Texture image;
+        public GUIContent() { }
+        public GUIContent(string text) { this.text = text; }
+        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
+    }
+
     public static class GUILayout
     {
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Add(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Add(content?.text);
         public static bool Button(string text, params GUILayoutOption[] options) { GUI.Add("[" + text + "]"); return GUI.Clicked(text); }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
         {
@@ -116,12 +135,27 @@ namespace UnityEngine.UI
         public Material m_Material;
         public bool raycastTarget = true;
         [NonSerialized] public readonly VertexHelper mesh = new VertexHelper();
-        public virtual Color color { get => m_Color; set => m_Color = value; }
+        static readonly HashSet<Graphic> dirty = new HashSet<Graphic>();
+        static Graphic() => Engine.OnReset += () => dirty.Clear();
+        public Graphic() => dirty.Add(this);
+        /// <summary>The canvas update at the end of the frame: each dirty active graphic fills its mesh again.</summary>
+        internal static void RebuildDirty()
+        {
+            foreach (var g in dirty.ToArray())
+                if (g.destroyed) dirty.Remove(g);
+                else if (g.isActiveAndEnabled)
+                {
+                    dirty.Remove(g);
+                    try { g.Rebuild(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+        }
+        public virtual Color color { get => m_Color; set { if (m_Color != value) SetVerticesDirty(); m_Color = value; } }
         public virtual Material material { get => m_Material ??= new Material((Shader)null) { name = "Default UI Material" }; set => m_Material = value; }
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetAllDirty() { }
+        public virtual void SetVerticesDirty() => dirty.Add(this);
+        public virtual void SetAllDirty() => dirty.Add(this);
         public virtual void SetMaterialDirty() { }
         /// <summary>Fills the mesh as the canvas would when it redraws.</summary>
         public void Rebuild() { mesh.Clear(); OnPopulateMesh(mesh); }
@@ -170,6 +204,10 @@ namespace TMPro
         public TextAlignmentOptions alignment;
         public bool enableWordWrapping = true;
         public float alpha { get => color.a; set => color = color.WithAlpha(value); }
+        public TMP_FontAsset font;
+        /// <summary>The width the text takes: the longest line at half the font size per character (no font metrics here).</summary>
+        public float renderedWidth => text.Split('\n').Max(l => l.Length) * fontSize * 0.5f;
+        public float renderedHeight => text.Split('\n').Length * fontSize;
         public void SetText(string t) => text = t;
         public void SetText(string format, float a) => text = format.Replace("{0}", a.ToString());
     }
@@ -184,4 +222,12 @@ namespace UnityEngine
     {
         public static Color WithAlpha(this Color c, float a) => new Color(c.r, c.g, c.b, a);
     }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 }

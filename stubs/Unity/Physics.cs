@@ -1,0 +1,423 @@
+// Engine stand-in: physics, plain. Queries (rays, sphere casts, overlaps) test enabled colliders' world bounds
+// with layer masks and trigger rules; Rigidbody integrates forces, gravity, damping and velocity each fixed step;
+// CharacterController.Move moves its transform; trigger messages are sent while bounds overlap. No collision response.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
+        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+    [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
+
+    public struct LayerMask
+    {
+        static readonly string[] names = new string[32];
+        static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; }
+        int mask;
+        public int value { get => mask; set => mask = value; }
+        public static implicit operator int(LayerMask m) => m.mask;
+        public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
+        /// <summary>The start names its project layers here (the engine reads them from the project settings).</summary>
+        public static void SetLayerName(int layer, string name) => names[layer] = name;
+        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
+        public static int NameToLayer(string name) => Array.IndexOf(names, name);
+        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public Transform transform => rigidbody != null ? rigidbody.transform : collider?.transform;
+    }
+
+    public struct ContactPoint
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float separation { get; set; }
+        public Collider thisCollider { get; set; }
+        public Collider otherCollider { get; set; }
+    }
+
+    /// <summary>What a collision message would carry. Without collision response no collision messages are sent.</summary>
+    public class Collision
+    {
+        public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
+        public int contactCount => contacts.Length;
+        public ContactPoint GetContact(int index) => contacts[index];
+        public Vector3 relativeVelocity { get; set; }
+        public Vector3 impulse { get; set; }
+        public Collider collider { get; set; }
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public GameObject gameObject => collider?.gameObject;
+        public Transform transform => collider?.transform;
+    }
+
+    public class Collider : Component
+    {
+        internal static readonly List<Collider> all = new List<Collider>();
+        static Collider() => Engine.OnReset += () => all.Clear();
+        public Collider() { all.Add(this); Physics.Init(); }
+
+        public bool enabled { get; set; } = true;
+        public bool isTrigger;
+        public PhysicsMaterial sharedMaterial, material;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+        internal bool Live => !destroyed && enabled && go != null && go.activeInHierarchy;
+        /// <summary>The collider's shape in local space, as a box.</summary>
+        internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.one);
+        public Bounds bounds
+        {
+            get
+            {
+                var lb = LocalBounds;
+                var m = transform.localToWorldMatrix;
+                var b = new Bounds(m.MultiplyPoint(lb.center), Vector3.zero);
+                var e = lb.extents;
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(m.MultiplyPoint(lb.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            return Live && Physics.Hit(this, ray, 0, maxDistance, false, out hitInfo);
+        }
+    }
+
+    public class PhysicsMaterial : Object { public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness; }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center, size = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2);
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f, height = 2;
+        public int direction = 1;
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                var size = Vector3.one * radius * 2;
+                size[direction] = Mathf.Max(height, radius * 2);
+                return new Bounds(center, size);
+            }
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh;
+        public bool convex;
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+    }
+
+    public class CharacterController : Collider
+    {
+        public Vector3 center;
+        public float radius = 0.5f, height = 2, slopeLimit = 45, stepOffset = 0.3f, skinWidth = 0.08f, minMoveDistance = 0.001f;
+        public Vector3 velocity { get; private set; }
+        public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
+        public CollisionFlags collisionFlags { get; private set; }
+        internal override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2, Mathf.Max(height, radius * 2), radius * 2));
+
+        /// <summary>Moves the transform by the motion (no collision response); grounded when a solid collider lies just below.</summary>
+        public CollisionFlags Move(Vector3 motion)
+        {
+            if (motion.magnitude >= minMoveDistance) transform.position += motion;
+            velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
+            var b = bounds;
+            var down = new Ray(new Vector3(b.center.x, b.min.y + skinWidth, b.center.z), Vector3.down);
+            bool below = Physics.Query(down, 0, skinWidth * 2 + Mathf.Max(0, -motion.y), Physics.AllLayers, QueryTriggerInteraction.Ignore, false)
+                .Any(h => h.collider != this);
+            return collisionFlags = below ? CollisionFlags.Below : CollisionFlags.None;
+        }
+        public bool SimpleMove(Vector3 speed)
+        {
+            Move((speed + Physics.gravity) * Time.deltaTime);
+            return isGrounded;
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        internal static readonly List<Rigidbody> all = new List<Rigidbody>();
+        static Rigidbody() => Engine.OnReset += () => all.Clear();
+        public Rigidbody() { all.Add(this); Physics.Init(); }
+
+        public float mass = 1, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50, sleepThreshold = 0.005f;
+        public bool useGravity = true, isKinematic, detectCollisions = true, freezeRotation;
+        public Vector3 linearVelocity, angularVelocity, centerOfMass, inertiaTensor = Vector3.one;
+        public Quaternion inertiaTensorRotation = Quaternion.identity;
+        public RigidbodyConstraints constraints;
+        public RigidbodyInterpolation interpolation;
+        public CollisionDetectionMode collisionDetectionMode;
+        Vector3 force, torque;
+        Vector3? movePosition;
+        Quaternion? moveRotation;
+
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public float drag { get => linearDamping; set => linearDamping = value; }
+        public float angularDrag { get => angularDamping; set => angularDamping = value; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            switch (mode)
+            {
+                case ForceMode.Force: force += f / mass; break;
+                case ForceMode.Acceleration: force += f; break;
+                case ForceMode.Impulse: linearVelocity += f / mass; break;
+                case ForceMode.VelocityChange: linearVelocity += f; break;
+            }
+        }
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
+        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            var inv = new Vector3(1 / inertiaTensor.x, 1 / inertiaTensor.y, 1 / inertiaTensor.z);
+            switch (mode)
+            {
+                case ForceMode.Force: torque += Vector3.Scale(t, inv) / mass; break;
+                case ForceMode.Acceleration: torque += t; break;
+                case ForceMode.Impulse: angularVelocity += Vector3.Scale(t, inv) / mass; break;
+                case ForceMode.VelocityChange: angularVelocity += t; break;
+            }
+        }
+        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
+        public void AddForceAtPosition(Vector3 f, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(f, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, f), mode);
+        }
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
+        public void MovePosition(Vector3 p) => movePosition = p;
+        public void MoveRotation(Quaternion r) => moveRotation = r;
+        public void Sleep() { linearVelocity = angularVelocity = Vector3.zero; }
+        public void WakeUp() { }
+        public bool IsSleeping() => false;
+
+        internal void Step(float dt)
+        {
+            if (!isKinematic)
+            {
+                if (useGravity) force += Physics.gravity;
+                linearVelocity = (linearVelocity + force * dt) * Mathf.Max(0, 1 - linearDamping * dt);
+                angularVelocity = (angularVelocity + torque * dt) * Mathf.Max(0, 1 - angularDamping * dt);
+                if (freezeRotation) angularVelocity = Vector3.zero;
+                for (int i = 0; i < 3; i++)
+                {
+                    if (((int)constraints & 2 << i) != 0) linearVelocity[i] = 0;
+                    if (((int)constraints & 16 << i) != 0) angularVelocity[i] = 0;
+                }
+                angularVelocity = Vector3.ClampMagnitude(angularVelocity, maxAngularVelocity);
+                transform.position += linearVelocity * dt;
+                float w = angularVelocity.magnitude;
+                if (w > 0) transform.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) * transform.rotation;
+            }
+            force = torque = Vector3.zero;
+            if (movePosition is Vector3 p) transform.position = p;
+            if (moveRotation is Quaternion r) transform.rotation = r;
+            movePosition = null; moveRotation = null;
+        }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        public static void SyncTransforms() { }
+        static readonly HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        internal static void Init() { }
+        static Physics()
+        {
+            Engine.OnFixedStep += Step;
+            Engine.OnReset += () => { touching.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
+        }
+
+        static Collider[] Live() { Collider.all.RemoveAll(c => c.destroyed); return Collider.all.Where(c => c.Live).ToArray(); }
+
+        static bool Passes(Collider c, int mask, QueryTriggerInteraction q)
+            => (mask & 1 << c.gameObject.layer) != 0
+               && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+
+        /// <summary>A ray (radius 0) or sphere sweep against the collider's bounds grown by the radius. A start inside
+        /// is no hit for a ray or a single sphere cast; the All/NonAlloc sphere casts report it at distance 0.</summary>
+        internal static bool Hit(Collider c, Ray ray, float radius, float maxDistance, bool reportOverlap, out RaycastHit hit)
+        {
+            hit = default;
+            var b = c.bounds;
+            if (b.SqrDistance(ray.origin) <= radius * radius)
+            {
+                if (!reportOverlap || radius <= 0) return false;
+                hit = new RaycastHit { collider = c, distance = 0, point = Vector3.zero, normal = -ray.direction };
+                return true;
+            }
+            b.Expand(radius * 2);
+            float tMin = 0, tMax = maxDistance;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                float o = ray.origin[i], d = ray.direction[i];
+                if (Mathf.Abs(d) < 1e-8f) { if (o < b.min[i] || o > b.max[i]) return false; continue; }
+                float t1 = (b.min[i] - o) / d, t2 = (b.max[i] - o) / d;
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > tMin) { tMin = t1; axis = i; }
+                tMax = Mathf.Min(tMax, t2);
+                if (tMin > tMax) return false;
+            }
+            if (axis < 0) return false;
+            var normal = Vector3.zero;
+            normal[axis] = -Mathf.Sign(ray.direction[axis]);
+            var center = ray.GetPoint(tMin);
+            hit = new RaycastHit { collider = c, distance = tMin, normal = normal, point = center - normal * radius };
+            return true;
+        }
+
+        internal static IEnumerable<RaycastHit> Query(Ray ray, float radius, float maxDistance, int mask, QueryTriggerInteraction q, bool reportOverlap)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Live())
+                if (Passes(c, mask, q) && Hit(c, ray, radius, maxDistance, reportOverlap, out var h)) hits.Add(h);
+            return hits.OrderBy(h => h.distance);
+        }
+
+        static bool First(Ray ray, float radius, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction q)
+        {
+            hit = Query(ray, radius, maxDistance, mask, q, false).FirstOrDefault();
+            return hit.collider != null;
+        }
+
+        static int Fill<T>(IEnumerable<T> items, T[] results)
+        {
+            int n = 0;
+            foreach (var item in items) { if (n >= results.Length) break; results[n++] = item; }
+            return n;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(new Ray(origin, direction), 0, out _, maxDistance, layerMask, q);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(new Ray(origin, direction), 0, out hitInfo, maxDistance, layerMask, q);
+        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(ray, 0, out _, maxDistance, layerMask, q);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(ray, 0, out hitInfo, maxDistance, layerMask, q);
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Query(ray, 0, maxDistance, layerMask, q, false).ToArray();
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Fill(Query(ray, 0, maxDistance, layerMask, q, false), results);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, q);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, q);
+        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(ray, radius, out _, maxDistance, layerMask, q);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => First(ray, radius, out hitInfo, maxDistance, layerMask, q);
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Query(ray, radius, maxDistance, layerMask, q, true).ToArray();
+        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Fill(Query(ray, radius, maxDistance, layerMask, q, true), results);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => SphereCastNonAlloc(new Ray(origin, direction), radius, results, maxDistance, layerMask, q);
+
+        static IEnumerable<Collider> Overlap(Func<Bounds, bool> test, int mask, QueryTriggerInteraction q)
+            => Live().Where(c => Passes(c, mask, q) && test(c.bounds));
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Overlap(b => b.SqrDistance(position) <= radius * radius, layerMask, q).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => Fill(OverlapSphere(position, radius, layerMask, q), results);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, q).Length > 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(center, Vector3.zero);
+            var m = Matrix4x4.TRS(center, orientation == default ? Quaternion.identity : orientation, Vector3.one);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(m.MultiplyPoint(new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z)));
+            return Overlap(b => b.Intersects(box), layerMask, q).ToArray();
+        }
+
+        /// <summary>After each FixedUpdate pass: bodies move, then trigger messages for the pairs whose bounds overlap.</summary>
+        static void Step()
+        {
+            Rigidbody.all.RemoveAll(r => r.destroyed);
+            foreach (var rb in Rigidbody.all.ToArray())
+                if (!rb.destroyed && rb.gameObject.activeInHierarchy) rb.Step(Time.fixedDeltaTime);
+
+            var live = Live();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var t in live.Where(c => c.isTrigger))
+            {
+                var tb = t.bounds;
+                foreach (var o in live)
+                {
+                    if (o == t || o.isTrigger && o.GetInstanceID() < t.GetInstanceID() || !tb.Intersects(o.bounds)) continue;
+                    if (t.attachedRigidbody == null && o.attachedRigidbody == null && !(t is CharacterController) && !(o is CharacterController)) continue;
+                    if (t.attachedRigidbody != null && t.attachedRigidbody == o.attachedRigidbody) continue;
+                    now.Add((t, o));
+                }
+            }
+            foreach (var pair in now) Notify(pair, touching.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
+            foreach (var pair in touching)
+                if (!now.Contains(pair) && pair.Item1.Live && pair.Item2.Live) Notify(pair, "OnTriggerExit");
+            touching.Clear();
+            touching.UnionWith(now);
+        }
+
+        static void Notify((Collider trigger, Collider other) pair, string message)
+        {
+            void SendTo(GameObject go, Collider arg)
+            {
+                if (go == null || go.destroyed) return;
+                foreach (var mb in go.GetComponents<MonoBehaviour>()) Engine.Send(mb, message, arg);
+            }
+            var (t, o) = pair;
+            if (!t.Live || !o.Live) return;
+            SendTo(t.gameObject, o);
+            var trb = t.attachedRigidbody;
+            if (trb != null && trb.gameObject != t.gameObject) SendTo(trb.gameObject, o);
+            var orb = o.attachedRigidbody;
+            SendTo(orb != null ? orb.gameObject : o.gameObject, t);
+        }
+    }
+}
