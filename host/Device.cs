@@ -30,7 +30,12 @@ namespace Host
                 case "click": Press(Mouse.current.leftButton); break;
                 case "screen": Console.Write(ScreenText()); break;
                 case "steam-friend": SteamStandIn.AddFriend(Arg(1), ulong.Parse(Arg(2)), Arg(3)); break;
+                case "steam-invite": SteamStandIn.Raise(new GameRichPresenceJoinRequested_t { m_rgchConnect = Arg(1) }); break;
                 case "steam-unavailable": SteamStandIn.available = false; break;
+                case "peer":
+                    if (!FishNet.InstanceFinder.IsServerStarted) throw new ArgumentException("peer: no session is hosted");
+                    FishNet.InstanceFinder.ServerManager.AddConnection(false, SteamStandIn.AddFriend(Arg(1), 480, "").ToString());
+                    break;
                 case "quit": Application.Quit(); break;
                 default: throw new ArgumentException($"unknown command '{words[0]}'");
             }

@@ -27,6 +27,7 @@ namespace Host
         {
             Engine.Reset();
             Scenes.Register();
+            Prefabs.BuildAll();
             UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");
         }
     }

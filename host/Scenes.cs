@@ -89,9 +89,34 @@ namespace Host
 
         static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
+        /// <summary>The connection messages overlay with its OK button; it keeps itself across scene loads.</summary>
+        static void ConnectionManagerObject()
+        {
+            if (ConnectionManager.instance != null) return;
+            var canvas = Canvas("Connection Canvas", null, 100);
+            var cm = canvas.gameObject.AddComponent<ConnectionManager>();
+            cm.canvas = canvas;
+            cm.bg = Stretch("Background", canvas.transform).gameObject.AddComponent<RawImage>();
+            cm.bgVignette = Stretch("Vignette", canvas.transform).gameObject.AddComponent<Image>();
+            cm.text = Text("Message", canvas.transform, "");
+            var ok = Rect("Button OK", canvas.transform, new Vector2(0.5f, 0.5f), new Vector2(0, -120), new Vector2(300, 70));
+            cm.buttonOk = ok.gameObject.AddComponent<Clickable>();
+            cm.buttonOk.content = Stretch("Content", ok).gameObject;
+            cm.buttonOk.bgShadow = Stretch("Shadow", cm.buttonOk.content.transform).gameObject.AddComponent<Image>();
+            cm.buttonOk.bgOuter = Stretch("Outer", cm.buttonOk.content.transform).gameObject.AddComponent<Image>();
+            cm.buttonOk.bgMid = Stretch("Mid", cm.buttonOk.content.transform).gameObject.AddComponent<Image>();
+            cm.buttonOk.bgInner = Stretch("Inner", cm.buttonOk.content.transform).gameObject.AddComponent<Image>();
+            cm.buttonOk.text = Text("Text", cm.buttonOk.content.transform, "OK");
+            cm.buttonOk.primaryColorDefault = new Color(0.1f, 0.2f, 0.3f);
+            cm.buttonOk.primaryColorHovered = new Color(0.2f, 0.4f, 0.6f);
+            cm.buttonOk.primaryColorClicked = new Color(0.3f, 0.7f, 0.9f);
+            cm.buttonOk.secondaryColorDefault = cm.buttonOk.secondaryColorHovered = cm.buttonOk.secondaryColorClicked = Color.black;
+        }
+
         static void BuildMainMenu()
         {
             NetworkManagerObject();
+            ConnectionManagerObject();
             MainCamera(new Vector3(0, 1, -10));
 
             var stuff = Go("MainMenuSceneStuff", null, typeof(AudioSource));
@@ -146,6 +171,13 @@ namespace Host
         static void BuildGame()
         {
             MainCamera(new Vector3(0, 1, -10));
+            var stuff = Go("Stuff").AddComponent<Stuff>();
+            stuff.namedSprites = new List<Stuff.NamedSprite>();
+            stuff.networkTransformProxyPrefab = Assets.Find<GameObject>("Network Transform Proxy");
+            stuff.networkTransformProxyPrefabForReal = Assets.Find<GameObject>("Net Transform Proxy");
+            Go("Definition Loaders", null, typeof(ItemDefinitionLoader), typeof(SubTileDefinitionLoader), typeof(EntityDefinitionLoader));
+            Go("Session Info", null, typeof(FishNet.Object.NetworkObject), typeof(SessionInfo));
+            StarterSub.Spawner(Vector3.zero);
             var hud = Canvas("HUD Canvas", null, 10).transform;
             var fade = Stretch("Fade To Black", hud).gameObject.AddComponent<RawImage>().gameObject.AddComponent<ScreenFadeToBlack>();
             var cursor = Stretch("Cursor", hud).gameObject.AddComponent<CursorManager>();

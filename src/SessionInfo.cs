@@ -75,9 +75,17 @@ public class SessionInfo : NetworkBehaviour
             conn = conn,
             clientId = conn.ClientId,
             // The server knows the Steam name of its own local client only.
-            displayName = conn.IsLocalClient ? LocalSteamName() : $"Player {conn.ClientId}",
+            displayName = conn.IsLocalClient ? LocalSteamName() : RemoteSteamName(conn),
             isHost = conn.IsLocalClient,
+            // No customization screen exists, so every player starts with the default looks.
+            customizationInfo = new PlayerCustomizationInfo(),
         });
+    }
+
+    // A remote connection's address is its Steam id.
+    private static string RemoteSteamName(NetworkConnection conn)
+    {
+        return ulong.TryParse(conn.GetAddress(), out var id) ? SteamFriends.GetFriendPersonaName(new CSteamID(id)) : $"Player {conn.ClientId}";
     }
 
     private static string LocalSteamName()

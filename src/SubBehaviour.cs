@@ -108,6 +108,7 @@ public class SubBehaviour : NetworkBehaviour
         }
         tileCount.Value = placed.Count;
         BuildGrid(placed, interiorStart);
+        Debug.Log($"Sub {id.Value} ({debug_label.Value}) built: {placed.Count} tiles, {waterGrid.interior.Count} interior cells in {waterGrid.segments.Count} segments");
 
         if (Stuff.NetworkTransformProxyPrefab != null)
         {

@@ -137,9 +137,9 @@ namespace FishNet.Managing.Server
         }
 
         /// <summary>A client connects to this server: the local client, or a remote one that a test or the host's `peer` command adds.</summary>
-        public NetworkConnection AddConnection(bool isLocalClient)
+        public NetworkConnection AddConnection(bool isLocalClient, string address = "localhost")
         {
-            var conn = new NetworkConnection(NetworkManager, nextClientId++, isLocalClient);
+            var conn = new NetworkConnection(NetworkManager, nextClientId++, isLocalClient) { address = address };
             Clients[conn.ClientId] = conn;
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Started, conn.ClientId, 0));
             Net.ConnectionAdded(conn);
@@ -168,27 +168,49 @@ namespace FishNet.Managing.Client
         /// <summary>The connections this client knows: all of the server's, as it is in this process.</summary>
         public Dictionary<int, NetworkConnection> Clients => Started ? NetworkManager.ServerManager.Clients : new Dictionary<int, NetworkConnection>();
 
+        bool connecting;
+        /// <summary>Game time a connection attempt to an address outside this process takes before it fails.</summary>
+        public const float ConnectTimeout = 1f;
+
+        /// <summary>Starts connecting: the state is Starting now and Started (or Stopped, for an address this
+        /// process cannot reach) on a later frame, as a transport answers.</summary>
         public bool StartConnection()
         {
-            if (Started) return false;
+            if (Started || connecting) return false;
+            connecting = true;
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Starting, 0));
-            var transport = NetworkManager.TransportManager.Transport;
-            if (!NetworkManager.ServerManager.Started || transport != null && !transport.ReachesLocalServer())
+            FinishConnecting();
+            return true;
+        }
+
+        bool Reachable => NetworkManager.ServerManager.Started && NetworkManager.TransportManager.Transport?.ReachesLocalServer() != false;
+
+        async void FinishConnecting()
+        {
+            await Awaitable.WaitForSecondsAsync(Reachable ? 0 : ConnectTimeout);
+            if (!connecting || this == null) return;
+            connecting = false;
+            if (!Reachable)
             {
-                Debug.Log($"Client could not reach {transport?.GetClientAddress()}");
+                Debug.Log($"Client could not reach {NetworkManager.TransportManager.Transport?.GetClientAddress()}");
                 OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
-                return false;
+                return;
             }
             Connection = NetworkManager.ServerManager.AddConnection(true);
             Started = true;
             Debug.Log("Client started");
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
             if (Started) foreach (var nob in Net.Spawned()) Net.StartClient(nob);
-            return true;
         }
 
         public bool StopConnection()
         {
+            if (connecting)
+            {
+                connecting = false;
+                OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopped, 0));
+                return true;
+            }
             if (!Started) return false;
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Stopping, 0));
             foreach (var nob in Net.Spawned()) Net.StopClient(nob);
@@ -236,6 +258,9 @@ namespace FishNet.Connection
         public bool IsLocalClient { get; }
         public bool IsHost => IsLocalClient;
         public NetworkManager NetworkManager { get; }
+        internal string address = "";
+        /// <summary>The transport's address of this client: a Steam id for a remote player.</summary>
+        public string GetAddress() => address;
         public NetworkConnection(NetworkManager manager, int clientId, bool isLocalClient) { NetworkManager = manager; ClientId = clientId; IsLocalClient = isLocalClient; }
         public void Disconnect(bool immediately) => NetworkManager?.ServerManager.RemoveConnection(this);
         public bool Equals(NetworkConnection other) => other is not null && other.ClientId == ClientId;

@@ -89,8 +89,12 @@ namespace Steamworks
                     catch (Exception e) { Debug.LogException(e); }
         }
 
-        public static void AddFriend(string name, ulong gameId, string connect)
-            => friends.Add((new CSteamID(localUser.m_SteamID + 1 + (ulong)friends.Count), name, gameId, new Dictionary<string, string> { ["connect"] = connect }));
+        public static CSteamID AddFriend(string name, ulong gameId, string connect)
+        {
+            var id = new CSteamID(localUser.m_SteamID + 1 + (ulong)friends.Count);
+            friends.Add((id, name, gameId, new Dictionary<string, string> { ["connect"] = connect }));
+            return id;
+        }
     }
 
     public static class InteropHelp

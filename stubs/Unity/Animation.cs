@@ -52,7 +52,6 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed { get; set; } = 1;
-        public bool applyRootMotion { get; set; }
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
         readonly HashSet<string> triggers = new HashSet<string>();
         string state;
@@ -121,16 +120,10 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        /// <summary>How many times Play was called.</summary>
         public int playCount { get; private set; }
-        public bool pause { get; set; }
         public void Play() => playCount++;
         public void Stop() { }
-        public void SendEvent(string name) { if (name == "OnPlay") Play(); }
-        public void SetFloat(string name, float v) => values[name] = v;
-        public void SetVector3(string name, Vector3 v) => values[name] = v;
-        public void SetBool(string name, bool v) => values[name] = v;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0;
     }
 }
 

@@ -27,8 +27,10 @@ namespace UnityEngine
 
         public static IEnumerable<GameObject> Objects => objects.Where(o => !o.destroyed);
 
+        /// <summary>Ends the running program as quitting would (every object is destroyed with its messages), then clears the engine for a new start.</summary>
         public static void Reset()
         {
+            foreach (var go in objects.ToArray()) if (!go.destroyed && go.transform.parent == null) DestroyNow(go);
             objects.Clear(); behaviours.Clear(); pendingDestroys.Clear(); pendingActivation.Clear(); lock (context.posted) context.posted.Clear();
             suspended = 0; fixedAccumulator = 0;
             Time.Reset();
@@ -190,13 +192,16 @@ namespace UnityEngine
         }
         static readonly FrameContext context = new FrameContext();
 
-        public static void RunFrame()
+        /// <summary>Runs engine work with the frame loop's context current, as the engine's main thread has it.</summary>
+        internal static void OnMainThread(Action work)
         {
             var outer = System.Threading.SynchronizationContext.Current;
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-            try { Frame(); }
+            try { work(); }
             finally { System.Threading.SynchronizationContext.SetSynchronizationContext(outer); }
         }
+
+        public static void RunFrame() => OnMainThread(Frame);
 
         static void Frame()
         {
@@ -370,9 +375,12 @@ namespace UnityEngine.SceneManagement
             active = name;
             Time.levelLoadTime = Time.time;
             Debug.Log($"Loaded scene {name}");
-            Engine.Suspend();
-            try { builders[name](); }
-            finally { Engine.Resume(); }
+            Engine.OnMainThread(() =>
+            {
+                Engine.Suspend();
+                try { builders[name](); }
+                finally { Engine.Resume(); }
+            });
             sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
         }
     }

@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -75,7 +74,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger;
-        public PhysicsMaterial sharedMaterial, material;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         internal bool Live => !destroyed && enabled && go != null && go.activeInHierarchy;
         /// <summary>The collider's shape in local space, as a box.</summary>
@@ -101,8 +99,6 @@ namespace UnityEngine
             return Live && Physics.Hit(this, ray, 0, maxDistance, false, out hitInfo);
         }
     }
-
-    public class PhysicsMaterial : Object { public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness; }
 
     public class BoxCollider : Collider
     {
@@ -143,7 +139,7 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         public Vector3 center;
-        public float radius = 0.5f, height = 2, slopeLimit = 45, stepOffset = 0.3f, skinWidth = 0.08f, minMoveDistance = 0.001f;
+        public float radius = 0.5f, height = 2, skinWidth = 0.08f, minMoveDistance = 0.001f;
         public Vector3 velocity { get; private set; }
         public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
         public CollisionFlags collisionFlags { get; private set; }
@@ -160,11 +156,6 @@ namespace UnityEngine
                 .Any(h => h.collider != this);
             return collisionFlags = below ? CollisionFlags.Below : CollisionFlags.None;
         }
-        public bool SimpleMove(Vector3 speed)
-        {
-            Move((speed + Physics.gravity) * Time.deltaTime);
-            return isGrounded;
-        }
     }
 
     public class Rigidbody : Component
@@ -173,13 +164,12 @@ namespace UnityEngine
         static Rigidbody() => Engine.OnReset += () => all.Clear();
         public Rigidbody() { all.Add(this); Physics.Init(); }
 
-        public float mass = 1, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50, sleepThreshold = 0.005f;
-        public bool useGravity = true, isKinematic, detectCollisions = true, freezeRotation;
+        public float mass = 1, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50;
+        public bool useGravity = true, isKinematic, freezeRotation;
         public Vector3 linearVelocity, angularVelocity, centerOfMass, inertiaTensor = Vector3.one;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
         public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
-        public CollisionDetectionMode collisionDetectionMode;
         Vector3 force, torque;
         Vector3? movePosition;
         Quaternion? moveRotation;
@@ -202,8 +192,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: linearVelocity += f; break;
             }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 f, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(f), mode);
         public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
@@ -216,18 +204,13 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: angularVelocity += t; break;
             }
         }
-        public void AddRelativeTorque(Vector3 t, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(t), mode);
         public void AddForceAtPosition(Vector3 f, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             AddForce(f, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, f), mode);
         }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
         public void MovePosition(Vector3 p) => movePosition = p;
         public void MoveRotation(Quaternion r) => moveRotation = r;
-        public void Sleep() { linearVelocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
 
         internal void Step(float dt)
         {
@@ -386,15 +369,19 @@ namespace UnityEngine
 
             var live = Live();
             var now = new HashSet<(Collider, Collider)>();
-            foreach (var t in live.Where(c => c.isTrigger))
+            if (live.Any(c => c.isTrigger))
             {
-                var tb = t.bounds;
-                foreach (var o in live)
+                var info = live.ToDictionary(c => c, c => (bounds: c.bounds, body: c.attachedRigidbody, moves: c is CharacterController || c.attachedRigidbody != null));
+                foreach (var t in live.Where(c => c.isTrigger))
                 {
-                    if (o == t || o.isTrigger && o.GetInstanceID() < t.GetInstanceID() || !tb.Intersects(o.bounds)) continue;
-                    if (t.attachedRigidbody == null && o.attachedRigidbody == null && !(t is CharacterController) && !(o is CharacterController)) continue;
-                    if (t.attachedRigidbody != null && t.attachedRigidbody == o.attachedRigidbody) continue;
-                    now.Add((t, o));
+                    var ti = info[t];
+                    foreach (var o in live)
+                    {
+                        var oi = info[o];
+                        if (o == t || o.isTrigger && o.GetInstanceID() < t.GetInstanceID() || !(ti.moves || oi.moves)) continue;
+                        if (ti.body != null && ti.body == oi.body || !ti.bounds.Intersects(oi.bounds)) continue;
+                        now.Add((t, o));
+                    }
                 }
             }
             foreach (var pair in now) Notify(pair, touching.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");

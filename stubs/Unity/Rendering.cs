@@ -117,7 +117,6 @@ namespace UnityEngine
         internal readonly List<object> data = new List<object>();
         public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; }
         public void SetData<T>(List<T> items) => SetData(items, 0, 0, items.Count);
-        public void SetData<T>(T[] items) => SetData(items.ToList(), 0, 0, items.Length);
         public void SetData<T>(List<T> items, int managedBufferStartIndex, int graphicsBufferStartIndex, int n)
         {
             while (data.Count < graphicsBufferStartIndex + n) data.Add(null);
@@ -134,7 +133,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public Bounds worldBounds { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
-        public Camera camera { get; set; }
     }
 
     /// <summary>Draws nothing; drawing and gizmo calls are accepted and dropped.</summary>
@@ -146,32 +144,15 @@ namespace UnityEngine
     public static class Gizmos
     {
         public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) { }
         public static void DrawSphere(Vector3 center, float radius) { }
         public static void DrawWireSphere(Vector3 center, float radius) { }
-        public static void DrawCube(Vector3 center, Vector3 size) { }
-        public static void DrawWireCube(Vector3 center, Vector3 size) { }
     }
 
+    /// <summary>Blank art: a mesh holds only its bounds.</summary>
     public class Mesh : Object
     {
-        public Vector3[] vertices = Array.Empty<Vector3>();
-        public int[] triangles = Array.Empty<int>();
-        Bounds? explicitBounds;
-        public Bounds bounds
-        {
-            get
-            {
-                if (explicitBounds is Bounds b) return b;
-                if (vertices.Length == 0) return new Bounds(Vector3.zero, Vector3.one);
-                var r = new Bounds(vertices[0], Vector3.zero);
-                foreach (var v in vertices) r.Encapsulate(v);
-                return r;
-            }
-            set => explicitBounds = value;
-        }
-        public void RecalculateBounds() => explicitBounds = null;
+        public Bounds bounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
     }
 
     public class MeshFilter : Component
@@ -216,8 +197,7 @@ namespace UnityEngine
             }
             set => boundsOverride = value;
         }
-        public void ResetBounds() => boundsOverride = null;
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+
         public Material sharedMaterial { get => mats.FirstOrDefault(); set { if (mats.Count == 0) mats.Add(value); else mats[0] = value; } }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => mats.ToArray(); set => mats = value.ToList(); }
@@ -227,17 +207,15 @@ namespace UnityEngine
         public void GetMaterials(List<Material> m) => GetSharedMaterials(m);
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; public Transform rootBone; public Transform[] bones = Array.Empty<Transform>(); }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
 
     public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
     public class Light : Behaviour
     {
         public Color color = Color.white;
         public float intensity = 1;
         public float range = 10;
-        public float spotAngle = 30, innerSpotAngle = 21.8f, shadowStrength = 1;
-        public LightShadows shadows;
+        public float spotAngle = 30, innerSpotAngle = 21.8f;
         public LightType type = LightType.Point;
     }
 
@@ -307,10 +285,7 @@ namespace UnityEngine
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
-        public bool IsCreated() => created;
-        bool created;
-        public bool Create() => created = true;
-        public void Release() => created = false;
+        public void Release() { }
     }
 
     public class AudioClip : Object
@@ -377,7 +352,7 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        public bool renderShadows = true, renderPostProcessing;
+        public bool renderShadows = true;
     }
 
     public static class CameraExtensions

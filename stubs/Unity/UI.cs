@@ -9,14 +9,7 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    /// <summary>Holds what a Graphic gives it to draw.</summary>
-    public class CanvasRenderer : Component
-    {
-        public bool cull { get; set; }
-        public void SetAlpha(float a) => alpha = a;
-        public float GetAlpha() => alpha;
-        float alpha = 1;
-    }
+    public class CanvasRenderer : Component { }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -66,8 +59,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text, tooltip;
-        public Texture image;
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
     }
@@ -207,7 +198,6 @@ namespace TMPro
         public TMP_FontAsset font;
         /// <summary>The width the text takes: the longest line at half the font size per character (no font metrics here).</summary>
         public float renderedWidth => text.Split('\n').Max(l => l.Length) * fontSize * 0.5f;
-        public float renderedHeight => text.Split('\n').Length * fontSize;
         public void SetText(string t) => text = t;
         public void SetText(string format, float a) => text = format.Replace("{0}", a.ToString());
     }

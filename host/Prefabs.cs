@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using FishNet.Component.Transforming;
+using FishNet.Object;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>The prefabs the scenes and the assets name, built once at the start under an inactive holder and
+    /// registered by name, with the field values an inspector would set. Art is blank.</summary>
+    public static partial class Prefabs
+    {
+        static GameObject holder;
+
+        public static GameObject New(string name, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            go.transform.SetParent(holder.transform, false);
+            Assets.Register(name, go);
+            return go;
+        }
+
+        public static GameObject Child(GameObject parent, string name, params Type[] components)
+        {
+            var go = new GameObject(name, components);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        public static void BuildAll()
+        {
+            holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            var proxy = New("Network Transform Proxy", typeof(NetworkObject), typeof(NetworkTransform));
+            var realProxy = New("Net Transform Proxy", typeof(NetworkObject), typeof(NetTransformProxy));
+            realProxy.GetComponent<NetTransformProxy>().dummyPrefab = proxy;
+            New("Sub", typeof(NetworkObject), typeof(SubBehaviour));
+            foreach (var name in new[] { "Leech", "Defender", "Pufferfish", "Drone" }) New(name, typeof(NetworkObject));
+            Tiles();
+            Items();
+        }
+
+        static void Tiles()
+        {
+            foreach (var name in new[] { "Floor", "Wall", "Door", "Driver's Station", "Hardpoint Gun", "Electrical Cabinet", "Microwave", "Ammo Container" })
+            {
+                var tile = New("Tile " + name, typeof(NetworkObject), typeof(RenderedSubTile));
+                tile.GetComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            }
+        }
+
+        static void Items()
+        {
+            foreach (var name in new[] { "Scrap", "Hand Drill", "Hammer", "Sprayer Gun", "Tank Gun", "Knife", "Dive Suit", "Helmet", "Oxygen Tank",
+                "Flashlight", "Battery", "Ammo", "Fish", "Body", "Fuel Rod", "Coolant Rod" })
+                Child(New("Item " + name), "Model", typeof(MeshRenderer));
+            foreach (var name in new[] { "Equipped Helmet", "Equipped Flashlight" }) Child(New(name), "Model", typeof(MeshRenderer));
+        }
+    }
+}

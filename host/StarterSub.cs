@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using UnityEngine;
+using static SubTiler.TilerPiece;
+
+namespace Host
+{
+    /// <summary>The starter sub as its SubSpawner lays it out: a hull of 6 x 4 cells split by a wall with a door into
+    /// two rooms of 3 x 4, with the stations the tile ids name.</summary>
+    public static class StarterSub
+    {
+        static SubTiler.TilerPiece Piece(int id, int x, int y, int z, TilePieceRotation rot = TilePieceRotation.ZPlus)
+            => new SubTiler.TilerPiece { id = id, pos = new Vector3Int(x, y, z), rot = rot, data = new List<SubTileData>() };
+
+        static SubTiler.TilerPiece Grid(int id, Vector3Int pos, Vector3Int size, TilePieceRotation rot = TilePieceRotation.ZPlus)
+        {
+            var p = Piece(SubSpawner.ID_GRID, pos.x, pos.y, pos.z, rot);
+            p.gridId = id;
+            p.gridSize = size;
+            return p;
+        }
+
+        public const int Floor = 1, Wall = 2, Door = 3;
+
+        public static List<SubTiler.TilerPiece> Pieces() => new List<SubTiler.TilerPiece>
+        {
+            Grid(Floor, new Vector3Int(0, 0, 0), new Vector3Int(6, 1, 4)),
+            Grid(Floor, new Vector3Int(0, 1, 0), new Vector3Int(6, 1, 4)),
+            Grid(Wall, new Vector3Int(0, 0, 3), new Vector3Int(6, 1, 1)),
+            Grid(Wall, new Vector3Int(5, 0, 0), new Vector3Int(6, 1, 1), TilePieceRotation.ZMinus),
+            Grid(Wall, new Vector3Int(5, 0, 3), new Vector3Int(4, 1, 1), TilePieceRotation.XPlus),
+            Grid(Wall, new Vector3Int(0, 0, 0), new Vector3Int(4, 1, 1), TilePieceRotation.XMinus),
+            Piece(Wall, 2, 0, 3, TilePieceRotation.XPlus),
+            Piece(Wall, 2, 0, 2, TilePieceRotation.XPlus),
+            Piece(Door, 2, 0, 1, TilePieceRotation.XPlus),
+            Piece(Wall, 2, 0, 0, TilePieceRotation.XPlus),
+            Piece(6, 0, 0, 2),
+            Piece(54, 1, 0, 3),
+            Piece(49, 4, 0, 0),
+            Piece(48, 5, 0, 3),
+            Piece(35, 1, 2, 1),
+            Piece(35, 4, 2, 1),
+        };
+
+        public static void Spawner(Vector3 position)
+        {
+            var go = Scenes.Go("Sub Spawner", null, typeof(FishNet.Object.NetworkObject));
+            go.transform.position = position;
+            var spawner = go.AddComponent<SubSpawner>();
+            spawner.subPrefab = Assets.Find<GameObject>("Sub");
+            spawner.pieces = Pieces();
+            spawner.interiorStart = new Vector3Int(1, 0, 1);
+            spawner.centerOfMass = new Vector3(2.5f, 0.5f, 1.5f);
+            spawner.isPlayerSub = true;
+            spawner.debug_label = "Starter Sub";
+            spawner.initialHoles = new List<Transform>();
+        }
+    }
+}
