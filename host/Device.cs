@@ -72,6 +72,7 @@ namespace Host
                 sb.AppendLine(FormattableString.Invariant($"{what} at ({rect.x:0}, {rect.y:0}) size ({rect.width:0}, {rect.height:0})"));
             }
             foreach (var l in GUI.lines) sb.AppendLine("gui: " + l);
+            foreach (var (label, r) in GUI.buttons) sb.AppendLine(FormattableString.Invariant($"gui button [{label}] at ({r.x:0}, {r.y:0}) size ({r.width:0}, {r.height:0})"));
             return sb.ToString();
         }
 

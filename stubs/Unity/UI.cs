@@ -30,26 +30,43 @@ namespace UnityEngine
         public bool interactable = true, blocksRaycasts = true;
     }
 
+    /// <summary>The debug GUI: what OnGUI draws becomes lines of text from the screen's top left, 22 pixels apart; a
+    /// GUILayout.Button returns true on the frame the left mouse button is pressed over it.</summary>
     public static class GUI
     {
         static readonly List<string> frameLines = new List<string>();
+        static readonly List<(string label, Rect rect)> frameButtons = new List<(string, Rect)>();
         /// <summary>What the debug GUI drew on the last frame.</summary>
         public static IReadOnlyList<string> lines { get; private set; } = new List<string>();
-        /// <summary>The label of the GUILayout.Button the host clicks on the next frame.</summary>
-        public static string clickedLabel;
-        static string clickingNow;
+        /// <summary>The buttons drawn on the last frame with their screen rectangles (origin bottom left).</summary>
+        public static IReadOnlyList<(string label, Rect rect)> buttons { get; private set; } = new List<(string, Rect)>();
+        static int horizontal;
+        static float x;
 
         internal static void RunOnGUI(MonoBehaviour[] active)
         {
             frameLines.Clear();
-            clickingNow = clickedLabel;
-            clickedLabel = null;
+            frameButtons.Clear();
+            horizontal = 0;
             foreach (var mb in active) Engine.Send(mb, "OnGUI");
             lines = frameLines.ToList();
-            clickingNow = null;
+            buttons = frameButtons.ToList();
         }
-        internal static void Add(string line) => frameLines.Add(line);
-        internal static bool Clicked(string label) => label != null && label == clickingNow;
+        internal static Rect Add(string line)
+        {
+            if (horizontal == 0 || frameLines.Count == 0 || x == 0) { frameLines.Add(line); x = 10; }
+            else frameLines[^1] += "  " + line;
+            var rect = new Rect(x, Screen.height - 10 - 22 * frameLines.Count, 8 * line.Length + 10, 20);
+            x = horizontal > 0 ? rect.xMax + 6 : 0;
+            return rect;
+        }
+        internal static void Horizontal(int delta) { horizontal += delta; x = 0; }
+        internal static bool Clicked(string label, Rect rect)
+        {
+            frameButtons.Add((label, rect));
+            var mouse = InputSystem.Mouse.current;
+            return mouse.leftButton.wasPressedThisFrame && rect.Contains(mouse.position.ReadValue());
+        }
         public static Color color { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
     }
@@ -67,16 +84,13 @@ namespace UnityEngine
     {
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Add(text);
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Add(content?.text);
-        public static bool Button(string text, params GUILayoutOption[] options) { GUI.Add("[" + text + "]"); return GUI.Clicked(text); }
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text, GUI.Add("[" + text + "]"));
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
-        {
-            GUI.Add((value ? "[x] " : "[ ] ") + text);
-            return GUI.Clicked(text) ? !value : value;
-        }
+            => GUI.Clicked(text, GUI.Add((value ? "[x] " : "[ ] ") + text)) ? !value : value;
         public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options) { GUI.Add($"<{value}>"); return value; }
         public static string TextField(string text, params GUILayoutOption[] options) { GUI.Add(text); return text; }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.Horizontal(1);
+        public static void EndHorizontal() => GUI.Horizontal(-1);
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static void Space(float pixels) { }
