@@ -36,9 +36,11 @@ namespace Host
             var realProxy = New("Net Transform Proxy", typeof(NetworkObject), typeof(NetTransformProxy));
             realProxy.GetComponent<NetTransformProxy>().dummyPrefab = proxy;
             New("Sub", typeof(NetworkObject), typeof(SubBehaviour));
-            foreach (var name in new[] { "Leech", "Defender", "Pufferfish", "Drone" }) New(name, typeof(NetworkObject));
+            Enemies.BuildPrefabs();
             Tiles();
             Items();
+            Menus.BuildPrefabs();
+            Body.BuildPrefabs();
         }
 
         static void Tiles()
@@ -48,6 +50,7 @@ namespace Host
                 var tile = New("Tile " + name, typeof(NetworkObject), typeof(RenderedSubTile));
                 tile.GetComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
             }
+            Hull.Tiles();
         }
 
         static void Items()

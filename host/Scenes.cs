@@ -166,6 +166,8 @@ namespace Host
             menu.steamWarningBg = Rect("Steam Warning", menuGo.transform, new Vector2(0.5f, 0), new Vector2(0, 80), new Vector2(900, 80), typeof(Image)).GetComponent<Image>();
             menu.steamWarningBg.color = new Color(0.5f, 0, 0, 0.8f);
             menu.steamWarningTxt = Text("Steam Warning Text", menu.steamWarningBg.transform, "Steam is not running: start Steam to host or join a game.");
+            Menus.BuildMainMenu();
+            Body.BuildMainMenu(menu);
         }
 
         static void BuildGame()
@@ -175,14 +177,18 @@ namespace Host
             stuff.namedSprites = new List<Stuff.NamedSprite>();
             stuff.networkTransformProxyPrefab = Assets.Find<GameObject>("Network Transform Proxy");
             stuff.networkTransformProxyPrefabForReal = Assets.Find<GameObject>("Net Transform Proxy");
+            Hull.Scene(stuff);
             Go("Definition Loaders", null, typeof(ItemDefinitionLoader), typeof(SubTileDefinitionLoader), typeof(EntityDefinitionLoader));
             Go("Session Info", null, typeof(FishNet.Object.NetworkObject), typeof(SessionInfo));
             StarterSub.Spawner(Vector3.zero);
+            Enemies.Scene(stuff);
             var hud = Canvas("HUD Canvas", null, 10).transform;
             var fade = Stretch("Fade To Black", hud).gameObject.AddComponent<RawImage>().gameObject.AddComponent<ScreenFadeToBlack>();
             var cursor = Stretch("Cursor", hud).gameObject.AddComponent<CursorManager>();
             cursor.cursorDecorator = Rect("Cursor Decorator", hud, Vector2.zero, Vector2.zero, new Vector2(32, 32), typeof(RawImage)).GetComponent<RawImage>();
             cursor.reticleTexture = new Texture2D(32, 32) { name = "Reticle" };
+            Body.BuildGame(stuff);
+            Menus.BuildGame();
         }
     }
 }

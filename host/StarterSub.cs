@@ -5,7 +5,7 @@ using static SubTiler.TilerPiece;
 namespace Host
 {
     /// <summary>The starter sub as its SubSpawner lays it out: a hull of 6 x 4 cells split by a wall with a door into
-    /// two rooms of 3 x 4, with the stations the tile ids name.</summary>
+    /// two rooms of 3 x 4, with the stations the tile ids name; the pump keeps the right room dry.</summary>
     public static class StarterSub
     {
         static SubTiler.TilerPiece Piece(int id, int x, int y, int z, TilePieceRotation rot = TilePieceRotation.ZPlus)
@@ -19,7 +19,7 @@ namespace Host
             return p;
         }
 
-        public const int Floor = 1, Wall = 2, Door = 3;
+        public const int Floor = 1, Wall = 2, Door = 3, Pump = 40;
 
         public static List<SubTiler.TilerPiece> Pieces() => new List<SubTiler.TilerPiece>
         {
@@ -37,6 +37,7 @@ namespace Host
             Piece(54, 1, 0, 3),
             Piece(49, 4, 0, 0),
             Piece(48, 5, 0, 3),
+            Piece(Pump, 4, 0, 3),
             Piece(35, 1, 2, 1),
             Piece(35, 4, 2, 1),
         };

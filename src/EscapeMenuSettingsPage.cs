@@ -28,7 +28,7 @@ public class EscapeMenuSettingsPage : MonoBehaviour
         // slider.
         initializing = true;
 
-        senseSlider.t = Mathf.Clamp(SettingsManager.Get("mouse_sensitivity", 0.1f), 0.0001f, 1) * 0.5f;
+        senseSlider.t = Mathf.Clamp(SettingsManager.Get("mouse_sensitivity", 0.1f), 0.0001f, 1);
         senseSlider.OnChange = SenseChanged;
 
         initializing = false;

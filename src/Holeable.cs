@@ -203,7 +203,7 @@ public class Holeable : NetworkBehaviour
 		var ttsi = subTile.Sub.waterGrid.tileToSegmentId;
 		// Cells missing from the segment map count as exterior, so a breach to outside connects to
 		// SEGMENT_EXTERIOR.
-		if (otherPos != pftf)
+		if (otherPos != pos)
 		{
 			if (!ttsi.TryGetValue(pos, out f)) f = WaterGrid.SEGMENT_EXTERIOR;
             if (!ttsi.TryGetValue(otherPos, out t)) t = WaterGrid.SEGMENT_EXTERIOR;

@@ -13,7 +13,7 @@ using UnityEngine;
 public class PController_SpawnAnim : PController
 {
 
-    public override bool ShouldRun() => (mgr?.NotNetOrIsController ?? false) && Owner == null;
+    public override bool ShouldRun() => (mgr?.NotNetOrIsController ?? false) && !Owner.IsValid;
     public override bool ShouldControlPhysics() => ShouldRun();
     public override bool ShouldLookInputBeActive() => ShouldRun();
     public override bool ShouldMovementInputBeActive() => ShouldRun();

@@ -14,6 +14,8 @@ public class SessionInfo : NetworkBehaviour
 {
     public static SessionInfo instance;
     public readonly SyncList<PlayerInfo> playerInfos = new();
+    /// <summary>Spawned for each player, owned by their connection: the object that carries their voice (VOIPFollower).</summary>
+    public UnityEngine.GameObject connectionPrefab;
 
     [Serializable]
     public class PlayerInfo
@@ -80,6 +82,7 @@ public class SessionInfo : NetworkBehaviour
             // No customization screen exists, so every player starts with the default looks.
             customizationInfo = new PlayerCustomizationInfo(),
         });
+        if (connectionPrefab != null) Spawn(Instantiate(connectionPrefab), conn);
     }
 
     // A remote connection's address is its Steam id.

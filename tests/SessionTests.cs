@@ -15,16 +15,17 @@ public class SessionTests
     {
         Play.Click("Host");
         Play.Run("frames 10");
-        return SubBehaviour.idToSub.Values.Single();
+        return SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
     }
 
     [Fact]
     public void Hosting_loads_the_definitions_and_builds_the_starter_sub()
     {
         var sub = HostAndSpawnSub();
-        Assert.Equal(16, ItemDefinition.definitions.Count);
-        Assert.Equal(8, SubTileDefinition.idToDefinition.Count);
-        Assert.Equal(4, EntityDefinition.definitions.Count);
+        int Files(string folder) => System.IO.Directory.GetFiles(System.IO.Path.Combine(Resources.root, folder)).Length;
+        Assert.Equal(Files("ItemDefinitions"), ItemDefinition.definitions.Count);
+        Assert.Equal(Files("SubTileDefinitions"), SubTileDefinition.idToDefinition.Count);
+        Assert.Equal(Files("EntityDefinitions"), EntityDefinition.definitions.Count);
         Assert.True(sub.id.Value > 0);
         Assert.Equal(StarterSub.Pieces().Sum(p => p.id == SubSpawner.ID_GRID ? p.gridSize.x * p.gridSize.y * p.gridSize.z : 1), sub.tiler.allTiles.Count);
         Assert.Equal(24, sub.waterGrid.interior.Count);

@@ -1,6 +1,7 @@
 // Engine stand-in: physics, plain. Queries (rays, sphere casts, overlaps) test enabled colliders' world bounds
 // with layer masks and trigger rules; Rigidbody integrates forces, gravity, damping and velocity each fixed step;
-// CharacterController.Move moves its transform; trigger messages are sent while bounds overlap. No collision response.
+// CharacterController.Move moves its transform and stops at solid colliders' bounds; trigger messages are sent while
+// bounds overlap. No other collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -145,16 +146,41 @@ namespace UnityEngine
         public CollisionFlags collisionFlags { get; private set; }
         internal override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2, Mathf.Max(height, radius * 2), radius * 2));
 
-        /// <summary>Moves the transform by the motion (no collision response); grounded when a solid collider lies just below.</summary>
+        /// <summary>Moves the transform by the motion, vertical first, each axis stopping at the bounds of a solid collider
+        /// in the way (one it is already inside does not stop it); grounded when a solid collider lies just below.</summary>
         public CollisionFlags Move(Vector3 motion)
         {
-            if (motion.magnitude >= minMoveDistance) transform.position += motion;
+            var flags = CollisionFlags.None;
+            if (motion.magnitude >= minMoveDistance)
+            {
+                var solids = Collider.all.Where(c => c != this && c.Live && !c.isTrigger).Select(c => c.bounds).Where(o => !Overlaps(bounds, o, -1)).ToArray();
+                foreach (int axis in new[] { 1, 0, 2 })
+                {
+                    var b = bounds;
+                    float d = motion[axis];
+                    foreach (var o in solids.Where(o => Overlaps(b, o, axis)))
+                        d = d > 0 && o.min[axis] >= b.max[axis] - 1e-4f ? Mathf.Min(d, o.min[axis] - b.max[axis])
+                          : d < 0 && o.max[axis] <= b.min[axis] + 1e-4f ? Mathf.Max(d, o.max[axis] - b.min[axis]) : d;
+                    if (d != motion[axis]) flags |= axis != 1 ? CollisionFlags.Sides : motion.y < 0 ? CollisionFlags.Below : CollisionFlags.Above;
+                    var p = transform.position;
+                    p[axis] += d;
+                    transform.position = p;
+                }
+            }
             velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
-            var b = bounds;
-            var down = new Ray(new Vector3(b.center.x, b.min.y + skinWidth, b.center.z), Vector3.down);
+            var bb = bounds;
+            var down = new Ray(new Vector3(bb.center.x, bb.min.y + skinWidth, bb.center.z), Vector3.down);
             bool below = Physics.Query(down, 0, skinWidth * 2 + Mathf.Max(0, -motion.y), Physics.AllLayers, QueryTriggerInteraction.Ignore, false)
                 .Any(h => h.collider != this);
-            return collisionFlags = below ? CollisionFlags.Below : CollisionFlags.None;
+            return collisionFlags = flags | (below ? CollisionFlags.Below : CollisionFlags.None);
+        }
+
+        /// <summary>Whether two boxes overlap (more than touching) on every axis but skipAxis.</summary>
+        static bool Overlaps(Bounds a, Bounds b, int skipAxis)
+        {
+            for (int i = 0; i < 3; i++)
+                if (i != skipAxis && !(a.min[i] < b.max[i] - 1e-4f && a.max[i] > b.min[i] + 1e-4f)) return false;
+            return true;
         }
     }
 

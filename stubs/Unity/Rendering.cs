@@ -335,7 +335,9 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
-        public bool SetFloat(string n, float v) { values[n] = v; return true; }
+        /// <summary>The parameters the mixer asset exposes to scripts: SetFloat changes only these.</summary>
+        public readonly HashSet<string> exposedParameters = new HashSet<string>();
+        public bool SetFloat(string n, float v) { if (!exposedParameters.Contains(n)) return false; values[n] = v; return true; }
         public bool GetFloat(string n, out float v) => values.TryGetValue(n, out v);
         public AudioMixerGroup[] FindMatchingGroups(string path) => new[] { new AudioMixerGroup { name = path, audioMixer = this } };
     }

@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using FishNet.Object;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>The hull's parts: the floor, wall and door tiles are Holeable, with solid colliders and the hull material
+    /// the hole map is set on; the pump tile with its two mech-failure parts; the hole prefabs (weld hint, a trigger the
+    /// sprayer finds, the leak's two sprays: A along the hole's forward, B against it); in the Game scene the hole
+    /// texture updater and the smoke pool. Components are added once a part hangs under the inactive prefab holder.</summary>
+    public static class Hull
+    {
+        static Renderer Model(GameObject parent, string name, Material mat = null)
+        {
+            var r = Prefabs.Child(parent, name).AddComponent<MeshRenderer>();
+            if (mat != null) r.sharedMaterial = mat;
+            return r;
+        }
+
+        static BoxCollider Box(GameObject parent, Vector3 center, Vector3 size, bool trigger = false)
+        {
+            var box = Prefabs.Child(parent, "Collider").AddComponent<BoxCollider>();
+            box.center = center;
+            box.size = size;
+            box.isTrigger = trigger;
+            return box;
+        }
+
+        /// <summary>A tile's cell spans y 0..1 and x, z ±0.5 around it; a floor lies at its bottom, a wall faces +z.</summary>
+        public static void Tiles()
+        {
+            var mat = new Material(Shader.Find("Hull")) { name = "Hull" };
+            foreach (var (name, floor) in new[] { ("Floor", true), ("Wall", false), ("Door", false) })
+            {
+                var tile = Assets.Find<GameObject>("Tile " + name);
+                Model(tile, "Model", mat);
+                tile.AddComponent<Holeable>().isFloor = floor;
+                if (floor) Box(tile, new Vector3(0, -0.05f, 0), new Vector3(1, 0.1f, 1));
+                else if (name == "Wall") Box(tile, new Vector3(0, 0.5f, 0.5f), new Vector3(1, 1, 0.1f));
+                else foreach (var x in new[] { -0.4f, 0.4f }) Box(tile, new Vector3(x, 0.5f, 0.5f), new Vector3(0.2f, 1, 0.1f));
+            }
+
+            var pump = Prefabs.New("Tile Pump", typeof(NetworkObject));
+            Model(pump, "Model");
+            var rst = pump.AddComponent<RenderedSubTile>();
+            rst.mechFailures = new List<GameObject>();
+            pump.AddComponent<PumpBehavior>();
+            for (int i = 0; i < 2; i++)
+            {
+                var part = Prefabs.Child(pump, "Failure " + i);
+                part.SetActive(false);
+                part.transform.localPosition = new Vector3(0.4f * i - 0.2f, 0.5f, 0);
+                Box(part, Vector3.zero, Vector3.one * 0.25f);
+                var m = part.AddComponent<MechRepairable>();
+                m.ix = i;
+                m.rendererA = Model(part, "Hint A");
+                m.rendererB = Model(part, "Hint B");
+                m.clipRepair = new AudioClip { name = "Repair", length = 1 };
+                rst.mechFailures.Add(part);
+            }
+
+            foreach (var round in new[] { false, true })
+            {
+                var go = Prefabs.New(round ? "Round Hole" : "Hole", typeof(NetworkObject));
+                var trigger = go.AddComponent<BoxCollider>();
+                trigger.isTrigger = true;
+                trigger.size = new Vector3(0.75f, 0.75f, 0.2f);
+                var hole = go.AddComponent<HoleBehavior>();
+                hole.isRound = round;
+                hole.weldHint = Model(go, "Weld Hint");
+                var leak = Prefabs.Child(go, "Leak");
+                var leaky = leak.AddComponent<LeakyWaterEmitterBehavior>();
+                leaky.twoLayerParticleSystemA = Prefabs.Child(leak, "Spray A").AddComponent<TwoLayerParticleSystem>();
+                leaky.twoLayerParticleSystemB = Prefabs.Child(leak, "Spray B").AddComponent<TwoLayerParticleSystem>();
+                leaky.twoLayerParticleSystemB.transform.localRotation = Quaternion.Euler(0, 180, 0);
+            }
+
+            var smoke = Prefabs.New("Smoke Particle");
+            Model(smoke, "Puff");
+            smoke.AddComponent<SmokeParticle>();
+        }
+
+        public static void Scene(Stuff stuff)
+        {
+            stuff.holePrefab = Assets.Find<GameObject>("Hole");
+            stuff.roundHolePrefab = Assets.Find<GameObject>("Round Hole");
+            Scenes.Go("Hole Texture Updater", null, typeof(SubHoleableTextureUpdater));
+            Scenes.Go("Smoke", null).AddComponent<SmokeParticleManager>().smokePrefab = Assets.Find<GameObject>("Smoke Particle");
+        }
+    }
+}

@@ -1,0 +1,250 @@
+using System;
+using System.IO;
+using System.Linq;
+using FishNet;
+using Host;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class MenuTests : IDisposable
+{
+    static readonly string defaultPath = Application.persistentDataPath;
+    readonly string dir = Directory.CreateTempSubdirectory("menus").FullName;
+
+    public MenuTests() => HostIn(dir);
+
+    public void Dispose()
+    {
+        EscapeMenu2.showing = DiegeticEscapeMenu.showing = false;
+        Application.persistentDataPath = defaultPath;
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>Hosts with its settings in dataPath and runs until the host's body is printed (the quick print).</summary>
+    static void HostIn(string dataPath)
+    {
+        Application.persistentDataPath = dataPath;
+        SettingsManager.Set("debug_fastspawn", "true");
+        Game.Start();
+        Play.Run("frames 2");
+        Play.Click("Host");
+        Play.Run("frames 120");
+        Assert.NotNull(PControllerManager.me);
+    }
+
+    static void Escape() => Play.Run("key Escape", "frames 10");
+
+    /// <summary>Clicks where the screen shows the element, at a fraction of its width.</summary>
+    static void ClickAt(Component c, float fx = 0.5f)
+    {
+        var rt = (RectTransform)c.transform;
+        var r = Device.ScreenRect(rt, rt.GetComponentInParent<Canvas>().rootCanvas, Camera.main).Value;
+        ClickScreen(new Vector2(r.x + r.width * fx, r.y + r.height / 2));
+    }
+
+    static void ClickScreen(Vector3 p) => Play.Run(FormattableString.Invariant($"mouse {p.x} {p.y}"), "frames 2", "click", "frames 2");
+
+    static float Saved(string key) => SettingsManager.Get(key, -1f);
+
+    [Fact]
+    public void Pause_escape_slides_the_menu_in_and_frees_the_cursor_and_escape_again_closes_it()
+    {
+        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Escape();
+        Assert.InRange(Play.Find("Lobby").Value.y, 900, 1080);
+        Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        Escape();
+        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Lobby_has_a_row_per_other_player_with_volume_mute_and_kick_saved_by_name()
+    {
+        Escape();
+        Assert.NotNull(Play.Find("Nobody else is here yet."));
+        Play.Run("peer Bob", "frames 5");
+        Assert.NotNull(Play.Find("Bob"));
+        Assert.Null(Play.Find("Nobody else is here yet."));
+        var row = Object.FindObjectOfType<EscapeMenuPlayerRowBehavior>();
+        Assert.True(VOIPFollower.TryGet(row.boundConnection, out var voice));
+        ClickAt(row.volumeDrag.bar, 0.8f);
+        ClickAt(row.btnMute);
+        Assert.Equal(0.8f, Saved("voice_vol_Bob"), 2);
+        Assert.Equal("true", SettingsManager.Get("voice_mute_Bob", ""));
+        Assert.True(voice.MuteOutput && Math.Abs(voice.Volume - 0.8f) < 0.01f);
+        ClickAt(row.btnKick);
+        Play.Run("frames 2");
+        Assert.Single(SessionInfo.instance.playerInfos);
+        Assert.Null(Play.Find("Bob"));
+        Assert.NotNull(Play.Find("Nobody else is here yet."));
+    }
+
+    [Fact]
+    public void Lobby_disconnect_returns_to_the_main_menu()
+    {
+        Escape();
+        Play.Click("Disconnect");
+        Play.Run("frames 10");
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+        Assert.False(InstanceFinder.IsServerStarted || InstanceFinder.IsClientStarted);
+        Assert.NotNull(Play.Find("Host"));
+        Assert.Null(Play.Find("Failed to connect."));
+    }
+
+    [Fact]
+    public void Lobby_quit_ends_the_program()
+    {
+        Escape();
+        Play.Click("Quit");
+        Assert.True(Application.QuitRequested);
+        Assert.False(InstanceFinder.IsServerStarted);
+    }
+
+    [Fact]
+    public void Sound_saves_the_microphone_toggles_and_each_row_sets_its_exposed_mixer_parameter()
+    {
+        Escape();
+        Play.Click("Sound");
+        Play.Run("frames 10");
+        Play.Click("Mute Microphone");
+        Play.Click("Push to Talk");
+        Assert.Equal("true", SettingsManager.Get("vc_mic_muted", ""));
+        Assert.True(VOIPFollower.me.muteInput && VOIPFollower.me.ptt);
+        Play.Click("Push to Talk");
+        Assert.Equal("false", SettingsManager.Get("vc_ptt", ""));
+        var mixer = AudioSystem.instance.mixer;
+        foreach (var row in Object.FindObjectsOfType<EscapeMenuSoundRow>())
+        {
+            ClickAt(row.sliderBar.bar, 0.1f);
+            Assert.Equal(0.1f, Saved(row.volumeKey), 2);
+            Assert.True(mixer.GetFloat(row.volumeKey, out var db));
+            Assert.Equal(-20f, db, 0);
+        }
+        Assert.Equal(Menus.Volumes.Length, mixer.exposedParameters.Count);
+    }
+
+    [Fact]
+    public void Settings_sensitivity_slider_is_saved_and_the_look_uses_it()
+    {
+        Escape();
+        Play.Click("Settings");
+        Play.Run("frames 10");
+        ClickAt(EscapeMenuSettingsPage.instance.senseSlider.bar, 0.4f);
+        Assert.Equal(0.4f, Saved("mouse_sensitivity"), 2);
+        Assert.Equal(0.2f, EscapeMenuSettingsPage.sense, 2);
+        var body = PControllerManager.me.transform;
+        float yaw = body.eulerAngles.y;
+        Play.Run("action Look 10 0", "frames 1", "release Look", "frames 1");
+        Assert.Equal(yaw, body.eulerAngles.y, 3);
+        Escape();
+        Play.Run("action Look 10 0", "frames 1", "release Look", "frames 1");
+        Assert.Equal(yaw + 10 * 0.2f, body.eulerAngles.y, 2);
+    }
+
+    [Fact]
+    public void World_menu_stands_in_front_of_the_camera_and_moves_with_the_sub_it_opened_in()
+    {
+        var cam = Camera.main.transform;
+        Escape();
+        Assert.True(SubBehaviour.idToSub.TryGetValue(SubBehaviour.SubAt(cam.position), out var sub));
+        Assert.Equal(sub.id.Value, DiegeticEscapeMenu.instance.subId);
+        var menu = DiegeticEscapeMenu.instance.transform;
+        Assert.True(Vector3.Distance(cam.position + cam.forward * 1.5f, menu.position) < 0.01f);
+        Assert.NotNull(Play.Find("Resume"));
+        var before = menu.position;
+        sub.transform.position += new Vector3(3, 0, 0);
+        Play.Run("frames 1");
+        Assert.True(Vector3.Distance(before + new Vector3(3, 0, 0), menu.position) < 0.01f);
+        Play.Click("Resume");
+        Assert.False(DiegeticEscapeMenu.showing);
+        Assert.Null(Play.Find("Resume"));
+    }
+
+    [Fact]
+    public void World_menu_buttons_and_slider_work()
+    {
+        Escape();
+        Play.Click("Options");
+        Assert.Null(Play.Find("Resume"));
+        var drag = Object.FindObjectsOfType<EscapeMenuDraggable>().First(d => d.volumeKey == "volume_music");
+        ClickScreen(Camera.main.WorldToScreenPoint(drag.transform.TransformPoint(new Vector3(0.25f, 0, -0.5f))));
+        Assert.Equal(0.75f, Saved("volume_music"), 2);
+        Assert.True(AudioSystem.instance.mixer.GetFloat("volume_music", out var db) && Math.Abs(db - Mathf.Log10(0.75f) * 20) < 0.1f);
+        Play.Click("+");
+        float up = Saved("mouse_sensitivity");
+        Play.Click("-");
+        Assert.Equal(up / 1.1f, Saved("mouse_sensitivity"), 4);
+        Play.Click("Back");
+        Play.Click("Leave");
+        Play.Run("frames 10");
+        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void Settings_keys_read_back_after_a_restart()
+    {
+        SettingsManager.Set("mouse_sensitivity", 0.3f);
+        SettingsManager.Set("volume_music", 0.25f);
+        SettingsManager.Set("volume_sfx_mute", "true");
+        SettingsManager.Set("vc_mic_muted", "true");
+        SettingsManager.Set("vc_ptt", "true");
+        SettingsManager.Set("voice_vol_Bob", 0.7f);
+        SettingsManager.Set("voice_mute_Bob", "true");
+        var again = Directory.CreateTempSubdirectory("menus").FullName;
+        File.Copy(Path.Combine(dir, "settings.json"), Path.Combine(again, "settings.json"));
+        try
+        {
+            HostIn(again);
+            Assert.Equal(0.3f, EscapeMenuSettingsPage.instance.senseSlider.t, 4);
+            var mixer = AudioSystem.instance.mixer;
+            float Db(string key) => mixer.GetFloat(key, out var v) ? v : float.NaN;
+            Assert.Equal(Mathf.Log10(0.25f) * 20, Db("volume_music"), 2);
+            Assert.Equal(Mathf.Log10(0.5f) * 20, Db("volume_master"), 2);
+            Assert.Equal(-80, Db("volume_sfx"));
+            var sound = Object.FindObjectOfType<EscapeMenuSoundPage>();
+            Assert.True(sound.rowSoundFx.btnMute.IsClicked && sound.btnMicMute.IsClicked && sound.btnMicPTT.IsClicked);
+            Assert.True(VOIPFollower.me.muteInput && VOIPFollower.me.ptt);
+            Play.Run("peer Bob", "frames 5");
+            var row = Object.FindObjectOfType<EscapeMenuPlayerRowBehavior>();
+            VOIPFollower.TryGet(row.boundConnection, out var voice);
+            Assert.Equal(0.7f, row.volumeDrag.t, 4);
+            Assert.True(voice.MuteOutput && row.btnMute.IsClicked);
+        }
+        finally { Directory.Delete(again, true); }
+    }
+
+    [Fact]
+    public void Tabs_slide_one_page_in_at_a_time_and_hide_leaves_the_tabs_over_a_clear_backdrop()
+    {
+        Escape();
+        Play.Click("Sound");
+        Play.Run("frames 10");
+        Assert.InRange(Play.Find("Master").Value.y, 0, 1080);
+        Assert.True(Play.Find("Disconnect").Value.y < 0);
+        Play.Click("Hide");
+        Play.Run("frames 10");
+        Assert.True(Play.Find("Master").Value.y < 0);
+        Assert.InRange(Play.Find("Hide").Value.y, 0, 1080);
+        Assert.Equal(0, EscapeMenu2.instance.bg.color.a);
+    }
+
+    [Fact]
+    public void A_muted_sound_row_sets_minus_80_dB_and_moving_its_slider_unmutes_it()
+    {
+        Escape();
+        Play.Click("Sound");
+        Play.Run("frames 10");
+        var row = Object.FindObjectOfType<EscapeMenuSoundPage>().rowMaster;
+        ClickAt(row.btnMute);
+        Assert.Equal("true", SettingsManager.Get("volume_master_mute", ""));
+        Assert.True(AudioSystem.instance.mixer.GetFloat("volume_master", out var db) && db == -80);
+        ClickAt(row.sliderBar.bar, 0.9f);
+        Assert.False(row.btnMute.IsClicked);
+        Assert.Equal("false", SettingsManager.Get("volume_master_mute", ""));
+        Assert.True(AudioSystem.instance.mixer.GetFloat("volume_master", out db) && Math.Abs(db - Mathf.Log10(0.9f) * 20) < 0.1f);
+    }
+}
