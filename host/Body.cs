@@ -118,6 +118,8 @@ namespace Host
                 rt.localScale = Vector3.one * 0.001f;
                 plate.gameObject.AddComponent<NamePlate>().nameText = Text("Name", rt, "");
             }
+            if (networked) Vitals.Body(go, mgr);
+            if (networked) Inventory.Body(go, mgr);
             return mgr;
         }
 

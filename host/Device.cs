@@ -13,7 +13,10 @@ namespace Host
     {
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        public static void Execute(string line)
+        /// <summary>Runs one command on the engine's main thread, so what it starts continues on the frame loop.</summary>
+        public static void Execute(string line) => Engine.OnMainThread(() => Run(line));
+
+        static void Run(string line)
         {
             var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return;
@@ -28,6 +31,7 @@ namespace Host
                 case "key": Press(Keyboard.current[ParseKey(Arg(1))]); break;
                 case "mouse": Mouse.current.position.Set(new Vector2(F(Arg(1)), F(Arg(2)))); break;
                 case "click": Press(Mouse.current.leftButton); break;
+                case "scroll": Mouse.current.Scroll(new Vector2(0, F(Arg(1)))); break;
                 case "screen": Console.Write(ScreenText()); break;
                 case "steam-friend": SteamStandIn.AddFriend(Arg(1), ulong.Parse(Arg(2)), Arg(3)); break;
                 case "steam-invite": SteamStandIn.Raise(new GameRichPresenceJoinRequested_t { m_rgchConnect = Arg(1) }); break;

@@ -38,9 +38,13 @@ namespace Host
             New("Sub", typeof(NetworkObject), typeof(SubBehaviour));
             Enemies.BuildPrefabs();
             Tiles();
+            Power.BuildPrefabs();
             Items();
             Menus.BuildPrefabs();
             Body.BuildPrefabs();
+            Driving.BuildPrefabs();
+            Interaction.BuildPrefabs();
+            Inventory.BuildPrefabs();
         }
 
         static void Tiles()
@@ -57,8 +61,8 @@ namespace Host
         {
             foreach (var name in new[] { "Scrap", "Hand Drill", "Hammer", "Sprayer Gun", "Tank Gun", "Knife", "Dive Suit", "Helmet", "Oxygen Tank",
                 "Flashlight", "Battery", "Ammo", "Fish", "Body", "Fuel Rod", "Coolant Rod" })
-                Child(New("Item " + name), "Model", typeof(MeshRenderer));
-            foreach (var name in new[] { "Equipped Helmet", "Equipped Flashlight" }) Child(New(name), "Model", typeof(MeshRenderer));
+                Child(New("Item " + name, typeof(RenderedItem)), "Model", typeof(MeshRenderer));
+            foreach (var name in new[] { "Equipped Helmet", "Equipped Flashlight" }) Child(New(name, typeof(RenderedItem)), "Model", typeof(MeshRenderer));
         }
     }
 }

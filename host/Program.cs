@@ -23,12 +23,12 @@ namespace Host
     public static class Game
     {
         /// <summary>Clears the engine, registers the scene builders and loads the main menu.</summary>
-        public static void Start()
+        public static void Start() => Engine.OnMainThread(() =>
         {
             Engine.Reset();
             Scenes.Register();
             Prefabs.BuildAll();
             UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");
-        }
+        });
     }
 }

@@ -188,6 +188,9 @@ namespace Host
             cursor.cursorDecorator = Rect("Cursor Decorator", hud, Vector2.zero, Vector2.zero, new Vector2(32, 32), typeof(RawImage)).GetComponent<RawImage>();
             cursor.reticleTexture = new Texture2D(32, 32) { name = "Reticle" };
             Body.BuildGame(stuff);
+            Interaction.BuildGame(hud);
+            Vitals.BuildGame();
+            Inventory.BuildGame(stuff);
             Menus.BuildGame();
         }
     }

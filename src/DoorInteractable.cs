@@ -116,6 +116,7 @@ public class DoorInteractable : NetInteractable
 		{
 			lastIsOpen = IsOpen;
 			boxCollider.isTrigger = IsOpen;
+			foreach (SwingingDoorBehavior swing in GetComponentsInChildren<SwingingDoorBehavior>()) swing.isOpen = IsOpen;
 			var clonedChildMaterials = base.gameObject.GetClonedChildMaterials();
 			foreach (Material material in clonedChildMaterials)
 			{

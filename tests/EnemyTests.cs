@@ -13,7 +13,7 @@ using Object = UnityEngine.Object;
 public class EnemyTests
 {
     // Seeded: the leech's start (its delay and heading) is random.
-    public EnemyTests() { Game.Start(); Random.InitState(5); Play.Run("frames 2"); Play.Click("Host"); Play.Run("frames 10"); }
+    public EnemyTests() { Game.Start(); Random.InitState(1); Play.Run("frames 2"); Play.Click("Host"); Play.Run("frames 10"); }
 
     static T One<T>() where T : Object => Object.FindObjectsOfType<T>().Single();
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");

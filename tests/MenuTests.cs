@@ -17,7 +17,7 @@ public class MenuTests : IDisposable
 
     public void Dispose()
     {
-        EscapeMenu2.showing = DiegeticEscapeMenu.showing = false;
+        EscapeMenu2.showing = DiegeticEscapeMenu.showing = Seat.anyActiveSeats = false;
         Application.persistentDataPath = defaultPath;
         Directory.Delete(dir, true);
     }
@@ -156,7 +156,7 @@ public class MenuTests : IDisposable
         Assert.True(Vector3.Distance(cam.position + cam.forward * 1.5f, menu.position) < 0.01f);
         Assert.NotNull(Play.Find("Resume"));
         var before = menu.position;
-        sub.transform.position += new Vector3(3, 0, 0);
+        sub.GetComponent<SubPhysics>().rbProxy.Value.position += new Vector3(3, 0, 0);
         Play.Run("frames 1");
         Assert.True(Vector3.Distance(before + new Vector3(3, 0, 0), menu.position) < 0.01f);
         Play.Click("Resume");

@@ -252,23 +252,32 @@ namespace FishNet.Connection
     public class NetworkConnection : IEquatable<NetworkConnection>
     {
         public static readonly NetworkConnection Empty = new NetworkConnection(null, -1, false) { IsActive = false };
-        public int ClientId { get; }
+        internal readonly int id;
         public bool IsActive { get; internal set; } = true;
-        public bool IsValid => ClientId >= 0 && IsActive;
+        public bool IsValid => id >= 0 && IsActive;
         public bool IsLocalClient { get; }
         public bool IsHost => IsLocalClient;
         public NetworkManager NetworkManager { get; }
         internal string address = "";
         /// <summary>The transport's address of this client: a Steam id for a remote player.</summary>
         public string GetAddress() => address;
-        public NetworkConnection(NetworkManager manager, int clientId, bool isLocalClient) { NetworkManager = manager; ClientId = clientId; IsLocalClient = isLocalClient; }
+        public NetworkConnection(NetworkManager manager, int clientId, bool isLocalClient) { NetworkManager = manager; id = clientId; IsLocalClient = isLocalClient; }
         public void Disconnect(bool immediately) => NetworkManager?.ServerManager.RemoveConnection(this);
-        public bool Equals(NetworkConnection other) => other is not null && other.ClientId == ClientId;
+        public bool Equals(NetworkConnection other) => other is not null && other.id == id;
         public override bool Equals(object obj) => obj is NetworkConnection c && Equals(c);
-        public override int GetHashCode() => ClientId;
+        public override int GetHashCode() => id;
         public static bool operator ==(NetworkConnection a, NetworkConnection b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(NetworkConnection a, NetworkConnection b) => !(a == b);
-        public override string ToString() => $"Id [{ClientId}]";
+        public override string ToString() => $"Id [{id}]";
     }
 }
 
+/// <summary>FishNet's generated code fills a [ServerRpc]'s NetworkConnection parameter with the caller; here RPCs are plain
+/// calls, so a null connection's ClientId is the local client's, the only one in this process that sends.</summary>
+public static class NetworkConnectionClientId
+{
+    extension(FishNet.Connection.NetworkConnection c)
+    {
+        public int ClientId => (c ?? FishNet.InstanceFinder.ClientManager?.Connection ?? FishNet.Connection.NetworkConnection.Empty).id;
+    }
+}

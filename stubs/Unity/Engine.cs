@@ -193,7 +193,7 @@ namespace UnityEngine
         static readonly FrameContext context = new FrameContext();
 
         /// <summary>Runs engine work with the frame loop's context current, as the engine's main thread has it.</summary>
-        internal static void OnMainThread(Action work)
+        public static void OnMainThread(Action work)
         {
             var outer = System.Threading.SynchronizationContext.Current;
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);

@@ -50,6 +50,8 @@ namespace UnityEngine.InputSystem
             ["Interact"] = () => Keyboard.current.eKey,
             ["Sprint"] = () => Keyboard.current.leftShiftKey,
         };
+        // The number keys select hotbar slots (Hotbar1..Hotbar9); the scroll wheel drives Zoom.
+        static InputAction() { for (var k = Key.Digit1; k <= Key.Digit9; k++) { var key = k; bindings["Hotbar" + (k - Key.Digit1 + 1)] = () => Keyboard.current[key]; } }
 
         public string name { get; }
         public bool enabled { get; private set; } = true;
@@ -66,7 +68,7 @@ namespace UnityEngine.InputSystem
         {
             wasPressed = pressed;
             var button = bindings.TryGetValue(name, out var b) ? b() : null;
-            value = held ?? (button != null && button.isPressed ? Vector2.right : Vector2.zero);
+            value = held ?? (button != null && button.isPressed ? Vector2.right : name.Equals("Zoom", StringComparison.OrdinalIgnoreCase) ? Mouse.current.scroll.value : Vector2.zero);
             pressed = held != null && held.Value != Vector2.zero || button != null && button.isPressed;
         }
 

@@ -102,6 +102,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            if (typeof(UI.Graphic).IsAssignableFrom(type) && !(transform is RectTransform)) ToRectTransform();
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
@@ -110,6 +111,17 @@ namespace UnityEngine
                     if (rt != null && GetComponent(rt) == null) AddComponent(rt);
             Engine.ComponentAdded(c);
             return c;
+        }
+
+        /// <summary>A Graphic needs a RectTransform: the engine swaps the plain Transform for one in place.</summary>
+        void ToRectTransform()
+        {
+            var t = transform;
+            var rt = new RectTransform { go = this };
+            components[0] = rt;
+            if (t.parentTransform is Transform p) { p.children[p.children.IndexOf(t)] = rt; rt.parentTransform = p; }
+            foreach (var c in t.children) { c.parentTransform = rt; rt.children.Add(c); }
+            (rt.localPosition, rt.localRotation, rt.localScale) = (t.localPos, t.localRot, t.localScl);
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using FishNet.Object;
+using TMPro;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>Driving the sub: the Sub prefab's SubPhysics with the rigidbody proxy it spawns; the driver's station
+    /// (tile 6): the driver's seat whose camera is the radar's orbit view, the levers, wheel, displays and the persistent
+    /// mode switch, the radar with the sub model and course marker; the engine (tile 30) and the periscope (tile 31);
+    /// radar pips on the creatures. A tile's cell spans y 0..1 and x, z ±0.5; its console faces +z. Art is blank.</summary>
+    public static class Driving
+    {
+        public const int EngineTile = 30, PeriscopeTile = 31;
+
+        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
+        {
+            var go = Prefabs.Child(parent, name);
+            go.transform.localPosition = pos;
+            foreach (var t in types) go.AddComponent(t);
+            return go;
+        }
+
+        static Material Mat(string name) => new Material(Shader.Find(name)) { name = name };
+        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
+        static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
+
+        static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true)
+        {
+            var box = go.AddComponent<BoxCollider>();
+            box.size = size;
+            box.isTrigger = trigger;
+            return box;
+        }
+
+        public static void BuildPrefabs()
+        {
+            var proxy = Prefabs.New("Sub Rigidbody");
+            proxy.AddComponent<NetworkObject>();
+            proxy.AddComponent<Rigidbody>();
+            proxy.AddComponent<SubCollisionDetector>();
+            Prefabs.Child(proxy, "Piece Phys Root");
+            var sub = Assets.Find<GameObject>("Sub");
+            var physics = sub.AddComponent<SubPhysics>();
+            physics.rbProxyPrefab = proxy;
+            physics.acceleration = new Vector3(1, 1, 2);
+            physics.bobStrength = 0.01f;
+            physics.crashClips = new List<AudioClip> { Clip("Crash A", 2), Clip("Crash B", 2) };
+            physics.crashAudioSource = Part(sub, "Crash Audio", Vector3.zero, typeof(AudioSource)).GetComponent<AudioSource>();
+            Station(Assets.Find<GameObject>("Tile Driver's Station"));
+            Engine();
+            Periscope();
+            foreach (var name in new[] { "Leech", "Defender", "Pufferfish" })
+                Model(Assets.Find<GameObject>(name), "Radar Pip", Vector3.zero).gameObject.AddComponent<LiveRadarPip>().GetComponent<Renderer>().sharedMaterial = Mat("Radar Pip");
+        }
+
+        /// <summary>A seat at spot with its interactor; its camera point is set here or found by the seat itself.</summary>
+        static T AddSeat<T>(GameObject tile, Vector3 spot, CameraPoint cameraPoint, string text) where T : Seat
+        {
+            var go = Part(tile, "Seat", spot);
+            var seat = go.AddComponent<T>();
+            seat.spot = go.transform;
+            seat.cameraPoint = cameraPoint;
+            var interactor = Part(go, "Seat Interactor", new Vector3(0, 0.3f, 0));
+            Box(interactor, new Vector3(0.4f, 0.6f, 0.4f));
+            var si = interactor.AddComponent<SeatInteractor>();
+            si.seatDisplayText = text;
+            si.seatDisplayTextTaken = "Taken";
+            return seat;
+        }
+
+        static RectTransform Rect(Transform parent, string name, Vector2 size)
+        {
+            var rt = Scenes.Rect(name, parent, new Vector2(0.5f, 0.5f), Vector2.zero, size);
+            return rt;
+        }
+
+        static void Station(GameObject tile)
+        {
+            tile.AddComponent<PoweredTileBehavior>();
+            // The radar: its camera captures the surroundings; the model it shows is scaled by the orbit view's zoom.
+            var radarGo = Part(tile, "Radar", new Vector3(0, 0.6f, 0.25f), typeof(Camera), typeof(AudioSource));
+            var radar = radarGo.AddComponent<Prototype_RadarCamCubemapExtras>();
+            radar.mesh = new Mesh { name = "Radar Dot" };
+            radar.dotInstanceCubeMapShader = Shader.Find("Radar Dots");
+            radar.pingSound = Clip("Radar Ping", 1);
+            radar.radarMaterialProps.Add(new Prototype_RadarCamCubemapExtras.RadarMaterialProps { color = new Color(0.2f, 1, 0.4f), dotSize = 1, pulsePeriod = 1 });
+            var model = Part(radarGo, "Radar Model", Vector3.zero);
+            var subModel = Model(model, "Sub Model", Vector3.zero).transform;
+            subModel.localScale = Vector3.one * 0.05f;
+            var marker = Model(model, "Course Marker", Vector3.zero).gameObject.AddComponent<SubPredictionMarker>();
+            marker.subModel = subModel;
+            marker.dist = 0.05f;
+            Part(radarGo, "Radar Glass", Vector3.zero, typeof(TransparentToPing)).AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+
+            // The radar view comes first in the tile, so the driver's seat takes it as its camera point.
+            var view = Part(tile, "Radar View", new Vector3(0, 0.7f, -0.1f), typeof(CameraPoint));
+            view.transform.SetAsFirstSibling();
+            var cp = view.GetComponent<CameraPoint>();
+            cp.priority = 20;
+            cp.hideHotbar = true;
+            var orbit = view.AddComponent<Prototype_OrbitCam>();
+            orbit.target = model.transform;
+            orbit.radar = radar;
+            orbit.camDist = 0.4f;
+
+            var seat = AddSeat<DriversSeat>(tile, new Vector3(0, 0, -0.25f), null, "Drive");
+            var overlay = Scenes.Canvas("Water Overlay", seat.transform);
+            overlay.renderMode = RenderMode.WorldSpace;
+            overlay.transform.localPosition = new Vector3(-0.3f, 0.75f, 0.45f);
+            overlay.transform.localScale = Vector3.one * 0.002f;
+            seat.overlayCanvas = overlay.gameObject;
+            var bar = Rect(overlay.transform, "Water Bar", new Vector2(40, 116));
+            bar.gameObject.AddComponent<UnityEngine.UI.Image>().color = new Color(0, 0, 0, 0.6f);
+            seat.barFg = Rect(bar, "Water Level", new Vector2(24, 0));
+            seat.barFg.gameObject.AddComponent<UnityEngine.UI.Image>().color = new Color(0.2f, 0.5f, 1, 0.9f);
+            seat.airlockMarker = Rect(bar, "Airlock Marker", new Vector2(40, 2));
+            seat.airlockMarker.gameObject.AddComponent<UnityEngine.UI.Image>().color = Color.red;
+
+            Part(tile, "Throttle Lever", new Vector3(0.2f, 0.45f, 0.1f), typeof(MeshRenderer)).AddComponent<ThrottleLever>().maxOffset = new Vector3(0, 0, 0.08f);
+            Part(tile, "Rise Lever", new Vector3(-0.2f, 0.45f, 0.1f), typeof(MeshRenderer)).AddComponent<RiseLever>().maxOffset = new Vector3(0, 0.08f, 0);
+            Part(tile, "Zoom Lever", new Vector3(0.28f, 0.5f, 0.15f), typeof(MeshRenderer)).AddComponent<ZoomLever>().maxOffset = new Vector3(0, 0, 0.05f);
+            var wheel = Part(tile, "Wheel", new Vector3(0, 0.45f, 0.05f), typeof(MeshRenderer)).AddComponent<TurningWheel>();
+            wheel.speed = 90;
+            wheel.handSpot = Part(wheel.gameObject, "Hand Spot", new Vector3(-0.12f, 0, 0)).transform;
+
+            var dash = Scenes.Canvas("Dashboard", tile.transform);
+            dash.renderMode = RenderMode.WorldSpace;
+            dash.transform.localPosition = new Vector3(0.15f, 0.7f, 0.45f);
+            dash.transform.localScale = Vector3.one * 0.001f;
+            Scenes.Text("Speed", Rect(dash.transform, "Speed Display", new Vector2(120, 60)), "00").gameObject.AddComponent<SpeedDisplay>();
+            Part(tile, "Water Gauge", new Vector3(-0.35f, 0.3f, 0.45f), typeof(MeshRenderer), typeof(WaterDisplay)).transform.localScale = new Vector3(0.05f, 0.4f, 0.05f);
+
+            var sw = Part(tile, "Mode Switch", new Vector3(0.35f, 0.55f, 0.4f), typeof(AudioSource));
+            Box(sw, Vector3.one * 0.12f);
+            var mode = sw.AddComponent<DrivingModeSwitch>();
+            (mode.matOn, mode.matOff) = (Mat("Neon On"), Mat("Neon Off"));
+            (mode.clipOn, mode.clipOff) = (Clip("Switch On", 0.3f), Clip("Switch Off", 0.3f));
+            mode.indicator = Model(sw, "Indicator", new Vector3(0, 0.08f, 0));
+            mode.pole = Model(sw, "Pole", Vector3.zero).transform;
+        }
+
+        /// <summary>The engine: four cylinders, each with its failure part.</summary>
+        static void Engine()
+        {
+            var tile = Prefabs.New("Tile Engine");
+            tile.AddComponent<NetworkObject>();
+            var rst = tile.AddComponent<RenderedSubTile>();
+            rst.mechFailures = new List<GameObject>();
+            tile.AddComponent<PoweredTileBehavior>();
+            var engine = tile.AddComponent<EngineBehavior>();
+            engine.cylinders = new List<Transform>();
+            for (int i = 0; i < 4; i++)
+            {
+                var x = -0.3f + 0.2f * i;
+                engine.cylinders.Add(Model(tile, "Cylinder " + i, new Vector3(x, 0.4f, 0)).transform);
+                var part = Part(tile, "Failure " + i, new Vector3(x, 0.7f, 0));
+                part.SetActive(false);
+                Box(part, Vector3.one * 0.15f);
+                var m = part.AddComponent<MechRepairable>();
+                m.ix = i;
+                m.rendererA = Model(part, "Hint A", Vector3.zero);
+                m.rendererB = Model(part, "Hint B", Vector3.zero);
+                m.clipRepair = Clip("Repair", 1);
+                rst.mechFailures.Add(part);
+            }
+        }
+
+        /// <summary>The periscope: a seat whose camera point sits in the turning head above the roof, with its spotlight.</summary>
+        static void Periscope()
+        {
+            var tile = Prefabs.New("Tile Periscope");
+            tile.AddComponent<NetworkObject>();
+            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            Model(tile, "Tube", new Vector3(0, 0.8f, 0));
+            var head = Part(tile, "Head", new Vector3(0, 1.4f, 0));
+            var cp = Part(head, "Periscope Camera", Vector3.zero, typeof(CameraPoint)).GetComponent<CameraPoint>();
+            cp.priority = 20;
+            cp.hideHotbar = true;
+            var light = Part(head, "Spot Light", Vector3.zero, typeof(Light)).GetComponent<Light>();
+            light.type = LightType.Spot;
+            (light.range, light.intensity, light.spotAngle, light.innerSpotAngle) = (40, 2, 50, 30);
+            var periscope = tile.AddComponent<PeriscopeBehaviour>();
+            periscope.camControlPoint = cp;
+            periscope.spotLight = light;
+            AddSeat<Seat>(tile, new Vector3(0, 0, -0.3f), cp, "Use Periscope");
+        }
+    }
+}

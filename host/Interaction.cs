@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using FishNet.Object;
+using UnityEngine;
+using UnityEngine.UI;
+using static Host.Scenes;
+
+namespace Host
+{
+    /// <summary>Interaction: the body's interactor and its sitting controller, the prompt in the Game scene, the door tile's
+    /// panel with its swinging leaf, the light switch (tile 10), the chair (tile 11) and the tutorial screen with its
+    /// world-canvas buttons (tile 12). A tile's cell spans y 0..1 and x, z ±0.5; a seat faces +z; wall-mounted parts back
+    /// onto +z and face -z. Art is blank.</summary>
+    public static class Interaction
+    {
+        public const int LightSwitch = 10, Chair = 11, Tutorial = 12;
+
+        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
+        {
+            var go = Prefabs.Child(parent, name, types);
+            go.transform.localPosition = pos;
+            return go;
+        }
+
+        static BoxCollider Box(GameObject go, Vector3 center, Vector3 size, bool trigger)
+        {
+            var box = go.AddComponent<BoxCollider>();
+            (box.center, box.size, box.isTrigger) = (center, size, trigger);
+            return box;
+        }
+
+        static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
+        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
+        static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
+
+        static AudioSource Audio(GameObject go, AudioClip clip)
+        {
+            var source = go.AddComponent<AudioSource>();
+            (source.clip, source.playOnAwake) = (clip, false);
+            return source;
+        }
+
+        static GameObject Tile(string name)
+        {
+            var tile = Prefabs.New("Tile " + name, typeof(NetworkObject));
+            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            return tile;
+        }
+
+        /// <summary>A seat on go, where the body sits: T with go as its spot, a camera point at eye (none when null: the
+        /// seat finds or is given one), hand spots before it and the interactor that takes it, prompting text.</summary>
+        public static T Seat<T>(GameObject go, string text, Vector3? eye) where T : Seat
+        {
+            var seat = go.AddComponent<T>();
+            seat.spot = go.transform;
+            if (eye is Vector3 e)
+            {
+                seat.cameraPoint = Part(go, "Camera Point", e).AddComponent<CameraPoint>();
+                seat.cameraPoint.priority = 20;
+            }
+            seat.rightHandSpot = Part(go, "Right Hand Spot", new Vector3(0.15f, 0.4f, 0.2f)).transform;
+            seat.leftHandSpot = Part(go, "Left Hand Spot", new Vector3(-0.15f, 0.4f, 0.2f)).transform;
+            var interactor = Part(go, "Seat Interactor", Vector3.zero).AddComponent<SeatInteractor>();
+            Box(interactor.gameObject, new Vector3(0, 0.3f, 0), new Vector3(0.4f, 0.6f, 0.4f), true);
+            (interactor.seatDisplayText, interactor.seatDisplayTextTaken) = (text, "Seat Taken");
+            return seat;
+        }
+
+        public static void BuildPrefabs()
+        {
+            var human = Assets.Find<GameObject>("Human");
+            var interactor = human.AddComponent<PController_Interactor>();
+            interactor.priority = 20; // as PController_Alt's, so holding AltCursor still interacts
+            interactor.interactableLayerMask = Physics.DefaultRaycastLayers;
+            human.AddComponent<PController_Seated>().priority = 30;
+
+            // The door tile's opening (Hull.Tiles) gets its panel: solid while closed, with a leaf that swings on its hinge.
+            var door = Part(Assets.Find<GameObject>("Tile Door"), "Door", new Vector3(0, 0, 0.5f));
+            Box(door, new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.1f), false);
+            Audio(door, Clip("Door", 1));
+            door.AddComponent<DoorInteractable>();
+            var leaf = Part(door, "Leaf", new Vector3(-0.3f, 0, 0), typeof(SwingingDoorBehavior));
+            Model(leaf, "Model", new Vector3(0.3f, 0.5f, 0)).sharedMaterial = Mat("Door");
+
+            var sw = Part(Tile("Light Switch"), "Switch", new Vector3(0, 0.75f, 0.42f));
+            Box(sw, Vector3.zero, new Vector3(0.12f, 0.18f, 0.06f), true);
+            Audio(sw, null);
+            var lightSwitch = sw.AddComponent<LightSwitchBehavior>();
+            (lightSwitch.clipOn, lightSwitch.clipOff) = (Clip("Switch On", 0.2f), Clip("Switch Off", 0.2f));
+            (lightSwitch.matOn, lightSwitch.matOff) = (Mat("Switch On"), Mat("Switch Off"));
+            lightSwitch.pole = Model(sw, "Pole", Vector3.zero).transform;
+            lightSwitch.indicator = Model(sw, "Indicator", new Vector3(0, 0.06f, 0));
+
+            var chair = Tile("Chair");
+            Model(chair, "Model", new Vector3(0, 0.2f, 0));
+            Seat<Seat>(Part(chair, "Seat", Vector3.zero), "Sit", new Vector3(0, 0.5f, 0));
+
+            TutorialScreen(Tile("Tutorial Screen"));
+        }
+
+        /// <summary>The tutorial panel slides along its wall from step to step; each step's screen is a world-space canvas
+        /// with its buttons. Its shape deposit slots are left empty.</summary>
+        static void TutorialScreen(GameObject tile)
+        {
+            var panel = Part(tile, "Panel", new Vector3(-0.2f, 0.6f, 0.45f));
+            var tutorial = panel.AddComponent<TutorialScreenBehavior>();
+            (tutorial.stateLocations, tutorial.stateScreens) = (new List<Transform>(), new List<GameObject>());
+            (tutorial.shapeDepositSlots, tutorial.shapeSlots) = (new List<ContainerSpawner>(), new List<ContainerSpawner>());
+            tutorial.movementAudioSource = Audio(panel, Clip("Panel Slide", 1.1f));
+            Box(panel, Vector3.zero, new Vector3(0.6f, 0.4f, 0.02f), false);
+            panel.AddComponent<InteractionBlocker>();
+            var canvas = Canvas("Canvas", panel.transform);
+            canvas.renderMode = RenderMode.WorldSpace;
+            ((RectTransform)canvas.transform).sizeDelta = new Vector2(0.6f, 0.4f);
+            var buttons = new List<WorldCanvasButton>();
+            var steps = new[] { ("Welcome aboard", new[] { "Start" }), ("Walk, look, click to use", new[] { "Next" }), ("Deposit the shapes", new string[0]),
+                ("Pick an animal", new[] { "Fish", "Leech", "Defender" }), ("Ready to dive", new string[0]) };
+            for (int i = 0; i < steps.Length; i++)
+            {
+                tutorial.stateLocations.Add(Part(tile, "Step " + i, new Vector3(-0.2f + 0.1f * i, 0.6f, 0.45f)).transform);
+                var screen = Stretch("Screen " + i, canvas.transform).gameObject;
+                screen.SetActive(i == 0);
+                tutorial.stateScreens.Add(screen);
+                Text("Text", Rect("Title", screen.transform, new Vector2(0.5f, 0.5f), new Vector2(0, 0.1f), new Vector2(0.5f, 0.1f)), steps[i].Item1);
+                var labels = steps[i].Item2;
+                for (int j = 0; j < labels.Length; j++)
+                {
+                    var rt = Rect("Button " + labels[j], screen.transform, new Vector2(0.5f, 0.5f), new Vector2(0.18f * (j - (labels.Length - 1) / 2f), -0.08f), new Vector2(150, 60), typeof(Image));
+                    rt.localScale = Vector3.one * 0.001f;
+                    rt.GetComponent<Image>().color = new Color(0.1f, 0.2f, 0.3f);
+                    Text("Text", rt, labels[j]);
+                    buttons.Add(rt.gameObject.AddComponent<WorldCanvasButton>());
+                }
+            }
+            (tutorial.btnState0, tutorial.btnState1, tutorial.btnAnimal1, tutorial.btnAnimal2, tutorial.btnAnimal3) = (buttons[0], buttons[1], buttons[2], buttons[3], buttons[4]);
+        }
+
+        /// <summary>The Game scene's prompt: what the hovered interactable does, and how to stand up while seated.</summary>
+        public static void BuildGame(Transform hud)
+        {
+            var display = Go("Interaction Display", hud).AddComponent<InteractionDisplay>();
+            display.textInteract = Text("Prompt", Rect("Prompt Area", hud, new Vector2(0.5f, 0.5f), new Vector2(0, -70), new Vector2(600, 50)), "");
+            display.textCancel = Text("Stand Up", Rect("Stand Up Area", hud, new Vector2(0.5f, 0), new Vector2(0, 120), new Vector2(400, 40)), "Tab: Stand Up");
+        }
+    }
+}

@@ -1,0 +1,241 @@
+using System;
+using System.Linq;
+using FishNet;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class InteractionTests
+{
+    PControllerManager body;
+    SubBehaviour sub;
+
+    public InteractionTests() { Game.Start(); Play.Run("frames 2"); }
+
+    /// <summary>Hosts and waits out the print of the host's body.</summary>
+    void Printed()
+    {
+        Play.Click("Host");
+        Play.Run("frames 700");
+        body = PControllerManager.me ?? throw new Xunit.Sdk.XunitException("no body was handed over");
+        sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
+    }
+
+    T Mine<T>(int tile = 0) where T : Component => Object.FindObjectsOfType<T>().Single(c => c.GetComponentInParent<RenderedSubTile>() is RenderedSubTile t && t.Sub == sub && (tile == 0 || t.typeId.Value == tile));
+
+    /// <summary>Puts the body a little above the floor at x, z and lets it land.</summary>
+    void Teleport(float x, float z)
+    {
+        body.transform.position = body.physicsProxy.transform.position = new Vector3(x, -0.45f, z);
+        body.GetComponent<PController_PosSync>().OnTeleport();
+        Play.Run("frames 30");
+    }
+
+    /// <summary>Turns body and head with the Look action until the view's centre is on target.</summary>
+    void Face(Vector3 target)
+    {
+        var d = target - body.headTransform.position;
+        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, s = EscapeMenuSettingsPage.sense;
+        var dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, yaw) / s;
+        var dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, pitch) / s;
+        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
+    }
+
+    static string Screen => Device.ScreenText();
+    static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
+
+    [Fact]
+    public void Prompt_shows_what_the_hovered_interactable_does_after_its_input_and_nothing_out_of_reach_or_behind_a_blocker()
+    {
+        Printed();
+        var door = Mine<DoorInteractable>().transform.position + Vector3.up * 0.8f;
+        Face(door);
+        Assert.Contains("text \"LMB: Open Door\n\"", Screen);
+        var blocker = new GameObject("Glass", typeof(BoxCollider), typeof(InteractionBlocker));
+        blocker.transform.position = Vector3.Lerp(body.headTransform.position, door, 0.5f);
+        Play.Run("frames 10");
+        Assert.DoesNotContain("LMB:", Screen);
+        Object.Destroy(blocker);
+        Teleport(2.8f, 1.55f);
+        Face(door);
+        Play.Run("frames 10");
+        Assert.DoesNotContain("LMB:", Screen);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Doors_open_and_close_for_every_peer_the_leaf_swings_and_an_open_door_lets_the_water_through()
+    {
+        Printed();
+        var door = Mine<DoorInteractable>();
+        var leaf = door.GetComponentInChildren<SwingingDoorBehavior>().transform;
+        var left = sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]];
+        left.water = 48;
+        Face(door.transform.position + Vector3.up * 0.8f);
+        Play.Run("frames 60");
+        Assert.Equal(48, left.water);
+        Play.Run("click", "frames 10");
+        Assert.True(door.isOpen.Value);
+        Assert.InRange(leaf.localEulerAngles.y, 10, 80);
+        Play.Run("frames 300");
+        Assert.Equal(90, leaf.localEulerAngles.y, 1);
+        Assert.InRange(left.water, 0, 40);
+        Assert.Contains("LMB: Close Door", Screen);
+        Play.Run("click", "frames 300");
+        Assert.False(door.isOpen.Value);
+        Assert.Equal(0, leaf.localEulerAngles.y, 1);
+        left.water = 48;
+        Play.Run("frames 120");
+        Assert.Equal(48, left.water);
+    }
+
+    [Fact]
+    public void Light_switch_turns_its_channel_off_and_on()
+    {
+        Printed();
+        var sw = Mine<LightSwitchBehavior>();
+        Face(sw.transform.position);
+        Play.Run("click", "frames 2");
+        Assert.Contains(0, sub.disabledLightChannels);
+        Assert.Contains("LMB: Turn On", Screen);
+        Play.Run("click", "frames 2");
+        Assert.DoesNotContain(0, sub.disabledLightChannels);
+        Face(body.headTransform.position + Vector3.down);
+        Play.Run("frames 10"); // the hover lapses, so no later scene reads this switch through the static interactor
+    }
+
+    [Fact]
+    public void Seats_sit_the_player_at_the_seats_camera_point_and_hand_spots_and_tab_stands_up()
+    {
+        Printed();
+        var seat = Mine<Seat>(Interaction.Chair);
+        Teleport(-1.5f, 0.5f);
+        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Assert.Contains("LMB: Sit", Screen);
+        Play.Run("click", "frames 30");
+        Assert.Equal(InstanceFinder.ClientManager.Connection.ClientId, seat.sitterConnId.Value);
+        Assert.Equal(seat.cameraPoint.transform.position, Camera.main.transform.position);
+        Near(seat.spot.position, body.transform.position);
+        Near(seat.rightHandSpot.position, body.handSync.rhProxy.Value.WorldPos);
+        Near(seat.leftHandSpot.position, body.handSync.lhProxy.Value.WorldPos);
+        Assert.Contains("Tab: Stand Up", Screen);
+        Play.Run("key Tab", "frames 5");
+        Assert.Equal(-1, seat.sitterConnId.Value);
+        Assert.False(Seat.anyActiveSeats);
+        Assert.Equal(body.headCameraPoint.transform.position, Camera.main.transform.position);
+        Assert.DoesNotContain("Tab: Stand Up", Screen);
+    }
+
+    [Fact]
+    public void Seats_a_taken_seat_refuses_a_second_sitter_until_its_sitter_leaves_the_session()
+    {
+        Printed();
+        var seat = Mine<Seat>(Interaction.Chair);
+        Play.Run("peer Bob");
+        var bob = InstanceFinder.ServerManager.Clients.Values.Single(c => !c.IsLocalClient);
+        seat.TakeSeat(bob);
+        Teleport(-1.5f, 0.5f);
+        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Assert.Contains("LMB: Seat Taken", Screen);
+        Play.Run("click", "frames 5");
+        seat.TakeSeat();
+        Assert.Equal(bob.ClientId, seat.sitterConnId.Value);
+        Assert.False(Seat.anyActiveSeats);
+        bob.Disconnect(true);
+        Play.Run("frames 2", "click", "frames 5");
+        Assert.Equal(InstanceFinder.ClientManager.Connection.ClientId, seat.sitterConnId.Value);
+        Play.Run("key Tab", "frames 2");
+    }
+
+    [Fact]
+    public void Dragging_with_AltCursor_held_carries_a_plug_in_the_hand_and_letting_go_drops_it()
+    {
+        Printed();
+        var cabinet = Object.FindObjectsOfType<ElectricalCabinetDoor>().Single(d => d.GetComponentInParent<RenderedSubTile>().Sub == sub && d.transform.position.x > 0);
+        var plug = cabinet.transform.parent.GetComponentsInChildren<DragInteractable>().Last();
+        Teleport(plug.transform.position.x - 0.15f, plug.transform.position.z - 0.9f);
+        Face(cabinet.transform.position + cabinet.transform.right * 0.35f + Vector3.up * 0.4f);
+        Play.Run("click", "frames 30");
+        Face(plug.transform.position);
+        Play.Run("mouse 960 540", "action AltCursor", "frames 2");
+        Assert.Contains("LMB: Grab", Screen);
+        Play.Run("action Select", "frames 2", "action Move 0 -1", "frames 20", "release Move", "frames 2");
+        var inv = body.GetComponent<P_PlayerInvController>();
+        Assert.Same(plug, inv.HeldDraggable);
+        Near(body.handSync.rightArmTransforms[2].position, plug.transform.position, 0.05f);
+        Play.Run("release Select", "frames 2");
+        Assert.Null(inv.HeldDraggable);
+        Play.Run("release AltCursor", "frames 60");
+        Assert.NotEqual(body.handSync.rightArmTransforms[2].position, plug.transform.position);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void World_canvas_button_clicked_runs_its_action_the_tutorial_screen_steps_on()
+    {
+        Printed();
+        var tutorial = Mine<TutorialScreenBehavior>();
+        Teleport(-1.5f, -0.5f);
+        Face(tutorial.btnState0.transform.position);
+        Assert.Contains("text \"Start\"", Screen);
+        Play.Run("mouse 960 540", "click", "frames 90");
+        Assert.Equal(1, tutorial.state.Value);
+        Near(tutorial.stateLocations[1].position, tutorial.transform.position);
+        Assert.Contains("text \"Next\"", Screen);
+        Assert.DoesNotContain("text \"Start\"", Screen);
+    }
+
+    /// <summary>Counts its interactions; takes items when told.</summary>
+    class Target : Interactable
+    {
+        public bool takes;
+        public int used;
+        public override bool CanTakeItems() => takes;
+        public override string ActionDisplayText(PController_Interactor.Mod modifier) => "Put";
+        public override void Interact(PController_Interactor.Mod modifier) => used++;
+    }
+
+    /// <summary>A 0.2 box ahead of the eyes, a target unless it is a trigger.</summary>
+    Target Place(float ahead, bool trigger = false)
+    {
+        var go = new GameObject("Thing", typeof(BoxCollider));
+        go.transform.position = body.headTransform.position + body.headTransform.forward * ahead;
+        (go.GetComponent<BoxCollider>().size, go.GetComponent<BoxCollider>().isTrigger) = (Vector3.one * 0.2f, trigger);
+        return trigger ? null : go.AddComponent<Target>();
+    }
+
+    [Fact]
+    public void Interactor_hovers_and_uses_the_nearest_interactable_in_view()
+    {
+        Printed();
+        Face(body.headTransform.position + Vector3.left);
+        Target far = Place(1.2f), near = Place(0.8f);
+        Place(0.5f, trigger: true);
+        Play.Run("frames 2");
+        Assert.Same(near, body.GetComponent<PController_Interactor>().hoveredInteractable);
+        Play.Run("click", "frames 2");
+        Assert.Equal((1, 0), (near.used, far.used));
+    }
+
+    [Fact]
+    public void Interactor_while_an_item_is_dragged_uses_only_what_takes_items_and_on_release()
+    {
+        Printed();
+        Face(body.headTransform.position + Vector3.left);
+        var target = Place(0.8f);
+        body.GetComponent<PController_Alt>().SetDragSourceSlot(0);
+        Play.Run("frames 2");
+        Assert.DoesNotContain(": Put", Screen);
+        Play.Run("click", "frames 2");
+        Assert.Equal(0, target.used);
+        target.takes = true;
+        body.GetComponent<PController_Alt>().SetDragSourceSlot(0);
+        Play.Run("frames 2");
+        Assert.Contains("text \"Release: Put\n\"", Screen);
+        Play.Run("action Select", "frames 2");
+        Assert.Equal(0, target.used);
+        Play.Run("release Select", "frames 2");
+        Assert.Equal(1, target.used);
+    }
+}
