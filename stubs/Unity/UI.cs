@@ -87,7 +87,12 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Clicked(text, GUI.Add("[" + text + "]"));
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
             => GUI.Clicked(text, GUI.Add((value ? "[x] " : "[ ] ") + text)) ? !value : value;
-        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options) { GUI.Add($"<{value}>"); return value; }
+        /// <summary>A click on the bar puts the thumb under the pointer.</summary>
+        public static float HorizontalSlider(float value, float min, float max, params GUILayoutOption[] options)
+        {
+            var rect = GUI.Add($"<{value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),-10}>");
+            return GUI.Clicked("slider", rect) ? Mathf.Lerp(min, max, (InputSystem.Mouse.current.position.ReadValue().x - rect.x) / rect.width) : value;
+        }
         public static string TextField(string text, params GUILayoutOption[] options) { GUI.Add(text); return text; }
         public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.Horizontal(1);
         public static void EndHorizontal() => GUI.Horizontal(-1);
