@@ -83,10 +83,10 @@ public class PeriscopeBehaviour : NetworkBehaviour
                 zoomLocal = Mathf.Clamp(zoomLocal * (1f - zoomDiff * 0.25f), 0.01f, 1.2f);
                 SetZoom(zoomLocal);
             }
-            // The step is capped by both the remaining gap and 5 per second, so small gaps close
-            // slowly and large ones ease in.
-            zoomSmoothed += (Zoom - zoomSmoothed) * Mathf.Min(Mathf.Abs(Zoom - zoomSmoothed), Time.deltaTime * 5f);
         }
+        // The step is capped by both the remaining gap and 5 per second, so small gaps close
+        // slowly and large ones ease in.
+        zoomSmoothed += (Zoom - zoomSmoothed) * Mathf.Min(Mathf.Abs(Zoom - zoomSmoothed), Time.deltaTime * 5f);
         camControlPoint.transform.parent.localEulerAngles = new Vector3(localRot.x, localRot.y, 0f);
         camControlPoint.fovMult = zoomSmoothed;
         // At zoom 1 range and intensity are halved; smaller zoom raises them toward the original.

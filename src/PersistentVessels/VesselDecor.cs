@@ -232,8 +232,8 @@ public class SpeedDisplay : MonoBehaviour
         if (rst.Sub == null) return;
 
         // The entry 20 steps back, at index (posI + 1) mod 21, is the oldest sample in the ring.
-        // That gives 20 fixed steps, but the divisor is 10 steps.
-        var speed = (recentPos[posI] - recentPos[(posI + recentPos.Length - 20) % recentPos.Length]) / (Time.fixedDeltaTime * 10);
+        // That gives 20 fixed steps, so the divisor is 20 steps.
+        var speed = (recentPos[posI] - recentPos[(posI + recentPos.Length - 20) % recentPos.Length]) / (Time.fixedDeltaTime * 20);
 
         var mps = Mathf.RoundToInt(speed.magnitude);
 

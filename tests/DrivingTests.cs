@@ -1,0 +1,273 @@
+using System;
+using System.Linq;
+using Host;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+public class DrivingTests : IDisposable
+{
+    readonly PControllerManager body;
+    readonly SubBehaviour sub;
+    readonly RenderedSubTile station;
+
+    /// <summary>Hosts and waits out the print of the host's body.</summary>
+    public DrivingTests()
+    {
+        Game.Start();
+        Play.Run("frames 2");
+        Play.Click("Host");
+        Play.Run("frames 700");
+        body = PControllerManager.me;
+        sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
+        station = Mine<DriversSeat>().GetComponentInParent<RenderedSubTile>();
+    }
+
+    public void Dispose() => Seat.anyActiveSeats = false;
+
+    SubPhysics Physics => sub.physics;
+    T Mine<T>() where T : Component => Object.FindObjectsOfType<T>().Single(c => c.GetComponentInParent<RenderedSubTile>()?.Sub == sub);
+    T AtStation<T>() where T : Component => station.GetComponentInChildren<T>();
+    float Yaw => sub.transform.eulerAngles.y;
+    static void Near(float expected, float actual, float tolerance) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
+
+    /// <summary>Puts the body a little above the floor at x, z of the sub's frame and lets it land.</summary>
+    void Teleport(float x, float z)
+    {
+        body.transform.position = body.physicsProxy.transform.position = sub.transform.TransformPoint(new Vector3(x, -0.45f, z));
+        body.GetComponent<PController_PosSync>().OnTeleport();
+        Play.Run("frames 30");
+    }
+
+    void Face(Vector3 target)
+    {
+        var d = target - body.headTransform.position;
+        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, s = EscapeMenuSettingsPage.sense;
+        var dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, yaw) / s;
+        var dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, pitch) / s;
+        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
+    }
+
+    /// <summary>Walks up to the seat from x, z, takes it with a click and waits until seated.</summary>
+    void Sit(Seat seat, float x, float z, string prompt)
+    {
+        Teleport(x, z);
+        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position);
+        Assert.Contains($"LMB: {prompt}", Device.ScreenText());
+        Play.Run("click", "frames 30");
+        Assert.Equal(seat.cameraPoint.transform.position, Camera.main.transform.position);
+    }
+
+    void Drive() => Sit(Mine<DriversSeat>(), -2.5f, -0.4f, "Drive");
+
+    [Fact]
+    public void Driving_seated_the_move_rise_and_rotate_actions_push_forward_up_down_sideways_and_turn()
+    {
+        Drive();
+        Play.Run("action Move 0 1", "frames 60", "release Move");
+        var z = sub.transform.position.z;
+        Assert.InRange(z, 0.5f, 2);
+        Play.Run("action Rise 0 1", "frames 60", "release Rise");
+        var up = sub.transform.position.y;
+        Assert.InRange(up, 0.5f, 2);
+        Play.Run("action Rise 0 -1", "frames 180", "release Rise");
+        Assert.True(sub.transform.position.y < up - 0.5f);
+        Play.Run("action Rotate 1 0", "frames 60", "release Rotate");
+        Assert.InRange(sub.transform.position.x, 0.3f, 1);
+        Play.Run("action Move 1 0", "frames 60", "release Move", "frames 2");
+        Assert.InRange(Yaw, 3, 6);
+        Assert.True(sub.transform.position.z > z + 2, "it coasts on");
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Driving_the_persistent_mode_switch_keeps_the_set_levels_after_the_keys_are_let_go_until_reset()
+    {
+        var sw = AtStation<DrivingModeSwitch>();
+        Teleport(-1.8f, 0.5f);
+        Face(sw.transform.position);
+        Assert.Contains("LMB: Enable Persistent Mode", Device.ScreenText());
+        Play.Run("click", "frames 10");
+        Assert.True(Physics.persistentMode.Value);
+        Assert.Equal("Neon On", sw.indicator.sharedMaterial.name);
+        Drive();
+        Play.Run("action Move 0 1", "action Rise 0 -1", "frames 90", "release Move", "release Rise", "frames 60");
+        Assert.Equal(new Vector4(0, -1, 1, 0), Physics.Inputs);
+        var v = Physics.rb.linearVelocity;
+        Play.Run("frames 60");
+        Assert.True(Physics.rb.linearVelocity.z > v.z + 1.5f && Physics.rb.linearVelocity.y < v.y - 0.5f);
+        Play.Run("action Reset", "frames 2", "release Reset", "frames 2");
+        Assert.Equal(Vector4.zero, Physics.Inputs);
+        Assert.Equal(Vector4.zero, Physics.persistentInputs.Value);
+    }
+
+    [Fact]
+    public void Levers_and_displays_follow_the_inputs_the_subs_speed_and_the_water()
+    {
+        var seat = Mine<DriversSeat>();
+        Drive();
+        Assert.True(seat.overlayCanvas.activeSelf);
+        var throttle = AtStation<ThrottleLever>().transform;
+        var rise = AtStation<RiseLever>().transform;
+        var zoom = AtStation<ZoomLever>().transform;
+        Vector3 t0 = throttle.localPosition, r0 = rise.localPosition, z0 = zoom.localPosition;
+        Play.Run("action Move 0 1", "action Rise 0 -1", "frames 30");
+        Assert.Equal(t0.z + 0.04f, throttle.localPosition.z, 2);
+        Play.Run("frames 150", "release Rise");
+        Assert.Equal(t0.z + 0.08f, throttle.localPosition.z, 3);
+        Assert.Equal(r0.y - 0.08f, rise.localPosition.y, 3);
+        Play.Run("release Move", "frames 30");
+        var speed = int.Parse(AtStation<SpeedDisplay>().GetComponent<TMPro.TMP_Text>().text);
+        Near(Physics.rb.linearVelocity.magnitude, speed, 0.6f);
+        Assert.InRange(speed, 5, 7);
+        Play.Run("scroll 4", "frames 120");
+        Assert.True(zoom.localPosition.z > z0.z + 0.005f);
+
+        var left = sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]];
+        left.water = 96; // 96 of 24 cells x 16
+        Play.Run("frames 2");
+        Assert.Equal(0.4f * 0.25f, AtStation<WaterDisplay>().transform.localScale.y, 3);
+        Assert.Equal(100 * 0.25f, seat.barFg.rect.height, 2);
+        Assert.Equal(100 * 24f / 24, seat.airlockMarker.rect.height, 2);
+        Play.Run("key Tab", "frames 5");
+        Assert.False(seat.overlayCanvas.activeSelf);
+    }
+
+    [Fact]
+    public void Engine_cylinders_beat_faster_as_the_sub_speeds_up()
+    {
+        var engine = Mine<EngineBehavior>();
+        float Beat()
+        {
+            float travel = 0;
+            var last = engine.cylinders.Select(c => c.localPosition.y).ToArray();
+            for (int f = 0; f < 60; f++)
+            {
+                Play.Run("frames 1");
+                for (int i = 0; i < 4; i++) { travel += Mathf.Abs(engine.cylinders[i].localPosition.y - last[i]); last[i] = engine.cylinders[i].localPosition.y; }
+            }
+            return travel;
+        }
+        var idle = Beat();
+        Drive();
+        Play.Run("action Move 0 1", "frames 150", "release Move");
+        var running = Beat();
+        Assert.InRange(running / idle, 3.5f, 7);
+    }
+
+    [Fact]
+    public void Periscope_its_viewer_turns_and_zooms_it_and_the_others_follow_the_synced_values()
+    {
+        var periscope = Mine<PeriscopeBehaviour>();
+        var head = periscope.camControlPoint.transform.parent;
+        Sit(periscope.GetComponentInChildren<Seat>(), -1.5f, -0.7f, "Use Periscope");
+        Assert.Same(periscope.camControlPoint, Seat.MySeat().cameraPoint);
+        Play.Run(FormattableString.Invariant($"action Look {30 / EscapeMenuSettingsPage.sense} 0"), "frames 1", "release Look", "scroll 1", "frames 60");
+        Assert.Equal(new Vector2(0, 30), periscope.rot.Value);
+        Assert.Equal(30, head.localEulerAngles.y, 2);
+        Assert.Equal(0.75f, periscope.zoom.Value);
+        Assert.InRange(periscope.camControlPoint.fovMult, 0.75f, 0.8f);
+        Play.Run("key Tab", "frames 5");
+        (periscope.rot.Value, periscope.zoom.Value) = (new Vector2(-10, 90), 0.25f); // another viewer's turn reaches the server
+        Play.Run("frames 120");
+        Assert.Equal(new Vector3(350, 90, 0), head.localEulerAngles);
+        Assert.InRange(periscope.zoomSmoothed, 0.25f, 0.3f);
+        Assert.True(periscope.spotLight.range > periscope.originalRange * 0.8f);
+    }
+
+    [Fact]
+    public void Radar_zoom_is_shared_pips_carry_their_own_material_ids_and_the_course_marker_leads_the_sub()
+    {
+        var orbit = AtStation<Prototype_OrbitCam>();
+        var radar = AtStation<Prototype_RadarCamCubemapExtras>();
+        var marker = AtStation<SubPredictionMarker>();
+        Drive();
+        Play.Run("scroll 1", "frames 60");
+        Assert.Equal(1.25f, orbit.zoom.Value);
+        Assert.InRange(radar.zoom, 1.2f, 1.25f);
+        Assert.Equal(radar.zoom, orbit.target.localScale.x, 3);
+        Play.Run("key Tab", "frames 5");
+        orbit.zoom.Value = 2; // another viewer's zoom reaches the server
+        Play.Run("frames 120");
+        Assert.InRange(radar.zoom, 1.98f, 2);
+
+        var pips = Object.FindObjectsOfType<LiveRadarPip>();
+        Assert.Equal(3, pips.Length);
+        Assert.Equal(3, pips.Select(p => p.mat.GetInt("_PipId")).Distinct().Count());
+        Assert.All(pips, p => Assert.Same(p.mat, p.GetComponent<Renderer>().sharedMaterial));
+        Assert.Equal(3, pips.Select(p => p.mat).Distinct().Count());
+
+        Physics.rb.linearVelocity = new Vector3(1, 0, 3);
+        Play.Run("frames 1");
+        var v = sub.velSync.Value.transform.position;
+        Assert.True((marker.transform.position - marker.subModel.position - v * marker.dist * radar.zoom).magnitude < 0.001f);
+    }
+
+    [Fact]
+    public void SubPhysics_drag_takes_a_fifth_of_the_speed_a_second_but_no_more_than_half_a_unit()
+    {
+        Physics.rb.linearVelocity = new Vector3(0, 0, 5);
+        Play.Run("frames 60");
+        Near(4.5f, Physics.rb.linearVelocity.z, 0.02f);
+        Physics.rb.linearVelocity = new Vector3(0, 0, 1);
+        Play.Run("frames 60");
+        Near(Mathf.Exp(-0.2f), Physics.rb.linearVelocity.z, 0.02f);
+    }
+
+    [Fact]
+    public void SubPhysics_rise_stops_at_the_surface_and_above_it_the_sub_sinks_back_while_idle_it_bobs()
+    {
+        float surface = SubPhysics.WATER_SURFACE_Y, y0 = sub.transform.position.y;
+        float low = y0, high = y0;
+        for (int i = 0; i < 480; i++) { Play.Run("frames 1"); low = Mathf.Min(low, sub.transform.position.y); high = Mathf.Max(high, sub.transform.position.y); }
+        Assert.InRange(high - low, 0.005f, 0.1f);
+
+        Physics.rb.transform.position = new Vector3(0, surface - 1, 0);
+        Physics.inputs.Value = new Vector4(0, 1, 0, 0);
+        float peak = -1, after = 1;
+        for (int i = 0; i < 300; i++)
+        {
+            Play.Run("frames 1");
+            var h = sub.transform.position.y - surface;
+            if (h > peak) (peak, after) = (h, h); else after = Mathf.Min(after, h);
+        }
+        Assert.InRange(peak, 0.5f, 1);
+        Assert.True(after < 0, "it falls back under the surface");
+        Physics.inputs.Value = Vector4.zero;
+        Physics.rb.transform.position = new Vector3(0, surface + 1, 0);
+        Physics.rb.linearVelocity = Vector3.zero;
+        Play.Run("frames 120");
+        Assert.True(sub.transform.position.y < surface);
+    }
+
+    [Fact]
+    public void SubPhysics_yaw_turns_the_sub_and_its_velocity_five_degrees_a_second_at_full_engine_power()
+    {
+        Physics.rb.linearVelocity = new Vector3(0, 0, 3);
+        Physics.inputs.Value = new Vector4(0, 0, 0, 1);
+        Play.Run("frames 60");
+        var v = Physics.rb.linearVelocity;
+        Near(5, Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg, 0.2f);
+        Near(5, Yaw, 1);
+        var yaw = Yaw;
+        Mine<EngineBehavior>().poweredTileBehavior.SetConfiguredPower(0);
+        Play.Run("frames 60");
+        Near(1, Yaw - yaw, 0.3f);
+    }
+
+    [Fact]
+    public void Persistent_inputs_ramp_one_a_second_to_the_held_level_stay_on_release_and_strafe_follows_at_once()
+    {
+        Physics.SetPersistentMode(true);
+        Drive();
+        Play.Run("action Move 0 1", "frames 30", "release Move", "frames 60");
+        Near(0.5f, Physics.Inputs.z, 0.03f);
+        Play.Run("action Move 0 -1", "frames 15", "release Move", "frames 2");
+        Near(0.25f, Physics.Inputs.z, 0.03f);
+        Play.Run("action Rotate 1 0", "frames 2");
+        Assert.Equal(1, Physics.Inputs.x);
+        Play.Run("release Rotate", "frames 2");
+        Assert.Equal(0, Physics.Inputs.x);
+        Assert.Equal(Physics.Inputs, Physics.persistentInputs.Value);
+    }
+}
