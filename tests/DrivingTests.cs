@@ -48,7 +48,7 @@ public class DrivingTests : IDisposable
         Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
     }
 
-    /// <summary>Walks up to the seat from x, z, takes it with a click and waits until seated.</summary>
+    /// <summary>Stands at x, z, takes the seat with a click and checks the view moved to its camera point.</summary>
     void Sit(Seat seat, float x, float z, string prompt)
     {
         Teleport(x, z);
@@ -107,9 +107,7 @@ public class DrivingTests : IDisposable
         var seat = Mine<DriversSeat>();
         Drive();
         Assert.True(seat.overlayCanvas.activeSelf);
-        var throttle = AtStation<ThrottleLever>().transform;
-        var rise = AtStation<RiseLever>().transform;
-        var zoom = AtStation<ZoomLever>().transform;
+        Transform throttle = AtStation<ThrottleLever>().transform, rise = AtStation<RiseLever>().transform, zoom = AtStation<ZoomLever>().transform;
         Vector3 t0 = throttle.localPosition, r0 = rise.localPosition, z0 = zoom.localPosition;
         Play.Run("action Move 0 1", "action Rise 0 -1", "frames 30");
         Assert.Equal(t0.z + 0.04f, throttle.localPosition.z, 2);
@@ -128,7 +126,7 @@ public class DrivingTests : IDisposable
         Play.Run("frames 2");
         Assert.Equal(0.4f * 0.25f, AtStation<WaterDisplay>().transform.localScale.y, 3);
         Assert.Equal(100 * 0.25f, seat.barFg.rect.height, 2);
-        Assert.Equal(100 * 24f / 24, seat.airlockMarker.rect.height, 2);
+        Assert.Equal(100, seat.airlockMarker.rect.height, 2); // the airlock's 24 units are all 24 cells here
         Play.Run("key Tab", "frames 5");
         Assert.False(seat.overlayCanvas.activeSelf);
     }
@@ -161,7 +159,6 @@ public class DrivingTests : IDisposable
         var periscope = Mine<PeriscopeBehaviour>();
         var head = periscope.camControlPoint.transform.parent;
         Sit(periscope.GetComponentInChildren<Seat>(), -1.5f, -0.7f, "Use Periscope");
-        Assert.Same(periscope.camControlPoint, Seat.MySeat().cameraPoint);
         Play.Run(FormattableString.Invariant($"action Look {30 / EscapeMenuSettingsPage.sense} 0"), "frames 1", "release Look", "scroll 1", "frames 60");
         Assert.Equal(new Vector2(0, 30), periscope.rot.Value);
         Assert.Equal(30, head.localEulerAngles.y, 2);
@@ -178,9 +175,7 @@ public class DrivingTests : IDisposable
     [Fact]
     public void Radar_zoom_is_shared_pips_carry_their_own_material_ids_and_the_course_marker_leads_the_sub()
     {
-        var orbit = AtStation<Prototype_OrbitCam>();
-        var radar = AtStation<Prototype_RadarCamCubemapExtras>();
-        var marker = AtStation<SubPredictionMarker>();
+        var (orbit, radar, marker) = (AtStation<Prototype_OrbitCam>(), AtStation<Prototype_RadarCamCubemapExtras>(), AtStation<SubPredictionMarker>());
         Drive();
         Play.Run("scroll 1", "frames 60");
         Assert.Equal(1.25f, orbit.zoom.Value);
@@ -195,7 +190,6 @@ public class DrivingTests : IDisposable
         Assert.Equal(3, pips.Length);
         Assert.Equal(3, pips.Select(p => p.mat.GetInt("_PipId")).Distinct().Count());
         Assert.All(pips, p => Assert.Same(p.mat, p.GetComponent<Renderer>().sharedMaterial));
-        Assert.Equal(3, pips.Select(p => p.mat).Distinct().Count());
 
         Physics.rb.linearVelocity = new Vector3(1, 0, 3);
         Play.Run("frames 1");
@@ -215,10 +209,9 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
-    public void SubPhysics_rise_stops_at_the_surface_and_above_it_the_sub_sinks_back_while_idle_it_bobs()
+    public void SubPhysics_idle_the_sub_bobs_rising_it_overshoots_the_surface_under_a_unit_and_above_it_sinks_back()
     {
-        float surface = SubPhysics.WATER_SURFACE_Y, y0 = sub.transform.position.y;
-        float low = y0, high = y0;
+        float surface = SubPhysics.WATER_SURFACE_Y, low = sub.transform.position.y, high = low;
         for (int i = 0; i < 480; i++) { Play.Run("frames 1"); low = Mathf.Min(low, sub.transform.position.y); high = Mathf.Max(high, sub.transform.position.y); }
         Assert.InRange(high - low, 0.005f, 0.1f);
 
@@ -268,6 +261,6 @@ public class DrivingTests : IDisposable
         Assert.Equal(1, Physics.Inputs.x);
         Play.Run("release Rotate", "frames 2");
         Assert.Equal(0, Physics.Inputs.x);
-        Assert.Equal(Physics.Inputs, Physics.persistentInputs.Value);
+        Assert.Equal(Physics.Inputs, Physics.persistentInputs.Value); // what the others see
     }
 }
