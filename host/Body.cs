@@ -120,6 +120,7 @@ namespace Host
             }
             if (networked) Vitals.Body(go, mgr);
             if (networked) Inventory.Body(go, mgr);
+            if (networked) Repairs.Body(go, mgr);
             return mgr;
         }
 

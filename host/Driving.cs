@@ -157,7 +157,7 @@ namespace Host
                 engine.cylinders.Add(Model(tile, "Cylinder " + i, new Vector3(x, 0.4f, 0)).transform);
                 var part = Part(tile, "Failure " + i, new Vector3(x, 0.7f, 0));
                 part.SetActive(false);
-                Box(part, Vector3.one * 0.15f);
+                Box(part, Vector3.one * 0.15f, false); // solid, so the drill's strike lands on it
                 var m = part.AddComponent<MechRepairable>();
                 m.ix = i;
                 m.rendererA = Model(part, "Hint A", Vector3.zero);

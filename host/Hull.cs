@@ -50,7 +50,7 @@ namespace Host
                 var part = Prefabs.Child(pump, "Failure " + i);
                 part.SetActive(false);
                 part.transform.localPosition = new Vector3(0.4f * i - 0.2f, 0.5f, 0);
-                Box(part, Vector3.zero, Vector3.one * 0.25f);
+                part.AddComponent<BoxCollider>().size = Vector3.one * 0.25f; // on the part itself: the drill repairs what its strike touches
                 var m = part.AddComponent<MechRepairable>();
                 m.ix = i;
                 m.rendererA = Model(part, "Hint A");
