@@ -193,6 +193,7 @@ namespace Host
             Inventory.BuildGame(stuff);
             Menus.BuildGame();
             DebugMenus.BuildGame();
+            Repairs.BuildGame(stuff, cursor);
         }
     }
 }
