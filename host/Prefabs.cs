@@ -45,6 +45,7 @@ namespace Host
             Driving.BuildPrefabs();
             Interaction.BuildPrefabs();
             Inventory.BuildPrefabs();
+            Computers.BuildPrefabs();
         }
 
         static void Tiles()

@@ -51,6 +51,7 @@ namespace Host
             Piece(Interaction.LightSwitch, 3, 0, 3, TilePieceRotation.XMinus),
             Piece(Interaction.Chair, 2, 0, 2, TilePieceRotation.XMinus),
             Piece(Interaction.Tutorial, 0, 0, 1, TilePieceRotation.XMinus),
+            Piece(Computers.Computer, 1, 0, 2, TilePieceRotation.XPlus),
             Inventory.Piece(Inventory.CrateTile, 3, 1, new Item { id = 7, count = 1 }),
             Inventory.Piece(Inventory.CrateTile, 3, 3, new Item { id = 9, count = 1, durability = 1 }),
             Inventory.Piece(Inventory.CrateTile, 5, 1, new Item { id = 4, count = 1 }),

@@ -18,7 +18,7 @@ public class ComputerScreenSnake : ComputerScreenBehavior {
 	readonly byte COLOR_WHITE = 3;
 	readonly byte COLOR_RED = 4;
 	readonly int SIZE = 12;
-	readonly List<byte> screen = new();
+	readonly SyncList<byte> screen = new();
 	/// <summary>
 	/// These are two local frame buffers. B is drawn this frame and A holds the last frame, so only
 	/// cells that differ are sent to the server.

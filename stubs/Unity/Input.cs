@@ -50,6 +50,11 @@ namespace UnityEngine.InputSystem
             ["Interact"] = () => Keyboard.current.eKey,
             ["Sprint"] = () => Keyboard.current.leftShiftKey,
         };
+        // Two-dimensional actions built from four keys each (up, down, left, right), as the project's Move action binds them.
+        static readonly Dictionary<string, Key[][]> composites = new Dictionary<string, Key[][]>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Move"] = new[] { new[] { Key.W, Key.S, Key.A, Key.D }, new[] { Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow } },
+        };
         // The number keys select hotbar slots (Hotbar1..Hotbar9); the scroll wheel drives Zoom.
         static InputAction() { for (var k = Key.Digit1; k <= Key.Digit9; k++) { var key = k; bindings["Hotbar" + (k - Key.Digit1 + 1)] = () => Keyboard.current[key]; } }
 
@@ -68,8 +73,20 @@ namespace UnityEngine.InputSystem
         {
             wasPressed = pressed;
             var button = bindings.TryGetValue(name, out var b) ? b() : null;
-            value = held ?? (button != null && button.isPressed ? Vector2.right : name.Equals("Zoom", StringComparison.OrdinalIgnoreCase) ? Mouse.current.scroll.value : Vector2.zero);
-            pressed = held != null && held.Value != Vector2.zero || button != null && button.isPressed;
+            var keys = Composite();
+            value = held ?? (button != null && button.isPressed ? Vector2.right : keys != Vector2.zero ? keys : name.Equals("Zoom", StringComparison.OrdinalIgnoreCase) ? Mouse.current.scroll.value : Vector2.zero);
+            pressed = held != null && held.Value != Vector2.zero || button != null && button.isPressed || keys != Vector2.zero;
+        }
+
+        /// <summary>The four keys' direction, normalized as the engine's digital composite does; zero for other actions.</summary>
+        Vector2 Composite()
+        {
+            var v = Vector2.zero;
+            if (!composites.TryGetValue(name, out var sets)) return v;
+            foreach (var k in sets)
+                v += new Vector2((Keyboard.current[k[3]].isPressed ? 1 : 0) - (Keyboard.current[k[2]].isPressed ? 1 : 0), (Keyboard.current[k[0]].isPressed ? 1 : 0) - (Keyboard.current[k[1]].isPressed ? 1 : 0));
+            v = new Vector2(Mathf.Clamp(v.x, -1, 1), Mathf.Clamp(v.y, -1, 1));
+            return v == Vector2.zero ? v : v.normalized;
         }
 
         public T ReadValue<T>() where T : struct
