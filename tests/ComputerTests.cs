@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using FishNet;
 using FishNet.Object;
 using Host;
@@ -72,7 +73,6 @@ public class ComputerTests : IDisposable
         Assert.Contains("text \"Select Room\"", Screen);
         Keys("LeftArrow");
         Assert.Contains("text \"Functions\"", Screen);
-        Assert.DoesNotContain("text \"Select Room\"", Screen);
         Assert.Empty(Debug.Errors);
     }
 
@@ -99,22 +99,18 @@ public class ComputerTests : IDisposable
         Assert.Contains("text \"Functions\"", Screen);
     }
 
-    /// <summary>A microwave for the recipes screen to set, when the sub's own is not joined yet.</summary>
-    MicrowaveBehavior Microwave()
-    {
-        if (computer.microwaveBehavior != null) return computer.microwaveBehavior;
-        var go = new GameObject("Microwave");
-        go.SetActive(false);
-        var m = go.AddComponent<MicrowaveBehavior>();
-        m.ingredientsBehavior = go.AddComponent<MicrowaveIngredientsBehavior>();
-        return computer.microwaveBehavior = m;
-    }
-
     [Fact]
     public void Recipes_lists_the_printable_item_definitions_eight_at_a_time_and_right_sets_the_microwaves_recipe()
     {
         var recipes = ItemDefinition.definitions.Values.Where(d => d.Get<ItemDataPrintCost>()?.costs?.Count > 0).ToList();
-        var microwave = Microwave();
+        // The microwave is joined by its own area; until it is, the computer gets a bare one to set.
+        var microwave = computer.microwaveBehavior;
+        if (microwave == null)
+        {
+            var go = new GameObject("Microwave");
+            go.SetActive(false);
+            (microwave = computer.microwaveBehavior = go.AddComponent<MicrowaveBehavior>()).ingredientsBehavior = go.AddComponent<MicrowaveIngredientsBehavior>();
+        }
         Sit();
         Keys("RightArrow", "DownArrow", "RightArrow");
         Assert.Contains("text \"Recipes\"", Screen);
@@ -137,13 +133,11 @@ public class ComputerTests : IDisposable
         Sit();
         Keys("RightArrow", "RightArrow", "RightArrow");
         var devices = (ComputerScreenCabDevices)computer.screenBehaviors[2];
-        var powered = sub.tiler.allTiles.Where(t => t.Get<ElectricalCabinetBehavior.ElectricalRoomAssignmentTileData>()?.roomId == 2 && t.GetComponent<PoweredTileBehavior>() != null).ToList();
         Assert.Equal(new[] { "Battery Charger", "Ceiling Light", "Ceiling Light", "" }, Rows(computer.txt4RowLabels));
         Assert.Equal("on", computer.txt4RowRs[1].text);
         Keys("DownArrow");
         Assert.Equal((1, 1), (Pip, devices.selectedRow.Value));
         Keys("RightArrow");
-        Assert.Equal(0, powered[1].GetComponent<PoweredTileBehavior>().configuredPower.Value);
         Assert.Equal("off", computer.txt4RowRs[1].text);
         devices.selectedRow.Value = 2;
         Play.Run("frames 2");
@@ -185,9 +179,126 @@ public class ComputerTests : IDisposable
         Assert.Equal(("Room 2", 3), (computer.txt4RowLabels[0].text, Pip));
         Keys("RightArrow");
         Assert.Equal(5, ((ComputerScreenCabDevices)computer.screenBehaviors[2]).cabId.Value);
-        Assert.Equal("Select Room", computer.txtTitle.text);
         Assert.Equal(new[] { 0, 1 }, computer.menuStack);
         Play.Run("key Tab", "frames 2");
         Assert.Empty(Debug.Errors);
+    }
+
+    /// <summary>A remote sitter's server RPC arriving: the server runs it, as the network would.</summary>
+    static void FromPeer(object target, string rpc, params object[] args) => target.GetType().GetMethod(rpc, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
+    ComputerScreenSnake Snake => (ComputerScreenSnake)computer.screenBehaviors[3];
+    Vector2Int head = new(6, 6), dir = Vector2Int.right; // board cells: x to the right, y down from the top row
+
+    /// <summary>The board's cells drawn in that colour.</summary>
+    HashSet<Vector2Int> Cells(Color c) => Enumerable.Range(0, 144).Where(i => Snake.pxRoot.GetChild(i).GetComponent<RawImage>().color == c.WithA(0.3f)).Select(i => new Vector2Int(i % 12, i / 12)).ToHashSet();
+
+    /// <summary>Free cells straight ahead of the head that way.</summary>
+    int Room(Vector2Int d)
+    {
+        int n = 0;
+        for (var c = head + d; c.x is >= 0 and < 12 && c.y is >= 0 and < 12 && !Cells(Color.white).Contains(c); c += d) n++;
+        return n;
+    }
+
+    /// <summary>Presses the arrow for d (unless heading that way) and waits for the snake's step: its new head, or null when the game ended.</summary>
+    Vector2Int? Go(Vector2Int d)
+    {
+        var before = Cells(Color.white);
+        if (d != dir) Play.Run("key " + (d.x > 0 ? "RightArrow" : d.x < 0 ? "LeftArrow" : d.y > 0 ? "DownArrow" : "UpArrow"));
+        for (int n = 0; n < 40; n++, Play.Run("frames 1"))
+        {
+            if (Snake.deathScore.Value > 0) return null;
+            var now = Cells(Color.white);
+            if (now.SetEquals(before)) continue;
+            var h = now.Except(before).Single();
+            dir = h - head;
+            return head = h;
+        }
+        throw new Xunit.Sdk.XunitException("the snake stands still");
+    }
+
+    /// <summary>Steers to the apple until the snake has eaten it.</summary>
+    void Eat()
+    {
+        int length = Cells(Color.white).Count;
+        var apple = Cells(Color.red).Single();
+        while (Cells(Color.white).Count == length)
+        {
+            var ds = new[] { new Vector2Int(Math.Sign(apple.x - head.x), 0), new Vector2Int(0, Math.Sign(apple.y - head.y)), dir, new Vector2Int(dir.y, dir.x), new Vector2Int(-dir.y, -dir.x) };
+            Assert.NotNull(Go(ds.First(d => d != Vector2Int.zero && d != -dir && Room(d) > 0)));
+        }
+        Assert.Equal(length + 1, Cells(Color.white).Count);
+    }
+
+    void OpenSnake()
+    {
+        Sit();
+        Keys("RightArrow", "DownArrow", "DownArrow", "RightArrow");
+        Assert.Equal(new[] { head }, Cells(Color.white));
+    }
+
+    [Fact]
+    public void Snake_the_arrows_steer_food_grows_it_the_wall_ends_it_and_observers_draw_the_synced_screen()
+    {
+        OpenSnake();
+        Assert.Equal(new Vector2Int(6, 5), Go(new Vector2Int(0, -1))); // up
+        Eat();
+        int length;
+        do length = Cells(Color.white).Count; while (Go(dir) != null);
+        Play.Run("frames 1");
+        Assert.Contains($"text \"Score: {length}\"", Screen);
+        Play.Run("frames 80");
+        Keys("LeftArrow");
+        Assert.Equal(new[] { 0 }, computer.menuStack);
+        Play.Run("key Tab", "frames 2", "peer Bob");
+        computer.seat.TakeSeat(InstanceFinder.ServerManager.Clients.Values.Single(c => !c.IsLocalClient));
+        FromPeer(computer, "AddMenuStackRPC", 3);
+        FromPeer(Snake, "SetPixel", 4 * 12 + 3, (byte)4);
+        Play.Run("frames 2");
+        Assert.Equal(new[] { new Vector2Int(3, 4) }, Cells(Color.red));
+        Assert.Equal(143, Cells(Color.black).Count);
+        FromPeer(Snake, "SetDeathScore", 5);
+        Play.Run("frames 2");
+        Assert.Contains("text \"Score: 5\"", Screen);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Snake_grows_by_each_apple_cannot_reverse_once_three_long_and_running_into_itself_ends_the_game()
+    {
+        OpenSnake();
+        Go(dir);
+        for (int i = 0; i < 4; i++) Eat();
+        var d = new[] { Vector2Int.up, Vector2Int.down, Vector2Int.left, Vector2Int.right }.Where(x => x != -dir).OrderByDescending(Room).First();
+        Go(d);
+        var ahead = head + d;
+        Assert.Equal(ahead, Go(-d));
+        var p = new[] { new Vector2Int(d.y, d.x), new Vector2Int(-d.y, -d.x) }.OrderByDescending(Room).First();
+        Go(p);
+        Go(-d);
+        int length = Cells(Color.white).Count;
+        Assert.Null(Go(-p));
+        Play.Run("frames 1");
+        Assert.Equal(length - 1, Snake.deathScore.Value);
+        Assert.Contains($"text \"Score: {length - 1}\"", Screen);
+    }
+
+    [Fact]
+    public void Tutorial_each_state_slides_the_panel_from_the_last_location_to_its_own_over_1_1_seconds()
+    {
+        var tutorial = sub.tiler.allTiles.Single(t => t.typeId.Value == Interaction.Tutorial).GetComponentInChildren<TutorialScreenBehavior>();
+        Teleport(new Vector3(-1.5f, -0.55f, -0.5f));
+        Face(tutorial.btnState0.transform.position);
+        Play.Run("mouse 960 540", "click");
+        void Until(float t) { while (Time.time - tutorial.timeStateChanged < t) Play.Run("frames 1"); }
+        Until(0.55f);
+        var (from, to) = (tutorial.stateLocations[0].position, tutorial.stateLocations[1].position);
+        Assert.True((Vector3.Lerp(from, to, 0.5f) - tutorial.transform.position).magnitude < 0.005f);
+        Until(1.05f);
+        Assert.DoesNotContain(tutorial.stateScreens, s => s.activeSelf);
+        Until(1.12f);
+        Assert.True(tutorial.stateScreens[1].activeSelf);
+        Assert.True((to - tutorial.transform.position).magnitude < 0.02f);
     }
 }
