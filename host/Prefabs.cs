@@ -46,6 +46,7 @@ namespace Host
             Interaction.BuildPrefabs();
             Inventory.BuildPrefabs();
             Repairs.BuildPrefabs();
+            Computers.BuildPrefabs();
         }
 
         static void Tiles()
