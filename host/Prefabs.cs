@@ -45,6 +45,7 @@ namespace Host
             Driving.BuildPrefabs();
             Interaction.BuildPrefabs();
             Inventory.BuildPrefabs();
+            Printing.BuildPrefabs();
         }
 
         static void Tiles()

@@ -192,6 +192,7 @@ namespace Host
             Vitals.BuildGame();
             Inventory.BuildGame(stuff);
             Menus.BuildGame();
+            Printing.BuildGame();
         }
     }
 }

@@ -58,6 +58,9 @@ namespace Host
             Inventory.Piece(Inventory.ScrapBoxTile, 4, 1),
             Piece(35, 1, 2, 1),
             Piece(35, 4, 2, 1),
+            Piece(Printing.CompanyPrinter, 3, 0, 2),
+            Piece(Printing.Grinder, 4, 0, 2),
+            Piece(Printing.DroneBay, 3, 2, 0),
         };
 
         public static void Spawner(Vector3 position)

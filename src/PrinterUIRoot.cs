@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// The printer console's screen root. Whoever opens the console shows content; while it shows, the
-/// cursor is freed for its buttons, and btnClose hides it again.
+/// cursor is freed for its buttons, and btnClose hides it again. Sitting at an item printer's seat
+/// opens it in item mode, and leaving the seat closes it.
 /// </summary>
 public class PrinterUIRoot : MonoBehaviour
 {
@@ -10,6 +11,7 @@ public class PrinterUIRoot : MonoBehaviour
     public GameObject content;
     public Clickable2 btnClose;
     bool shown;
+    bool seated;
 
     void OnEnable()
     {
@@ -19,6 +21,14 @@ public class PrinterUIRoot : MonoBehaviour
 
     void Update()
     {
+        var seat = Seat.MySeat();
+        var atPrinter = seat != null && seat.GetComponentInParent<ItemPrintBehavior>() != null;
+        if (atPrinter != seated)
+        {
+            seated = atPrinter;
+            content.SetActive(atPrinter);
+            if (atPrinter) content.GetComponentInChildren<PrintUICatItemSelection>().bodyMode = false;
+        }
         // The cursor request changes only when the console opens or closes.
         if (content.activeSelf == shown) return;
         shown = content.activeSelf;

@@ -44,7 +44,10 @@ public class SpawnPlayerAction : NetworkBehaviour
 		{
 			lastInTank = inTank;
 			printer.UpdatePlayerInTank(inTank);
-			InteractionDisplay.overrideActionText = (inTank ? "Open Printer Console" : null);
+		}
+		if (inTank)
+		{
+			InteractionDisplay.overrideActionText = "Open Printer Console";
 		}
 		if (tankPoint.IsCameraHere && actionSpawn.WasPressedThisFrame())
 		{

@@ -149,7 +149,7 @@ namespace FishNet.Managing.Server
         public void RemoveConnection(NetworkConnection conn)
         {
             if (!Clients.Remove(conn.ClientId)) return;
-            conn.IsActive = false;
+            conn.active = false;
             OnRemoteConnectionState?.Invoke(conn, new RemoteConnectionStateArgs(RemoteConnectionState.Stopped, conn.ClientId, 0));
             Net.ConnectionRemoved(conn);
         }
@@ -251,10 +251,10 @@ namespace FishNet.Connection
 {
     public class NetworkConnection : IEquatable<NetworkConnection>
     {
-        public static readonly NetworkConnection Empty = new NetworkConnection(null, -1, false) { IsActive = false };
+        public static readonly NetworkConnection Empty = new NetworkConnection(null, -1, false) { active = false };
         internal readonly int id;
-        public bool IsActive { get; internal set; } = true;
-        public bool IsValid => id >= 0 && IsActive;
+        internal bool active = true;
+        public bool IsValid => id >= 0 && active;
         public bool IsLocalClient { get; }
         public bool IsHost => IsLocalClient;
         public NetworkManager NetworkManager { get; }
@@ -273,11 +273,13 @@ namespace FishNet.Connection
 }
 
 /// <summary>FishNet's generated code fills a [ServerRpc]'s NetworkConnection parameter with the caller; here RPCs are plain
-/// calls, so a null connection's ClientId is the local client's, the only one in this process that sends.</summary>
+/// calls, so a null connection stands for the local client, the only one in this process that sends: its ClientId and
+/// IsActive are the local client's.</summary>
 public static class NetworkConnectionClientId
 {
     extension(FishNet.Connection.NetworkConnection c)
     {
         public int ClientId => (c ?? FishNet.InstanceFinder.ClientManager?.Connection ?? FishNet.Connection.NetworkConnection.Empty).id;
+        public bool IsActive => (c ?? FishNet.InstanceFinder.ClientManager?.Connection ?? FishNet.Connection.NetworkConnection.Empty).active;
     }
 }
