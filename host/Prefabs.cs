@@ -47,6 +47,7 @@ namespace Host
             Inventory.BuildPrefabs();
             Repairs.BuildPrefabs();
             Computers.BuildPrefabs();
+            Printing.BuildPrefabs();
         }
 
         static void Tiles()

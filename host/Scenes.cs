@@ -194,6 +194,7 @@ namespace Host
             Menus.BuildGame();
             DebugMenus.BuildGame();
             Repairs.BuildGame(stuff, cursor);
+            Printing.BuildGame();
         }
     }
 }
