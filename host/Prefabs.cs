@@ -45,6 +45,7 @@ namespace Host
             Driving.BuildPrefabs();
             Interaction.BuildPrefabs();
             Inventory.BuildPrefabs();
+            Weapons.BuildPrefabs();
         }
 
         static void Tiles()

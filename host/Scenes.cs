@@ -191,6 +191,7 @@ namespace Host
             Interaction.BuildGame(hud);
             Vitals.BuildGame();
             Inventory.BuildGame(stuff);
+            Weapons.BuildGame(hud, stuff);
             Menus.BuildGame();
         }
     }

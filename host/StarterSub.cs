@@ -56,6 +56,7 @@ namespace Host
             Inventory.Piece(Inventory.CrateTile, 5, 1, new Item { id = 4, count = 1 }),
             Inventory.Piece(Inventory.TrashcanTile, 5, 2),
             Inventory.Piece(Inventory.ScrapBoxTile, 4, 1),
+            Piece(Weapons.GunnerSeat, 1, 0, 1),
             Piece(35, 1, 2, 1),
             Piece(35, 4, 2, 1),
         };

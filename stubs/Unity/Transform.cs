@@ -29,10 +29,12 @@ namespace UnityEngine
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public Matrix4x4 localToWorldMatrix => parentTransform == null
+        public Matrix4x4 localToWorldMatrix => parentTransform == null || CoversScreen
             ? Matrix4x4.TRS(localPosition, localRot, localScl)
             : parentTransform.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRot, localScl);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        /// <summary>A root canvas drawn in screen space: it covers the screen wherever it hangs in the hierarchy.</summary>
+        internal virtual bool CoversScreen => false;
 
         public Vector3 position
         {
@@ -157,7 +159,8 @@ namespace UnityEngine
         float z;
 
         /// <summary>A root canvas that draws in screen space covers the screen.</summary>
-        bool IsScreenCanvas => parentTransform == null && GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace;
+        bool IsScreenCanvas => GetComponent<Canvas>() is Canvas c && c.renderMode != RenderMode.WorldSpace && c.isRootCanvas;
+        internal override bool CoversScreen => IsScreenCanvas;
         RectTransform ParentRect => parentTransform as RectTransform;
 
         public Rect rect
