@@ -48,6 +48,7 @@ namespace Host
             Repairs.BuildPrefabs();
             Computers.BuildPrefabs();
             Printing.BuildPrefabs();
+            Weapons.BuildPrefabs();
         }
 
         static void Tiles()
