@@ -151,7 +151,7 @@ namespace FishNet.Object
             }
         }
 
-        static List<NetworkConnection> Clients() => new List<NetworkConnection>(Server.Clients.Values);
+        static List<NetworkConnection> Clients() => Server == null ? new List<NetworkConnection>() : new List<NetworkConnection>(Server.Clients.Values);
 
         /// <summary>Active scene objects holding a NetworkObject, not yet spawned, spawn as the server's own; a prefab
         /// (a root registered as an asset under its own name) is not a scene object.</summary>
