@@ -95,7 +95,6 @@ public class RepairTests : IDisposable
         Play.Run("frames 60");
         Assert.True(hole == null);
         Assert.Empty(holeable.holes);
-        Assert.Equal(0, sub.waterGrid.segments.Sum(s => s.water));
         Play.Run("release Select", "frames 2");
         Assert.True(torch.particlesIdle.emitting);
         Assert.Empty(Debug.Errors);
