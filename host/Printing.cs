@@ -72,7 +72,8 @@ namespace Host
             BuildMicrowave(Assets.Find<GameObject>("Tile Microwave"));
 
             var row = Prefabs.New("Printer Console Row", typeof(RectTransform), typeof(Image));
-            ((RectTransform)row.transform).sizeDelta = new Vector2(0, 60);
+            var rt = (RectTransform)row.transform;
+            (rt.anchorMin, rt.anchorMax, rt.sizeDelta) = (new Vector2(0, 1), Vector2.one, new Vector2(0, 60));
             row.GetComponent<Image>().color = new Color(0.1f, 0.2f, 0.3f, 0.9f);
             row.AddComponent<Clickable2>().colorClicked = new Color(0.3f, 0.7f, 0.9f, 1f);
             Text("Text", row.transform, "");
