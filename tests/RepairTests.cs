@@ -15,6 +15,7 @@ public class RepairTests : IDisposable
 
     public RepairTests()
     {
+        Dispose();
         Game.Start();
         Play.Run("frames 2");
         Play.Click("Host");
@@ -23,7 +24,8 @@ public class RepairTests : IDisposable
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
     }
 
-    public void Dispose() => (PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null);
+    /// <summary>A body's statics outlive it: a stale interactor would go on showing the prompt of what it hovered last.</summary>
+    public void Dispose() => (PController_Sprayers.me, PController_PneumaticDrill.me, PController_Interactor.me, PController_Alt.me) = (null, null, null, null);
 
     RenderedSubTile Tile(int type, int x, int z) => sub.tiler.allTiles.First(t => t.typeId.Value == type && t.localPos.Value == new Vector3Int(x, 0, z));
 
