@@ -17,6 +17,7 @@ public class ComputerTests : IDisposable
 
     public ComputerTests()
     {
+        Seat.anyActiveSeats = false; // a seat whose client has stopped leaves it set
         Game.Start();
         Play.Run("frames 2");
         Play.Click("Host");
