@@ -17,6 +17,7 @@ public class PrintingTests : IDisposable
 
     public PrintingTests()
     {
+        Seat.anyActiveSeats = false;
         Application.persistentDataPath = dir;
         SettingsManager.Set("debug_fastspawn", "true");
         Game.Start();
