@@ -29,3 +29,11 @@ static class Play
         Run($"mouse {p.x} {p.y}", "frames 2", "click", "frames 2");
     }
 }
+
+/// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
+/// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set).</summary>
+static class FreshStatics
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => Engine.OnReset += () => Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
+}
