@@ -24,8 +24,13 @@ public class RepairTests : IDisposable
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
     }
 
-    /// <summary>A body's statics outlive it: a stale interactor would go on showing the prompt of what it hovered last.</summary>
-    public void Dispose() => (PController_Sprayers.me, PController_PneumaticDrill.me, PController_Interactor.me, PController_Alt.me) = (null, null, null, null);
+    /// <summary>Statics outlive a game: a stale interactor goes on showing what it hovered last, and a seat flag left set
+    /// (a seat thinks the local player sits in it while no client runs) keeps look and hotbar input off.</summary>
+    public void Dispose()
+    {
+        (PController_Sprayers.me, PController_PneumaticDrill.me, PController_Interactor.me, PController_Alt.me) = (null, null, null, null);
+        Seat.anyActiveSeats = false;
+    }
 
     RenderedSubTile Tile(int type, int x, int z) => sub.tiler.allTiles.First(t => t.typeId.Value == type && t.localPos.Value == new Vector3Int(x, 0, z));
 
