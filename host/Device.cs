@@ -68,7 +68,7 @@ namespace Host
             sb.AppendLine(cam == null ? "camera: none" : $"camera: {cam.name} at {cam.transform.position} looking {cam.transform.forward}");
             foreach (var g in UnityEngine.Object.FindObjectsOfType<Graphic>())
             {
-                if (!g.enabled || g.canvas == null) continue;
+                if (!g.enabled || g.canvas == null || g.GetComponentsInParent<CanvasGroup>().Any(c => c.alpha <= 0)) continue;
                 var r = ScreenRect(g.rectTransform, g.canvas, cam);
                 if (r == null) continue;
                 var rect = r.Value;

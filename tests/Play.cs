@@ -31,9 +31,14 @@ static class Play
 }
 
 /// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
-/// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set).</summary>
+/// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set; a body's
+/// statics outlive it).</summary>
 static class FreshStatics
 {
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void Init() => Engine.OnReset += () => Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
+    internal static void Init() => Engine.OnReset += () =>
+    {
+        Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
+        (PController_Alt.me, PController_Interactor.me, PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null, null, null);
+    };
 }
