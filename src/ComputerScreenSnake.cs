@@ -154,7 +154,7 @@ public class ComputerScreenSnake : ComputerScreenBehavior {
 			if (movement.magnitude > 0) {
 				// The snake cannot reverse into its own neck. A one- or two-cell snake may turn
 				// freely.
-				if (snake.Count <= 2 || snake[^2] != snake[^1] + movement) nextDir = movement;
+				if (snake.Count <= 2 || snake[^2] != snake[^1] + new Vector2Int(movement.x, -movement.y)) nextDir = movement;
 			}
 			if (Time.time - lastTick > tick) {
 				lastTick = Time.time;

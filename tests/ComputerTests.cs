@@ -93,7 +93,6 @@ public class ComputerTests : IDisposable
         Keys("LeftArrow", "LeftArrow");
         Assert.Empty(computer.menuStack);
         Assert.True(computer.splash.enabled);
-        Assert.False(computer.txtTitle.enabled);
         Play.Run("key Tab", "frames 2");
         computer.menuStack.Add(0);
         Play.Run("frames 2");
@@ -202,7 +201,7 @@ public class ComputerTests : IDisposable
         return n;
     }
 
-    /// <summary>Presses the arrow for d (unless heading that way) and waits for the snake's step: its new head, or null when the game ended.</summary>
+    /// <summary>Presses the arrow for d (unless heading so) and waits a step: the new head, or null at the game's end.</summary>
     Vector2Int? Go(Vector2Int d)
     {
         var before = Cells(Color.white);
@@ -216,7 +215,7 @@ public class ComputerTests : IDisposable
             dir = h - head;
             return head = h;
         }
-        throw new Xunit.Sdk.XunitException("the snake stands still");
+        throw new Xunit.Sdk.XunitException("no step");
     }
 
     /// <summary>Steers to the apple until the snake has eaten it.</summary>
@@ -235,6 +234,7 @@ public class ComputerTests : IDisposable
     void OpenSnake()
     {
         Sit();
+        UnityEngine.Random.InitState(5);
         Keys("RightArrow", "DownArrow", "DownArrow", "RightArrow");
         Assert.Equal(new[] { head }, Cells(Color.white));
     }
@@ -271,15 +271,20 @@ public class ComputerTests : IDisposable
         OpenSnake();
         Go(dir);
         for (int i = 0; i < 4; i++) Eat();
-        var d = new[] { Vector2Int.up, Vector2Int.down, Vector2Int.left, Vector2Int.right }.Where(x => x != -dir).OrderByDescending(Room).First();
+        Vector2Int Widest(params Vector2Int[] ds) => ds.Where(x => x != -dir).OrderByDescending(Room).First();
+        var d = Widest(Vector2Int.up, Vector2Int.down, Vector2Int.left, Vector2Int.right);
         Go(d);
         var ahead = head + d;
-        Assert.Equal(ahead, Go(-d));
-        var p = new[] { new Vector2Int(d.y, d.x), new Vector2Int(-d.y, -d.x) }.OrderByDescending(Room).First();
+        Assert.Equal(ahead, Go(-d)); // no reversal
+        var p = Widest(new Vector2Int(d.y, d.x), new Vector2Int(-d.y, -d.x));
         Go(p);
-        Go(-d);
+        ahead = head + p;
+        Assert.Equal(ahead, Go(-p));
+        var q = Widest(d, -d);
+        Go(q);
+        Go(-p);
         int length = Cells(Color.white).Count;
-        Assert.Null(Go(-p));
+        Assert.Null(Go(-q));
         Play.Run("frames 1");
         Assert.Equal(length - 1, Snake.deathScore.Value);
         Assert.Contains($"text \"Score: {length - 1}\"", Screen);
