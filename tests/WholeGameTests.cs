@@ -45,6 +45,17 @@ public class WholeGameTests : IDisposable
         Assert.True(Vector3.Distance(Me.transform.position.WithY(0), to.WithY(0)) <= 0.15f, $"stuck at {Sub.transform.InverseTransformPoint(Me.transform.position)}");
     }
 
+    /// <summary>Takes the seat with a click on its prompt, then stands up with Tab.</summary>
+    static void SitAndStand(string prompt, Action seated)
+    {
+        Use(Object.FindObjectsOfType<SeatInteractor>().First(s => s.seatDisplayText == prompt && s.GetComponentInParent<RenderedSubTile>().Sub == Sub), prompt);
+        Play.Run("frames 30");
+        Assert.True(Seat.anyActiveSeats);
+        seated();
+        Play.Run("key Tab", "frames 30");
+        Assert.False(Seat.anyActiveSeats);
+    }
+
     [Fact]
     public void Host_then_a_walk_through_the_starter_sub_using_its_stations_logs_no_error()
     {
@@ -62,11 +73,20 @@ public class WholeGameTests : IDisposable
         Use(light, "Turn On");
         Assert.Empty(Sub.disabledLightChannels);
 
+        SitAndStand("Use Printer Console", () => Assert.NotNull(Play.Find("Scrap")));
+
         var door = Mine<DoorInteractable>();
         Walk(0.8f, -0.5f);
         Use(door, "Open Door", 0.8f);
         Assert.True(door.isOpen.Value);
         Walk(-1, -0.5f);
+        var ammo = Mine<GunnerSeat>().ammoContainer;
+        SitAndStand("Use Computer", () => Assert.Equal(Mine<ComputerBehavior>().seat.cameraPoint.transform.position, Camera.main.transform.position));
+        SitAndStand("Use Guns", () =>
+        {
+            Play.Run("click", "frames 10");
+            Assert.True(ammo[0].durability < 1);
+        });
         Walk(-2.5f, -0.4f);
 
         var seat = Mine<DriversSeat>();
