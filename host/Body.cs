@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FishNet.Object;
 using UnityEngine;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -30,7 +31,6 @@ namespace Host
             return c;
         }
 
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
         /// <summary>A body on go: its controllers, the head (pitch, camera point, head trigger), the character's pieces
         /// and bones under "character" (yaw), and the physics proxy the manager takes out of the hierarchy. A networked

@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -17,13 +18,6 @@ namespace Host
     {
         public const int Computer = 13;
         const float W = 480, H = 360;
-
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name, types);
-            go.transform.localPosition = pos;
-            return go;
-        }
 
         static AudioClip Clip(string name) => new AudioClip { name = name, length = 0.1f };
 

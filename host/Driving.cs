@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FishNet.Object;
 using TMPro;
 using UnityEngine;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -14,16 +15,7 @@ namespace Host
     {
         public const int EngineTile = 30, PeriscopeTile = 31;
 
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name);
-            go.transform.localPosition = pos;
-            foreach (var t in types) go.AddComponent(t);
-            return go;
-        }
-
         static Material Mat(string name) => new Material(Shader.Find(name)) { name = name };
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
         static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
 
         static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true)

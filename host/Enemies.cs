@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FishNet.Object;
 using UnityEngine;
 using static SubTiler.TilerPiece;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -22,7 +23,6 @@ namespace Host
             return t;
         }
 
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
         /// <summary>Components are added once the object hangs under the inactive prefab holder, so none wakes.</summary>
         static GameObject New(string name, params Type[] types)

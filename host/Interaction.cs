@@ -4,6 +4,7 @@ using FishNet.Object;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -15,13 +16,6 @@ namespace Host
     {
         public const int LightSwitch = 10, Chair = 11, Tutorial = 12;
 
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name, types);
-            go.transform.localPosition = pos;
-            return go;
-        }
-
         static BoxCollider Box(GameObject go, Vector3 center, Vector3 size, bool trigger)
         {
             var box = go.AddComponent<BoxCollider>();
@@ -29,8 +23,6 @@ namespace Host
             return box;
         }
 
-        static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
         static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
 
         static AudioSource Audio(GameObject go, AudioClip clip)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using FishNet.Object;
 using UnityEngine;
 using static ElectricalCabinetBehavior;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -27,15 +28,6 @@ namespace Host
             return p;
         }
 
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name);
-            go.transform.localPosition = pos;
-            foreach (var t in types) go.AddComponent(t);
-            return go;
-        }
-
-        static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
         static Renderer Model(GameObject parent, string name, Vector3 pos, Material mat = null)
         {
             var r = Part(parent, name, pos).AddComponent<MeshRenderer>();

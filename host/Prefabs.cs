@@ -27,6 +27,18 @@ namespace Host
             return go;
         }
 
+        /// <summary>A child at pos in its parent's frame, its components added once it is there.</summary>
+        public static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] components)
+        {
+            var go = Child(parent, name);
+            go.transform.localPosition = pos;
+            foreach (var t in components) go.AddComponent(t);
+            return go;
+        }
+
+        public static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
+        public static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
+
         public static void BuildAll()
         {
             holder = new GameObject("Prefabs");

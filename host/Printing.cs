@@ -4,6 +4,7 @@ using FishNet.Object;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -17,16 +18,6 @@ namespace Host
     {
         public const int CompanyPrinter = 70, DroneBay = 71, Grinder = 72, Microwave = 49;
 
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name);
-            go.transform.localPosition = pos;
-            foreach (var t in types) go.AddComponent(t);
-            return go;
-        }
-
-        static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
         static Renderer Model(GameObject parent, string name, Vector3 pos, Material mat = null)
         {

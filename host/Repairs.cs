@@ -1,5 +1,6 @@
 using System.Reflection;
 using UnityEngine;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -10,14 +11,6 @@ namespace Host
     /// the game's mixer, and hand tools reach what lies on the default layers. Art is blank.</summary>
     public static class Repairs
     {
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
-
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params System.Type[] types)
-        {
-            var go = Prefabs.Child(parent, name, types);
-            go.transform.localPosition = pos;
-            return go;
-        }
 
         static AudioSource Audio(GameObject go, AudioClip clip, bool loop)
         {

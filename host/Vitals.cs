@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -9,7 +10,6 @@ namespace Host
     /// in the Game scene the health bar and the oxygen gauges. Art is blank.</summary>
     public static class Vitals
     {
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
         /// <summary>On the networked body (its root AudioSource plays the drown and hurt sounds): the death camera, a
         /// ghost only others see, orbits the body's root while it is dead; the character's "Dead" state sounds the fall.</summary>

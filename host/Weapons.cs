@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.VFX;
 using static Host.Scenes;
+using static Host.Prefabs;
 
 namespace Host
 {
@@ -21,15 +22,6 @@ namespace Host
         /// <summary>Where the practice target stands: in the sea ahead of the starter sub's bow.</summary>
         public static readonly Vector3 TargetSpot = new Vector3(0, 0, 12);
 
-        static GameObject Part(GameObject parent, string name, Vector3 pos, params Type[] types)
-        {
-            var go = Prefabs.Child(parent, name, types);
-            go.transform.localPosition = pos;
-            return go;
-        }
-
-        static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
         static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
 
         static AudioSource Audio(GameObject go, AudioClip clip)
