@@ -168,6 +168,12 @@ namespace FishNet.Managing.Client
         /// <summary>The connections this client knows: all of the server's, as it is in this process.</summary>
         public Dictionary<int, NetworkConnection> Clients => Started ? NetworkManager.ServerManager.Clients : new Dictionary<int, NetworkConnection>();
 
+        /// <summary>What the RPC methods ask at entry, as stubs/Weaver rewrites them like FishNet's generated code: a
+        /// [ServerRpc]'s caller (this process's client; only a test that stands in for a peer names another), and whether
+        /// a [TargetRpc] for that connection runs here.</summary>
+        public static NetworkConnection RpcCaller(NetworkConnection named) => named ?? InstanceFinder.ClientManager?.Connection ?? NetworkConnection.Empty;
+        public static bool RpcReachesHere(NetworkConnection target) => target is not null && target.IsValid && target == InstanceFinder.ClientManager?.Connection;
+
         bool connecting;
         /// <summary>Game time a connection attempt to an address outside this process takes before it fails.</summary>
         public const float ConnectTimeout = 1f;
@@ -255,6 +261,8 @@ namespace FishNet.Connection
         internal readonly int id;
         internal bool active = true;
         public bool IsValid => id >= 0 && active;
+        public int ClientId => id;
+        public bool IsActive => active;
         public bool IsLocalClient { get; }
         public bool IsHost => IsLocalClient;
         public NetworkManager NetworkManager { get; }
@@ -269,17 +277,5 @@ namespace FishNet.Connection
         public static bool operator ==(NetworkConnection a, NetworkConnection b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(NetworkConnection a, NetworkConnection b) => !(a == b);
         public override string ToString() => $"Id [{id}]";
-    }
-}
-
-/// <summary>FishNet's generated code fills a [ServerRpc]'s NetworkConnection parameter with the caller; here RPCs are plain
-/// calls, so a null connection stands for the local client, the only one in this process that sends: its ClientId and
-/// IsActive are the local client's.</summary>
-public static class NetworkConnectionClientId
-{
-    extension(FishNet.Connection.NetworkConnection c)
-    {
-        public int ClientId => (c ?? FishNet.InstanceFinder.ClientManager?.Connection ?? FishNet.Connection.NetworkConnection.Empty).id;
-        public bool IsActive => (c ?? FishNet.InstanceFinder.ClientManager?.Connection ?? FishNet.Connection.NetworkConnection.Empty).active;
     }
 }

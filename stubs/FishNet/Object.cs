@@ -47,8 +47,7 @@ namespace FishNet.Object
         public bool GetIsNetworked() => isNetworked;
         public void SetIsNetworked(bool value) => isNetworked = value;
 
-        /// <summary>A null owner is a [ServerRpc]'s caller that FishNet would have filled in: the local client here.</summary>
-        public void GiveOwnership(NetworkConnection newOwner) => Net.SetOwner(this, newOwner ?? LocalConnection);
+        public void GiveOwnership(NetworkConnection newOwner) => Net.SetOwner(this, newOwner);
         public void RemoveOwnership() => Net.SetOwner(this, NetworkConnection.Empty);
         public void Despawn(DespawnType? despawnType = null) => Net.Despawn(this);
 
