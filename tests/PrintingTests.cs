@@ -174,6 +174,23 @@ public class PrintingTests : IDisposable
     }
 
     [Fact]
+    public void The_drone_bay_prints_one_drone_at_a_time_however_often_its_asker_clicks_and_gives_it_the_askers_looks()
+    {
+        var bay = One<DroneBayDroneSpawner>();
+        Put(bay.transform.position + new Vector3(0, -0.25f, -1));
+        Use(At("Bay Seat") + Vector3.up * 0.3f);
+        Play.Run("frames 2", "click", "frames 5", "click", "frames 1");
+        var drones = PControllerManager.bodyTypeToBodies["drone"];
+        var drone = drones.Single();
+        for (int i = 0; i < 30 && !drone.IsOwner; i++) Play.Run("frames 1");
+        Assert.True(drone.IsOwner);
+        Assert.Single(drones);
+        Assert.Same(SessionInfo.Me.customizationInfo, drone.playerCustomization.Value);
+        Play.Run("frames 2");
+        Assert.Equal(2, drones.Count);
+    }
+
+    [Fact]
     public void The_microwave_takes_what_the_recipe_still_misses_from_the_hand_and_its_button_cooks_the_recipe()
     {
         var mw = One<MicrowaveBehavior>();

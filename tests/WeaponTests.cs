@@ -98,7 +98,7 @@ public class WeaponTests : IDisposable
         Play.Run("frames 5");
         sub.physics.rb.linearVelocity = new Vector3(0, 0, 2);
         Play.Run("click", "frames 1");
-        var bullet = Object.FindObjectsOfType<BulletBehavior>().Single(b => b.onHit != null);
+        var bullet = Object.FindObjectsOfType<BulletBehavior>().Single();
         Near(sub.velSync.Value.transform.position, bullet.momentum, 0.1f);
         Assert.True(bullet.momentum.z > 1);
         Assert.Equal(0.99f, seat.ammoContainer[0].durability, 3);
@@ -109,6 +109,18 @@ public class WeaponTests : IDisposable
         Assert.Equal(bottom.camControlPoint.transform.position, Camera.main.transform.position);
         Play.Run("key Tab", "frames 70");
         Assert.Null(Play.Find("Top Gun"));
+        NoNewErrors();
+    }
+
+    [Fact]
+    public void Guns_a_shot_with_a_peer_in_the_session_is_one_bullet_here_as_the_peers_shot_goes_to_the_peer_alone()
+    {
+        var seat = One<GunnerSeat>();
+        Play.Run("peer Bob", "frames 2");
+        Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
+        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Run("click", "frames 30", "click", "frames 1");
+        Assert.NotNull(Object.FindObjectsOfType<BulletBehavior>().Single().onHit);
         NoNewErrors();
     }
 
