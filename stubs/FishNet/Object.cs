@@ -1,7 +1,7 @@
 // Networking replacement for FishNet's NetworkObject and NetworkBehaviour. In this one process the server and the
 // local client both hold every object: Spawn gives it an id and owner and runs the start callbacks for the server
-// side, then for the client side; Despawn runs the stop callbacks and destroys it. RPC attributes are plain
-// markers, so a call runs the method here.
+// side, then for the client side; Despawn runs the stop callbacks and destroys it. RPC attributes are markers, so a
+// call runs the method here; stubs/Weaver gives a [ServerRpc] its caller and keeps a [TargetRpc] for another client out.
 using System;
 using System.Collections.Generic;
 using FishNet.Connection;
