@@ -121,7 +121,6 @@ public class SubBehaviour : NetworkBehaviour
     {
         base.OnStopServer();
         if (velSync.Value != null) Despawn(velSync.Value);
-        velSync.Value = null;
     }
 
     /// <summary>

@@ -210,10 +210,10 @@ namespace FishNet.Object
             foreach (var nob in Spawned()) Each(nob, b => b.OnSpawnServer(conn));
         }
 
-        /// <summary>A connection that left: the objects it owned despawn.</summary>
+        /// <summary>A connection that left: the objects it owned despawn (but those that an earlier one's stop code despawned).</summary>
         internal static void ConnectionRemoved(NetworkConnection conn)
         {
-            foreach (var nob in Spawned()) if (nob.owner == conn) Despawn(nob);
+            foreach (var nob in Spawned()) if (nob.owner == conn && nob.IsSpawned) Despawn(nob);
         }
 
         internal static List<NetworkObject> Spawned()
@@ -248,17 +248,15 @@ namespace FishNet.Object
             Each(nob, b => b.OnStopNetwork());
         }
 
-        /// <summary>The server stops: every object stops; those not from the scene are destroyed.</summary>
+        /// <summary>The server stops: every object stops in spawn order, so an object's stop code still finds spawned what
+        /// it spawned; then those not from the scene are destroyed, the latest first, so what an object spawned is gone
+        /// when its own OnDisable runs.</summary>
         internal static void StopAll()
         {
             var all = Spawned();
+            foreach (var nob in all) if (nob != null && nob.IsSpawned) Stop(nob);
             all.Reverse();
-            foreach (var nob in all)
-            {
-                if (nob == null || !nob.IsSpawned) continue;
-                Stop(nob);
-                if (!nob.sceneObject) UnityEngine.Object.Destroy(nob.gameObject);
-            }
+            foreach (var nob in all) if (nob != null && !nob.sceneObject) UnityEngine.Object.Destroy(nob.gameObject);
             Server.Objects.Spawned.Clear();
         }
 
