@@ -1,6 +1,6 @@
 // Networking replacement for FishNet: one process is server and client at once (host mode). The server and the
-// local client start and stop here and report their connection states through FishNet's events; a client pointed
-// at an address outside this process cannot reach it and reports Stopped.
+// local client start and stop here and report their connection states through FishNet's events; a client reaches
+// only the server of this process: without it, the address it is pointed at cannot be reached and it reports Stopped.
 using System;
 using System.Collections.Generic;
 using FishNet.Connection;
@@ -58,10 +58,10 @@ namespace FishNet.Transporting
         public RemoteConnectionStateArgs(RemoteConnectionState state, int connectionId, int transportIndex) { ConnectionState = state; ConnectionId = connectionId; TransportIndex = transportIndex; }
     }
 
-    /// <summary>A transport here only answers whether its client address reaches the server in this process.</summary>
+    /// <summary>A transport here only keeps its client address: while this process's server runs, the local client
+    /// reaches it whatever the address (as the Steam transport's host client does); without it, nothing answers.</summary>
     public abstract class Transport : MonoBehaviour
     {
-        public virtual bool ReachesLocalServer() => true;
         public virtual string GetClientAddress() => "localhost";
         public virtual void SetClientAddress(string address) { }
     }
@@ -73,16 +73,23 @@ namespace FishNet.Transporting.Multipass
     {
         public List<Transport> Transports = new List<Transport>();
         Transport clientTransport;
+        /// <summary>An address set while no client transport is chosen, for the one chosen next.</summary>
+        string pendingAddress;
         public Transport ClientTransport => clientTransport;
         public T SetClientTransport<T>() where T : Transport
         {
             var t = GetComponent<T>() ?? Transports.Find(x => x is T) as T;
             clientTransport = t;
+            if (t != null && pendingAddress != null) t.SetClientAddress(pendingAddress);
+            pendingAddress = null;
             return t;
         }
-        public override bool ReachesLocalServer() => clientTransport == null || clientTransport.ReachesLocalServer();
         public override string GetClientAddress() => clientTransport?.GetClientAddress() ?? base.GetClientAddress();
-        public override void SetClientAddress(string address) => clientTransport?.SetClientAddress(address);
+        public override void SetClientAddress(string address)
+        {
+            if (clientTransport != null) clientTransport.SetClientAddress(address);
+            else pendingAddress = address;
+        }
     }
 }
 
@@ -172,8 +179,8 @@ namespace FishNet.Managing.Client
         /// <summary>Game time a connection attempt to an address outside this process takes before it fails.</summary>
         public const float ConnectTimeout = 1f;
 
-        /// <summary>Starts connecting: the state is Starting now and Started (or Stopped, for an address this
-        /// process cannot reach) on a later frame, as a transport answers.</summary>
+        /// <summary>Starts connecting: the state is Starting now and Started (or Stopped, when this process's server
+        /// is not running to answer) on a later frame, as a transport answers.</summary>
         public bool StartConnection()
         {
             if (Started || connecting) return false;
@@ -183,7 +190,7 @@ namespace FishNet.Managing.Client
             return true;
         }
 
-        bool Reachable => NetworkManager.ServerManager.Started && NetworkManager.TransportManager.Transport?.ReachesLocalServer() != false;
+        bool Reachable => NetworkManager.ServerManager.Started;
 
         async void FinishConnecting()
         {

@@ -148,7 +148,5 @@ namespace FishySteamworks
         string clientAddress = "";
         public override string GetClientAddress() => clientAddress;
         public override void SetClientAddress(string address) => clientAddress = address ?? "";
-        public override bool ReachesLocalServer()
-            => clientAddress == "" || clientAddress == "localhost" || clientAddress == SteamStandIn.localUser.ToString();
     }
 }
