@@ -8,8 +8,8 @@ using static Host.Scenes;
 
 namespace Host
 {
-    /// <summary>The pause menus with their pages, the sound settings' mixer, the lobby row and per-player voice prefabs, and the main
-    /// menu's dark backdrop, with the field values an inspector would set. Art is blank.</summary>
+    /// <summary>The pause menu with its pages, the sound settings' mixer, and the lobby row and per-player voice prefabs, with
+    /// the field values an inspector would set. Art is blank.</summary>
     public static class Menus
     {
         /// <summary>The mixer's exposed volume parameters (each also the settings key of its row) and the groups they drive.</summary>
@@ -72,8 +72,6 @@ namespace Host
             audio.volumeKeys = System.Array.ConvertAll(Volumes, v => v.key);
             Object.FindObjectOfType<SessionInfo>().connectionPrefab = Assets.Find<GameObject>("Player Connection");
             EscapeMenu(mixer);
-            Diegetic(mixer);
-            OlderMenu();
         }
 
         /// <summary>The screen pause menu: backdrop, content with the tabs and the lobby, sound and settings pages.</summary>
@@ -124,128 +122,6 @@ namespace Host
             Label("Mouse Sensitivity", menu.contentSettings, Top, new Vector2(-400, -100), new Vector2(400, 60));
             settings.senseSlider = Slider(menu.contentSettings, Top, new Vector2(100, -100), 500, 2);
             settings.txtPct = Label("10%", menu.contentSettings, Top, new Vector2(450, -100), new Vector2(120, 60));
-        }
-
-        /// <summary>A world-space label: a small canvas 1000 pixels a metre.</summary>
-        static TMP_Text WorldLabel(string text, Transform parent, Vector3 pos, Vector2 size)
-        {
-            var canvas = Canvas("Label", parent);
-            canvas.renderMode = RenderMode.WorldSpace;
-            var rt = (RectTransform)canvas.transform;
-            rt.localPosition = pos;
-            rt.sizeDelta = size * 1000;
-            rt.localScale = Vector3.one * 0.001f;
-            return Text("Text", rt, text);
-        }
-
-        static GameObject Solid(string name, Transform parent, Vector3 pos, Vector3 size, Color color)
-        {
-            var go = Go(name, parent, typeof(MeshRenderer), typeof(BoxCollider));
-            go.transform.localPosition = pos;
-            go.GetComponent<BoxCollider>().size = size;
-            go.GetComponent<MeshRenderer>().sharedMaterial.color = color;
-            return go;
-        }
-
-        static EscapeMenuButtonBehavior WorldButton(string label, Transform parent, Vector3 pos, int type, float width = 0.5f)
-        {
-            var b = Solid("Button " + label, parent, pos, new Vector3(width, 0.08f, 0.02f), Idle).AddComponent<EscapeMenuButtonBehavior>();
-            b.type = type;
-            WorldLabel(label, b.transform, new Vector3(0, 0, -0.011f), new Vector2(width, 0.08f));
-            return b;
-        }
-
-        /// <summary>The world-space pause menu: drawn by its own camera on the main camera, with the main page's buttons (resume,
-        /// options, leave, quit) and the options page's volume sliders, mouse-sense buttons and back.</summary>
-        static void Diegetic(AudioMixer mixer)
-        {
-            var menu = Go("Diegetic Escape Menu").AddComponent<DiegeticEscapeMenu>();
-            var main = Camera.main;
-            menu.menuCamera = Go("Menu Camera", main != null ? main.transform : null, typeof(Camera)).GetComponent<Camera>();
-            menu.menuCamera.depth = 1;
-            menu.menuCamera.clearFlags = CameraClearFlags.Depth;
-            menu.menuCamera.gameObject.SetActive(false);
-            GameObject Content(string name) { var go = Go(name, menu.transform); go.SetActive(false); return go; }
-            menu.contentShared = Content("Shared");
-            Go("Panel", menu.contentShared.transform, typeof(MeshRenderer)).transform.localScale = new Vector3(1, 0.8f, 0.01f);
-            WorldLabel("Paused", menu.contentShared.transform, new Vector3(0, 0.32f, -0.01f), new Vector2(0.5f, 0.08f));
-
-            menu.contentMain = Content("Main");
-            WorldButton("Resume", menu.contentMain.transform, new Vector3(0, 0.15f, -0.01f), 1);
-            WorldButton("Options", menu.contentMain.transform, new Vector3(0, 0.03f, -0.01f), 2);
-            WorldButton("Leave", menu.contentMain.transform, new Vector3(0, -0.09f, -0.01f), 4);
-            WorldButton("Quit Game", menu.contentMain.transform, new Vector3(0, -0.21f, -0.01f), 5);
-
-            menu.contentSettings = Content("Options");
-            var t = menu.contentSettings.transform;
-            for (int i = 0; i < Volumes.Length; i++)
-            {
-                float y = 0.2f - 0.09f * i;
-                WorldLabel(Volumes[i].label + " Volume", t, new Vector3(-0.28f, y, -0.01f), new Vector2(0.3f, 0.06f));
-                // The handle moves 0.66 of its parent either side of the middle and the track spans half its own scale, so the
-                // track is 1.32 units of a parent scaled to the track's width.
-                var slider = Go("Slider " + Volumes[i].label, t);
-                slider.transform.localPosition = new Vector3(0.15f, y, -0.01f);
-                slider.transform.localScale = new Vector3(0.4f / 1.32f, 1, 1);
-                var track = Solid("Track", slider.transform, Vector3.zero, Vector3.one, Idle);
-                track.transform.localScale = new Vector3(1.32f, 0.05f, 0.02f);
-                var drag = track.AddComponent<EscapeMenuDraggable>();
-                drag.handle = Go("Handle", slider.transform, typeof(MeshRenderer));
-                drag.handle.transform.localScale = new Vector3(0.02f * 1.32f / 0.4f, 0.07f, 0.03f);
-                drag.volumeMixerGroup = mixer.FindMatchingGroups(Volumes[i].group)[0];
-                drag.volumeKey = Volumes[i].key;
-                drag.defaultVolume = 0.5f;
-            }
-            var sense = Go("Mouse Sensitivity", t).AddComponent<EscapeMenuMouseSense>();
-            sense.transform.localPosition = new Vector3(0, -0.16f, -0.01f);
-            WorldLabel("Mouse Sensitivity", sense.transform, new Vector3(-0.28f, 0, 0), new Vector2(0.3f, 0.06f));
-            sense.btnMinus = WorldButton("-", sense.transform, new Vector3(0, 0, 0), 7, 0.08f);
-            sense.senseText = WorldLabel("", sense.transform, new Vector3(0.12f, 0, 0), new Vector2(0.14f, 0.06f));
-            sense.btnPlus = WorldButton("+", sense.transform, new Vector3(0.24f, 0, 0), 8, 0.08f);
-            WorldButton("Back", t, new Vector3(0, -0.28f, -0.01f), 6);
-        }
-
-        static Clickable Clickable(string label, Transform parent, Vector2 pos)
-        {
-            var c = Rect("Button " + label, parent, new Vector2(0.5f, 0.5f), pos, new Vector2(400, 70)).gameObject.AddComponent<Clickable>();
-            c.content = Stretch("Content", c.transform).gameObject;
-            c.bgShadow = Stretch("Shadow", c.content.transform).gameObject.AddComponent<Image>();
-            c.bgOuter = Stretch("Outer", c.content.transform).gameObject.AddComponent<Image>();
-            c.bgMid = Stretch("Mid", c.content.transform).gameObject.AddComponent<Image>();
-            c.bgInner = Stretch("Inner", c.content.transform).gameObject.AddComponent<Image>();
-            c.text = Text("Text", c.content.transform, label);
-            c.primaryColorDefault = Idle;
-            c.primaryColorHovered = Color.Lerp(Idle, Lit, 0.5f);
-            c.primaryColorClicked = Lit;
-            c.secondaryColorDefault = c.secondaryColorHovered = c.secondaryColorClicked = Color.black;
-            return c;
-        }
-
-        /// <summary>The older pause menu: its in-game and invite views stay hidden, as nothing in this version shows them.</summary>
-        static void OlderMenu()
-        {
-            var canvas = Canvas("Game Escape Menu", null, 40);
-            var menu = canvas.gameObject.AddComponent<GameEscapeMenu>();
-            menu.content = Stretch("Content", canvas.transform).gameObject;
-            menu.content.SetActive(false);
-            menu.clickableExit = Clickable("Exit", menu.content.transform, new Vector2(0, -200));
-            menu.clickableInvite = Clickable("Invite", menu.content.transform, new Vector2(0, -100));
-            menu.clickablePlayersTemplate = Clickable("Player", menu.content.transform, new Vector2(0, 200));
-            menu.clickablePlayersTemplate.gameObject.SetActive(false);
-            menu.contentInvite = Stretch("Invite", canvas.transform).gameObject;
-            menu.contentInvite.SetActive(false);
-            menu.clickableInviteBack = Clickable("Back", menu.contentInvite.transform, new Vector2(0, -200));
-            menu.clickableInviteFriendTemplate = Clickable("Friend", menu.contentInvite.transform, new Vector2(0, 200));
-            menu.clickableInviteFriendTemplate.gameObject.SetActive(false);
-        }
-
-        /// <summary>The main menu's backdrop that darkens while the world-space pause menu shows.</summary>
-        public static void BuildMainMenu()
-        {
-            var bg = Go("Dark Background", null, typeof(MeshRenderer));
-            bg.transform.position = new Vector3(0, 1, -9);
-            bg.transform.localScale = new Vector3(40, 24, 0.01f);
-            bg.AddComponent<MainMenuDarkBG>();
         }
     }
 }

@@ -166,7 +166,6 @@ namespace Host
             menu.steamWarningBg = Rect("Steam Warning", menuGo.transform, new Vector2(0.5f, 0), new Vector2(0, 80), new Vector2(900, 80), typeof(Image)).GetComponent<Image>();
             menu.steamWarningBg.color = new Color(0.5f, 0, 0, 0.8f);
             menu.steamWarningTxt = Text("Steam Warning Text", menu.steamWarningBg.transform, "Steam is not running: start Steam to host or join a game.");
-            Menus.BuildMainMenu();
             Body.BuildMainMenu(menu);
         }
 

@@ -55,6 +55,7 @@ public class EscapeMenu2 : MonoBehaviour
     void OnEnable()
     {
         instance = this;
+        showing = false;
         actionEscape = InputSystem.actions.FindAction("Escape");
         btnLobby.data = 0;
         btnLobby.onSelect = SectionChanged;

@@ -17,7 +17,7 @@ public class MenuTests : IDisposable
 
     public void Dispose()
     {
-        EscapeMenu2.showing = DiegeticEscapeMenu.showing = Seat.anyActiveSeats = false;
+        Seat.anyActiveSeats = false;
         Application.persistentDataPath = defaultPath;
         Directory.Delete(dir, true);
     }
@@ -55,6 +55,7 @@ public class MenuTests : IDisposable
         Escape();
         Assert.InRange(Play.Find("Lobby").Value.y, 900, 1080);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        Assert.Null(Play.Find("Paused"));
         Escape();
         Assert.True(Play.Find("Lobby").Value.y < 0);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
@@ -84,8 +85,9 @@ public class MenuTests : IDisposable
     }
 
     [Fact]
-    public void Lobby_disconnect_returns_to_the_main_menu()
+    public void Lobby_disconnect_returns_cleanly_to_the_main_menu_and_the_next_session_starts_unpaused()
     {
+        Play.Run("peer Bob", "frames 5");
         Escape();
         Play.Click("Disconnect");
         Play.Run("frames 10");
@@ -93,15 +95,23 @@ public class MenuTests : IDisposable
         Assert.False(InstanceFinder.IsServerStarted || InstanceFinder.IsClientStarted);
         Assert.NotNull(Play.Find("Host"));
         Assert.Null(Play.Find("Failed to connect."));
+        Assert.Empty(Debug.Errors);
+        Assert.Empty(Debug.Warnings);
+        Play.Click("Host");
+        Play.Run("frames 120");
+        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
     }
 
     [Fact]
-    public void Lobby_quit_ends_the_program()
+    public void Lobby_quit_ends_the_program_cleanly()
     {
         Escape();
         Play.Click("Quit");
         Assert.True(Application.QuitRequested);
         Assert.False(InstanceFinder.IsServerStarted);
+        Assert.Empty(Debug.Errors);
+        Assert.Empty(Debug.Warnings);
     }
 
     [Fact]
@@ -116,6 +126,7 @@ public class MenuTests : IDisposable
         Assert.True(VOIPFollower.me.muteInput && VOIPFollower.me.ptt);
         Play.Click("Push to Talk");
         Assert.Equal("false", SettingsManager.Get("vc_ptt", ""));
+        Assert.True(InstanceFinder.IsServerStarted && InstanceFinder.IsClientStarted);
         var mixer = AudioSystem.instance.mixer;
         foreach (var row in Object.FindObjectsOfType<EscapeMenuSoundRow>())
         {
@@ -143,45 +154,6 @@ public class MenuTests : IDisposable
         Escape();
         Play.Run("action Look 10 0", "frames 1", "release Look", "frames 1");
         Assert.Equal(yaw + 10 * 0.2f, body.eulerAngles.y, 2);
-    }
-
-    [Fact]
-    public void World_menu_stands_in_front_of_the_camera_and_moves_with_the_sub_it_opened_in()
-    {
-        var cam = Camera.main.transform;
-        Escape();
-        Assert.True(SubBehaviour.idToSub.TryGetValue(SubBehaviour.SubAt(cam.position), out var sub));
-        Assert.Equal(sub.id.Value, DiegeticEscapeMenu.instance.subId);
-        var menu = DiegeticEscapeMenu.instance.transform;
-        Assert.True(Vector3.Distance(cam.position + cam.forward * 1.5f, menu.position) < 0.01f);
-        Assert.NotNull(Play.Find("Resume"));
-        var before = menu.position;
-        sub.GetComponent<SubPhysics>().rbProxy.Value.position += new Vector3(3, 0, 0);
-        Play.Run("frames 1");
-        Assert.True(Vector3.Distance(before + new Vector3(3, 0, 0), menu.position) < 0.01f);
-        Play.Click("Resume");
-        Assert.False(DiegeticEscapeMenu.showing);
-        Assert.Null(Play.Find("Resume"));
-    }
-
-    [Fact]
-    public void World_menu_buttons_and_slider_work()
-    {
-        Escape();
-        Play.Click("Options");
-        Assert.Null(Play.Find("Resume"));
-        var drag = Object.FindObjectsOfType<EscapeMenuDraggable>().First(d => d.volumeKey == "volume_music");
-        ClickScreen(Camera.main.WorldToScreenPoint(drag.transform.TransformPoint(new Vector3(0.25f, 0, -0.5f))));
-        Assert.Equal(0.75f, Saved("volume_music"), 2);
-        Assert.True(AudioSystem.instance.mixer.GetFloat("volume_music", out var db) && Math.Abs(db - Mathf.Log10(0.75f) * 20) < 0.1f);
-        Play.Click("+");
-        float up = Saved("mouse_sensitivity");
-        Play.Click("-");
-        Assert.Equal(up / 1.1f, Saved("mouse_sensitivity"), 4);
-        Play.Click("Back");
-        Play.Click("Leave");
-        Play.Run("frames 10");
-        Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
     }
 
     [Fact]

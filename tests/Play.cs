@@ -38,7 +38,7 @@ static class FreshStatics
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init() => Engine.OnReset += () =>
     {
-        Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
+        Seat.anyActiveSeats = DebugMenu.ShowDebugMenu = false;
         (PController_Alt.me, PController_Interactor.me, PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null, null, null);
     };
 }

@@ -96,7 +96,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void Joining_an_outside_address_fails_with_a_message_that_OK_clears()
+    public void Joining_an_outside_address_fails_with_a_message_that_OK_clears_and_hosting_after_it_joins_its_own_server()
     {
         Play.Run("steam-friend Alice 480 someaddress");
         Play.Click("Join");
@@ -111,6 +111,20 @@ public class SessionTests
         Play.Run("frames 20");
         Assert.Null(Play.Find("Failed to connect."));
         Assert.Null(Play.Find("OK"));
+        Play.Click("Back");
+        HostAndSpawnSub();
+        Play.Run("frames 60");
+        Assert.True(InstanceFinder.IsServerStarted && InstanceFinder.IsClientStarted);
+        Assert.Equal("Game", SceneManager.GetActiveScene().name);
+        Assert.True(PlayerSpawner.instance.printRunning.Value);
+    }
+
+    [Fact]
+    public void An_invite_in_the_main_menu_tries_the_invited_address()
+    {
+        Play.Run("steam-invite some-addr", "frames 65");
+        Assert.Equal("some-addr", InstanceFinder.TransportManager.Transport.GetClientAddress());
+        Assert.NotNull(Play.Find("Failed to connect."));
     }
 
     [Fact]
@@ -123,6 +137,8 @@ public class SessionTests
         Assert.Equal("someaddress", InstanceFinder.TransportManager.Transport.GetClientAddress());
         Assert.Equal("MainMenu", SceneManager.GetActiveScene().name);
         Assert.Equal("", SteamFriends.GetRichPresence("connect"));
+        Assert.Empty(Debug.Errors);
+        Assert.Empty(Debug.Warnings);
     }
 
     [Fact]

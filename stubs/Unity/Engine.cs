@@ -36,7 +36,7 @@ namespace UnityEngine
             Time.Reset();
             Application.isPlaying = true; Application.quitRequested = false;
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
-            Debug.errors.Clear();
+            Debug.errors.Clear(); Debug.warnings.Clear();
             OnReset?.Invoke();
         }
 
@@ -290,13 +290,15 @@ namespace UnityEngine
 
     public static class Debug
     {
-        internal static readonly List<string> errors = new List<string>();
+        internal static readonly List<string> errors = new List<string>(), warnings = new List<string>();
         /// <summary>The errors and exceptions logged since the last Engine.Reset.</summary>
         public static IReadOnlyList<string> Errors => errors;
+        /// <summary>The warnings logged since the last Engine.Reset.</summary>
+        public static IReadOnlyList<string> Warnings => warnings;
         public static bool isDebugBuild => true;
         public static void Log(object message) => Console.WriteLine(message);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogWarning(object message) { warnings.Add(message?.ToString()); Console.WriteLine("Warning: " + message); }
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) { errors.Add(message?.ToString()); Console.WriteLine("Error: " + message); }
         public static void LogError(object message, Object context) => LogError(message);
