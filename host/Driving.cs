@@ -30,9 +30,11 @@ namespace Host
         {
             var proxy = Prefabs.New("Sub Rigidbody");
             proxy.AddComponent<NetworkObject>();
-            proxy.AddComponent<Rigidbody>();
+            proxy.AddComponent<Rigidbody>().linearDamping = 0.2f; // the water's drag: full throttle levels off at 10 units a second
             proxy.AddComponent<SubCollisionDetector>();
-            Prefabs.Child(proxy, "Piece Phys Root");
+            // The starter sub's hull in tile space (the root sits at -centerOfMass): the floor's bottom to the roof's top, wall to wall.
+            var hull = Prefabs.Child(proxy, "Piece Phys Root").AddComponent<BoxCollider>();
+            (hull.center, hull.size) = (new Vector3(2.5f, 0.45f, 1.5f), new Vector3(6.1f, 1.1f, 4.1f));
             var sub = Assets.Find<GameObject>("Sub");
             var physics = sub.AddComponent<SubPhysics>();
             physics.rbProxyPrefab = proxy;

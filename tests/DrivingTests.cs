@@ -69,7 +69,7 @@ public class DrivingTests : IDisposable
         Assert.InRange(z, 0.5f, 2);
         Play.Run("action Rise 0 1", "frames 60", "release Rise");
         var up = sub.transform.position.y;
-        Assert.InRange(up, 0.5f, 2);
+        Assert.InRange(up, 0.4f, 2);
         Play.Run("action Rise 0 -1", "frames 180", "release Rise");
         Assert.True(sub.transform.position.y < up - 0.5f);
         Play.Run("action Rotate 1 0", "frames 60", "release Rotate");
@@ -78,6 +78,55 @@ public class DrivingTests : IDisposable
         Assert.InRange(Yaw, 3, 6);
         Assert.True(sub.transform.position.z > z + 2, "it coasts on");
         Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Driving_held_full_throttle_the_speed_display_rises_then_holds_and_once_let_go_falls_to_00()
+    {
+        var display = AtStation<SpeedDisplay>().GetComponent<TMPro.TMP_Text>();
+        Drive();
+        Play.Run("action Rise 0 -1", "frames 60", "release Rise", "action Move 0 1", "frames 240"); // under the target and the outpost ahead
+        Assert.InRange(int.Parse(display.text), 4, 8);
+        Play.Run("frames 900");
+        Assert.Equal("10", display.text);
+        Play.Run("frames 300");
+        Assert.Equal("10", display.text);
+        Play.Run("release Move", "frames 600");
+        Assert.Equal("00", display.text);
+    }
+
+    [Fact]
+    public void Driving_at_speed_into_the_outpost_stops_the_sub_crashes_it_and_water_comes_in_through_holes_near_the_contact()
+    {
+        var (log, stdout) = (new System.IO.StringWriter(), Console.Out);
+        Drive();
+        Console.SetOut(log);
+        // under the shooting target, then back up to the outpost's depth
+        Play.Run("action Rise 0 -1", "frames 60", "release Rise", "action Move 0 1", "frames 300", "action Rise 0 1", "frames 60", "release Rise", "frames 420");
+        Console.SetOut(stdout);
+        Assert.Contains("Crash at velChange=", log.ToString());
+        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 2.05f, 0.01f); // the bow at the outpost's wall
+        var contact = Physics.crashAudioSource.transform.position; // where the crash sound plays
+        Near(Enemies.Outpost.z - 1, contact.z, 0.1f);
+        var holes = Object.FindObjectsOfType<HoleBehavior>().Where(h => h.subId.Value == sub.id.Value).ToArray();
+        Assert.InRange(holes.Length, 1, 10);
+        Assert.All(holes, h => Assert.InRange(Vector3.Distance(h.transform.position, contact), 0, 12));
+        var water = sub.waterGrid.segments.Sum(s => s.water);
+        Play.Run("frames 120");
+        Assert.True(sub.waterGrid.segments.Sum(s => s.water) > water);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void Driving_into_the_outpost_at_a_crawl_stops_the_sub_at_it_with_no_crash()
+    {
+        Physics.rb.transform.position = Enemies.Outpost - new Vector3(0, 0, 4); // the bow a unit short of the outpost's wall
+        Play.Run("frames 2");
+        Drive();
+        Play.Run("action Move 0 1", "frames 20", "release Move", "frames 300");
+        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 2.05f, 0.01f);
+        Assert.True(Physics.rb.GetComponent<SubCollisionDetector>().lastCollideTime > 0);
+        Assert.DoesNotContain(Object.FindObjectsOfType<HoleBehavior>(), h => h.subId.Value == sub.id.Value);
     }
 
     [Fact]
@@ -95,7 +144,7 @@ public class DrivingTests : IDisposable
         Assert.Equal(new Vector4(0, -1, 1, 0), Physics.Inputs);
         var v = Physics.rb.linearVelocity;
         Play.Run("frames 60");
-        Assert.True(Physics.rb.linearVelocity.z > v.z + 1.5f && Physics.rb.linearVelocity.y < v.y - 0.5f);
+        Assert.True(Physics.rb.linearVelocity.z > v.z + 1 && Physics.rb.linearVelocity.y < v.y - 0.5f);
         Play.Run("action Reset", "frames 2", "release Reset", "frames 2");
         Assert.Equal(Vector4.zero, Physics.Inputs);
         Assert.Equal(Vector4.zero, Physics.persistentInputs.Value);
@@ -116,7 +165,7 @@ public class DrivingTests : IDisposable
         Assert.Equal(r0.y - 0.08f, rise.localPosition.y, 3);
         Play.Run("release Move", "frames 30");
         var speed = int.Parse(AtStation<SpeedDisplay>().GetComponent<TMPro.TMP_Text>().text);
-        Near(Physics.rb.linearVelocity.magnitude, speed, 0.6f);
+        Near(Physics.rb.linearVelocity.magnitude, speed, 0.8f); // the display averages the last 0.4 s
         Assert.InRange(speed, 5, 7);
         Play.Run("scroll 4", "frames 120");
         Assert.True(zoom.localPosition.z > z0.z + 0.005f);
@@ -198,14 +247,14 @@ public class DrivingTests : IDisposable
     }
 
     [Fact]
-    public void SubPhysics_drag_takes_a_fifth_of_the_speed_a_second_but_no_more_than_half_a_unit()
+    public void SubPhysics_drag_takes_a_fifth_of_the_speed_a_second_but_no_more_than_half_a_unit_and_the_waters_damping_a_fifth_more()
     {
         Physics.rb.linearVelocity = new Vector3(0, 0, 5);
         Play.Run("frames 60");
-        Near(4.5f, Physics.rb.linearVelocity.z, 0.02f);
+        Near(7.5f * Mathf.Exp(-0.2f) - 2.5f, Physics.rb.linearVelocity.z, 0.02f);
         Physics.rb.linearVelocity = new Vector3(0, 0, 1);
         Play.Run("frames 60");
-        Near(Mathf.Exp(-0.2f), Physics.rb.linearVelocity.z, 0.02f);
+        Near(Mathf.Exp(-0.4f), Physics.rb.linearVelocity.z, 0.02f);
     }
 
     [Fact]

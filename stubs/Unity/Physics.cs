@@ -1,7 +1,8 @@
 // Engine stand-in: physics, plain. Queries (rays, sphere casts, overlaps) test enabled colliders' world bounds
 // with layer masks and trigger rules; Rigidbody integrates forces, gravity, damping and velocity each fixed step;
 // CharacterController.Move moves its transform and stops at solid colliders' bounds; trigger messages are sent while
-// bounds overlap. No other collision response.
+// bounds overlap; a moving non-kinematic rigidbody's solid colliders stop at other objects' solid colliders, with
+// collision messages. No other collision response.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,7 +54,7 @@ namespace UnityEngine
         public Collider otherCollider { get; set; }
     }
 
-    /// <summary>What a collision message would carry. Without collision response no collision messages are sent.</summary>
+    /// <summary>What a collision message carries: the collider hit and the contacts, in world space.</summary>
     public class Collision
     {
         public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
@@ -176,7 +177,7 @@ namespace UnityEngine
         }
 
         /// <summary>Whether two boxes overlap (more than touching) on every axis but skipAxis.</summary>
-        static bool Overlaps(Bounds a, Bounds b, int skipAxis)
+        internal static bool Overlaps(Bounds a, Bounds b, int skipAxis)
         {
             for (int i = 0; i < 3; i++)
                 if (i != skipAxis && !(a.min[i] < b.max[i] - 1e-4f && a.max[i] > b.min[i] + 1e-4f)) return false;
@@ -270,13 +271,13 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool autoSyncTransforms { get; set; }
         public static void SyncTransforms() { }
-        static readonly HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+        static readonly HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>(), contacts = new HashSet<(Collider, Collider)>();
 
         internal static void Init() { }
         static Physics()
         {
             Engine.OnFixedStep += Step;
-            Engine.OnReset += () => { touching.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
+            Engine.OnReset += () => { touching.Clear(); contacts.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
         }
 
         static Collider[] Live() { Collider.all.RemoveAll(c => c.destroyed); return Collider.all.Where(c => c.Live).ToArray(); }
@@ -386,12 +387,21 @@ namespace UnityEngine
             return Overlap(b => b.Intersects(box), layerMask, q).ToArray();
         }
 
-        /// <summary>After each FixedUpdate pass: bodies move, then trigger messages for the pairs whose bounds overlap.</summary>
+        /// <summary>After each FixedUpdate pass: bodies move and collide, then trigger messages for the pairs whose bounds overlap.</summary>
         static void Step()
         {
             Rigidbody.all.RemoveAll(r => r.destroyed);
+            var hit = new HashSet<(Collider, Collider)>();
             foreach (var rb in Rigidbody.all.ToArray())
-                if (!rb.destroyed && rb.gameObject.activeInHierarchy) rb.Step(Time.fixedDeltaTime);
+            {
+                if (rb.destroyed || !rb.gameObject.activeInHierarchy) continue;
+                var own = rb.isKinematic ? Array.Empty<Collider>() : Live().Where(c => !c.isTrigger && c.attachedRigidbody == rb).ToArray();
+                var before = own.Select(c => c.bounds).ToArray();
+                rb.Step(Time.fixedDeltaTime);
+                if (own.Length > 0) Collide(rb, own, before, hit);
+            }
+            contacts.Clear();
+            contacts.UnionWith(hit);
 
             var live = Live();
             var now = new HashSet<(Collider, Collider)>();
@@ -415,6 +425,37 @@ namespace UnityEngine
                 if (!now.Contains(pair) && pair.Item1.Live && pair.Item2.Live) Notify(pair, "OnTriggerExit");
             touching.Clear();
             touching.UnionWith(now);
+        }
+
+        /// <summary>Stops a body's solid colliders at the solid colliders of other objects that its move took them into (one a
+        /// collider was already inside does not stop it, nor does a character controller, which its own Move stops): the
+        /// body is pushed out along the axis of least overlap and its velocity along that axis goes to 0; its object gets
+        /// OnCollisionEnter, or OnCollisionStay while the pair stays in contact, with one contact at the overlap's centre.</summary>
+        static void Collide(Rigidbody rb, Collider[] own, Bounds[] before, HashSet<(Collider, Collider)> hit)
+        {
+            var others = Live().Where(o => !o.isTrigger && o.attachedRigidbody != rb && !(o is CharacterController)).ToArray();
+            for (int i = 0; i < own.Length; i++)
+                foreach (var o in others)
+                {
+                    Bounds b = own[i].bounds, ob = o.bounds;
+                    if (CharacterController.Overlaps(before[i], ob, -1) || !CharacterController.Overlaps(b, ob, -1)) continue;
+                    int axis = 0;
+                    float depth = float.MaxValue, sign = 0;
+                    for (int a = 0; a < 3; a++)
+                    {
+                        if (ob.max[a] - b.min[a] < depth) (axis, depth, sign) = (a, ob.max[a] - b.min[a], 1);
+                        if (b.max[a] - ob.min[a] < depth) (axis, depth, sign) = (a, b.max[a] - ob.min[a], -1);
+                    }
+                    var normal = Vector3.zero;
+                    normal[axis] = sign;
+                    var contact = new ContactPoint { point = (Vector3.Max(b.min, ob.min) + Vector3.Min(b.max, ob.max)) / 2, normal = normal, separation = -depth, thisCollider = own[i], otherCollider = o };
+                    rb.transform.position += normal * depth;
+                    rb.linearVelocity[axis] = 0;
+                    var collision = new Collision { collider = o, contacts = new[] { contact } };
+                    var message = contacts.Contains((own[i], o)) ? "OnCollisionStay" : "OnCollisionEnter";
+                    hit.Add((own[i], o));
+                    foreach (var mb in rb.GetComponents<MonoBehaviour>()) Engine.Send(mb, message, collision);
+                }
         }
 
         static void Notify((Collider trigger, Collider other) pair, string message)
