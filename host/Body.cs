@@ -6,14 +6,10 @@ using static Host.Prefabs;
 
 namespace Host
 {
-    /// <summary>The player body (Stuff.humanPrefab, 0.7 high to stand in a one-cell sub), the print that makes it, the
-    /// camera rig that follows camera points, a ladder, and the main menu's body that PBrain_MainMenu walks to the
-    /// hovered button. Art is blank.</summary>
+    /// <summary>The player body (Stuff.humanPrefab, 0.7 high to stand in a one-cell sub), the camera rig that follows
+    /// camera points, and the main menu's body that PBrain_MainMenu walks to the hovered button. Art is blank.</summary>
     public static class Body
     {
-        /// <summary>Where PlayerSpawner prints: in the starter sub's right room, on its floor, facing the spawner's camera.</summary>
-        public static readonly Vector3 PrintSpot = new Vector3(1.5f, -0.5f, 0.5f);
-
         static GameObject Part(Transform parent, string name, Vector3 pos, params System.Type[] types)
         {
             var go = Go(name, parent, types);
@@ -139,8 +135,8 @@ namespace Host
             Prefabs.Child(Prefabs.New("Carbon Blob", typeof(MeshRenderer)), "Glow", typeof(MeshRenderer));
         }
 
-        /// <summary>The Game scene's part: the camera rig, the orbiting cinematic camera point, the player spawner with its
-        /// camera point, print spot and arm, and a ladder against the right room's inner wall.</summary>
+        /// <summary>The Game scene's part: the camera rig and the orbiting cinematic camera point. The player spawner and the
+        /// ladder are parts of the company printer's tile (Printing), so they ride with the sub.</summary>
         public static void BuildGame(Stuff stuff)
         {
             stuff.humanPrefab = Assets.Find<GameObject>("Human");
@@ -153,33 +149,6 @@ namespace Host
             var orbit = Go("Cinematic Camera", null, typeof(CameraPoint)).AddComponent<CinematicOrbitCamera>();
             orbit.cp = orbit.GetComponent<CameraPoint>();
             orbit.cp.priority = 50;
-
-            var go = Go("Player Spawner", null, typeof(NetworkObject), typeof(CameraPoint));
-            go.transform.SetPositionAndRotation(new Vector3(0.4f, 0.2f, 0.5f), Quaternion.LookRotation(new Vector3(1.1f, -0.4f, 0)));
-            var point = go.GetComponent<CameraPoint>();
-            point.priority = 5;
-            point.isActive = true;
-            var spawner = go.AddComponent<PlayerSpawner>();
-            spawner.playerPrefab = stuff.humanPrefab;
-            spawner.dronePrefab = Assets.Find<GameObject>("Drone");
-            spawner.printSpot = Go("Print Spot", go.transform).transform;
-            spawner.printSpot.SetPositionAndRotation(PrintSpot, Quaternion.Euler(0, -90, 0));
-            var arm = Go("Printer Arm", spawner.printSpot).AddComponent<PlayerSpawnerArmAnimation>();
-            spawner.playerSpawnerArmAnimation = arm;
-            arm.playerSpawner = spawner;
-            arm.arm = Part(arm.transform, "Arm", new Vector3(0, 3, 0), typeof(MeshRenderer)).transform;
-            arm.hand = Part(arm.arm, "Hand", new Vector3(0, -0.2f, 0), typeof(MeshRenderer)).transform;
-            arm.emitter = arm.hand.gameObject.AddComponent<CarbonBlobEmitter>();
-            arm.emitter.sparkPrefab = Assets.Find<GameObject>("Carbon Blob");
-            arm.emitter.particleDuration = 0.5f;
-            arm.emitter.particleSpeed = 0.3f;
-            arm.printSfx = arm.gameObject.AddComponent<AudioSource>();
-            arm.printSfx.playOnAwake = false;
-            arm.printSfx.clip = Clip("Print", 8);
-
-            var ladder = Go("Ladder", null, typeof(Prototype_Ladder), typeof(MeshRenderer));
-            ladder.transform.position = new Vector3(0.15f, -0.05f, 0.5f);
-            Box<BoxCollider>(ladder, Vector3.zero, new Vector3(0.2f, 0.9f, 0.5f), true);
         }
 
         /// <summary>The main menu's part: a floor before the camera, and the menu body with its brain, the idle and hover

@@ -90,14 +90,33 @@ namespace Host
             TutorialScreen(Tile("Tutorial Screen"));
         }
 
+        /// <summary>A one-slot container at pos with its slot to click and the item shown in it, holding item if given.</summary>
+        static ContainerSpawner ShapeSlot(GameObject tile, string name, Vector3 pos, Item item)
+        {
+            var go = Part(tile, name, pos);
+            Box(go, Vector3.zero, Vector3.one * 0.12f, true);
+            var c = go.AddComponent<ContainerSpawner>();
+            (c.debugName, c.data) = (name, new ContainerData { slotCount = 1, slotRestrictions = new ItemSlotRestriction[0] });
+            if (item != null) c.initialItems.Add(item);
+            go.AddComponent<Diegetic_InteractableSlot>();
+            Part(go, "Item", Vector3.zero).AddComponent<Diegetic_ItemRenderer>();
+            return c;
+        }
+
         /// <summary>The tutorial panel slides along its wall from step to step; each step's screen is a world-space canvas
-        /// with its buttons. Its shape deposit slots are left empty.</summary>
+        /// with its buttons. Under it, on the wall's left, three slots hold the shapes (items 14 to 16); on its right three
+        /// empty slots take them for the shape step.</summary>
         static void TutorialScreen(GameObject tile)
         {
             var panel = Part(tile, "Panel", new Vector3(-0.2f, 0.6f, 0.45f));
             var tutorial = panel.AddComponent<TutorialScreenBehavior>();
             (tutorial.stateLocations, tutorial.stateScreens) = (new List<Transform>(), new List<GameObject>());
             (tutorial.shapeDepositSlots, tutorial.shapeSlots) = (new List<ContainerSpawner>(), new List<ContainerSpawner>());
+            for (int i = 0; i < 3; i++)
+            {
+                tutorial.shapeSlots.Add(ShapeSlot(tile, "Shape " + i, new Vector3(-0.35f + 0.15f * i, 0.3f, 0.4f), new Item { id = 14 + i, count = 1 }));
+                tutorial.shapeDepositSlots.Add(ShapeSlot(tile, "Shape Deposit " + i, new Vector3(0.1f + 0.15f * i, 0.3f, 0.4f), null));
+            }
             tutorial.movementAudioSource = Audio(panel, Clip("Panel Slide", 1.1f));
             Box(panel, Vector3.zero, new Vector3(0.6f, 0.4f, 0.02f), false);
             panel.AddComponent<InteractionBlocker>();

@@ -76,7 +76,7 @@ namespace Host
         static void Items()
         {
             foreach (var name in new[] { "Scrap", "Hand Drill", "Hammer", "Sprayer Gun", "Tank Gun", "Knife", "Dive Suit", "Helmet", "Oxygen Tank",
-                "Flashlight", "Battery", "Ammo", "Fish", "Body", "Fuel Rod", "Coolant Rod" })
+                "Flashlight", "Battery", "Ammo", "Fish", "Body", "Fuel Rod", "Coolant Rod", "Cube", "Sphere", "Pyramid" })
                 Child(New("Item " + name, typeof(RenderedItem)), "Model", typeof(MeshRenderer));
             foreach (var name in new[] { "Equipped Helmet", "Equipped Flashlight" }) Child(New(name, typeof(RenderedItem)), "Model", typeof(MeshRenderer));
         }

@@ -10,7 +10,8 @@ namespace Host
 {
     /// <summary>Printing, cooking and the grinder: the company printer (tile 70) with its head, print spot, tank view (where a
     /// player without a body waits and opens the console for a body), print view and the console seat (sitting opens the
-    /// console for items); the drone bay on the roof (71) with its domes and the seat whose view is the bay's; the grinder
+    /// console for items), the player spawner that shares the tank's view and prints each player's body beside the printer, and
+    /// the ladder at the cell's -x edge; the drone bay (71) with its domes and the seat whose view is the bay's; the grinder
     /// (72) with its turning wheels under a lethal mouth; the microwave (49) with its door, buttons, ingredients and the
     /// deposit that grinds what a player holds into them; in the Game scene the printer console. A tile's cell spans y 0..1
     /// and x, z ±0.5. Art is blank.</summary>
@@ -116,14 +117,36 @@ namespace Host
             spawn.printer = printer;
             spawn.playerPrefab = Assets.Find<GameObject>("Human");
             spawn.printPoint = Point(tile, "Print View", new Vector3(-0.25f, 0.75f, -0.25f), spot + new Vector3(0, 0.35f, 0), 7, false);
+            BodySpawner(tank.gameObject, Part(tile, "Body Print Spot", Vector3.right).transform);
+
+            var ladder = Part(tile, "Ladder", new Vector3(-0.35f, 0.45f, 0), typeof(Prototype_Ladder), typeof(MeshRenderer));
+            Box(ladder, new Vector3(0.2f, 0.9f, 0.5f));
 
             var seat = Interaction.Seat<Seat>(Part(tile, "Console Seat", new Vector3(0.2f, 0, -0.3f)), "Use Printer Console", new Vector3(0, 0.5f, 0));
             seat.cameraPoint.hideHotbar = true;
             Model(tile, "Console", new Vector3(0.2f, 0.45f, -0.05f));
         }
 
-        /// <summary>The bay prints its drone where its view is, under two domes that open over the print; the seat beside it
-        /// on the roof takes the bay's view (under the drone's own, 20).</summary>
+        /// <summary>The player spawner shares the tank's view; it prints each player's body at spot, in the next cell along +x,
+        /// facing the view, under its arm that comes down from above.</summary>
+        static void BodySpawner(GameObject go, Transform spot)
+        {
+            var spawner = go.AddComponent<PlayerSpawner>();
+            spawner.playerPrefab = Assets.Find<GameObject>("Human");
+            spawner.dronePrefab = Assets.Find<GameObject>("Drone");
+            spawner.printSpot = spot;
+            spot.localRotation = Quaternion.Euler(0, -90, 0);
+            var arm = Part(spot.gameObject, "Printer Arm", Vector3.zero).AddComponent<PlayerSpawnerArmAnimation>();
+            (spawner.playerSpawnerArmAnimation, arm.playerSpawner) = (arm, spawner);
+            arm.arm = Part(arm.gameObject, "Arm", new Vector3(0, 3, 0), typeof(MeshRenderer)).transform;
+            arm.hand = Part(arm.arm.gameObject, "Hand", new Vector3(0, -0.2f, 0), typeof(MeshRenderer)).transform;
+            arm.emitter = arm.hand.gameObject.AddComponent<CarbonBlobEmitter>();
+            (arm.emitter.sparkPrefab, arm.emitter.particleDuration, arm.emitter.particleSpeed) = (Assets.Find<GameObject>("Carbon Blob"), 0.5f, 0.3f);
+            arm.printSfx = Audio(arm.gameObject, Clip("Print", 8));
+        }
+
+        /// <summary>The bay prints its drone where its view is, under two domes that open over the print; the seat in front of it
+        /// (-z) takes the bay's view (under the drone's own, 20).</summary>
         static void BuildDroneBay()
         {
             var tile = Tile("Drone Bay");
@@ -143,19 +166,19 @@ namespace Host
             Interaction.Seat<Seat>(Part(tile, "Bay Seat", new Vector3(0, 0, -0.4f)), "Use Drone Bay", null).cameraPoint = cp;
         }
 
-        /// <summary>A housing with two wheel sets turning against each other under its mouth; whatever enters the mouth is
-        /// ground. The mouth sits above a standing body's head.</summary>
+        /// <summary>A housing against the back wall (+z) with two wheel sets turning against each other under its mouth; whatever
+        /// enters the mouth is ground. The mouth opens at a standing body's knees, so a body walking into it is ground.</summary>
         static void BuildGrinder()
         {
             var tile = Tile("Grinder");
             Model(tile, "Housing", new Vector3(0, 0.35f, 0.3f));
             foreach (var (name, x, speed) in new[] { ("Wheels L", -0.07f, 360f), ("Wheels R", 0.07f, -360f) })
             {
-                var wheels = Part(tile, name, new Vector3(x, 0.68f, 0.3f)).AddComponent<GrinderWheelSet>();
+                var wheels = Part(tile, name, new Vector3(x, 0.1f, 0.3f)).AddComponent<GrinderWheelSet>();
                 wheels.spinSpeed = speed;
                 Model(wheels.gameObject, "Model", Vector3.zero);
             }
-            Box(Part(tile, "Grinder Mouth", new Vector3(0, 0.82f, 0.3f), typeof(GrinderBehavior)), new Vector3(0.3f, 0.15f, 0.3f));
+            Box(Part(tile, "Grinder Mouth", new Vector3(0, 0.3f, 0.3f), typeof(GrinderBehavior)), new Vector3(0.3f, 0.3f, 0.3f));
         }
 
         /// <summary>On a counter against the back wall (-z), facing the room: the door hinges at its bottom edge; the start

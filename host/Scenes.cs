@@ -117,7 +117,7 @@ namespace Host
         {
             NetworkManagerObject();
             ConnectionManagerObject();
-            MainCamera(new Vector3(0, 1, -10));
+            var cam = MainCamera(new Vector3(0, 1, -10));
 
             var stuff = Go("MainMenuSceneStuff", null, typeof(AudioSource));
             var music = stuff.GetComponent<AudioSource>();
@@ -129,7 +129,7 @@ namespace Host
             for (int i = 0; i < 6; i++)
             {
                 var fishGo = Go("Fish " + i, null);
-                fishGo.transform.position = new Vector3(-8 + 3 * i, -2 + i % 3, 6 + i);
+                fishGo.transform.position = new Vector3(-5 + 3 * i, -2 + i % 3, 6 + i);
                 Go("Body", fishGo.transform, typeof(MeshRenderer));
                 var fish = fishGo.AddComponent<FishBehavior>();
                 fish.xOffset = fishGo.transform.position.x;
@@ -153,7 +153,13 @@ namespace Host
                 worm.triggerTimes = new List<float> { 2f + 3 * i, 30f + 3 * i };
             }
 
-            var canvas = Canvas("Menu Canvas").transform;
+            // A world-space canvas 2.5 before the camera that fills its view, so each button shows where a screen canvas
+            // would put it and the menu body can look and reach at the point under the pointer.
+            var menuCanvas = Canvas("Menu Canvas");
+            (menuCanvas.renderMode, menuCanvas.worldCamera) = (RenderMode.WorldSpace, cam);
+            var canvas = (RectTransform)menuCanvas.transform;
+            (canvas.position, canvas.sizeDelta) = (cam.transform.position + cam.transform.forward * 2.5f, new Vector2(Screen.width, Screen.height));
+            canvas.localScale = Vector3.one * (2 * 2.5f * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) / Screen.height);
             var menuGo = Stretch("MainMenu", canvas).gameObject;
             var menu = menuGo.AddComponent<MainMenu>();
             menu.contentMain = Stretch("Content Main", menuGo.transform).gameObject;

@@ -57,12 +57,12 @@ namespace Host
             Inventory.Piece(Inventory.CrateTile, 5, 1, new Item { id = 4, count = 1 }),
             Inventory.Piece(Inventory.TrashcanTile, 5, 2),
             Inventory.Piece(Inventory.ScrapBoxTile, 4, 1),
-            Piece(Weapons.GunnerSeat, 1, 0, 1),
+            Piece(Weapons.GunnerSeat, 1, 0, 1).Room(1),
             Piece(35, 1, 2, 1),
-            Piece(35, 4, 2, 1),
+            Piece(35, 1, -1, 1).Flipped(1),
             Piece(Printing.CompanyPrinter, 3, 0, 2),
-            Piece(Printing.Grinder, 4, 0, 2),
-            Piece(Printing.DroneBay, 3, 2, 0),
+            Piece(Printing.Grinder, 2, 0, 0, TilePieceRotation.ZMinus),
+            Piece(Printing.DroneBay, 0, 0, 3),
         };
 
         public static void Spawner(Vector3 position)

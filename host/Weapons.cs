@@ -22,6 +22,14 @@ namespace Host
         /// <summary>Where the practice target stands: in the sea ahead of the starter sub's bow.</summary>
         public static readonly Vector3 TargetSpot = new Vector3(0, 0, 12);
 
+        /// <summary>A gun that hangs upside down under the hull, the subChannel-th of its channel 0 (its row on the seat's HUD).</summary>
+        public static SubTiler.TilerPiece Flipped(this SubTiler.TilerPiece p, int subChannel)
+        {
+            p.data.Add(new HardpointChannelData { subChannel = subChannel });
+            p.data.Add(new TileOrientationData { isFlipped = true });
+            return p;
+        }
+
         static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
 
         static AudioSource Audio(GameObject go, AudioClip clip)

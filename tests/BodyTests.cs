@@ -27,10 +27,10 @@ public class BodyTests
         var body = Assert.Single(PControllerManager.bodyTypeToBodies["human"]);
         Assert.True(PlayerSpawner.instance.printRunning.Value);
         Assert.Null(PControllerManager.me);
-        Near(Body.PrintSpot, body.transform.position);
+        Near(PlayerSpawner.instance.printSpot.position, body.transform.position);
         Play.Run("frames 300");
         Assert.Same(body, PControllerManager.me);
-        Near(Body.PrintSpot, body.transform.position);
+        Near(PlayerSpawner.instance.printSpot.position, body.transform.position);
         var head = body.headCameraPoint.transform.position;
         Assert.Equal(head, Camera.main.transform.position);
         Assert.Contains($"camera: Main Camera at {head}", Device.ScreenText());
@@ -56,12 +56,36 @@ public class BodyTests
     }
 
     [Fact]
-    public void Walking_into_a_ladder_while_looking_up_climbs_it()
+    public void Ladder_and_body_printer_ride_with_the_sub_a_body_climbs_the_ladder_and_one_that_dies_is_printed_again_in_the_moved_sub()
     {
         var body = Printed();
-        Play.Run($"action Look 0 {(int)(60 / EscapeMenuSettingsPage.sense)}", "frames 1", "release Look", "action Move 0 1", "frames 100");
-        Assert.True(body.transform.position.y > -0.35f, $"at {body.transform.position}");
-        Assert.True(body.transform.position.x < 0.4f);
+        var sub = body.sub;
+        var spot = sub.transform.InverseTransformPoint(PlayerSpawner.instance.printSpot.position);
+        Play.Walk(0.8f, -0.5f);
+        Play.Face(sub.GetComponentInChildren<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Run("click", "frames 60");
+        Play.Walk(-1, -0.5f);
+        Play.Walk(-2.5f, -0.4f);
+        Play.Face(sub.GetComponentInChildren<DriversSeat>().GetComponentInChildren<SeatInteractor>().transform.position);
+        Play.Run("click", "frames 10", "action Move 0 1");
+        for (int i = 0; i < 100 && sub.transform.position.z < 10; i++) Play.Run("frames 10");
+        Play.Run("release Move", "key Tab", "frames 10");
+        Assert.True(sub.transform.position.z >= 10, $"the sub is at {sub.transform.position}");
+        Play.Walk(-1, -0.5f);
+        Play.Walk(0.5f, -0.5f);
+        Play.Walk(0.6f, 0.5f);
+        Play.Face(sub.transform.TransformPoint(new Vector3(0.15f, 0.9f, 0.5f)));
+        Play.Run("action Move 0 1", "frames 100", "release Move");
+        Assert.True(sub.transform.InverseTransformPoint(body.transform.position).y > -0.35f, $"at {sub.transform.InverseTransformPoint(body.transform.position)}");
+
+        body.health.SetHP(0);
+        Play.Run("frames 200", "click");
+        for (int i = 0; i < 200 && PControllerManager.me == null; i++) Play.Run("frames 10");
+        var again = PControllerManager.me;
+        Assert.True(body == null && again != null);
+        Assert.Same(sub, again.sub);
+        Near(spot, sub.transform.InverseTransformPoint(again.transform.position));
+        Assert.Empty(Debug.Errors);
     }
 
     [Fact]

@@ -203,7 +203,7 @@ public class EnemyTests
     [Fact]
     public void Defender_does_not_see_a_human_through_a_player_subs_hull()
     {
-        var human = Swimmer(Body.PrintSpot);
+        var human = Swimmer(PlayerSpawner.instance.printSpot.position);
         var defender = One<PC_Defender_Brain>();
         var anim = defender.GetComponent<PC_Defender_Animation>();
         defender.transform.position = new Vector3(0, -0.5f, 8);

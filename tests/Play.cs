@@ -28,6 +28,30 @@ static class Play
         var p = Find(text) ?? throw new Xunit.Sdk.XunitException($"\"{text}\" is not on the screen");
         Run($"mouse {p.x} {p.y}", "frames 2", "click", "frames 2");
     }
+
+    /// <summary>Turns the player's body and head with the Look action until the view's centre is on target.</summary>
+    public static void Face(Vector3 target)
+    {
+        var me = PControllerManager.me;
+        var d = target - me.headTransform.position;
+        float s = EscapeMenuSettingsPage.sense, dx = Mathf.DeltaAngle(me.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / s;
+        float dy = -Mathf.DeltaAngle(me.headTransform.localEulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) / s;
+        Run(System.FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
+    }
+
+    /// <summary>Walks the player's body to the point (x, z) of its sub's frame, turning towards it as it goes.</summary>
+    public static void Walk(float x, float z)
+    {
+        var me = PControllerManager.me;
+        var to = new Vector3(x, 0, z);
+        float Left() => Vector3.Distance(me.sub.transform.InverseTransformPoint(me.transform.position).WithY(0), to);
+        for (int i = 0; i < 60 && Left() > 0.15f; i++)
+        {
+            Face(me.sub.transform.TransformPoint(to).WithY(me.headTransform.position.y));
+            Run("action Move 0 1", "frames 5", "release Move", "frames 1");
+        }
+        Assert.True(Left() <= 0.15f, $"stuck at {me.sub.transform.InverseTransformPoint(me.transform.position)}");
+    }
 }
 
 /// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
