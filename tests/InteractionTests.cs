@@ -172,18 +172,35 @@ public class InteractionTests
     }
 
     [Fact]
-    public void World_canvas_button_clicked_runs_its_action_the_tutorial_screen_steps_on()
+    public void Tutorial_its_buttons_step_it_on_and_the_shape_step_waits_until_each_deposit_slot_holds_a_shape()
     {
         Printed();
         var tutorial = Mine<TutorialScreenBehavior>();
-        Teleport(-1.5f, -0.5f);
+        Play.Walk(0.8f, -0.5f);
+        Face(Mine<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Run("click", "frames 60");
+        Play.Walk(-2.2f, -0.5f);
         Face(tutorial.btnState0.transform.position);
         Assert.Contains("text \"Start\"", Screen);
         Play.Run("mouse 960 540", "click", "frames 90");
         Assert.Equal(1, tutorial.state.Value);
         Near(tutorial.stateLocations[1].position, tutorial.transform.position);
-        Assert.Contains("text \"Next\"", Screen);
         Assert.DoesNotContain("text \"Start\"", Screen);
+        Face(tutorial.btnState1.transform.position);
+        Play.Run("click", "frames 90");
+        Assert.Contains("text \"Deposit the shapes\"", Screen);
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.Equal(2, tutorial.state.Value);
+            Face(tutorial.shapeSlots[i].transform.position);
+            Play.Run("click", "frames 10");
+            Face(tutorial.shapeDepositSlots[i].transform.position);
+            Play.Run("click", "frames 10");
+            Assert.Equal(14 + i, tutorial.shapeDepositSlots[i][0]?.id);
+        }
+        Play.Run("frames 90");
+        Assert.Equal(3, tutorial.state.Value);
+        Assert.Contains("text \"Pick an animal\"", Screen);
     }
 
     /// <summary>Counts its interactions; takes items when told.</summary>

@@ -64,6 +64,19 @@ public class MainMenuTests
     }
 
     [Fact]
+    public void Pointing_at_a_button_turns_the_menu_bodys_head_to_it_in_turn()
+    {
+        var menu = Object.FindObjectOfType<MainMenu>();
+        var head = Object.FindObjectOfType<PBrain_MainMenu>().mgr.headTransform;
+        foreach (var (label, button) in new[] { ("Join", menu.buttonJoin), ("Exit", menu.buttonExit) })
+        {
+            var p = Play.Find(label).Value;
+            Play.Run($"mouse {p.x} {p.y}", "frames 90");
+            Assert.InRange(Vector3.Angle(head.forward, button.transform.position - head.position), 0, 1);
+        }
+    }
+
+    [Fact]
     public void Exit_ends_the_program()
     {
         Play.Click("Exit");

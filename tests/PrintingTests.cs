@@ -152,11 +152,15 @@ public class PrintingTests : IDisposable
     }
 
     [Fact]
-    public void The_drone_bay_prints_a_drone_over_its_print_time_in_server_time_and_hands_it_to_whoever_asked()
+    public void Drone_bay_a_player_walks_to_its_seat_and_it_prints_a_drone_over_its_print_time_that_the_player_flies()
     {
         SettingsManager.Set("debug_fastspawn", "false");
         var bay = One<DroneBayDroneSpawner>();
-        Put(bay.transform.position + new Vector3(0, -0.25f, -1));
+        Play.Walk(0.8f, -0.5f);
+        Use(One<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Run("frames 60");
+        Play.Walk(-1, -0.5f);
+        Play.Walk(-1.9f, 1.1f);
         Use(At("Bay Seat") + Vector3.up * 0.3f);
         Assert.Equal(bay.transform.position, Camera.main.transform.position);
         Play.Run("frames 2");
@@ -171,6 +175,13 @@ public class PrintingTests : IDisposable
         Play.Run("frames 40");
         Assert.True(drone.IsOwner);
         Assert.Equal(drone.headCameraPoint.transform.position, Camera.main.transform.position);
+        var (start, propeller) = (drone.transform.position, drone.GetComponent<PC_Drone_Animation>().propeller.localEulerAngles);
+        Play.Run("key Tab", "action Move 1 0", "frames 20");
+        Assert.True(drone.animator.GetFloat("Velocity") > 1);
+        Play.Run("release Move", "frames 2");
+        Near(start + drone.headCameraPoint.transform.right * 0.8f, drone.transform.position, 0.15f);
+        Assert.NotEqual(propeller, drone.GetComponent<PC_Drone_Animation>().propeller.localEulerAngles);
+        Assert.Empty(Debug.Errors);
     }
 
     [Fact]
@@ -226,14 +237,23 @@ public class PrintingTests : IDisposable
     }
 
     [Fact]
-    public void The_grinders_wheels_turn_and_a_body_that_enters_its_mouth_dies()
+    public void Grinder_its_wheels_turn_and_a_body_that_walks_into_its_mouth_dies_and_is_printed_again()
     {
         var wheels = Object.FindObjectsOfType<GrinderWheelSet>();
         var angle = wheels[0].transform.localEulerAngles.x;
         Play.Run("frames 1");
         Assert.NotEqual(angle, wheels[0].transform.localEulerAngles.x);
+        Play.Walk(0.8f, -0.5f);
+        Use(One<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Run("frames 60");
+        Play.Walk(-0.5f, -0.8f);
         Assert.Equal(10, body.health.hp.Value);
-        Put(At("Grinder Mouth") + Vector3.down * 0.3f);
+        Play.Face(At("Grinder Mouth").WithY(body.headTransform.position.y));
+        Play.Run("action Move 0 1", "frames 60", "release Move");
         Assert.Equal(0, body.health.hp.Value);
+        Play.Run("frames 200", "click");
+        for (int i = 0; i < 200 && PControllerManager.me == null; i++) Play.Run("frames 10");
+        Near(PlayerSpawner.instance.printSpot.position, PControllerManager.me.transform.position);
+        Assert.Equal(10, PControllerManager.me.health.hp.Value);
     }
 }

@@ -113,6 +113,38 @@ public class WeaponTests : IDisposable
     }
 
     [Fact]
+    public void Gunner_seat_aims_fast_while_its_cabinet_powers_it_slowly_with_the_plugs_pulled_and_its_bottom_gun_hits_below_the_sub()
+    {
+        var seat = One<GunnerSeat>();
+        Play.Walk(0.8f, -0.5f);
+        Play.Face(One<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Run("click", "frames 60");
+        Play.Walk(-0.9f, -0.5f);
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Run("click", "frames 30");
+        float Turn()
+        {
+            var yaw = seat.guns[0].transform.eulerAngles.y;
+            Play.Run("action Look 200 0", "frames 1", "release Look", "frames 2");
+            return Mathf.DeltaAngle(yaw, seat.guns[0].transform.eulerAngles.y);
+        }
+        Assert.Equal(10, Turn(), 1);
+        foreach (var plug in seat.poweredTileBehavior.cab.plugs) plug.socket.Value = -1;
+        Play.Run("frames 2");
+        Assert.Equal(1.5f, Turn(), 1);
+
+        Play.Run("key 2", "frames 2", "action Look 0 -40", "frames 30", "release Look", "frames 2");
+        var eye = seat.guns[1].camControlPoint.transform;
+        Assert.Equal(eye.position, Camera.main.transform.position);
+        Assert.True(eye.forward.y < -0.5f, $"aims {eye.forward}");
+        var below = Dummy(eye.position + eye.forward * 5, Vector3.one);
+        Assert.True(below.transform.position.y < sub.transform.position.y - 2);
+        Play.Run("frames 2", "click", "frames 40");
+        Assert.Equal(9, below.hp.Value);
+        NoNewErrors();
+    }
+
+    [Fact]
     public void Target_a_shootable_target_spins_when_shot_off_centre_and_comes_to_rest()
     {
         var target = One<ShootableTarget>();
