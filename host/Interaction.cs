@@ -10,8 +10,8 @@ namespace Host
 {
     /// <summary>Interaction: the body's interactor and its sitting controller, the prompt in the Game scene, the door tile's
     /// panel with its swinging leaf, the light switch (tile 10), the chair (tile 11) and the tutorial screen with its
-    /// world-canvas buttons and shape slots (tile 12). A tile's cell spans y 0..1 and x, z ±0.5; a seat faces +z; wall-mounted parts back
-    /// onto +z and face -z. Art is blank.</summary>
+    /// world-canvas buttons and shape slots (tile 12). A tile's cell spans y 0..1 and x, z ±0.5; a seat faces +z;
+    /// wall-mounted parts back onto +z and face -z. Art is blank.</summary>
     public static class Interaction
     {
         public const int LightSwitch = 10, Chair = 11, Tutorial = 12;

@@ -169,7 +169,7 @@ public class PowerTests
         var screen = Tile<PowerScreenBehavior>(Power.Screen, 0, 3).body;
         Unseat(Workshop, 1);
         Play.Run("frames 300");
-        Assert.Equal("1 Bridge OOOO\n1x Driver's Station 2/2\n1x Engine 2/2\n2x Ceiling Light 2/2\n", screen.text);
+        Assert.Equal("1 Bridge OOOO\n1x Driver's Station 2/2\n1x Engine 2/2\n2x Ceiling Light 2/2\n1x Gunner Seat 1/1\n", screen.text);
         Play.Run("frames 300");
         Assert.Equal("2 Workshop OXOO\n1x Battery Charger 1/1\n2x Ceiling Light 2/2\n", screen.text);
     }
