@@ -10,11 +10,11 @@ namespace Host
 {
     /// <summary>Printing, cooking and the grinder: the company printer (tile 70) with its head, print spot, tank view (where a
     /// player without a body waits and opens the console for a body), print view and the console seat (sitting opens the
-    /// console for items), the player spawner that shares the tank's view and prints each player's body beside the printer, and
-    /// the ladder at the cell's -x edge; the drone bay (71) with its domes and the seat whose view is the bay's; the grinder
-    /// (72) with its turning wheels under a lethal mouth; the microwave (49) with its door, buttons, ingredients and the
-    /// deposit that grinds what a player holds into them; in the Game scene the printer console. A tile's cell spans y 0..1
-    /// and x, z ±0.5. Art is blank.</summary>
+    /// console for items), the player spawner that shares the tank's view and prints each player's body beside the printer,
+    /// and the ladder at the cell's -x edge; the drone bay (71) with its domes and the seat whose view is the bay's; the
+    /// grinder (72) with its turning wheels under a lethal mouth; the microwave (49) with its door, buttons, ingredients and
+    /// the deposit that grinds what a player holds into them; in the Game scene the printer console. A tile's cell spans
+    /// y 0..1 and x, z ±0.5. Art is blank.</summary>
     public static class Printing
     {
         public const int CompanyPrinter = 70, DroneBay = 71, Grinder = 72, Microwave = 49;
@@ -127,8 +127,8 @@ namespace Host
             Model(tile, "Console", new Vector3(0.2f, 0.45f, -0.05f));
         }
 
-        /// <summary>The player spawner shares the tank's view; it prints each player's body at spot, in the next cell along +x,
-        /// facing the view, under its arm that comes down from above.</summary>
+        /// <summary>The player spawner shares the tank's view; it prints each player's body at spot, in the next cell along
+        /// +x, facing the view, under its arm that comes down from above.</summary>
         static void BodySpawner(GameObject go, Transform spot)
         {
             var spawner = go.AddComponent<PlayerSpawner>();
@@ -145,8 +145,8 @@ namespace Host
             arm.printSfx = Audio(arm.gameObject, Clip("Print", 8));
         }
 
-        /// <summary>The bay prints its drone where its view is, under two domes that open over the print; the seat in front of it
-        /// (-z) takes the bay's view (under the drone's own, 20).</summary>
+        /// <summary>The bay prints its drone where its view is, under two domes that open over the print; the seat in front of
+        /// it (-z) takes the bay's view (under the drone's own, 20).</summary>
         static void BuildDroneBay()
         {
             var tile = Tile("Drone Bay");
@@ -166,8 +166,8 @@ namespace Host
             Interaction.Seat<Seat>(Part(tile, "Bay Seat", new Vector3(0, 0, -0.4f)), "Use Drone Bay", null).cameraPoint = cp;
         }
 
-        /// <summary>A housing against the back wall (+z) with two wheel sets turning against each other under its mouth; whatever
-        /// enters the mouth is ground. The mouth opens at a standing body's knees, so a body walking into it is ground.</summary>
+        /// <summary>A housing against the back wall (+z) with two wheel sets turning against each other under its mouth;
+        /// whatever enters the mouth is ground. The mouth opens at a standing body's knees, so a body walks into it.</summary>
         static void BuildGrinder()
         {
             var tile = Tile("Grinder");
