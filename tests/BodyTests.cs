@@ -67,7 +67,7 @@ public class BodyTests
         Play.Walk(-1, -0.5f);
         Play.Walk(-2.5f, -0.4f);
         Play.Face(sub.GetComponentInChildren<DriversSeat>().GetComponentInChildren<SeatInteractor>().transform.position);
-        Play.Run("click", "frames 10", "action Move 0 1");
+        Play.Run("click", "frames 10", "action Rise 0 -1", "frames 60", "release Rise", "action Move 0 1"); // under the target ahead
         for (int i = 0; i < 100 && sub.transform.position.z < 10; i++) Play.Run("frames 10");
         Play.Run("release Move", "key Tab", "frames 10");
         Assert.True(sub.transform.position.z >= 10, $"the sub is at {sub.transform.position}");
