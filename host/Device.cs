@@ -11,7 +11,8 @@ namespace Host
     /// <summary>The device: one command a line, as README lists them.</summary>
     public static class Device
     {
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static float F(string s) => N<float>(s);
+        static T N<T>(string s) where T : IParsable<T> => T.TryParse(s, CultureInfo.InvariantCulture, out var v) ? v : throw new ArgumentException($"'{s}' is not a number");
 
         /// <summary>Runs one command on the engine's main thread, so what it starts continues on the frame loop.</summary>
         public static void Execute(string line) => Engine.OnMainThread(() => Run(line));
@@ -23,17 +24,17 @@ namespace Host
             string Arg(int i) => words.Length > i ? words[i] : throw new ArgumentException($"{words[0]}: argument {i} is missing");
             switch (words[0])
             {
-                case "frames": Engine.RunFrames(int.Parse(Arg(1))); break;
+                case "frames": Engine.RunFrames(N<int>(Arg(1))); break;
                 case "action":
-                    InputSystem.actions.FindAction(Arg(1)).Hold(new Vector2(words.Length > 2 ? F(words[2]) : 1, words.Length > 3 ? F(words[3]) : 0));
+                    InputSystem.actions.FindAction(Arg(1), true).Hold(new Vector2(words.Length > 2 ? F(words[2]) : 1, words.Length > 3 ? F(words[3]) : 0));
                     break;
-                case "release": InputSystem.actions.FindAction(Arg(1)).Release(); break;
+                case "release": InputSystem.actions.FindAction(Arg(1), true).Release(); break;
                 case "key": Press(Keyboard.current[ParseKey(Arg(1))]); break;
                 case "mouse": Mouse.current.position.Set(new Vector2(F(Arg(1)), F(Arg(2)))); break;
                 case "click": Press(Mouse.current.leftButton); break;
                 case "scroll": Mouse.current.Scroll(new Vector2(0, F(Arg(1)))); break;
                 case "screen": Console.Write(ScreenText()); break;
-                case "steam-friend": SteamStandIn.AddFriend(Arg(1), ulong.Parse(Arg(2)), Arg(3)); break;
+                case "steam-friend": SteamStandIn.AddFriend(Arg(1), N<ulong>(Arg(2)), Arg(3)); break;
                 case "steam-invite": SteamStandIn.Raise(new GameRichPresenceJoinRequested_t { m_rgchConnect = Arg(1) }); break;
                 case "steam-unavailable": SteamStandIn.available = false; break;
                 case "peer":
@@ -60,7 +61,8 @@ namespace Host
             return Enum.TryParse<Key>(name, true, out var key) ? key : throw new ArgumentException($"unknown key '{name}'");
         }
 
-        /// <summary>What a person would see: the camera, the visible texts and images with their screen rectangles, and the debug GUI's lines.</summary>
+        /// <summary>What a person would see: the camera, the visible texts and images (not fully transparent, not empty, on the
+        /// screen) with their screen rectangles, and the debug GUI's lines.</summary>
         public static string ScreenText()
         {
             var sb = new System.Text.StringBuilder();
@@ -68,10 +70,11 @@ namespace Host
             sb.AppendLine(cam == null ? "camera: none" : $"camera: {cam.name} at {cam.transform.position} looking {cam.transform.forward}");
             foreach (var g in UnityEngine.Object.FindObjectsOfType<Graphic>())
             {
-                if (!g.enabled || g.canvas == null || g.GetComponentsInParent<CanvasGroup>().Any(c => c.alpha <= 0)) continue;
+                if (!g.enabled || g.canvas == null || g.color.a <= 0 || g is TMPro.TMP_Text { text: "" or null } || g.GetComponentsInParent<CanvasGroup>().Any(c => c.alpha <= 0)) continue;
                 var r = ScreenRect(g.rectTransform, g.canvas, cam);
                 if (r == null) continue;
                 var rect = r.Value;
+                if (!rect.Overlaps(new Rect(0, 0, Screen.width, Screen.height))) continue;
                 string what = g is TMPro.TMP_Text t ? $"text \"{t.text}\"" : $"{(g is RawImage ? "raw image" : "image")} {g.name}";
                 sb.AppendLine(FormattableString.Invariant($"{what} at ({rect.x:0}, {rect.y:0}) size ({rect.width:0}, {rect.height:0})"));
             }

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Host
 {
@@ -22,10 +23,11 @@ namespace Host
 
     public static class Game
     {
-        /// <summary>Clears the engine, registers the scene builders and loads the main menu.</summary>
+        /// <summary>Clears the engine, sets the project's input actions, registers the scene builders and loads the main menu.</summary>
         public static void Start() => Engine.OnMainThread(() =>
         {
             Engine.Reset();
+            InputSystem.actions = InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "InputSystem_Actions.inputactions")));
             Scenes.Register();
             Prefabs.BuildAll();
             UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");

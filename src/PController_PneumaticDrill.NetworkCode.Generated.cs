@@ -107,7 +107,7 @@ public class PController_PneumaticDrill : PController
         GameObject hand = mgr.handSync.rightArmTransforms[2].gameObject;
 
         whirringAudioSource = hand.AddComponent<AudioSource>();
-        whirringAudioSource.clip = whirringSound;
+        whirringAudioSource.generator = whirringSound;
         whirringAudioSource.outputAudioMixerGroup = mixer.FindMatchingGroups("SoundFX")[0];
         whirringAudioSource.spatialBlend = 1f;
         whirringAudioSource.loop = true;

@@ -172,14 +172,14 @@ public class InteractionTests
     }
 
     [Fact]
-    public void World_canvas_button_clicked_runs_its_action_the_tutorial_screen_steps_on()
+    public void World_canvas_button_at_the_locked_cursor_in_the_centre_clicked_runs_its_action_the_tutorial_screen_steps_on()
     {
         Printed();
         var tutorial = Mine<TutorialScreenBehavior>();
         Teleport(-1.5f, -0.5f);
         Face(tutorial.btnState0.transform.position);
         Assert.Contains("text \"Start\"", Screen);
-        Play.Run("mouse 960 540", "click", "frames 90");
+        Play.Run("click", "frames 90");
         Assert.Equal(1, tutorial.state.Value);
         Near(tutorial.stateLocations[1].position, tutorial.transform.position);
         Assert.Contains("text \"Next\"", Screen);

@@ -21,7 +21,17 @@ public class MainMenuTests
         Assert.True(InstanceFinder.IsClientStarted);
         Assert.Equal("Game", SceneManager.GetActiveScene().name);
         Assert.Null(Play.Find("Host"));
+        Assert.DoesNotContain("Vignette", Device.ScreenText());
         Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
+    public void A_bad_number_in_a_command_is_refused_and_the_menu_runs_on()
+    {
+        Assert.Throws<System.ArgumentException>(() => Play.Run("frames x"));
+        Assert.Throws<System.ArgumentException>(() => Play.Run("steam-friend A abc x"));
+        Play.Run("frames 2");
+        Assert.NotNull(Play.Find("Host"));
     }
 
     [Fact]

@@ -10,24 +10,19 @@ using Object = UnityEngine.Object;
 
 public class MenuTests : IDisposable
 {
-    static readonly string defaultPath = Application.persistentDataPath;
-    readonly string dir = Directory.CreateTempSubdirectory("menus").FullName;
-
-    public MenuTests() => HostIn(dir);
+    public MenuTests() => HostIn();
 
     public void Dispose()
     {
         EscapeMenu2.showing = DiegeticEscapeMenu.showing = Seat.anyActiveSeats = false;
-        Application.persistentDataPath = defaultPath;
-        Directory.Delete(dir, true);
     }
 
-    /// <summary>Hosts with its settings in dataPath and runs until the host's body is printed (the quick print).</summary>
-    static void HostIn(string dataPath)
+    /// <summary>Hosts, with these saved settings if given, and runs until the host's body is printed (the quick print).</summary>
+    static void HostIn(string settings = null)
     {
-        Application.persistentDataPath = dataPath;
-        SettingsManager.Set("debug_fastspawn", "true");
         Game.Start();
+        if (settings != null) File.WriteAllText(Path.Combine(Application.persistentDataPath, "settings.json"), settings);
+        SettingsManager.Set("debug_fastspawn", "true");
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 120");
@@ -51,12 +46,12 @@ public class MenuTests : IDisposable
     [Fact]
     public void Pause_escape_slides_the_menu_in_and_frees_the_cursor_and_escape_again_closes_it()
     {
-        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Assert.Null(Play.Find("Lobby"));
         Escape();
         Assert.InRange(Play.Find("Lobby").Value.y, 900, 1080);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Escape();
-        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Assert.Null(Play.Find("Lobby"));
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
         Assert.Empty(Debug.Errors);
     }
@@ -194,27 +189,21 @@ public class MenuTests : IDisposable
         SettingsManager.Set("vc_ptt", "true");
         SettingsManager.Set("voice_vol_Bob", 0.7f);
         SettingsManager.Set("voice_mute_Bob", "true");
-        var again = Directory.CreateTempSubdirectory("menus").FullName;
-        File.Copy(Path.Combine(dir, "settings.json"), Path.Combine(again, "settings.json"));
-        try
-        {
-            HostIn(again);
-            Assert.Equal(0.3f, EscapeMenuSettingsPage.instance.senseSlider.t, 4);
-            var mixer = AudioSystem.instance.mixer;
-            float Db(string key) => mixer.GetFloat(key, out var v) ? v : float.NaN;
-            Assert.Equal(Mathf.Log10(0.25f) * 20, Db("volume_music"), 2);
-            Assert.Equal(Mathf.Log10(0.5f) * 20, Db("volume_master"), 2);
-            Assert.Equal(-80, Db("volume_sfx"));
-            var sound = Object.FindObjectOfType<EscapeMenuSoundPage>();
-            Assert.True(sound.rowSoundFx.btnMute.IsClicked && sound.btnMicMute.IsClicked && sound.btnMicPTT.IsClicked);
-            Assert.True(VOIPFollower.me.muteInput && VOIPFollower.me.ptt);
-            Play.Run("peer Bob", "frames 5");
-            var row = Object.FindObjectOfType<EscapeMenuPlayerRowBehavior>();
-            VOIPFollower.TryGet(row.boundConnection, out var voice);
-            Assert.Equal(0.7f, row.volumeDrag.t, 4);
-            Assert.True(voice.MuteOutput && row.btnMute.IsClicked);
-        }
-        finally { Directory.Delete(again, true); }
+        HostIn(File.ReadAllText(Path.Combine(Application.persistentDataPath, "settings.json")));
+        Assert.Equal(0.3f, EscapeMenuSettingsPage.instance.senseSlider.t, 4);
+        var mixer = AudioSystem.instance.mixer;
+        float Db(string key) => mixer.GetFloat(key, out var v) ? v : float.NaN;
+        Assert.Equal(Mathf.Log10(0.25f) * 20, Db("volume_music"), 2);
+        Assert.Equal(Mathf.Log10(0.5f) * 20, Db("volume_master"), 2);
+        Assert.Equal(-80, Db("volume_sfx"));
+        var sound = Object.FindObjectOfType<EscapeMenuSoundPage>();
+        Assert.True(sound.rowSoundFx.btnMute.IsClicked && sound.btnMicMute.IsClicked && sound.btnMicPTT.IsClicked);
+        Assert.True(VOIPFollower.me.muteInput && VOIPFollower.me.ptt);
+        Play.Run("peer Bob", "frames 5");
+        var row = Object.FindObjectOfType<EscapeMenuPlayerRowBehavior>();
+        VOIPFollower.TryGet(row.boundConnection, out var voice);
+        Assert.Equal(0.7f, row.volumeDrag.t, 4);
+        Assert.True(voice.MuteOutput && row.btnMute.IsClicked);
     }
 
     [Fact]
@@ -224,10 +213,10 @@ public class MenuTests : IDisposable
         Play.Click("Sound");
         Play.Run("frames 10");
         Assert.InRange(Play.Find("Master").Value.y, 0, 1080);
-        Assert.True(Play.Find("Disconnect").Value.y < 0);
+        Assert.Null(Play.Find("Disconnect"));
         Play.Click("Hide");
         Play.Run("frames 10");
-        Assert.True(Play.Find("Master").Value.y < 0);
+        Assert.Null(Play.Find("Master"));
         Assert.InRange(Play.Find("Hide").Value.y, 0, 1080);
         Assert.Equal(0, EscapeMenu2.instance.bg.color.a);
     }

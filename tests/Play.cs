@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
@@ -32,13 +33,17 @@ static class Play
 
 /// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
 /// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set; a body's
-/// statics outlive it).</summary>
+/// statics outlive it), and the settings are kept in a new empty data folder, so no test or try reads another's.</summary>
 static class FreshStatics
 {
+    static readonly DirectoryInfo dataRoot = Directory.CreateTempSubdirectory("subgame-tests");
+    static FreshStatics() => System.AppDomain.CurrentDomain.ProcessExit += (_, _) => dataRoot.Delete(true);
+
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init() => Engine.OnReset += () =>
     {
         Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
         (PController_Alt.me, PController_Interactor.me, PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null, null, null);
+        Application.persistentDataPath = dataRoot.CreateSubdirectory(System.Guid.NewGuid().ToString("N")).FullName;
     };
 }

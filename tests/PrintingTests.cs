@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Host;
 using UnityEngine;
@@ -11,16 +10,13 @@ using Object = UnityEngine.Object;
 /// player would. The quick print (debug_fastspawn) is on for the host's body, in settings of the test's own.</summary>
 public class PrintingTests : IDisposable
 {
-    static readonly string defaultPath = Application.persistentDataPath;
-    readonly string dir = Directory.CreateTempSubdirectory("printing").FullName;
     readonly PControllerManager body;
 
     public PrintingTests()
     {
         Seat.anyActiveSeats = false;
-        Application.persistentDataPath = dir;
-        SettingsManager.Set("debug_fastspawn", "true");
         Game.Start();
+        SettingsManager.Set("debug_fastspawn", "true");
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 120");
@@ -30,8 +26,6 @@ public class PrintingTests : IDisposable
     public void Dispose()
     {
         Seat.anyActiveSeats = false;
-        Application.persistentDataPath = defaultPath;
-        Directory.Delete(dir, true);
     }
 
     static T One<T>() where T : Component => Object.FindObjectsOfType<T>().Single();

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using FishNet;
 using Host;
@@ -11,17 +10,14 @@ using Object = UnityEngine.Object;
 /// them, then their rules. Bodies print quickly (debug_fastspawn, in a settings folder of its own).</summary>
 public class WeaponTests : IDisposable
 {
-    static readonly string defaultPath = Application.persistentDataPath;
-    readonly string dir = Directory.CreateTempSubdirectory("weapons").FullName;
     readonly PControllerManager body;
     readonly SubBehaviour sub;
     readonly int errorsBefore;
 
     public WeaponTests()
     {
-        Application.persistentDataPath = dir;
-        SettingsManager.Set("debug_fastspawn", "true");
         Game.Start();
+        SettingsManager.Set("debug_fastspawn", "true");
         Play.Run("frames 2", "mouse 260 640", "frames 2", "click", "frames 120");
         body = PControllerManager.me ?? throw new Xunit.Sdk.XunitException("no body was handed over");
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
@@ -31,8 +27,6 @@ public class WeaponTests : IDisposable
     public void Dispose()
     {
         Seat.anyActiveSeats = false;
-        Application.persistentDataPath = defaultPath;
-        Directory.Delete(dir, true);
     }
 
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");

@@ -272,7 +272,8 @@ namespace UnityEngine
         internal static bool quitRequested;
         public static bool QuitRequested => quitRequested;
         public static int targetFrameRate { get; set; } = -1;
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SubGame");
+        /// <summary>The user's local data folder (under the home), whether or not it exists yet.</summary>
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SubGame");
         public static string dataPath => AppContext.BaseDirectory;
         public static string version => "1.0";
         public static bool isFocused => true;
@@ -313,7 +314,10 @@ namespace UnityEngine
 
     public static class Cursor
     {
-        public static CursorLockMode lockState { get; set; }
+        static CursorLockMode locked;
+        /// <summary>A locked cursor holds the pointer at the screen's centre: the mouse still moves (its delta), the position stays.</summary>
+        public static CursorLockMode lockState { get => locked; set { locked = value; HoldIfLocked(); } }
+        internal static void HoldIfLocked() { if (locked == CursorLockMode.Locked) InputSystem.Mouse.current.WarpCursorPosition(new Vector2(Screen.width / 2f, Screen.height / 2f)); }
         public static bool visible { get; set; } = true;
         public static Texture2D texture { get; private set; }
         public static Vector2 hotspot { get; private set; }

@@ -1,6 +1,7 @@
-// Engine stand-in: UnityEngine.InputSystem. Actions are found by the names the code uses; the host's device
-// (or a test) holds an action at a value, presses keys and the mouse button, and moves the pointer. States change
-// between frames, so WasPressedThisFrame is true on the first frame a press is seen.
+// Engine stand-in: UnityEngine.InputSystem. The actions and their bindings come from the actions asset the start
+// sets (InputSystem.actions); the host's device (or a test) holds an action at a value, presses keys and the mouse
+// button, and moves the pointer. States change between frames, so WasPressedThisFrame is true on the first frame a
+// press is seen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,37 +27,46 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class InputActionAsset
+    /// <summary>An input actions asset: its actions by name and the controls each is bound to, as the project's asset
+    /// (the start's .inputactions JSON) lists them.</summary>
+    public class InputActionAsset : ScriptableObject
     {
         internal readonly Dictionary<string, InputAction> all = new Dictionary<string, InputAction>(StringComparer.OrdinalIgnoreCase);
-        public InputAction FindAction(string name, bool throwIfNotFound = false)
+
+        /// <summary>Reads an asset's JSON: its maps' actions, and their bindings to a control path ("&lt;Keyboard&gt;/e",
+        /// "&lt;Mouse&gt;/leftButton") or to a 2DVector composite of up, down, left and right parts.</summary>
+        public static InputActionAsset FromJson(string json)
         {
-            if (!all.TryGetValue(name, out var a)) all[name] = a = new InputAction(name);
-            return a;
+            var asset = CreateInstance<InputActionAsset>();
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            string Text(System.Text.Json.JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.GetString() : "";
+            foreach (var map in doc.RootElement.GetProperty("maps").EnumerateArray())
+            {
+                foreach (var a in map.GetProperty("actions").EnumerateArray()) asset.all[Text(a, "name")] = new InputAction(Text(a, "name"));
+                string[] composite = null;
+                foreach (var b in map.GetProperty("bindings").EnumerateArray())
+                {
+                    var action = asset.all[Text(b, "action")];
+                    if (b.TryGetProperty("isComposite", out var c) && c.GetBoolean()) action.bindings.Add(composite = new string[4]);
+                    else if (b.TryGetProperty("isPartOfComposite", out var part) && part.GetBoolean()) composite[Array.IndexOf(InputAction.parts, Text(b, "name"))] = Text(b, "path");
+                    else action.bindings.Add(new[] { Text(b, "path") });
+                }
+            }
+            return asset;
         }
-        public InputAction this[string name] => FindAction(name);
+
+        public InputAction FindAction(string name, bool throwIfNotFound = false)
+            => all.TryGetValue(name, out var a) ? a : throwIfNotFound ? throw new ArgumentException($"no action '{name}' in the input actions") : null;
+        public InputAction this[string name] => FindAction(name, true);
         public void Enable() { }
         public void Disable() { }
     }
 
     public class InputAction
     {
-        // The keys and buttons an action answers to besides the device's own hold of it.
-        static readonly Dictionary<string, Func<ButtonControl>> bindings = new Dictionary<string, Func<ButtonControl>>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["Select"] = () => Mouse.current.leftButton,
-            ["Escape"] = () => Keyboard.current.escapeKey,
-            ["Tab"] = () => Keyboard.current.tabKey,
-            ["Interact"] = () => Keyboard.current.eKey,
-            ["Sprint"] = () => Keyboard.current.leftShiftKey,
-        };
-        // Two-dimensional actions built from four keys each (up, down, left, right), as the project's Move action binds them.
-        static readonly Dictionary<string, Key[][]> composites = new Dictionary<string, Key[][]>(StringComparer.OrdinalIgnoreCase)
-        {
-            ["Move"] = new[] { new[] { Key.W, Key.S, Key.A, Key.D }, new[] { Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow } },
-        };
-        // The number keys select hotbar slots (Hotbar1..Hotbar9); the scroll wheel drives Zoom.
-        static InputAction() { for (var k = Key.Digit1; k <= Key.Digit9; k++) { var key = k; bindings["Hotbar" + (k - Key.Digit1 + 1)] = () => Keyboard.current[key]; } }
+        // Each binding is one control path, or a composite's four (up, down, left, right).
+        internal readonly List<string[]> bindings = new List<string[]>();
+        internal static readonly string[] parts = { "up", "down", "left", "right" };
 
         public string name { get; }
         public bool enabled { get; private set; } = true;
@@ -69,24 +79,28 @@ namespace UnityEngine.InputSystem
         public void Hold(Vector2 v) => held = v;
         public void Release() => held = null;
 
+        /// <summary>The value is the held one, else the strongest of the bound controls'; the action is pressed while it is not zero.</summary>
         internal void BeginFrame()
         {
             wasPressed = pressed;
-            var button = bindings.TryGetValue(name, out var b) ? b() : null;
-            var keys = Composite();
-            value = held ?? (button != null && button.isPressed ? Vector2.right : keys != Vector2.zero ? keys : name.Equals("Zoom", StringComparison.OrdinalIgnoreCase) ? Mouse.current.scroll.value : Vector2.zero);
-            pressed = held != null && held.Value != Vector2.zero || button != null && button.isPressed || keys != Vector2.zero;
+            value = held ?? bindings.Select(Read).OrderByDescending(v => v.sqrMagnitude).FirstOrDefault();
+            pressed = value != Vector2.zero;
         }
 
-        /// <summary>The four keys' direction, normalized as the engine's digital composite does; zero for other actions.</summary>
-        Vector2 Composite()
+        /// <summary>A binding's value: a pressed button is 1 on x, a composite its four buttons' direction, normalized as the engine's digital composite does.</summary>
+        static Vector2 Read(string[] b) => b.Length == 1 ? Control(b[0]) : new Vector2(Control(b[3]).x - Control(b[2]).x, Control(b[0]).x - Control(b[1]).x).normalized;
+
+        static Vector2 Control(string path)
         {
-            var v = Vector2.zero;
-            if (!composites.TryGetValue(name, out var sets)) return v;
-            foreach (var k in sets)
-                v += new Vector2((Keyboard.current[k[3]].isPressed ? 1 : 0) - (Keyboard.current[k[2]].isPressed ? 1 : 0), (Keyboard.current[k[0]].isPressed ? 1 : 0) - (Keyboard.current[k[1]].isPressed ? 1 : 0));
-            v = new Vector2(Mathf.Clamp(v.x, -1, 1), Mathf.Clamp(v.y, -1, 1));
-            return v == Vector2.zero ? v : v.normalized;
+            var (device, control) = (path.Substring(0, path.IndexOf('/')), path.Substring(path.IndexOf('/') + 1));
+            object c = device == "<Mouse>" ? typeof(Mouse).GetProperty(control)?.GetValue(Mouse.current)
+                : device == "<Keyboard>" && Enum.TryParse<Key>(char.IsDigit(control[0]) ? "Digit" + control : control, true, out var key) ? Keyboard.current[key] : null;
+            return c switch
+            {
+                ButtonControl button => button.isPressed ? Vector2.right : Vector2.zero,
+                Vector2Control v => v.value,
+                _ => throw new ArgumentException($"no control at '{path}'"),
+            };
         }
 
         public T ReadValue<T>() where T : struct
@@ -148,6 +162,7 @@ namespace UnityEngine.InputSystem
         {
             delta.value = position.value - lastPosition;
             lastPosition = position.value;
+            Cursor.HoldIfLocked();
             scroll.value = pendingScroll;
             pendingScroll = Vector2.zero;
         }

@@ -288,7 +288,7 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public class AudioClip : Object
+    public class AudioClip : Object, Audio.IAudioGenerator
     {
         public float length = 1;
         public int frequency = 44100;
@@ -306,15 +306,18 @@ namespace UnityEngine
         [NonSerialized] float? playStart;
         [NonSerialized] float pausedAt = -1;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
+        /// <summary>What plays in place of the clip when set; a clip is one.</summary>
+        public Audio.IAudioGenerator generator;
+        float Length => (generator as AudioClip ?? clip)?.length ?? 0;
 
         float Elapsed => playStart == null ? 0 : (Time.time - playStart.Value) * Mathf.Abs(pitch);
-        public bool isPlaying => playStart != null && (loop || Elapsed < (clip?.length ?? 0));
+        public bool isPlaying => playStart != null && (loop || Elapsed < Length);
         public float time
         {
             get
             {
                 if (playStart == null) return pausedAt > 0 ? pausedAt : 0;
-                float len = clip?.length ?? 0;
+                float len = Length;
                 return len <= 0 ? 0 : loop ? Elapsed % len : Mathf.Min(Elapsed, len);
             }
             set => playStart = Time.time - value;
@@ -332,6 +335,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
+    /// <summary>A sound source an AudioSource can play (an AudioClip is one).</summary>
+    public interface IAudioGenerator { }
+
     public class AudioMixer : Object
     {
         readonly Dictionary<string, float> values = new Dictionary<string, float>();
