@@ -95,7 +95,7 @@ public class ComputerTests : IDisposable
         Assert.True(computer.splash.enabled);
         Play.Run("key Tab", "frames 2");
         computer.menuStack.Add(0);
-        Play.Run("frames 2");
+        Face(computer.txtTitle.transform.position);
         Assert.Contains("text \"Functions\"", Screen);
     }
 

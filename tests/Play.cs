@@ -36,14 +36,15 @@ static class Play
 /// statics outlive it), and the settings are kept in a new empty data folder, so no test or try reads another's.</summary>
 static class FreshStatics
 {
-    static readonly DirectoryInfo dataRoot = Directory.CreateTempSubdirectory("subgame-tests");
-    static FreshStatics() => System.AppDomain.CurrentDomain.ProcessExit += (_, _) => dataRoot.Delete(true);
+    // The settings folder of the running test, beside the tests' build output; each start clears the last one.
+    static readonly string dataRoot = Path.Combine(System.AppContext.BaseDirectory, "data");
 
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init() => Engine.OnReset += () =>
     {
         Seat.anyActiveSeats = EscapeMenu2.showing = DiegeticEscapeMenu.showing = DebugMenu.ShowDebugMenu = false;
         (PController_Alt.me, PController_Interactor.me, PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null, null, null);
-        Application.persistentDataPath = dataRoot.CreateSubdirectory(System.Guid.NewGuid().ToString("N")).FullName;
+        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
+        Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(dataRoot, System.Guid.NewGuid().ToString("N"))).FullName;
     };
 }

@@ -75,12 +75,12 @@ public class PowerTests
         Assert.Empty(Debug.Errors);
     }
 
-    /// <summary>With the door open, holds the cursor mode and the button on the plug, so the hand takes it.</summary>
+    /// <summary>With the door open, holds the cursor mode (which frees the pointer from the centre) and the button on the plug, so the hand takes it.</summary>
     static void Grab(PControllerManager body, PlugBehavior plug)
     {
         plug.GetComponentInParent<ElectricalCabinetBehavior>().GetComponentInChildren<ElectricalCabinetDoor>().doorOpen.Value = true;
         Face(body, plug.transform.position);
-        Play.Run("frames 30", "action AltCursor");
+        Play.Run("frames 30", "action AltCursor", "frames 1");
         Point(plug.transform.position);
         Play.Run("action Select", "frames 2");
         Assert.Same(plug.GetComponent<DragInteractable>(), P_PlayerInvController.me.HeldDraggable);
