@@ -172,7 +172,7 @@ public class InteractionTests
     }
 
     [Fact]
-    public void Tutorial_its_buttons_step_it_on_and_the_shape_step_waits_until_each_deposit_slot_holds_a_shape()
+    public void Tutorial_its_buttons_clicked_at_the_locked_cursor_in_the_centre_step_it_on_and_the_shape_step_waits_until_each_deposit_slot_holds_a_shape()
     {
         Printed();
         var tutorial = Mine<TutorialScreenBehavior>();
@@ -182,7 +182,7 @@ public class InteractionTests
         Play.Walk(-2.2f, -0.5f);
         Face(tutorial.btnState0.transform.position);
         Assert.Contains("text \"Start\"", Screen);
-        Play.Run("mouse 960 540", "click", "frames 90");
+        Play.Run("click", "frames 90");
         Assert.Equal(1, tutorial.state.Value);
         Near(tutorial.stateLocations[1].position, tutorial.transform.position);
         Assert.DoesNotContain("text \"Start\"", Screen);

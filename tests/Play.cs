@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
@@ -56,13 +57,18 @@ static class Play
 
 /// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
 /// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set; a body's
-/// statics outlive it).</summary>
+/// statics outlive it), and the settings are kept in a new empty data folder, so no test or try reads another's.</summary>
 static class FreshStatics
 {
+    // The settings folder of the running test, beside the tests' build output; each start clears the last one.
+    static readonly string dataRoot = Path.Combine(System.AppContext.BaseDirectory, "data");
+
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init() => Engine.OnReset += () =>
     {
         Seat.anyActiveSeats = DebugMenu.ShowDebugMenu = false;
         (PController_Alt.me, PController_Interactor.me, PController_Sprayers.me, PController_PneumaticDrill.me) = (null, null, null, null);
+        if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
+        Application.persistentDataPath = Directory.CreateDirectory(Path.Combine(dataRoot, System.Guid.NewGuid().ToString("N"))).FullName;
     };
 }
