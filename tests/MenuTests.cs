@@ -94,7 +94,7 @@ public class MenuTests : IDisposable
         Assert.Empty(Debug.Warnings);
         Play.Click("Host");
         Play.Run("frames 120");
-        Assert.True(Play.Find("Lobby").Value.y < 0);
+        Assert.Null(Play.Find("Lobby"));
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
     }
 

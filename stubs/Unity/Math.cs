@@ -542,11 +542,8 @@ namespace UnityEngine
         public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
-            var r = new Matrix4x4();
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
-            return r;
+            return new Matrix4x4(a * new Vector4(b.m00, b.m10, b.m20, b.m30), a * new Vector4(b.m01, b.m11, b.m21, b.m31),
+                a * new Vector4(b.m02, b.m12, b.m22, b.m32), a * new Vector4(b.m03, b.m13, b.m23, b.m33));
         }
         public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
             m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
