@@ -133,7 +133,7 @@ public class Seat : NetworkBehaviour
 
         if (cameraPoint != null)
         {
-            var b = sitterConnId.Value == LocalConnection.ClientId;
+            var b = LocalConnection.IsValid && sitterConnId.Value == LocalConnection.ClientId;
             // The camera point and the static flag change only on transitions, so other code can
             // set them in between.
             if (wasActive != b)

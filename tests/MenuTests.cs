@@ -96,6 +96,9 @@ public class MenuTests : IDisposable
         Play.Run("frames 120");
         Assert.Null(Play.Find("Lobby"));
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Play.Run("frames 600");
+        Assert.NotNull(PControllerManager.me);
+        Assert.False(Seat.anyActiveSeats);
     }
 
     [Fact]

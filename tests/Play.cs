@@ -56,8 +56,8 @@ static class Play
 }
 
 /// <summary>Each test starts the game afresh in this one process: when the engine resets, the game's flags that a new
-/// process would start with are put back (a session left from a seat's frame leaves anyActiveSeats set; a body's
-/// statics outlive it), and the settings are kept in a new empty data folder, so no test or try reads another's.</summary>
+/// process would start with are put back (a test that ends seated leaves anyActiveSeats set; a body's statics
+/// outlive it), and the settings are kept in a new empty data folder, so no test or try reads another's.</summary>
 static class FreshStatics
 {
     // The settings folder of the running test, beside the tests' build output; each start clears the last one.
