@@ -10,6 +10,9 @@ namespace Host
     /// camera points, and the main menu's body that PBrain_MainMenu walks to the hovered button. Art is blank.</summary>
     public static class Body
     {
+        /// <summary>The layer of a body's physics proxy.</summary>
+        public const int PlayerLayer = 8;
+
         static GameObject Part(Transform parent, string name, Vector3 pos, params System.Type[] types)
         {
             var go = Go(name, parent, types);
@@ -72,6 +75,7 @@ namespace Host
             proxy.center = new Vector3(0, 0.35f, 0);
             proxy.radius = 0.15f;
             proxy.height = 0.7f;
+            proxy.gameObject.layer = PlayerLayer;
             mgr.physicsProxy = proxy;
 
             var head = Part(go.transform, "Head", new Vector3(0, 0.6f, 0), typeof(CameraPoint)).transform;

@@ -155,7 +155,7 @@ namespace Host
                 Piece(StarterSub.Wall, 1, 0, 1, TilePieceRotation.XPlus, row),
                 Piece(StarterSub.Wall, 0, 0, 0, TilePieceRotation.XMinus, row),
                 Piece(SpawnerTile, 0, 0, -3),
-                Piece(SpawnerTile, 1, 1, 1, data: new EnemySpawnerTileData { enemyId = 2 }),
+                Piece(SpawnerTile, 1, 1, 1, TilePieceRotation.ZMinus, data: new EnemySpawnerTileData { enemyId = 2 }),
             };
         }
 

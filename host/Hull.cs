@@ -26,6 +26,14 @@ namespace Host
             return box;
         }
 
+        /// <summary>A door's box on the door itself, across its cell's face.</summary>
+        static BoxCollider Panel(GameObject door, bool trigger)
+        {
+            var box = door.AddComponent<BoxCollider>();
+            (box.center, box.size, box.isTrigger) = (new Vector3(0, 0.5f, 0), new Vector3(1, 1, 0.1f), trigger);
+            return box;
+        }
+
         /// <summary>A tile's cell spans y 0..1 and x, z ±0.5 around it; a floor lies at its bottom, a wall faces +z.</summary>
         public static void Tiles()
         {
@@ -39,6 +47,24 @@ namespace Host
                 else if (name == "Wall") Box(tile, new Vector3(0, 0.5f, 0.5f), new Vector3(1, 1, 0.1f));
                 else foreach (var x in new[] { -0.4f, 0.4f }) Box(tile, new Vector3(x, 0.5f, 0.5f), new Vector3(0.2f, 1, 0.1f));
             }
+
+            // The airlock's doors (tiles 4 and 5) stand in their cell's +z face. The wide door's halves slide apart; its own
+            // box is solid while it is shut. The garage door's slider rises out of the way; its solid box blocks the way
+            // while it is shut, and a trigger of the same size takes the hand while it is open.
+            var wide = Prefabs.Part(Prefabs.Tile("Wide Door"), "Door", new Vector3(0, 0, 0.5f));
+            Panel(wide, false);
+            Prefabs.Audio(wide, Prefabs.Clip("Wide Door", 1));
+            var slide = wide.AddComponent<WideDoorInteractable>();
+            (slide.doorL, slide.doorR) = (Prefabs.Child(wide, "Door L").transform, Prefabs.Child(wide, "Door R").transform);
+            Model(slide.doorL.gameObject, "Model", mat).transform.localPosition = new Vector3(-0.25f, 0.5f, 0);
+            Model(slide.doorR.gameObject, "Model", mat).transform.localPosition = new Vector3(0.25f, 0.5f, 0);
+            var garage = Prefabs.Part(Prefabs.Tile("Garage Door"), "Door", new Vector3(0, 0, 0.5f));
+            Prefabs.Audio(garage, Prefabs.Clip("Garage Door", 0.5f));
+            var gate = garage.AddComponent<WideDoorGarageInteractable>();
+            gate.slider = Model(garage, "Slider", Prefabs.Mat("Garage Slider"));
+            gate.slider.transform.localPosition = new Vector3(0, 0.5f, 0);
+            gate.collision = Panel(garage, false);
+            Panel(garage, true);
 
             var pump = Prefabs.New("Tile Pump", typeof(NetworkObject));
             Model(pump, "Model");

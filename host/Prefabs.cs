@@ -36,6 +36,21 @@ namespace Host
             return go;
         }
 
+        /// <summary>A tile's root: its network object and its RenderedSubTile, with no mech failures.</summary>
+        public static GameObject Tile(string name)
+        {
+            var tile = New("Tile " + name, typeof(NetworkObject));
+            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            return tile;
+        }
+
+        public static AudioSource Audio(GameObject go, AudioClip clip)
+        {
+            var source = go.AddComponent<AudioSource>();
+            (source.clip, source.playOnAwake) = (clip, false);
+            return source;
+        }
+
         public static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
         public static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 

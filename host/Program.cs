@@ -23,11 +23,12 @@ namespace Host
 
     public static class Game
     {
-        /// <summary>Clears the engine, sets the project's input actions, registers the scene builders and loads the main menu.</summary>
+        /// <summary>Clears the engine, sets the project's input actions and physics layers, registers the scene builders and loads the main menu.</summary>
         public static void Start() => Engine.OnMainThread(() =>
         {
             Engine.Reset();
             InputSystem.actions = InputActionAsset.FromJson(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "InputSystem_Actions.inputactions")));
+            Physics.IgnoreLayerCollision(Body.PlayerLayer, 2); // a body walks inside its sub's rigidbody hull (Ignore Raycast)
             Scenes.Register();
             Prefabs.BuildAll();
             UnityEngine.SceneManagement.SceneManager.LoadNow("MainMenu");

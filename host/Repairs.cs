@@ -7,8 +7,9 @@ namespace Host
     /// <summary>Repairs: on the networked body the sprayer controller (welds the holes it aims at while ADS is held with
     /// the Sprayer Gun) and the pneumatic drill controller (charges on Select with the Hand Drill, strikes at the aim and
     /// repairs a mech failure it hits); the Sprayer Gun is a blowtorch with its tip, flames and sounds; the Hand Drill
-    /// has its bit and charge bar; the drill's strike effect. In the Game scene the drill takes the cursor's reticle and
-    /// the game's mixer, and hand tools reach what lies on the default layers. Art is blank.</summary>
+    /// has its bit and charge bar; the drill's strike effect and the rock it mines. In the Game scene the drill takes the
+    /// cursor's reticle and the game's mixer, hand tools reach what lies on the default layers, and a few rocks lie off the
+    /// starter sub's side. Art is blank.</summary>
     public static class Repairs
     {
 
@@ -69,7 +70,16 @@ namespace Host
             (bang.clip, bang.spatialBlend) = (Clip("Drill Strike", 0.4f), 1);
             strike.AddComponent<AutoDisable>().limit = 0.4f;
             Assets.Find<GameObject>("Human").GetComponent<PController_PneumaticDrill>().strikeEffectsPrefab = strike;
+
+            // A rock the drill mines: solid, so a strike lands on it; hidden until the drill reveals it.
+            var rock = Prefabs.New("Mineable");
+            rock.AddComponent<Mineable>();
+            rock.AddComponent<BoxCollider>().size = Vector3.one * 0.6f;
+            Part(rock, "Model", Vector3.zero, typeof(MeshRenderer)).GetComponent<Renderer>().sharedMaterial = Mat("Rock");
         }
+
+        /// <summary>Rocks off the starter sub's right side, a short swim from its airlock and clear of its course.</summary>
+        public static readonly Vector3 Rocks = new Vector3(7, 0, 3);
 
         /// <summary>After the cursor and the audio system exist.</summary>
         public static void BuildGame(Stuff stuff, CursorManager cursor)
@@ -78,6 +88,10 @@ namespace Host
             var drill = stuff.humanPrefab.GetComponent<PController_PneumaticDrill>();
             drill.reticle = (Texture2D)cursor.reticleTexture;
             drill.mixer = Object.FindObjectOfType<AudioSystem>().mixer;
+            stuff.mineablePrefab = Assets.Find<GameObject>("Mineable");
+            var rocks = Scenes.Go("Mineables", null, typeof(FishNet.Object.NetworkObject)).AddComponent<MineableManager>();
+            rocks.transform.position = Rocks;
+            rocks.spots = new System.Collections.Generic.List<Vector3> { Vector3.zero, new Vector3(0.5f, 0.8f, 1.2f), new Vector3(-0.3f, -0.6f, 2.2f) };
         }
     }
 }

@@ -5,7 +5,8 @@ using static SubTiler.TilerPiece;
 namespace Host
 {
     /// <summary>The starter sub as its SubSpawner lays it out: a hull of 6 x 4 cells split by a wall with a door into
-    /// two rooms of 3 x 4, with the stations the tile ids name; the pump keeps the right room dry.</summary>
+    /// two rooms of 3 x 4, with the stations the tile ids name; the pump keeps the right room dry. Off the right room's
+    /// bow wall, through a wide door, the one-cell airlock opens to the sea through its garage door.</summary>
     public static class StarterSub
     {
         static SubTiler.TilerPiece Piece(int id, int x, int y, int z, TilePieceRotation rot = TilePieceRotation.ZPlus)
@@ -19,13 +20,20 @@ namespace Host
             return p;
         }
 
-        public const int Floor = 1, Wall = 2, Door = 3, Pump = 40;
+        public const int Floor = 1, Wall = 2, Door = 3, WideDoor = 4, GarageDoor = 5, Pump = 40;
 
         public static List<SubTiler.TilerPiece> Pieces() => new List<SubTiler.TilerPiece>
         {
             Grid(Floor, new Vector3Int(0, 0, 0), new Vector3Int(6, 1, 4)),
             Grid(Floor, new Vector3Int(0, 1, 0), new Vector3Int(6, 1, 4)),
-            Grid(Wall, new Vector3Int(0, 0, 3), new Vector3Int(6, 1, 1)),
+            Grid(Wall, new Vector3Int(0, 0, 3), new Vector3Int(4, 1, 1)),
+            Piece(WideDoor, 4, 0, 3),
+            Piece(Wall, 5, 0, 3),
+            Piece(Floor, 4, 0, 4),
+            Piece(Floor, 4, 1, 4),
+            Piece(Wall, 4, 0, 4, TilePieceRotation.XPlus),
+            Piece(Wall, 4, 0, 4, TilePieceRotation.XMinus),
+            Piece(GarageDoor, 4, 0, 4),
             Grid(Wall, new Vector3Int(5, 0, 0), new Vector3Int(6, 1, 1), TilePieceRotation.ZMinus),
             Grid(Wall, new Vector3Int(5, 0, 3), new Vector3Int(4, 1, 1), TilePieceRotation.XPlus),
             Grid(Wall, new Vector3Int(0, 0, 0), new Vector3Int(4, 1, 1), TilePieceRotation.XMinus),

@@ -171,11 +171,11 @@ public class DrivingTests : IDisposable
         Assert.True(zoom.localPosition.z > z0.z + 0.005f);
 
         var left = sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]];
-        left.water = 96; // 96 of 24 cells x 16
+        left.water = 100; // 100 of 25 cells x 16
         Play.Run("frames 2");
         Assert.Equal(0.4f * 0.25f, AtStation<WaterDisplay>().transform.localScale.y, 3);
         Assert.Equal(100 * 0.25f, seat.barFg.rect.height, 2);
-        Assert.Equal(100, seat.airlockMarker.rect.height, 2); // the airlock's 24 units are all 24 cells here
+        Assert.Equal(96, seat.airlockMarker.rect.height, 2); // the airlock's 24 units of the sub's 25 cells
         Play.Run("key Tab", "frames 5");
         Assert.False(seat.overlayCanvas.activeSelf);
     }

@@ -180,7 +180,7 @@ public class EnemyTests
     public void Defender_wakes_for_the_nearest_visible_human_and_its_strike_hurts_them()
     {
         var defender = One<PC_Defender_Brain>();
-        var human = Swimmer(defender.transform.position + new Vector3(0, 0, 3));
+        var human = Swimmer(defender.transform.position + new Vector3(0, 0, -3));
         Assert.True(defender.GetComponent<PC_Defender_Animation>().awake.Value);
         Assert.Same(human.NetworkObject, defender.targetObj.Value);
         Until(() => human.health.hp.Value < 10, 2);
@@ -191,7 +191,7 @@ public class EnemyTests
     public void A_strike_hurts_each_health_near_the_attack_spot_once_however_many_colliders_it_has()
     {
         var defender = One<PC_Defender_Brain>();
-        var human = Swimmer(defender.transform.position + new Vector3(0, 0, 3));
+        var human = Swimmer(defender.transform.position + new Vector3(0, 0, -3));
         var crate = new GameObject("Crate", typeof(NetworkObject), typeof(Health), typeof(BoxCollider), typeof(SphereCollider));
         crate.transform.position = human.transform.position + Vector3.up * 0.8f;
         crate.GetComponent<Health>().initialMaxHp = 30;

@@ -131,7 +131,7 @@ public class HullTests
         g.segments[a].water = 160;
         g.AdjustHole(a, b, 8);
         for (int i = 0; i < 20; i++) g.Simulate(-1);
-        Assert.Equal(new[] { 80, 80 }, g.segments.Select(s => s.water));
+        Assert.Equal(new[] { 80, 80, 0 }, g.segments.Select(s => s.water));
         g.AdjustHole(b, WaterGrid.SEGMENT_EXTERIOR, 8);
         for (int i = 0; i < 40; i++) g.Simulate(0.5f);
         Assert.Equal(0.5f, g.Level(a), 1);

@@ -28,8 +28,8 @@ public class SessionTests
         Assert.Equal(Files("EntityDefinitions"), EntityDefinition.definitions.Count);
         Assert.True(sub.id.Value > 0);
         Assert.Equal(StarterSub.Pieces().Sum(p => p.id == SubSpawner.ID_GRID ? p.gridSize.x * p.gridSize.y * p.gridSize.z : 1), sub.tiler.allTiles.Count);
-        Assert.Equal(24, sub.waterGrid.interior.Count);
-        Assert.Equal(2, sub.waterGrid.segments.Count);
+        Assert.Equal(25, sub.waterGrid.interior.Count);
+        Assert.Equal(3, sub.waterGrid.segments.Count);
         Assert.Equal(sub.id.Value, SubBehaviour.SubAt(sub.transform.TransformPoint(new Vector3(1, 0.5f, 1) - sub.centerOfMass.Value)));
         Assert.Equal(0, SubBehaviour.SubAt(sub.transform.position + new Vector3(0, 0, 40)));
         Assert.Empty(Debug.Errors);
@@ -50,7 +50,7 @@ public class SessionTests
         var door = Tiles(StarterSub.Door).Single();
         Assert.Equal(new Vector3Int(2, 0, 1), door.localPos.Value);
         Assert.Equal(90f, door.localEulers.Value.y, 3);
-        Assert.Equal(24, Tiles(StarterSub.Floor).Count(t => t.localPos.Value.y == 1));
+        Assert.Equal(25, Tiles(StarterSub.Floor).Count(t => t.localPos.Value.y == 1));
     }
 
     [Fact]

@@ -154,7 +154,7 @@ namespace UnityEngine
             var flags = CollisionFlags.None;
             if (motion.magnitude >= minMoveDistance)
             {
-                var solids = Collider.all.Where(c => c != this && c.Live && !c.isTrigger).Select(c => c.bounds).Where(o => !Overlaps(bounds, o, -1)).ToArray();
+                var solids = Collider.all.Where(c => c != this && c.Live && !c.isTrigger && Physics.Collides(this, c)).Select(c => c.bounds).Where(o => !Overlaps(bounds, o, -1)).ToArray();
                 foreach (int axis in new[] { 1, 0, 2 })
                 {
                     var b = bounds;
@@ -273,11 +273,21 @@ namespace UnityEngine
         public static void SyncTransforms() { }
         static readonly HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>(), contacts = new HashSet<(Collider, Collider)>();
 
+        /// <summary>The project's layer collision matrix: pairs of layers whose colliders pass through each other.</summary>
+        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (ignore) ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+            else ignoredLayers.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
+        }
+        internal static bool Collides(Collider a, Collider b)
+            => !ignoredLayers.Contains((Math.Min(a.gameObject.layer, b.gameObject.layer), Math.Max(a.gameObject.layer, b.gameObject.layer)));
+
         internal static void Init() { }
         static Physics()
         {
             Engine.OnFixedStep += Step;
-            Engine.OnReset += () => { touching.Clear(); contacts.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
+            Engine.OnReset += () => { touching.Clear(); contacts.Clear(); ignoredLayers.Clear(); gravity = new Vector3(0, -9.81f, 0); queriesHitTriggers = true; };
         }
 
         static Collider[] Live() { Collider.all.RemoveAll(c => c.destroyed); return Collider.all.Where(c => c.Live).ToArray(); }
@@ -438,7 +448,7 @@ namespace UnityEngine
                 foreach (var o in others)
                 {
                     Bounds b = own[i].bounds, ob = o.bounds;
-                    if (CharacterController.Overlaps(before[i], ob, -1) || !CharacterController.Overlaps(b, ob, -1)) continue;
+                    if (!Collides(own[i], o) || CharacterController.Overlaps(before[i], ob, -1) || !CharacterController.Overlaps(b, ob, -1)) continue;
                     int axis = 0;
                     float depth = float.MaxValue, sign = 0;
                     for (int a = 0; a < 3; a++)
