@@ -9,7 +9,7 @@ using static Host.Prefabs;
 namespace Host
 {
     /// <summary>Interaction: the body's interactor and its sitting controller, the prompt in the Game scene, the door tile's
-    /// panel with its swinging leaf, the light switch (tile 10), the chair (tile 11) and the tutorial screen with its
+    /// panel, the light switch (tile 10), the chair (tile 11) and the tutorial screen with its
     /// world-canvas buttons and shape slots (tile 12). A tile's cell spans y 0..1 and x, z ±0.5; a seat faces +z;
     /// wall-mounted parts back onto +z and face -z. Art is blank.</summary>
     public static class Interaction
@@ -66,13 +66,12 @@ namespace Host
             interactor.interactableLayerMask = Physics.DefaultRaycastLayers;
             human.AddComponent<PController_Seated>().priority = 30;
 
-            // The door tile's opening (Hull.Tiles) gets its panel: solid while closed, with a leaf that swings on its hinge.
+            // The door tile's opening (Hull.Tiles) gets its panel: solid while closed; open, it phases out and lets walkers through.
             var door = Part(Assets.Find<GameObject>("Tile Door"), "Door", new Vector3(0, 0, 0.5f));
             Box(door, new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.1f), false);
             Audio(door, Clip("Door", 1));
             door.AddComponent<DoorInteractable>();
-            var leaf = Part(door, "Leaf", new Vector3(-0.3f, 0, 0), typeof(SwingingDoorBehavior));
-            Model(leaf, "Model", new Vector3(0.3f, 0.5f, 0)).sharedMaterial = Mat("Door");
+            Model(door, "Model", new Vector3(0, 0.5f, 0)).sharedMaterial = Mat("Door");
 
             var sw = Part(Tile("Light Switch"), "Switch", new Vector3(0, 0.75f, 0.42f));
             Box(sw, Vector3.zero, new Vector3(0.12f, 0.18f, 0.06f), true);

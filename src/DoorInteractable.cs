@@ -116,7 +116,6 @@ public class DoorInteractable : NetInteractable
 		{
 			lastIsOpen = IsOpen;
 			boxCollider.isTrigger = IsOpen;
-			foreach (SwingingDoorBehavior swing in GetComponentsInChildren<SwingingDoorBehavior>()) swing.isOpen = IsOpen;
 			var clonedChildMaterials = base.gameObject.GetClonedChildMaterials();
 			foreach (Material material in clonedChildMaterials)
 			{

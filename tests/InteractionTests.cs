@@ -65,11 +65,12 @@ public class InteractionTests
     }
 
     [Fact]
-    public void Doors_open_and_close_for_every_peer_the_leaf_swings_and_an_open_door_lets_the_water_through()
+    public void Doors_open_and_close_for_every_peer_and_an_open_door_lets_the_water_through()
     {
         Printed();
         var door = Mine<DoorInteractable>();
-        var leaf = door.GetComponentInChildren<SwingingDoorBehavior>().transform;
+        var collider = door.GetComponent<BoxCollider>();
+        var model = door.GetComponentInChildren<Renderer>();
         var left = sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]];
         left.water = 48;
         Face(door.transform.position + Vector3.up * 0.8f);
@@ -77,14 +78,16 @@ public class InteractionTests
         Assert.Equal(48, left.water);
         Play.Run("click", "frames 10");
         Assert.True(door.isOpen.Value);
-        Assert.InRange(leaf.localEulerAngles.y, 10, 80);
+        Assert.True(collider.isTrigger);
+        Assert.True(model.enabled); // it phases out over its 4 s
         Play.Run("frames 300");
-        Assert.Equal(90, leaf.localEulerAngles.y, 1);
+        Assert.False(model.enabled);
         Assert.InRange(left.water, 0, 40);
         Assert.Contains("LMB: Close Door", Screen);
         Play.Run("click", "frames 300");
         Assert.False(door.isOpen.Value);
-        Assert.Equal(0, leaf.localEulerAngles.y, 1);
+        Assert.False(collider.isTrigger);
+        Assert.True(model.enabled);
         left.water = 48;
         Play.Run("frames 120");
         Assert.Equal(48, left.water);
