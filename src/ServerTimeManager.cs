@@ -1,12 +1,24 @@
+using FishNet;
+
 /// <summary>
 /// Converts between the server's clock (its Time.time, which the server writes into "...Server" sync vars) and
 /// this machine's Time.time. The offset is 0 on the server and on the host, whose client shares the server's
-/// clock; in this one process the only client is the host's own, so both conversions are the identity and exact
-/// inverses of each other. Sentinels such as -1 pass through unchanged.
+/// clock (and while offline); on a client it is how far the server's tick, as the client knows it, runs ahead of
+/// the client's own.
 /// </summary>
 public static class ServerTimeManager
 {
-    public static float ToLocalTime(float serverTime) => serverTime;
+    static float Offset
+    {
+        get
+        {
+            if (!InstanceFinder.IsClientOnlyStarted) return 0f;
+            var time = InstanceFinder.NetworkManager.TimeManager;
+            return (float)(time.TicksToTime(time.Tick) - time.TicksToTime(time.LocalTick));
+        }
+    }
 
-    public static float ToServerTime(float localTime) => localTime;
+    public static float ToLocalTime(float serverTime) => serverTime - Offset;
+
+    public static float ToServerTime(float localTime) => localTime + Offset;
 }
