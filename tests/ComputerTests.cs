@@ -9,25 +9,20 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-public class ComputerTests : IDisposable
+public class ComputerTests
 {
-    readonly PControllerManager body;
     readonly SubBehaviour sub;
     ComputerBehavior computer;
 
     public ComputerTests()
     {
-        Seat.anyActiveSeats = false; // a seat whose client has stopped leaves it set
         Game.Start();
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 700");
-        body = PControllerManager.me;
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
         computer = Computer(sub);
     }
-
-    public void Dispose() => Seat.anyActiveSeats = false;
 
     static ComputerBehavior Computer(SubBehaviour s) => s.tiler.allTiles.Single(t => t.typeId.Value == Computers.Computer).GetComponent<ComputerBehavior>();
     static string Screen => Device.ScreenText();
@@ -35,28 +30,12 @@ public class ComputerTests : IDisposable
     int Pip => computer.txt4RowPips.FindIndex(p => p.enabled);
     string[] Rows(List<TMPro.TMP_Text> labels) => labels.Select(l => l.text).ToArray();
 
-    void Face(Vector3 target)
-    {
-        var d = target - body.headTransform.position;
-        float s = EscapeMenuSettingsPage.sense;
-        var dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / s;
-        var dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
-
-    void Teleport(Vector3 p)
-    {
-        body.transform.position = body.physicsProxy.transform.position = p + Vector3.up * 0.1f;
-        body.GetComponent<PController_PosSync>().OnTeleport();
-        Play.Run("frames 30");
-    }
-
     /// <summary>Walks up beside the computer's seat, faces it and clicks it.</summary>
     void Sit()
     {
         var seat = computer.seat.transform;
-        Teleport(seat.position - seat.right * 0.7f);
-        Face(seat.position + Vector3.up * 0.3f);
+        Play.Teleport(seat.position - seat.right * 0.7f + Vector3.up * 0.1f);
+        Play.Face(seat.position + Vector3.up * 0.3f);
         Assert.Contains("LMB: Use Computer", Screen);
         Play.Run("click", "frames 30");
         Assert.Equal(InstanceFinder.ClientManager.Connection.ClientId, computer.seat.sitterConnId.Value);
@@ -95,7 +74,7 @@ public class ComputerTests : IDisposable
         Assert.True(computer.splash.enabled);
         Play.Run("key Tab", "frames 2");
         computer.menuStack.Add(0);
-        Face(computer.txtTitle.transform.position);
+        Play.Face(computer.txtTitle.transform.position);
         Assert.Contains("text \"Functions\"", Screen);
     }
 
@@ -294,8 +273,8 @@ public class ComputerTests : IDisposable
     public void Tutorial_each_state_slides_the_panel_from_the_last_location_to_its_own_over_1_1_seconds()
     {
         var tutorial = sub.tiler.allTiles.Single(t => t.typeId.Value == Interaction.Tutorial).GetComponentInChildren<TutorialScreenBehavior>();
-        Teleport(new Vector3(-1.5f, -0.55f, -0.5f));
-        Face(tutorial.btnState0.transform.position);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, -0.5f));
+        Play.Face(tutorial.btnState0.transform.position);
         Play.Run("mouse 960 540", "click");
         void Until(float t) { while (Time.time - tutorial.timeStateChanged < t) Play.Run("frames 1"); }
         Until(0.55f);

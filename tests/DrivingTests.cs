@@ -5,9 +5,8 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class DrivingTests : IDisposable
+public class DrivingTests
 {
-    readonly PControllerManager body;
     readonly SubBehaviour sub;
     readonly RenderedSubTile station;
 
@@ -18,12 +17,9 @@ public class DrivingTests : IDisposable
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 700");
-        body = PControllerManager.me;
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
         station = Mine<DriversSeat>().GetComponentInParent<RenderedSubTile>();
     }
-
-    public void Dispose() => Seat.anyActiveSeats = false;
 
     SubPhysics Physics => sub.physics;
     T Mine<T>() where T : Component => Object.FindObjectsOfType<T>().Single(c => c.GetComponentInParent<RenderedSubTile>()?.Sub == sub);
@@ -31,28 +27,11 @@ public class DrivingTests : IDisposable
     float Yaw => sub.transform.eulerAngles.y;
     static void Near(float expected, float actual, float tolerance) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
 
-    /// <summary>Puts the body a little above the floor at x, z of the sub's frame and lets it land.</summary>
-    void Teleport(float x, float z)
-    {
-        body.transform.position = body.physicsProxy.transform.position = sub.transform.TransformPoint(new Vector3(x, -0.45f, z));
-        body.GetComponent<PController_PosSync>().OnTeleport();
-        Play.Run("frames 30");
-    }
-
-    void Face(Vector3 target)
-    {
-        var d = target - body.headTransform.position;
-        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, s = EscapeMenuSettingsPage.sense;
-        var dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, yaw) / s;
-        var dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, pitch) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
-
     /// <summary>Stands at x, z, takes the seat with a click and checks the view moved to its camera point.</summary>
     void Sit(Seat seat, float x, float z, string prompt)
     {
-        Teleport(x, z);
-        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position);
+        Play.Teleport(sub.transform.TransformPoint(new Vector3(x, -0.45f, z)));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position);
         Assert.Contains($"LMB: {prompt}", Device.ScreenText());
         Play.Run("click", "frames 30");
         Assert.Equal(seat.cameraPoint.transform.position, Camera.main.transform.position);
@@ -133,8 +112,8 @@ public class DrivingTests : IDisposable
     public void Driving_the_persistent_mode_switch_keeps_the_set_levels_after_the_keys_are_let_go_until_reset()
     {
         var sw = AtStation<DrivingModeSwitch>();
-        Teleport(-1.8f, 0.5f);
-        Face(sw.transform.position);
+        Play.Teleport(sub.transform.TransformPoint(new Vector3(-1.8f, -0.45f, 0.5f)));
+        Play.Face(sw.transform.position);
         Assert.Contains("LMB: Enable Persistent Mode", Device.ScreenText());
         Play.Run("click", "frames 10");
         Assert.True(Physics.persistentMode.Value);

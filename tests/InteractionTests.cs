@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using FishNet;
 using Host;
@@ -24,24 +23,6 @@ public class InteractionTests
 
     T Mine<T>(int tile = 0) where T : Component => Object.FindObjectsOfType<T>().Single(c => c.GetComponentInParent<RenderedSubTile>() is RenderedSubTile t && t.Sub == sub && (tile == 0 || t.typeId.Value == tile));
 
-    /// <summary>Puts the body a little above the floor at x, z and lets it land.</summary>
-    void Teleport(float x, float z)
-    {
-        body.transform.position = body.physicsProxy.transform.position = new Vector3(x, -0.45f, z);
-        body.GetComponent<PController_PosSync>().OnTeleport();
-        Play.Run("frames 30");
-    }
-
-    /// <summary>Turns body and head with the Look action until the view's centre is on target.</summary>
-    void Face(Vector3 target)
-    {
-        var d = target - body.headTransform.position;
-        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg, s = EscapeMenuSettingsPage.sense;
-        var dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, yaw) / s;
-        var dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, pitch) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
-
     static string Screen => Device.ScreenText();
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
 
@@ -50,15 +31,15 @@ public class InteractionTests
     {
         Printed();
         var door = Mine<DoorInteractable>().transform.position + Vector3.up * 0.8f;
-        Face(door);
+        Play.Face(door);
         Assert.Contains("text \"LMB: Open Door\n\"", Screen);
         var blocker = new GameObject("Glass", typeof(BoxCollider), typeof(InteractionBlocker));
         blocker.transform.position = Vector3.Lerp(body.headTransform.position, door, 0.5f);
         Play.Run("frames 10");
         Assert.DoesNotContain("LMB:", Screen);
         Object.Destroy(blocker);
-        Teleport(2.8f, 1.55f);
-        Face(door);
+        Play.Teleport(new Vector3(2.8f, -0.45f, 1.55f));
+        Play.Face(door);
         Play.Run("frames 10");
         Assert.DoesNotContain("LMB:", Screen);
         Assert.Empty(Debug.Errors);
@@ -73,7 +54,7 @@ public class InteractionTests
         var model = door.GetComponentInChildren<Renderer>();
         var left = sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]];
         left.water = 48;
-        Face(door.transform.position + Vector3.up * 0.8f);
+        Play.Face(door.transform.position + Vector3.up * 0.8f);
         Play.Run("frames 60");
         Assert.Equal(48, left.water);
         Play.Run("click", "frames 10");
@@ -98,13 +79,13 @@ public class InteractionTests
     {
         Printed();
         var sw = Mine<LightSwitchBehavior>();
-        Face(sw.transform.position);
+        Play.Face(sw.transform.position);
         Play.Run("click", "frames 2");
         Assert.Contains(0, sub.disabledLightChannels);
         Assert.Contains("LMB: Turn On", Screen);
         Play.Run("click", "frames 2");
         Assert.DoesNotContain(0, sub.disabledLightChannels);
-        Face(body.headTransform.position + Vector3.down);
+        Play.Face(body.headTransform.position + Vector3.down);
         Play.Run("frames 10"); // the hover lapses, so no later scene reads this switch through the static interactor
     }
 
@@ -113,8 +94,8 @@ public class InteractionTests
     {
         Printed();
         var seat = Mine<Seat>(Interaction.Chair);
-        Teleport(-1.5f, 0.5f);
-        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, 0.5f));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
         Assert.Contains("LMB: Sit", Screen);
         Play.Run("click", "frames 30");
         Assert.Equal(InstanceFinder.ClientManager.Connection.ClientId, seat.sitterConnId.Value);
@@ -138,8 +119,8 @@ public class InteractionTests
         Play.Run("peer Bob");
         var bob = InstanceFinder.ServerManager.Clients.Values.Single(c => !c.IsLocalClient);
         seat.TakeSeat(bob);
-        Teleport(-1.5f, 0.5f);
-        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, 0.5f));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
         Assert.Contains("LMB: Seat Taken", Screen);
         Play.Run("click", "frames 5");
         seat.TakeSeat();
@@ -157,10 +138,10 @@ public class InteractionTests
         Printed();
         var cabinet = Object.FindObjectsOfType<ElectricalCabinetDoor>().Single(d => d.GetComponentInParent<RenderedSubTile>().Sub == sub && d.transform.position.x > 0);
         var plug = cabinet.transform.parent.GetComponentsInChildren<DragInteractable>().Last();
-        Teleport(plug.transform.position.x - 0.15f, plug.transform.position.z - 0.9f);
-        Face(cabinet.transform.position + cabinet.transform.right * 0.35f + Vector3.up * 0.4f);
+        Play.Teleport(new Vector3(plug.transform.position.x - 0.15f, -0.45f, plug.transform.position.z - 0.9f));
+        Play.Face(cabinet.transform.position + cabinet.transform.right * 0.35f + Vector3.up * 0.4f);
         Play.Run("click", "frames 30");
-        Face(plug.transform.position);
+        Play.Face(plug.transform.position);
         Play.Run("mouse 960 540", "action AltCursor", "frames 2");
         Assert.Contains("LMB: Grab", Screen);
         Play.Run("action Select", "frames 2", "action Move 0 -1", "frames 20", "release Move", "frames 2");
@@ -180,24 +161,24 @@ public class InteractionTests
         Printed();
         var tutorial = Mine<TutorialScreenBehavior>();
         Play.Walk(0.8f, -0.5f);
-        Face(Mine<DoorInteractable>().transform.position + Vector3.up * 0.8f);
+        Play.Face(Mine<DoorInteractable>().transform.position + Vector3.up * 0.8f);
         Play.Run("click", "frames 60");
         Play.Walk(-2.2f, -0.5f);
-        Face(tutorial.btnState0.transform.position);
+        Play.Face(tutorial.btnState0.transform.position);
         Assert.Contains("text \"Start\"", Screen);
         Play.Run("click", "frames 90");
         Assert.Equal(1, tutorial.state.Value);
         Near(tutorial.stateLocations[1].position, tutorial.transform.position);
         Assert.DoesNotContain("text \"Start\"", Screen);
-        Face(tutorial.btnState1.transform.position);
+        Play.Face(tutorial.btnState1.transform.position);
         Play.Run("click", "frames 90");
         Assert.Contains("text \"Deposit the shapes\"", Screen);
         for (int i = 0; i < 3; i++)
         {
             Assert.Equal(2, tutorial.state.Value);
-            Face(tutorial.shapeSlots[i].transform.position);
+            Play.Face(tutorial.shapeSlots[i].transform.position);
             Play.Run("click", "frames 10");
-            Face(tutorial.shapeDepositSlots[i].transform.position);
+            Play.Face(tutorial.shapeDepositSlots[i].transform.position);
             Play.Run("click", "frames 10");
             Assert.Equal(14 + i, tutorial.shapeDepositSlots[i][0]?.id);
         }
@@ -229,7 +210,7 @@ public class InteractionTests
     public void Interactor_hovers_and_uses_the_nearest_interactable_in_view()
     {
         Printed();
-        Face(body.headTransform.position + Vector3.left);
+        Play.Face(body.headTransform.position + Vector3.left);
         Target far = Place(1.2f), near = Place(0.8f);
         Place(0.5f, trigger: true);
         Play.Run("frames 2");
@@ -242,7 +223,7 @@ public class InteractionTests
     public void Interactor_while_an_item_is_dragged_uses_only_what_takes_items_and_on_release()
     {
         Printed();
-        Face(body.headTransform.position + Vector3.left);
+        Play.Face(body.headTransform.position + Vector3.left);
         var target = Place(0.8f);
         body.GetComponent<PController_Alt>().SetDragSourceSlot(0);
         Play.Run("frames 2");

@@ -8,14 +8,9 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class MenuTests : IDisposable
+public class MenuTests
 {
     public MenuTests() => HostIn();
-
-    public void Dispose()
-    {
-        Seat.anyActiveSeats = false;
-    }
 
     /// <summary>Hosts, with these saved settings if given, and runs until the host's body is printed (the quick print).</summary>
     static void HostIn(string settings = null)

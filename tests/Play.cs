@@ -40,6 +40,15 @@ static class Play
         Run(System.FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
     }
 
+    /// <summary>Puts the player's body at p and lets it land.</summary>
+    public static void Teleport(Vector3 p)
+    {
+        var me = PControllerManager.me;
+        me.transform.position = me.physicsProxy.transform.position = p;
+        me.GetComponent<PController_PosSync>().OnTeleport();
+        Run("frames 30");
+    }
+
     /// <summary>Walks the player's body to the point (x, z) of its sub's frame, turning towards it as it goes.</summary>
     public static void Walk(float x, float z)
     {

@@ -45,14 +45,6 @@ public class PowerTests
         return body;
     }
 
-    static void Face(PControllerManager body, Vector3 target)
-    {
-        var d = target - body.headTransform.position;
-        float s = EscapeMenuSettingsPage.sense, dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / s;
-        float dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
-
     static void Point(Vector3 world)
     {
         var p = Camera.main.WorldToScreenPoint(world);
@@ -62,13 +54,13 @@ public class PowerTests
     [Fact]
     public void Cabinet_door_opens_and_closes_by_hand()
     {
-        var body = AtWorkshopCabinet();
+        AtWorkshopCabinet();
         var door = Workshop.GetComponentInChildren<ElectricalCabinetDoor>();
-        Face(body, door.transform.TransformPoint(new Vector3(0.35f, 0.4f, 0)));
+        Play.Face(door.transform.TransformPoint(new Vector3(0.35f, 0.4f, 0)));
         Assert.Contains("LMB: Open Cabinet", Device.ScreenText());
         Play.Run("click", "frames 20");
         Assert.Equal(135, door.transform.localEulerAngles.y, 1);
-        Face(body, door.transform.TransformPoint(new Vector3(0.35f, 0.4f, 0)));
+        Play.Face(door.transform.TransformPoint(new Vector3(0.35f, 0.4f, 0)));
         Assert.Contains("LMB: Close Cabinet", Device.ScreenText());
         Play.Run("click", "frames 20");
         Assert.Equal(0, door.transform.localEulerAngles.y, 1);
@@ -76,10 +68,10 @@ public class PowerTests
     }
 
     /// <summary>With the door open, holds the cursor mode (which frees the pointer from the centre) and the button on the plug, so the hand takes it.</summary>
-    static void Grab(PControllerManager body, PlugBehavior plug)
+    static void Grab(PlugBehavior plug)
     {
         plug.GetComponentInParent<ElectricalCabinetBehavior>().GetComponentInChildren<ElectricalCabinetDoor>().doorOpen.Value = true;
-        Face(body, plug.transform.position);
+        Play.Face(plug.transform.position);
         Play.Run("frames 30", "action AltCursor", "frames 1");
         Point(plug.transform.position);
         Play.Run("action Select", "frames 2");
@@ -96,7 +88,7 @@ public class PowerTests
         var cab = Workshop;
         var plug = cab.plugs[2];
         Unseat(cab, 0, 1);
-        Grab(body, plug);
+        Grab(plug);
         Point(plug.transform.position + body.transform.right * -0.4f);
         Assert.False(cab.Working);
         ToSocket(cab.sockets[2]);
@@ -109,10 +101,10 @@ public class PowerTests
     [Fact]
     public void A_held_plug_seats_only_in_its_own_socket_after_2_seconds_there_and_falls_back_when_let_go_sooner()
     {
-        var body = AtWorkshopCabinet();
+        AtWorkshopCabinet();
         var cab = Workshop;
         var plug = cab.plugs[2];
-        Grab(body, plug);
+        Grab(plug);
         ToSocket(cab.sockets[1]);
         Play.Run("frames 150");
         Assert.Equal(-1, plug.Socket);

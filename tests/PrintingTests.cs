@@ -8,24 +8,18 @@ using Object = UnityEngine.Object;
 
 /// <summary>The company printer with its console, the drone bay, the microwave and the grinder in the starter sub, used as a
 /// player would. The quick print (debug_fastspawn) is on for the host's body, in settings of the test's own.</summary>
-public class PrintingTests : IDisposable
+public class PrintingTests
 {
     readonly PControllerManager body;
 
     public PrintingTests()
     {
-        Seat.anyActiveSeats = false;
         Game.Start();
         SettingsManager.Set("debug_fastspawn", "true");
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 120");
         body = PControllerManager.me ?? throw new Xunit.Sdk.XunitException("no body was handed over");
-    }
-
-    public void Dispose()
-    {
-        Seat.anyActiveSeats = false;
     }
 
     static T One<T>() where T : Component => Object.FindObjectsOfType<T>().Single();

@@ -8,28 +8,19 @@ using static ContainerManager;
 
 /// <summary>The host's body repairs as a player does: holds a tool from the hotbar, aims it with ADS held and the pointer
 /// on the damage, and uses it with Select: the Sprayer Gun (a blowtorch) welds holes, the Hand Drill strikes failed parts.</summary>
-public class RepairTests : IDisposable
+public class RepairTests
 {
     readonly PControllerManager body;
     readonly SubBehaviour sub;
 
     public RepairTests()
     {
-        Dispose();
         Game.Start();
         Play.Run("frames 2");
         Play.Click("Host");
         Play.Run("frames 700");
         body = PControllerManager.me ?? throw new Xunit.Sdk.XunitException("no body was handed over");
         sub = SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
-    }
-
-    /// <summary>Statics outlive a game: a stale interactor goes on showing what it hovered last, and a seat flag left set
-    /// (a seat thinks the local player sits in it while no client runs) keeps look and hotbar input off.</summary>
-    public void Dispose()
-    {
-        (PController_Sprayers.me, PController_PneumaticDrill.me, PController_Interactor.me, PController_Alt.me) = (null, null, null, null);
-        Seat.anyActiveSeats = false;
     }
 
     RenderedSubTile Tile(int type, int x, int z) => sub.tiler.allTiles.First(t => t.typeId.Value == type && t.localPos.Value == new Vector3Int(x, 0, z));

@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using FishNet;
 using Host;
@@ -8,7 +7,7 @@ using Object = UnityEngine.Object;
 
 /// <summary>The gunner seat and hardpoint guns, the tank gun, the knife, the ping and the worn flashlight as a player uses
 /// them, then their rules. Bodies print quickly (debug_fastspawn, in a settings folder of its own).</summary>
-public class WeaponTests : IDisposable
+public class WeaponTests
 {
     readonly PControllerManager body;
     readonly SubBehaviour sub;
@@ -24,31 +23,9 @@ public class WeaponTests : IDisposable
         errorsBefore = Debug.Errors.Count;
     }
 
-    public void Dispose()
-    {
-        Seat.anyActiveSeats = false;
-    }
-
     static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.02f) => Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
     void NoNewErrors() => Assert.Empty(Debug.Errors.Skip(errorsBefore));
     static T One<T>() where T : Object => Object.FindObjectsOfType<T>().Single();
-
-    void Teleport(Vector3 p)
-    {
-        body.physicsProxy.enabled = false;
-        body.transform.position = body.physicsProxy.transform.position = p;
-        body.physicsProxy.enabled = true;
-        body.GetComponent<PController_PosSync>().OnTeleport();
-        Play.Run("frames 30");
-    }
-
-    void Face(Vector3 target)
-    {
-        var d = target - body.headTransform.position;
-        float s = EscapeMenuSettingsPage.sense, dx = Mathf.DeltaAngle(body.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / s;
-        float dy = -Mathf.DeltaAngle(body.headTransform.localEulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
 
     static void Give(ItemContainer c, int ix, int id, float durability = 0) => Assert.True(ContainerManager.instance.TryPerformAction(new ContainerManager.InvAction
     { sourceContainerId = ContainerManager.SPECIALSOURCEID_SPAWN, sourceItem = new Item { id = id, count = 1, durability = durability }, destContainerId = c.id.Value, destIndex = ix }).Result);
@@ -76,8 +53,8 @@ public class WeaponTests : IDisposable
     public void Guns_the_seated_gunner_aims_the_hardpoint_guns_and_fires_ammo_with_the_subs_momentum_and_a_hit_hurts_what_is_near()
     {
         var seat = One<GunnerSeat>();
-        Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
-        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
         Assert.Contains("LMB: Use Guns", Device.ScreenText());
         Play.Run("click", "frames 30");
         var (top, bottom) = (seat.guns[0], seat.guns[1]);
@@ -111,8 +88,8 @@ public class WeaponTests : IDisposable
     {
         var seat = One<GunnerSeat>();
         Play.Run("peer Bob", "frames 2");
-        Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
-        Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
         Play.Run("click", "frames 30", "click", "frames 1");
         Assert.NotNull(Object.FindObjectsOfType<BulletBehavior>().Single().onHit);
         NoNewErrors();
@@ -154,9 +131,9 @@ public class WeaponTests : IDisposable
     public void Target_a_shootable_target_spins_when_shot_off_centre_and_comes_to_rest()
     {
         var target = One<ShootableTarget>();
-        Teleport(target.transform.position + new Vector3(0.4f, 0, -5));
+        Play.Teleport(target.transform.position + new Vector3(0.4f, 0, -5));
         Hold(5);
-        Face(target.transform.position + Vector3.right * 0.4f);
+        Play.Face(target.transform.position + Vector3.right * 0.4f);
         Play.Run("mouse 960 540", "action ADS", "frames 3", "click", "frames 1");
         Assert.InRange(Mathf.DeltaAngle(0, target.transform.eulerAngles.y), -20, -5);
         Play.Run("frames 300");
@@ -172,10 +149,10 @@ public class WeaponTests : IDisposable
     {
         var bob = Bob().GetComponent<PController_TankGuns>();
         var guns = body.GetComponent<PController_TankGuns>();
-        Teleport(new Vector3(1, -0.45f, 1));
+        Play.Teleport(new Vector3(1, -0.45f, 1));
         Hold(5);
         var wall = new Vector3(1, 0.1f, 1.95f);
-        Face(wall);
+        Play.Face(wall);
         Play.Run("mouse 960 540", "action ADS", "frames 3", "click", "frames 2");
         Assert.Same(guns, body.activeLookInputController);
         Assert.Equal(1, guns.shotCount.Value);
@@ -228,9 +205,9 @@ public class WeaponTests : IDisposable
     {
         var bob = Bob().GetComponent<PController_Ping>();
         var ping = body.GetComponent<PController_Ping>();
-        Teleport(new Vector3(1, -0.45f, 1));
+        Play.Teleport(new Vector3(1, -0.45f, 1));
         var wall = new Vector3(1, 0.1f, 1.95f);
-        Face(wall);
+        Play.Face(wall);
         Play.Run("action Ping", "frames 3");
         Assert.True(ping.isPinging.Value);
         Near(wall, ping.laserDot.transform.position, 0.05f);

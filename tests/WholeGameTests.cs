@@ -10,25 +10,17 @@ public class WholeGameTests : IDisposable
 {
     public WholeGameTests() { Game.Start(); Play.Run("frames 2"); }
 
-    public void Dispose() => Seat.anyActiveSeats = DebugMenu.ShowDebugMenu = EscapeMenu2.showing = false;
+    public void Dispose() => EscapeMenu2.showing = false;
 
     static PControllerManager Me => PControllerManager.me;
     static SubBehaviour Sub => SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value);
     static string Screen => Device.ScreenText();
     static T Mine<T>() where T : Component => Object.FindObjectsOfType<T>().First(c => c.GetComponentInParent<RenderedSubTile>()?.Sub == Sub);
 
-    static void Face(Vector3 target)
-    {
-        var d = target - Me.headTransform.position;
-        float s = EscapeMenuSettingsPage.sense, dx = Mathf.DeltaAngle(Me.transform.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg) / s;
-        float dy = -Mathf.DeltaAngle(Me.headTransform.localEulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg) / s;
-        Play.Run(FormattableString.Invariant($"action Look {dx} {dy}"), "frames 1", "release Look", "frames 2");
-    }
-
     /// <summary>Looks at the target, checks its prompt and clicks it.</summary>
     static void Use(Component target, string prompt, float height = 0)
     {
-        Face(target.transform.position + Vector3.up * height);
+        Play.Face(target.transform.position + Vector3.up * height);
         Assert.Contains("LMB: " + prompt, Screen);
         Play.Run("click", "frames 10");
     }
@@ -39,7 +31,7 @@ public class WholeGameTests : IDisposable
         var to = Sub.transform.TransformPoint(new Vector3(x, 0, z));
         for (int i = 0; i < 40 && Vector3.Distance(Me.transform.position.WithY(0), to.WithY(0)) > 0.15f; i++)
         {
-            Face(to.WithY(Me.headTransform.position.y));
+            Play.Face(to.WithY(Me.headTransform.position.y));
             Play.Run("action Move 0 1", "frames 5", "release Move", "frames 1");
         }
         Assert.True(Vector3.Distance(Me.transform.position.WithY(0), to.WithY(0)) <= 0.15f, $"stuck at {Sub.transform.InverseTransformPoint(Me.transform.position)}");
