@@ -1,5 +1,5 @@
 // Networking replacement for FishNet: one process is server and client at once (host mode). The server and the
-// local client start and stop here and report their connection states through FishNet's events; a client reaches
+// local client start and stop here and report the clients' connection states through FishNet's events; a client reaches
 // only the server of this process: without it, the address it is pointed at cannot be reached and it reports Stopped.
 using System;
 using System.Collections.Generic;
@@ -26,8 +26,6 @@ namespace FishNet
         public static TransportManager TransportManager => NetworkManager?.TransportManager;
         public static bool IsServerStarted => NetworkManager?.IsServerStarted ?? false;
         public static bool IsClientStarted => NetworkManager?.IsClientStarted ?? false;
-        public static bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public static bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
         public static bool IsClientOnlyStarted => !IsServerStarted && IsClientStarted;
     }
 }
@@ -43,12 +41,6 @@ namespace FishNet.Transporting
         public LocalConnectionState ConnectionState;
         public int TransportIndex;
         public ClientConnectionStateArgs(LocalConnectionState state, int transportIndex) { ConnectionState = state; TransportIndex = transportIndex; }
-    }
-    public struct ServerConnectionStateArgs
-    {
-        public LocalConnectionState ConnectionState;
-        public int TransportIndex;
-        public ServerConnectionStateArgs(LocalConnectionState state, int transportIndex) { ConnectionState = state; TransportIndex = transportIndex; }
     }
     public struct RemoteConnectionStateArgs
     {
@@ -75,7 +67,6 @@ namespace FishNet.Transporting.Multipass
         Transport clientTransport;
         /// <summary>An address set while no client transport is chosen, for the one chosen next.</summary>
         string pendingAddress;
-        public Transport ClientTransport => clientTransport;
         public T SetClientTransport<T>() where T : Transport
         {
             var t = GetComponent<T>() ?? Transports.Find(x => x is T) as T;
@@ -98,7 +89,6 @@ namespace FishNet.Managing.Transporting
     public class TransportManager : MonoBehaviour
     {
         public Transport Transport;
-        public T GetTransport<T>() where T : Transport => Transport as T ?? GetComponent<T>();
     }
 }
 
@@ -106,7 +96,6 @@ namespace FishNet.Managing.Server
 {
     public class ServerManager : MonoBehaviour
     {
-        public event Action<ServerConnectionStateArgs> OnServerConnectionState;
         public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
         public bool Started { get; private set; }
         public NetworkManager NetworkManager => GetComponent<NetworkManager>();
@@ -117,16 +106,12 @@ namespace FishNet.Managing.Server
         public bool IsAnyServerStarted() => Started;
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null, Scene scene = default) => Spawn(go?.GetComponent<NetworkObject>(), ownerConnection, scene);
         public void Spawn(NetworkObject nob, NetworkConnection ownerConnection = null, Scene scene = default) => Net.Spawn(nob, ownerConnection);
-        public void Despawn(GameObject go, DespawnType? despawnType = null) => Net.Despawn(go?.GetComponent<NetworkObject>());
-        public void Despawn(NetworkObject nob, DespawnType? despawnType = null) => Net.Despawn(nob);
 
         public bool StartConnection()
         {
             if (Started) return false;
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Starting, 0));
             Started = true;
             Debug.Log("Server started");
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Started, 0));
             if (Started) Net.SpawnSceneObjects();
             return true;
         }
@@ -136,10 +121,8 @@ namespace FishNet.Managing.Server
             if (!Started) return false;
             NetworkManager.ClientManager.StopConnection();
             foreach (var c in new List<NetworkConnection>(Clients.Values)) RemoveConnection(c);
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopping, 0));
             Net.StopAll();
             Started = false;
-            OnServerConnectionState?.Invoke(new ServerConnectionStateArgs(LocalConnectionState.Stopped, 0));
             return true;
         }
 
@@ -247,8 +230,6 @@ namespace FishNet.Managing
         public TimeManager TimeManager => Part<TimeManager>();
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
-        public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsOffline => !IsServerStarted && !IsClientStarted;
 
         void Awake()
         {
@@ -271,7 +252,6 @@ namespace FishNet.Connection
         public int ClientId => id;
         public bool IsActive => active;
         public bool IsLocalClient { get; }
-        public bool IsHost => IsLocalClient;
         public NetworkManager NetworkManager { get; }
         internal string address = "";
         /// <summary>The transport's address of this client: a Steam id for a remote player.</summary>

@@ -17,11 +17,11 @@ namespace FishNet.Object
     public enum DespawnType : byte { Destroy = 0, Pool = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute { public bool RequireOwnership = true; public bool RunLocally; }
+    public class ServerRpcAttribute : Attribute { public bool RequireOwnership = true; }
     [AttributeUsage(AttributeTargets.Method)]
-    public class ObserversRpcAttribute : Attribute { public bool BufferLast, ExcludeOwner, ExcludeServer, RunLocally; }
+    public class ObserversRpcAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)]
-    public class TargetRpcAttribute : Attribute { public bool RunLocally; }
+    public class TargetRpcAttribute : Attribute { }
 
     public class NetworkObject : MonoBehaviour
     {
@@ -35,21 +35,12 @@ namespace FishNet.Object
         public int ObjectId => objectId;
         public NetworkConnection Owner => owner ?? NetworkConnection.Empty;
         public int OwnerId => Owner.ClientId;
-        public NetworkManager NetworkManager => InstanceFinder.NetworkManager;
-        public NetworkConnection LocalConnection => NetworkManager?.ClientManager.Connection ?? NetworkConnection.Empty;
-        public bool IsServerInitialized => serverInit;
-        public bool IsClientInitialized => clientInit;
-        public bool IsHostInitialized => serverInit && clientInit;
         public bool IsSpawned => serverInit || clientInit;
-        public bool IsSceneObject => sceneObject;
         public bool IsOwner => clientInit && Owner.IsLocalClient && Owner.IsActive;
-        public bool IsController => IsOwner || serverInit && !Owner.IsValid;
         public bool GetIsNetworked() => isNetworked;
-        public void SetIsNetworked(bool value) => isNetworked = value;
 
         public void GiveOwnership(NetworkConnection newOwner) => Net.SetOwner(this, newOwner);
         public void RemoveOwnership() => Net.SetOwner(this, NetworkConnection.Empty);
-        public void Despawn(DespawnType? despawnType = null) => Net.Despawn(this);
 
         void OnDestroy() { if (IsSpawned) Net.Stop(this); }
 
@@ -84,30 +75,24 @@ namespace FishNet.Object
         }
         public NetworkManager NetworkManager => InstanceFinder.NetworkManager;
         public ServerManager ServerManager => NetworkManager?.ServerManager;
-        public ClientManager ClientManager => NetworkManager?.ClientManager;
-        public TimeManager TimeManager => NetworkManager?.TimeManager;
         public NetworkConnection LocalConnection => NetworkManager?.ClientManager.Connection ?? NetworkConnection.Empty;
         public NetworkConnection Owner => NetworkObject?.Owner ?? NetworkConnection.Empty;
         public int OwnerId => Owner.ClientId;
         public int ObjectId => NetworkObject?.ObjectId ?? -1;
         public bool IsServerInitialized => NetworkObject?.serverInit ?? false;
         public bool IsClientInitialized => NetworkObject?.clientInit ?? false;
-        public bool IsHostInitialized => IsServerInitialized && IsClientInitialized;
         public bool IsSpawned => NetworkObject?.IsSpawned ?? false;
         public bool IsServerStarted => InstanceFinder.IsServerStarted;
         public bool IsClientStarted => InstanceFinder.IsClientStarted;
-        public bool IsHostStarted => InstanceFinder.IsHostStarted;
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
         public bool IsOwner => NetworkObject?.IsOwner ?? false;
         public bool IsController => IsOwner || IsServerInitialized && !Owner.IsValid;
-        public bool GetIsNetworked() => NetworkObject?.GetIsNetworked() ?? false;
 
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null, Scene scene = default) => ServerManager?.Spawn(go, ownerConnection, scene);
         public void Spawn(NetworkObject nob, NetworkConnection ownerConnection = null, Scene scene = default) => ServerManager?.Spawn(nob, ownerConnection, scene);
         public void Despawn(GameObject go, DespawnType? despawnType = null) => Net.Despawn(go?.GetComponent<NetworkObject>());
         public void Despawn(NetworkObject nob, DespawnType? despawnType = null) => Net.Despawn(nob);
         public void Despawn(NetworkBehaviour nb, DespawnType? despawnType = null) => Net.Despawn(nb?.NetworkObject);
-        public void Despawn(DespawnType? despawnType = null) => Net.Despawn(NetworkObject);
         public void GiveOwnership(NetworkConnection newOwner) => NetworkObject?.GiveOwnership(newOwner);
         public void RemoveOwnership() => NetworkObject?.RemoveOwnership();
 

@@ -10,17 +10,14 @@ namespace FishNet.Managing.Timing
     /// <summary>Ticks at 30 a second of game time, driven by the engine's frame loop.</summary>
     public class TimeManager : MonoBehaviour
     {
-        public event Action OnPreTick, OnTick, OnPostTick;
         public ushort TickRate => 30;
         public double TickDelta => 1.0 / TickRate;
         [field: NonSerialized] public uint Tick { get; private set; }
         [field: NonSerialized] public uint LocalTick { get; private set; }
         [field: NonSerialized] public double ServerUptime { get; private set; }
-        public long RoundTripTime => 0;
         [NonSerialized] double accumulated;
 
         public double TicksToTime(uint ticks) => ticks * TickDelta;
-        public uint TimeToTicks(double time) => (uint)Math.Round(time / TickDelta);
 
         internal void Advance(float deltaTime)
         {
@@ -28,9 +25,6 @@ namespace FishNet.Managing.Timing
             if (server) ServerUptime += deltaTime;
             for (accumulated += deltaTime; accumulated >= TickDelta - 1e-9; accumulated -= TickDelta)
             {
-                OnPreTick?.Invoke();
-                OnTick?.Invoke();
-                OnPostTick?.Invoke();
                 LocalTick++;
                 if (server || InstanceFinder.IsClientStarted) Tick++;
             }

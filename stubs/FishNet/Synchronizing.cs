@@ -25,7 +25,6 @@ namespace FishNet.Object.Synchronizing
 
     public enum SyncListOperation : byte { Add, Insert, Set, RemoveAt, Clear, Complete }
     public enum SyncHashSetOperation : byte { Add, Remove, Clear, Complete, Update }
-    public enum SyncDictionaryOperation : byte { Add, Clear, Remove, Set, Complete }
 
     public class SyncVar<T> : SyncBase
     {
@@ -49,8 +48,6 @@ namespace FishNet.Object.Synchronizing
             }
         }
 
-        /// <summary>Marks the value for resending; nothing to send here.</summary>
-        public void Dirty() { }
         public override string ToString() => value?.ToString();
     }
 
@@ -61,7 +58,6 @@ namespace FishNet.Object.Synchronizing
         readonly List<T> items = new List<T>();
 
         public SyncList() { }
-        public SyncList(SyncTypeSettings settings) { }
 
         void Changed(SyncListOperation op, int index, T oldItem, T newItem) => Raise(asServer => OnChange?.Invoke(op, index, oldItem, newItem, asServer));
 
@@ -100,7 +96,6 @@ namespace FishNet.Object.Synchronizing
         readonly HashSet<T> items = new HashSet<T>();
 
         public SyncHashSet() { }
-        public SyncHashSet(SyncTypeSettings settings) { }
 
         void Changed(SyncHashSetOperation op, T item) => Raise(asServer => OnChange?.Invoke(op, item, asServer));
 
@@ -112,42 +107,7 @@ namespace FishNet.Object.Synchronizing
         public void Clear() { items.Clear(); Changed(SyncHashSetOperation.Clear, default); }
         public bool Contains(T item) => items.Contains(item);
         public void CopyTo(T[] array, int arrayIndex) => items.CopyTo(array, arrayIndex);
-        public HashSet<T>.Enumerator GetEnumerator() => items.GetEnumerator();
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
-    public class SyncDictionary<TKey, TValue> : SyncBase, IEnumerable<KeyValuePair<TKey, TValue>>
-    {
-        public delegate void SyncDictionaryChanged(SyncDictionaryOperation op, TKey key, TValue value, bool asServer);
-        public event SyncDictionaryChanged OnChange;
-        readonly Dictionary<TKey, TValue> items = new Dictionary<TKey, TValue>();
-
-        public SyncDictionary() { }
-        public SyncDictionary(SyncTypeSettings settings) { }
-
-        void Changed(SyncDictionaryOperation op, TKey key, TValue value) => Raise(asServer => OnChange?.Invoke(op, key, value, asServer));
-
-        public int Count => items.Count;
-        public ICollection<TKey> Keys => items.Keys;
-        public ICollection<TValue> Values => items.Values;
-        public TValue this[TKey key]
-        {
-            get => items[key];
-            set { bool had = items.ContainsKey(key); items[key] = value; Changed(had ? SyncDictionaryOperation.Set : SyncDictionaryOperation.Add, key, value); }
-        }
-        public void Add(TKey key, TValue value) { items.Add(key, value); Changed(SyncDictionaryOperation.Add, key, value); }
-        public bool Remove(TKey key)
-        {
-            if (!items.TryGetValue(key, out var value)) return false;
-            items.Remove(key);
-            Changed(SyncDictionaryOperation.Remove, key, value);
-            return true;
-        }
-        public void Clear() { items.Clear(); Changed(SyncDictionaryOperation.Clear, default, default); }
-        public bool ContainsKey(TKey key) => items.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => items.TryGetValue(key, out value);
-        public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
 }

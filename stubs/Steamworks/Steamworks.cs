@@ -18,7 +18,6 @@ namespace Steamworks
         public override int GetHashCode() => m_SteamID.GetHashCode();
         public static bool operator ==(CSteamID a, CSteamID b) => a.Equals(b);
         public static bool operator !=(CSteamID a, CSteamID b) => !a.Equals(b);
-        public static explicit operator ulong(CSteamID id) => id.m_SteamID;
         public override string ToString() => m_SteamID.ToString();
     }
 
@@ -35,16 +34,10 @@ namespace Steamworks
 
     public struct GameRichPresenceJoinRequested_t
     {
-        public CSteamID m_steamIDFriend;
         public string m_rgchConnect;
     }
 
-    public enum ESteamNetworkingConnectionState { k_ESteamNetworkingConnectionState_None = 0, k_ESteamNetworkingConnectionState_Connecting = 1, k_ESteamNetworkingConnectionState_Connected = 3, k_ESteamNetworkingConnectionState_ClosedByPeer = 4 }
-    public struct SteamNetConnectionStatusChangedCallback_t
-    {
-        public uint m_hConn;
-        public ESteamNetworkingConnectionState m_eOldState;
-    }
+    public struct SteamNetConnectionStatusChangedCallback_t { }
 
     /// <summary>A handler for the callbacks of type T that the stand-in is told to raise (SteamStandIn.Raise).</summary>
     public sealed class Callback<T> : IDisposable
@@ -134,7 +127,6 @@ namespace Steamworks
         public static string GetPersonaName() => SteamStandIn.localName;
         public static bool SetRichPresence(string key, string value) { SteamStandIn.richPresence[key] = value; return true; }
         public static string GetRichPresence(string key) => SteamStandIn.richPresence.TryGetValue(key, out var v) ? v : "";
-        public static void ClearRichPresence() => SteamStandIn.richPresence.Clear();
     }
 }
 

@@ -1,5 +1,5 @@
 // Engine stand-in: Animator with its parameters and a plain state machine (the states and transitions the start
-// gives its controller), the VFX graph component holding what is set on it, and namespaces the engine's packages
+// gives its controller), the VFX graph component (it plays nothing), and namespaces the engine's packages
 // supply that the game names.
 using System;
 using System.Collections.Generic;
@@ -32,7 +32,6 @@ namespace UnityEngine
     {
         internal string name;
         public int shortNameHash => Animator.StringToHash(name ?? "");
-        public int fullPathHash => Animator.StringToHash("Base Layer." + name);
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
         public float speed { get; internal set; }
@@ -71,20 +70,8 @@ namespace UnityEngine
         public float GetFloat(string name) => values.TryGetValue(name, out var v) ? v : 0;
         public void SetBool(string name, bool value) => values[name] = value ? 1 : 0;
         public bool GetBool(string name) => GetFloat(name) != 0;
-        public void SetInteger(string name, int value) => values[name] = value;
-        public int GetInteger(string name) => (int)GetFloat(name);
         public void SetTrigger(string name) => triggers.Add(name);
         public void ResetTrigger(string name) => triggers.Remove(name);
-        /// <summary>Whether a trigger is set and not yet consumed by a transition.</summary>
-        public bool IsTriggerSet(string name) => triggers.Contains(name);
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0)
-        {
-            state = stateName;
-            stateTime = normalizedTime * Length;
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0) => Play(stateName, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0) => Play(stateName, layer, fixedTimeOffset / Length);
 
         float Length => state != null && runtimeAnimatorController != null && runtimeAnimatorController.states.TryGetValue(state, out var s) ? Mathf.Max(s.length, 1e-4f) : 1;
 
@@ -120,28 +107,16 @@ namespace UnityEngine.VFX
 {
     public class VisualEffect : Behaviour
     {
-        /// <summary>How many times Play was called.</summary>
-        public int playCount { get; private set; }
-        public void Play() => playCount++;
-        public void Stop() { }
+        public void Play() { }
     }
 }
 
 // Namespaces of the engine's packages that the game's files name.
-namespace UnityEngine.Serialization
-{
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class FormerlySerializedAsAttribute : Attribute
-    {
-        public string oldName { get; }
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-    }
-}
+namespace UnityEngine.Serialization { public class FormerlySerializedAsAttribute : Attribute { } }
 namespace UnityEngine.EventSystems { public interface IEventSystemHandler { } }
 namespace UnityEngine.UIElements { public class VisualElement { } }
 namespace UnityEngine.InputSystem.XR { public class XRController { } }
 namespace Unity.Collections { public enum Allocator { Invalid, None, Temp, TempJob, Persistent } }
 namespace Unity.Collections.LowLevel.Unsafe { public static class UnsafeUtility { } }
-namespace Unity.Jobs { public struct JobHandle { public void Complete() { } } }
-namespace Unity.VisualScripting { public static class VisualScriptingStandIn { } }
+namespace Unity.Jobs { public struct JobHandle { } }
 namespace JetBrains.Annotations { [AttributeUsage(AttributeTargets.All)] public sealed class UsedImplicitlyAttribute : Attribute { } }

@@ -67,7 +67,6 @@ namespace UnityEngine
         public static string root = Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T[] LoadAll<T>(string path) where T : Object => LoadAll(path, typeof(T)).Cast<T>().ToArray();
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
         public static Object[] LoadAll(string path, Type type)
         {
             var dir = Path.Combine(root, path);
@@ -92,7 +91,6 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type)
         {
             if (typeof(Object).IsAssignableFrom(type)) throw new ArgumentException($"Cannot deserialize JSON to new instances of type '{type.Name}.'");
@@ -101,11 +99,6 @@ namespace UnityEngine
             object obj = Activator.CreateInstance(type, true);
             Json.Fill(obj, doc.RootElement, false);
             return obj;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            using var doc = JsonDocument.Parse(json);
-            Json.Fill(objectToOverwrite, doc.RootElement, false);
         }
         public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint)
@@ -291,7 +284,6 @@ namespace UnityEngine
         }
         public static Awaitable NextFrameAsync(CancellationToken cancellationToken = default) => Wait(0, 1, cancellationToken);
         public static Awaitable WaitForSecondsAsync(float seconds, CancellationToken cancellationToken = default) => Wait(seconds, 0, cancellationToken);
-        public static Awaitable EndOfFrameAsync(CancellationToken cancellationToken = default) => Wait(0, 0, cancellationToken);
 
         static void Tick()
         {
@@ -307,8 +299,6 @@ namespace UnityEngine
                 }
         }
 
-        public void Cancel() { if (!done) token = new CancellationToken(true); }
-        public bool IsCompleted => done;
         public Awaiter GetAwaiter() => new Awaiter(this);
 
         public readonly struct Awaiter : INotifyCompletion

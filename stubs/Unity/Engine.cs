@@ -35,7 +35,7 @@ namespace UnityEngine
             suspended = 0; fixedAccumulator = 0;
             Time.Reset();
             Application.isPlaying = true; Application.quitRequested = false;
-            Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
+            Cursor.lockState = CursorLockMode.None;
             Debug.errors.Clear(); Debug.warnings.Clear();
             OnReset?.Invoke();
         }
@@ -246,17 +246,9 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
         static float frameDelta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float unscaledTime => frameTime;
-        public static float unscaledDeltaTime => frameDelta;
-        public static float realtimeSinceStartup => frameTime;
-        public static float timeSinceLevelLoad => frameTime - levelLoadTime;
-        internal static float levelLoadTime;
-        public static float fixedTime => fixedStepTime;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static double timeAsDouble => time;
 
-        internal static void Reset() { frameTime = fixedStepTime = frameDelta = levelLoadTime = 0; frameCount = 0; fixedDeltaTime = 0.02f; timeScale = 1; }
+        internal static void Reset() { frameTime = fixedStepTime = frameDelta = 0; frameCount = 0; fixedDeltaTime = 0.02f; }
         internal static void BeginFrame(float dt)
         {
             frameDelta = dt;
@@ -274,20 +266,13 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         /// <summary>The user's local data folder (under the home), whether or not it exists yet.</summary>
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "SubGame");
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string version => "1.0";
-        public static bool isFocused => true;
-        public static event Action quitting;
         public static void Quit()
         {
             if (quitRequested) return;
             quitRequested = true;
             Debug.Log("Application.Quit");
-            quitting?.Invoke();
         }
     }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -296,19 +281,11 @@ namespace UnityEngine
         public static IReadOnlyList<string> Errors => errors;
         /// <summary>The warnings logged since the last Engine.Reset.</summary>
         public static IReadOnlyList<string> Warnings => warnings;
-        public static bool isDebugBuild => true;
         public static void Log(object message) => Console.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) { warnings.Add(message?.ToString()); Console.WriteLine("Warning: " + message); }
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) { errors.Add(message?.ToString()); Console.WriteLine("Error: " + message); }
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) { errors.Add(e.ToString()); Console.WriteLine("Exception: " + e); }
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void Assert(bool condition, object message = null) { if (!condition) LogError("Assertion failed: " + message); }
         public static void DrawLine(Vector3 a, Vector3 b, Color color = default, float duration = 0, bool depthTest = true) { }
-        public static void DrawRay(Vector3 a, Vector3 dir, Color color = default, float duration = 0, bool depthTest = true) { }
-        public static void Break() { }
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -320,7 +297,6 @@ namespace UnityEngine
         /// <summary>A locked cursor holds the pointer at the screen's centre: the mouse still moves (its delta), the position stays.</summary>
         public static CursorLockMode lockState { get => locked; set { locked = value; HoldIfLocked(); } }
         internal static void HoldIfLocked() { if (locked == CursorLockMode.Locked) InputSystem.Mouse.current.WarpCursorPosition(new Vector2(Screen.width / 2f, Screen.height / 2f)); }
-        public static bool visible { get; set; } = true;
         public static Texture2D texture { get; private set; }
         public static Vector2 hotspot { get; private set; }
         public static void SetCursor(Texture2D tex, Vector2 hotSpot, CursorMode mode) { texture = tex; hotspot = hotSpot; }
@@ -330,8 +306,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96;
-        public static bool fullScreen { get; set; }
     }
 }
 
@@ -340,8 +314,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool isLoaded => name != null;
-        public int buildIndex => 0;
         public GameObject[] GetRootGameObjects() => Engine.Objects.Where(o => o.transform.parent == null && !o.dontDestroyOnLoad).ToArray();
     }
 
@@ -379,7 +351,6 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var root in GetActiveScene().GetRootGameObjects()) Engine.DestroyNow(root);
             active = name;
-            Time.levelLoadTime = Time.time;
             Debug.Log($"Loaded scene {name}");
             Engine.OnMainThread(() =>
             {

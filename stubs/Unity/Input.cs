@@ -42,7 +42,7 @@ namespace UnityEngine.InputSystem
             string Text(System.Text.Json.JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.GetString() : "";
             foreach (var map in doc.RootElement.GetProperty("maps").EnumerateArray())
             {
-                foreach (var a in map.GetProperty("actions").EnumerateArray()) asset.all[Text(a, "name")] = new InputAction(Text(a, "name"));
+                foreach (var a in map.GetProperty("actions").EnumerateArray()) asset.all[Text(a, "name")] = new InputAction();
                 string[] composite = null;
                 foreach (var b in map.GetProperty("bindings").EnumerateArray())
                 {
@@ -57,9 +57,6 @@ namespace UnityEngine.InputSystem
 
         public InputAction FindAction(string name, bool throwIfNotFound = false)
             => all.TryGetValue(name, out var a) ? a : throwIfNotFound ? throw new ArgumentException($"no action '{name}' in the input actions") : null;
-        public InputAction this[string name] => FindAction(name, true);
-        public void Enable() { }
-        public void Disable() { }
     }
 
     public class InputAction
@@ -68,12 +65,10 @@ namespace UnityEngine.InputSystem
         internal readonly List<string[]> bindings = new List<string[]>();
         internal static readonly string[] parts = { "up", "down", "left", "right" };
 
-        public string name { get; }
         public bool enabled { get; private set; } = true;
         Vector2? held;
         Vector2 value;
         bool pressed, wasPressed;
-        public InputAction(string name) { this.name = name; }
 
         /// <summary>The device holds the action at a value until Release.</summary>
         public void Hold(Vector2 v) => held = v;
@@ -109,14 +104,10 @@ namespace UnityEngine.InputSystem
                 : typeof(T) == typeof(Vector3) ? (Vector3)value : typeof(T) == typeof(int) ? (int)value.x : (object)default(T);
             return (T)v;
         }
-        public object ReadValueAsObject() => value;
         public bool IsPressed() => enabled && pressed;
         public bool WasPressedThisFrame() => enabled && pressed && !wasPressed;
         public bool WasReleasedThisFrame() => enabled && !pressed && wasPressed;
-        public bool WasPerformedThisFrame() => WasPressedThisFrame();
         public bool triggered => WasPressedThisFrame();
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
     }
 
     public abstract class InputControl<T> where T : struct
@@ -130,7 +121,6 @@ namespace UnityEngine.InputSystem
         bool now, before;
         public bool isPressed => now;
         public bool wasPressedThisFrame => now && !before;
-        public bool wasReleasedThisFrame => !now && before;
         public override float ReadValue() => now ? 1 : 0;
         internal void BeginFrame() { before = now; now = raw; }
         /// <summary>The device presses or lets go; the frame loop sees it at the next frame.</summary>
@@ -143,7 +133,6 @@ namespace UnityEngine.InputSystem
         internal Vector2 value;
         public override Vector2 ReadValue() => value;
         public void Set(Vector2 v) => value = v;
-        public ButtonControl x => null;
     }
 
     public class Mouse
@@ -185,18 +174,6 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; internal set; } = new Keyboard();
         internal readonly Dictionary<Key, KeyControl> keys = Enum.GetValues<Key>().ToDictionary(k => k, k => new KeyControl());
         public KeyControl this[Key key] => keys[key];
-        public KeyControl escapeKey => keys[Key.Escape];
-        public KeyControl tabKey => keys[Key.Tab];
-        public KeyControl spaceKey => keys[Key.Space];
-        public KeyControl enterKey => keys[Key.Enter];
-        public KeyControl eKey => keys[Key.E];
-        public KeyControl leftShiftKey => keys[Key.LeftShift];
-        public KeyControl leftCtrlKey => keys[Key.LeftCtrl];
-        public KeyControl upArrowKey => keys[Key.UpArrow];
-        public KeyControl downArrowKey => keys[Key.DownArrow];
-        public KeyControl leftArrowKey => keys[Key.LeftArrow];
-        public KeyControl rightArrowKey => keys[Key.RightArrow];
-        public KeyControl backquoteKey => keys[Key.Backquote];
         public KeyControl f1Key => keys[Key.F1];
     }
 }

@@ -1,5 +1,5 @@
 // Engine stand-in: physics, plain. Queries (rays, sphere casts, overlaps) test enabled colliders' world bounds
-// with layer masks and trigger rules; Rigidbody integrates forces, gravity, damping and velocity each fixed step;
+// with layer masks and trigger rules; Rigidbody integrates gravity, damping and velocity each fixed step;
 // CharacterController.Move moves its transform and stops at solid colliders' bounds; trigger messages are sent while
 // bounds overlap; a moving non-kinematic rigidbody's solid colliders stop at other objects' solid colliders, with
 // collision messages. No other collision response.
@@ -10,8 +10,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     [Flags]
     public enum RigidbodyConstraints
     {
@@ -22,17 +20,10 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        static readonly string[] names = new string[32];
-        static LayerMask() { names[0] = "Default"; names[1] = "TransparentFX"; names[2] = "Ignore Raycast"; names[4] = "Water"; names[5] = "UI"; }
         int mask;
         public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
-        /// <summary>The start names its project layers here (the engine reads them from the project settings).</summary>
-        public static void SetLayerName(int layer, string name) => names[layer] = name;
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int NameToLayer(string name) => Array.IndexOf(names, name);
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public struct RaycastHit
@@ -59,13 +50,7 @@ namespace UnityEngine
     {
         public ContactPoint[] contacts { get; set; } = Array.Empty<ContactPoint>();
         public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int index) => contacts[index];
-        public Vector3 relativeVelocity { get; set; }
-        public Vector3 impulse { get; set; }
         public Collider collider { get; set; }
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public GameObject gameObject => collider?.gameObject;
-        public Transform transform => collider?.transform;
     }
 
     public class Collider : Component
@@ -94,12 +79,6 @@ namespace UnityEngine
             }
         }
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            return Live && Physics.Hit(this, ray, 0, maxDistance, false, out hitInfo);
-        }
     }
 
     public class BoxCollider : Collider
@@ -134,7 +113,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
     }
 
@@ -143,7 +121,6 @@ namespace UnityEngine
         public Vector3 center;
         public float radius = 0.5f, height = 2, skinWidth = 0.08f, minMoveDistance = 0.001f;
         public Vector3 velocity { get; private set; }
-        public bool isGrounded => (collisionFlags & CollisionFlags.Below) != 0;
         public CollisionFlags collisionFlags { get; private set; }
         internal override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2, Mathf.Max(height, radius * 2), radius * 2));
 
@@ -191,52 +168,17 @@ namespace UnityEngine
         static Rigidbody() => Engine.OnReset += () => all.Clear();
         public Rigidbody() { all.Add(this); Physics.Init(); }
 
-        public float mass = 1, linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50;
+        public float linearDamping, angularDamping = 0.05f, maxAngularVelocity = 50;
         public bool useGravity = true, isKinematic, freezeRotation;
-        public Vector3 linearVelocity, angularVelocity, centerOfMass, inertiaTensor = Vector3.one;
+        public Vector3 linearVelocity, angularVelocity;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
         public RigidbodyConstraints constraints;
-        public RigidbodyInterpolation interpolation;
         Vector3 force, torque;
         Vector3? movePosition;
         Quaternion? moveRotation;
 
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: force += f / mass; break;
-                case ForceMode.Acceleration: force += f; break;
-                case ForceMode.Impulse: linearVelocity += f / mass; break;
-                case ForceMode.VelocityChange: linearVelocity += f; break;
-            }
-        }
-        public void AddTorque(Vector3 t, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            var inv = new Vector3(1 / inertiaTensor.x, 1 / inertiaTensor.y, 1 / inertiaTensor.z);
-            switch (mode)
-            {
-                case ForceMode.Force: torque += Vector3.Scale(t, inv) / mass; break;
-                case ForceMode.Acceleration: torque += t; break;
-                case ForceMode.Impulse: angularVelocity += Vector3.Scale(t, inv) / mass; break;
-                case ForceMode.VelocityChange: angularVelocity += t; break;
-            }
-        }
-        public void AddForceAtPosition(Vector3 f, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(f, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, f), mode);
-        }
-        public void MovePosition(Vector3 p) => movePosition = p;
         public void MoveRotation(Quaternion r) => moveRotation = r;
 
         internal void Step(float dt)
@@ -266,11 +208,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static void SyncTransforms() { }
         static readonly HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>(), contacts = new HashSet<(Collider, Collider)>();
 
         internal static void Init() { }
@@ -340,35 +280,17 @@ namespace UnityEngine
             return n;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(new Ray(origin, direction), 0, out _, maxDistance, layerMask, q);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(new Ray(origin, direction), 0, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(ray, 0, out _, maxDistance, layerMask, q);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => First(ray, 0, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Query(ray, 0, maxDistance, layerMask, q, false).ToArray();
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Query(ray, 0, maxDistance, layerMask, q, false), results);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, q);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, q);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(ray, radius, out _, maxDistance, layerMask, q);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => First(ray, radius, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Query(ray, radius, maxDistance, layerMask, q, true).ToArray();
         public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Query(ray, radius, maxDistance, layerMask, q, true), results);
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => SphereCastNonAlloc(new Ray(origin, direction), radius, results, maxDistance, layerMask, q);
 
         static IEnumerable<Collider> Overlap(Func<Bounds, bool> test, int mask, QueryTriggerInteraction q)
             => Live().Where(c => Passes(c, mask, q) && test(c.bounds));
@@ -376,16 +298,6 @@ namespace UnityEngine
             => Overlap(b => b.SqrDistance(position) <= radius * radius, layerMask, q).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapSphere(position, radius, layerMask, q), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, q).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var box = new Bounds(center, Vector3.zero);
-            var m = Matrix4x4.TRS(center, orientation == default ? Quaternion.identity : orientation, Vector3.one);
-            for (int i = 0; i < 8; i++)
-                box.Encapsulate(m.MultiplyPoint(new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z)));
-            return Overlap(b => b.Intersects(box), layerMask, q).ToArray();
-        }
 
         /// <summary>After each FixedUpdate pass: bodies move and collide, then trigger messages for the pairs whose bounds overlap.</summary>
         static void Step()

@@ -1,5 +1,5 @@
 // Engine stand-in: rendering, lights, audio and the inspector attributes. They hold what is set on them and draw
-// or play nothing; Camera does the projection maths, Texture2D keeps its pixels, AudioSource keeps play time.
+// or play nothing; Camera does the projection maths, AudioSource keeps play time.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,30 +13,23 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)] public class SpaceAttribute : Attribute { public SpaceAttribute(float height = 8) { } }
     [AttributeUsage(AttributeTargets.Field)] public class MinAttribute : Attribute { public MinAttribute(float min) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } public TextAreaAttribute(int min, int max) { } }
-    [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
+    [AttributeUsage(AttributeTargets.Field)] public class TextAreaAttribute : Attribute { public TextAreaAttribute() { } }
     [AttributeUsage(AttributeTargets.Class)] public class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; public int order; }
+    [AttributeUsage(AttributeTargets.Class)] public class CreateAssetMenuAttribute : Attribute { public string fileName, menuName; }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type t) { m_Type0 = t; }
-        public RequireComponent(Type t, Type t1) { m_Type0 = t; m_Type1 = t1; }
-        public RequireComponent(Type t, Type t1, Type t2) { m_Type0 = t; m_Type1 = t1; m_Type2 = t2; }
     }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, object> globals = new Dictionary<string, object>();
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
         public static void SetGlobalFloat(string n, float v) => globals[n] = v;
         public static void SetGlobalVector(string n, Vector4 v) => globals[n] = v;
         public static void SetGlobalTexture(string n, Texture v) => globals[n] = v;
-        public static float GetGlobalFloat(string n) => globals.TryGetValue(n, out var v) && v is float f ? f : 0;
-        public static Vector4 GetGlobalVector(string n) => globals.TryGetValue(n, out var v) && v is Vector4 f ? f : default;
-        public static Texture GetGlobalTexture(string n) => globals.TryGetValue(n, out var v) ? v as Texture : null;
     }
 
     public class Material : Object
@@ -46,52 +39,30 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
         public Material(Material source) { shader = source.shader; name = source.name; props = new Dictionary<string, object>(source.props); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         T Get<T>(string n) => props.TryGetValue(n, out var v) && v is T t ? t : default;
-        public bool HasProperty(string n) => props.ContainsKey(n);
         public void SetFloat(string n, float v) => props[n] = v;
-        public float GetFloat(string n) => Get<float>(n);
         public void SetInt(string n, int v) => props[n] = (float)v;
         public int GetInt(string n) => (int)Get<float>(n);
         public void SetColor(string n, Color v) => props[n] = v;
         public Color GetColor(string n) => Get<Color>(n);
         public void SetVector(string n, Vector4 v) => props[n] = v;
-        public Vector4 GetVector(string n) => Get<Vector4>(n);
         public void SetTexture(string n, Texture v) => props[n] = v;
         public Texture GetTexture(string n) => Get<Texture>(n);
-        public void SetFloatArray(string n, float[] v) => props[n] = v;
-        public void SetVectorArray(string n, Vector4[] v) => props[n] = v;
         public void SetMatrix(string n, Matrix4x4 v) => props[n] = v;
         public void SetBuffer(string n, GraphicsBuffer v) => props[n] = v;
         public int renderQueue { get; set; } = 2000;
-        public void EnableKeyword(string k) => props["kw:" + k] = true;
-        public void DisableKeyword(string k) => props.Remove("kw:" + k);
     }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RFloat = 18, RGBAFloat = 20, R8 = 63 }
 
     public class Texture2D : Texture
     {
-        Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height) { }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height) { }
-        int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
-        public void SetPixel(int x, int y, Color c) => pixels[Index(x, y)] = c;
-        public Color GetPixel(int x, int y) => pixels[Index(x, y)];
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-        public void Reinitialize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RFloat = 14 }
@@ -111,11 +82,8 @@ namespace UnityEngine
     public class GraphicsBuffer : IDisposable
     {
         public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
-        public Target target { get; }
-        public int count { get; }
-        public int stride { get; }
         internal readonly List<object> data = new List<object>();
-        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; }
+        public GraphicsBuffer(Target target, int count, int stride) { }
         public void SetData<T>(List<T> items) => SetData(items, 0, 0, items.Count);
         public void SetData<T>(List<T> items, int managedBufferStartIndex, int graphicsBufferStartIndex, int n)
         {
@@ -158,27 +126,20 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture;
-        public Rect rect;
-    }
+    public class Sprite : Object { }
 
     public class AudioListener : Behaviour { }
-    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency = 5000, lowpassResonanceQ = 1; }
+    public class AudioLowPassFilter : Behaviour { public float cutoffFrequency = 5000; }
 
     public class Renderer : Component
     {
         bool isEnabled = true;
         internal List<Material> mats = new List<Material> { new Material((Shader)null) { name = "Blank" } };
         public bool enabled { get => isEnabled; set => isEnabled = value; }
-        public bool isVisible => isEnabled && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
         Bounds? boundsOverride;
         /// <summary>The world bounds: those set on it, else the mesh's bounds placed by the transform.</summary>
         public Bounds bounds
@@ -204,7 +165,6 @@ namespace UnityEngine
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(mats); }
         public void SetSharedMaterials(List<Material> m) => mats = m.ToList();
-        public void GetMaterials(List<Material> m) => GetSharedMaterials(m);
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
@@ -219,7 +179,6 @@ namespace UnityEngine
         public LightType type = LightType.Point;
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
         public float fieldOfView = 60;
@@ -227,24 +186,16 @@ namespace UnityEngine
         public float farClipPlane = 1000;
         public bool orthographic;
         public float orthographicSize = 5;
-        public float depth;
-        public int cullingMask = -1;
-        public Color backgroundColor;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public RenderTexture targetTexture;
 
         public static Camera main => Engine.FindAll<Camera>(false).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
         public int pixelWidth => targetTexture?.width ?? Screen.width;
         public int pixelHeight => targetTexture?.height ?? Screen.height;
         public float aspect => (float)pixelWidth / pixelHeight;
-        public void Render() { }
 
         public Matrix4x4 projectionMatrix => orthographic
             ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
             : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-        /// <summary>The view matrix looks down -z, as the engine's does.</summary>
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
 
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
@@ -252,11 +203,6 @@ namespace UnityEngine
             var clip = projectionMatrix * new Vector4(local.x, local.y, -local.z, 1);
             float w = orthographic ? 1 : clip.w;
             return new Vector3((clip.x / w * 0.5f + 0.5f) * pixelWidth, (clip.y / w * 0.5f + 0.5f) * pixelHeight, local.z);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            var s = WorldToScreenPoint(p);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
         }
         public Ray ScreenPointToRay(Vector3 screen)
         {
@@ -267,15 +213,8 @@ namespace UnityEngine
             var dir = transform.TransformDirection(new Vector3(nx * tan * aspect, ny * tan, 1));
             return new Ray(transform.position, dir);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 screen)
-        {
-            var ray = ScreenPointToRay(screen);
-            if (orthographic) return ray.origin + ray.direction * (screen.z - nearClipPlane);
-            return ray.origin + ray.direction * (screen.z / Vector3.Dot(ray.direction, transform.forward));
-        }
         /// <summary>Renders nothing into the cubemap; reports success as the engine does.</summary>
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask = 63) => cubemap != null;
-        public Ray ViewportPointToRay(Vector3 v) => ScreenPointToRay(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
     }
 
     public class RenderTexture : Texture
@@ -291,18 +230,14 @@ namespace UnityEngine
     public class AudioClip : Object, Audio.IAudioGenerator
     {
         public float length = 1;
-        public int frequency = 44100;
-        public int samples => (int)(length * frequency);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, length = (float)lengthSamples / frequency, frequency = frequency };
     }
 
     /// <summary>Plays nothing: it keeps its play time against game time, so isPlaying holds until the clip's length has passed.</summary>
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1, pitch = 1, spatialBlend, minDistance = 1, maxDistance = 500;
-        public bool loop, playOnAwake = true, mute;
+        public float volume = 1, pitch = 1, spatialBlend;
+        public bool loop, playOnAwake = true;
         [NonSerialized] float? playStart;
         [NonSerialized] float pausedAt = -1;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
@@ -324,12 +259,8 @@ namespace UnityEngine
         }
         internal override void OnEngineActivate() { if (playOnAwake && playStart == null && clip != null) Play(); }
         public void Play() { playStart = Time.time - Mathf.Max(pausedAt, 0); pausedAt = -1; }
-        public void PlayDelayed(float delay) => playStart = Time.time + delay;
         public void Stop() { playStart = null; pausedAt = -1; }
-        public void Pause() { pausedAt = time; playStart = null; }
-        public void UnPause() => Play();
         public void PlayOneShot(AudioClip c, float volumeScale = 1) { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume = 1) { }
     }
 }
 

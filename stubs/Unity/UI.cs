@@ -16,10 +16,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
         public Camera worldCamera;
-        public float scaleFactor = 1;
-        public float planeDistance = 100;
         public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
     }
@@ -67,8 +64,6 @@ namespace UnityEngine
             var mouse = InputSystem.Mouse.current;
             return mouse.leftButton.wasPressedThisFrame && rect.Contains(mouse.position.ReadValue());
         }
-        public static Color color { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
     }
 
     public class GUILayoutOption { }
@@ -76,7 +71,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text, tooltip;
-        public GUIContent(string text) { this.text = text; }
         public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
     }
 
@@ -93,15 +87,11 @@ namespace UnityEngine
             var rect = GUI.Add($"<{value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),-10}>");
             return GUI.Clicked("slider", rect) ? Mathf.Lerp(min, max, (InputSystem.Mouse.current.position.ReadValue().x - rect.x) / rect.width) : value;
         }
-        public static string TextField(string text, params GUILayoutOption[] options) { GUI.Add(text); return text; }
         public static void BeginHorizontal(params GUILayoutOption[] options) => GUI.Horizontal(1);
         public static void EndHorizontal() => GUI.Horizontal(-1);
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void Space(float pixels) { }
         public static GUILayoutOption Width(float w) => new GUILayoutOption();
-        public static GUILayoutOption Height(float h) => new GUILayoutOption();
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
     }
 }
 
@@ -110,10 +100,8 @@ namespace UnityEngine.UI
     public struct UIVertex
     {
         public Vector3 position;
-        public Vector3 normal;
         public Color32 color;
         public Vector4 uv0;
-        public static UIVertex simpleVert => new UIVertex { color = Color.white };
     }
 
     /// <summary>The mesh a Graphic fills in OnPopulateMesh: vertices and triangles, kept for reading.</summary>
@@ -124,18 +112,8 @@ namespace UnityEngine.UI
         public int currentVertCount => vertices.Count;
         public int currentIndexCount => indices.Count;
         public void Clear() { vertices.Clear(); indices.Clear(); }
-        public void AddVert(UIVertex v) => vertices.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
-        public void AddUIVertexQuad(UIVertex[] quad)
-        {
-            int start = vertices.Count;
-            vertices.AddRange(quad);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-        public void PopulateUIVertex(ref UIVertex v, int i) => v = vertices[i];
-        public void SetUIVertex(UIVertex v, int i) => vertices[i] = v;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -143,7 +121,6 @@ namespace UnityEngine.UI
     {
         public Color m_Color = Color.white;
         public Material m_Material;
-        public bool raycastTarget = true;
         [NonSerialized] public readonly VertexHelper mesh = new VertexHelper();
         static readonly HashSet<Graphic> dirty = new HashSet<Graphic>();
         static Graphic() => Engine.OnReset += () => dirty.Clear();
@@ -165,8 +142,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
         public virtual void SetVerticesDirty() => dirty.Add(this);
-        public virtual void SetAllDirty() => dirty.Add(this);
-        public virtual void SetMaterialDirty() { }
         /// <summary>Fills the mesh as the canvas would when it redraws.</summary>
         public void Rebuild() { mesh.Clear(); OnPopulateMesh(mesh); }
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -191,13 +166,11 @@ namespace UnityEngine.UI
         public Type type;
         public FillMethod fillMethod;
         public float fillAmount = 1;
-        public bool preserveAspect;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
-        public Rect uvRect = new Rect(0, 0, 1, 1);
     }
 }
 
@@ -212,31 +185,17 @@ namespace TMPro
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
         public float fontSize = 36;
         public TextAlignmentOptions alignment;
-        public bool enableWordWrapping = true;
-        public float alpha { get => color.a; set => color = color.WithAlpha(value); }
         public TMP_FontAsset font;
         /// <summary>The width the text takes: the longest line at half the font size per character (no font metrics here).</summary>
         public float renderedWidth => text.Split('\n').Max(l => l.Length) * fontSize * 0.5f;
-        public void SetText(string t) => text = t;
-        public void SetText(string format, float a) => text = format.Replace("{0}", a.ToString());
     }
     public class TextMeshProUGUI : TMP_Text { }
     public class TextMeshPro : TMP_Text { }
     public class TMP_FontAsset : Object { }
 }
 
-namespace UnityEngine
-{
-    static class ColorAlpha
-    {
-        public static Color WithAlpha(this Color c, float a) => new Color(c.r, c.g, c.b, a);
-    }
-}
-
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 }
