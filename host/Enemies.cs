@@ -23,15 +23,6 @@ namespace Host
             return t;
         }
 
-
-        /// <summary>Components are added once the object hangs under the inactive prefab holder, so none wakes.</summary>
-        static GameObject New(string name, params Type[] types)
-        {
-            var go = Prefabs.New(name);
-            foreach (var type in types) go.AddComponent(type);
-            return go;
-        }
-
         /// <summary>A creature's root: Health first (it sets hp before the brain reads it), the manager, the brain input,
         /// the given parts, and the head's camera point.</summary>
         static GameObject Body(string name, string bodyType, params Type[] parts)

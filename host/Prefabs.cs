@@ -12,10 +12,12 @@ namespace Host
     {
         static GameObject holder;
 
+        /// <summary>A prefab under the inactive holder, registered by name; its components are added once it hangs there,
+        /// so none wakes (a RectTransform is its transform from the start).</summary>
         public static GameObject New(string name, params Type[] components)
         {
-            var go = new GameObject(name, components);
-            go.transform.SetParent(holder.transform, false);
+            var go = Child(holder, name, Array.FindAll(components, t => t == typeof(RectTransform)));
+            foreach (var t in components) if (t != typeof(RectTransform)) go.AddComponent(t);
             Assets.Register(name, go);
             return go;
         }
