@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FishNet.Object;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -37,8 +36,8 @@ namespace Host
 
         public static void BuildPrefabs()
         {
-            var tile = Prefabs.New("Tile Computer", typeof(NetworkObject), typeof(AudioSource));
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            var tile = Tile("Computer");
+            tile.AddComponent<AudioSource>();
             Part(tile, "Desk", new Vector3(0, 0.35f, 0.25f), typeof(MeshRenderer));
             Part(tile, "Keyboard", new Vector3(0, 0.42f, -0.05f), typeof(MeshRenderer));
             var computer = tile.AddComponent<ComputerBehavior>();

@@ -140,10 +140,8 @@ namespace Host
         /// <summary>The engine: four cylinders, each with its failure part.</summary>
         static void Engine()
         {
-            var tile = Prefabs.New("Tile Engine");
-            tile.AddComponent<NetworkObject>();
-            var rst = tile.AddComponent<RenderedSubTile>();
-            rst.mechFailures = new List<GameObject>();
+            var tile = Tile("Engine");
+            var rst = tile.GetComponent<RenderedSubTile>();
             tile.AddComponent<PoweredTileBehavior>();
             var engine = tile.AddComponent<EngineBehavior>();
             engine.cylinders = new List<Transform>();
@@ -166,9 +164,7 @@ namespace Host
         /// <summary>The periscope: a seat whose camera point sits in the turning head above the roof, with its spotlight.</summary>
         static void Periscope()
         {
-            var tile = Prefabs.New("Tile Periscope");
-            tile.AddComponent<NetworkObject>();
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            var tile = Tile("Periscope");
             Model(tile, "Tube", new Vector3(0, 0.8f, 0));
             var head = Part(tile, "Head", new Vector3(0, 1.4f, 0));
             var cp = Part(head, "Periscope Camera", Vector3.zero, typeof(CameraPoint)).GetComponent<CameraPoint>();

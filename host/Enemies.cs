@@ -45,7 +45,7 @@ namespace Host
             puffer.GetComponent<PC_SwimSimple>().swimSpeed = 1;
             At(puffer, "Model", Vector3.zero, typeof(MeshRenderer));
             Drone();
-            New("Tile Enemy Spawner", typeof(NetworkObject), typeof(RenderedSubTile), typeof(EnemySpawner)).GetComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            Tile("Enemy Spawner").AddComponent<EnemySpawner>();
             New("Outpost", typeof(NetworkObject), typeof(SubBehaviour));
         }
 

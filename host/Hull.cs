@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using FishNet.Object;
 using UnityEngine;
 
@@ -66,10 +65,9 @@ namespace Host
             gate.collision = Panel(garage, false);
             Panel(garage, true);
 
-            var pump = Prefabs.New("Tile Pump", typeof(NetworkObject));
+            var pump = Prefabs.Tile("Pump");
             Model(pump, "Model");
-            var rst = pump.AddComponent<RenderedSubTile>();
-            rst.mechFailures = new List<GameObject>();
+            var rst = pump.GetComponent<RenderedSubTile>();
             pump.AddComponent<PumpBehavior>();
             for (int i = 0; i < 2; i++)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FishNet.Object;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
@@ -30,13 +29,6 @@ namespace Host
             var source = go.AddComponent<AudioSource>();
             (source.clip, source.playOnAwake) = (clip, false);
             return source;
-        }
-
-        static GameObject Tile(string name)
-        {
-            var tile = Prefabs.New("Tile " + name, typeof(NetworkObject));
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
-            return tile;
         }
 
         /// <summary>A seat on go, where the body sits: T with go as its spot, a camera point at eye (none when null: the

@@ -54,8 +54,7 @@ namespace Host
 
         static GameObject Tile(string name, Vector3 size)
         {
-            var tile = Prefabs.New("Tile " + name, typeof(NetworkObject), typeof(RenderedSubTile));
-            tile.GetComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            var tile = Prefabs.Tile(name);
             Prefabs.Child(tile, "Model", typeof(MeshRenderer));
             var box = tile.AddComponent<BoxCollider>();
             (box.center, box.size, box.isTrigger) = (new Vector3(0, size.y / 2, 0), size, true);

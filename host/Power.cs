@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FishNet.Object;
 using UnityEngine;
 using static ElectricalCabinetBehavior;
 using static Host.Prefabs;
@@ -47,14 +46,6 @@ namespace Host
             var a = go.AddComponent<AudioSource>();
             (a.clip, a.loop, a.playOnAwake) = (new AudioClip { name = clip, length = length }, loop, loop);
             return a;
-        }
-
-        static GameObject Tile(string name)
-        {
-            var tile = Prefabs.New("Tile " + name);
-            tile.AddComponent<NetworkObject>();
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
-            return tile;
         }
 
         static ContainerSpawner Container(GameObject tile, string name, int slots, params int[] ids)

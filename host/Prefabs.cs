@@ -83,10 +83,7 @@ namespace Host
         static void Tiles()
         {
             foreach (var name in new[] { "Floor", "Wall", "Door", "Driver's Station", "Hardpoint Gun", "Electrical Cabinet", "Microwave", "Ammo Container" })
-            {
-                var tile = New("Tile " + name, typeof(NetworkObject), typeof(RenderedSubTile));
-                tile.GetComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
-            }
+                Tile(name);
             Hull.Tiles();
         }
 

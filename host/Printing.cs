@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using FishNet.Object;
 using UnityEngine;
 using UnityEngine.UI;
 using static Host.Scenes;
@@ -39,13 +37,6 @@ namespace Host
             var a = go.AddComponent<AudioSource>();
             (a.clip, a.loop, a.playOnAwake) = (clip, loop, loop);
             return a;
-        }
-
-        static GameObject Tile(string name)
-        {
-            var tile = Prefabs.New("Tile " + name, typeof(NetworkObject));
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
-            return tile;
         }
 
         static CameraPoint Point(GameObject parent, string name, Vector3 pos, Vector3 lookAt, int priority, bool active)

@@ -120,8 +120,7 @@ namespace Host
         /// screen HUD: the hotkey rows, at the left middle, shown while the camera is at one of its guns.</summary>
         static void Seat()
         {
-            var tile = Prefabs.New("Tile Gunner Seat", typeof(NetworkObject));
-            tile.AddComponent<RenderedSubTile>().mechFailures = new List<GameObject>();
+            var tile = Tile("Gunner Seat");
             tile.AddComponent<PoweredTileBehavior>();
             Model(tile, "Chair", new Vector3(0, 0.2f, -0.1f));
             var seat = Interaction.Seat<GunnerSeat>(tile, "Use Guns", null);
