@@ -18,8 +18,6 @@ namespace Host
         public const int Computer = 13;
         const float W = 480, H = 360;
 
-        static AudioClip Clip(string name) => new AudioClip { name = name, length = 0.1f };
-
         static TMP_Text Label(Transform parent, string name, Vector2 pos, Vector2 size, string text = "", TextAlignmentOptions align = TextAlignmentOptions.Left, float fontSize = 24)
         {
             var t = Text("Text", Rect(name, parent, new Vector2(0.5f, 0.5f), pos, size), text);
@@ -42,7 +40,7 @@ namespace Host
             Part(tile, "Keyboard", new Vector3(0, 0.42f, -0.05f), typeof(MeshRenderer));
             var computer = tile.AddComponent<ComputerBehavior>();
             computer.seat = Interaction.Seat<Seat>(Part(tile, "Seat", new Vector3(0, 0, -0.35f)), "Use Computer", new Vector3(0, 0.7f, 0));
-            (computer.clipUp, computer.clipRight, computer.clipDown, computer.clipLeft) = (Clip("Beep Up"), Clip("Beep Right"), Clip("Beep Down"), Clip("Beep Left"));
+            (computer.clipUp, computer.clipRight, computer.clipDown, computer.clipLeft) = (Clip("Beep Up", 0.1f), Clip("Beep Right", 0.1f), Clip("Beep Down", 0.1f), Clip("Beep Left", 0.1f));
 
             var canvas = Canvas("Screen", tile.transform);
             canvas.renderMode = RenderMode.WorldSpace;

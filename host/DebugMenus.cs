@@ -15,7 +15,7 @@ namespace Host
             for (int i = 0; i < 3; i++)
             {
                 var layer = Go("Music Layer " + i, catfish.transform, typeof(AudioSource)).GetComponent<AudioSource>();
-                (layer.clip, layer.loop, layer.playOnAwake) = (new AudioClip { name = "Catfish Music " + i, length = 30 }, true, false);
+                (layer.clip, layer.loop, layer.playOnAwake) = (Prefabs.Clip("Catfish Music " + i, 30), true, false);
                 catfish.musicLayers.Add(layer);
             }
             var music = Go("Catfish Music Debug").AddComponent<CatfishMusicDebugMenu>();

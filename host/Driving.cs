@@ -15,17 +15,6 @@ namespace Host
     {
         public const int EngineTile = 30, PeriscopeTile = 31;
 
-        static Material Mat(string name) => new Material(Shader.Find(name)) { name = name };
-        static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
-
-        static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true)
-        {
-            var box = go.AddComponent<BoxCollider>();
-            box.size = size;
-            box.isTrigger = trigger;
-            return box;
-        }
-
         public static void BuildPrefabs()
         {
             var proxy = Prefabs.New("Sub Rigidbody");

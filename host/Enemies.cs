@@ -83,9 +83,7 @@ namespace Host
             anim.teeth = At(anim.head.gameObject, "Teeth", new Vector3(0, 0.4f, 0), typeof(MeshRenderer));
             anim.segments = new List<Transform>();
             for (int i = 1; i <= 4; i++) anim.segments.Add(At(go, "Segment " + i, new Vector3(0, 0, -0.3f * i), typeof(MeshRenderer)));
-            anim.grindSource = At(go, "Grind", Vector3.zero, typeof(AudioSource)).GetComponent<AudioSource>();
-            anim.grindSource.clip = Clip("Leech Grind", 3);
-            anim.grindSource.playOnAwake = false;
+            anim.grindSource = Audio(At(go, "Grind", Vector3.zero).gameObject, Clip("Leech Grind", 3));
             anim.gloopA = 0.5f;
             anim.gloopB = 2.5f;
         }

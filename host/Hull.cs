@@ -9,29 +9,11 @@ namespace Host
     /// texture updater and the smoke pool. Components are added once a part hangs under the inactive prefab holder.</summary>
     public static class Hull
     {
-        static Renderer Model(GameObject parent, string name, Material mat = null)
-        {
-            var r = Prefabs.Child(parent, name).AddComponent<MeshRenderer>();
-            if (mat != null) r.sharedMaterial = mat;
-            return r;
-        }
-
-        static BoxCollider Box(GameObject parent, Vector3 center, Vector3 size, bool trigger = false)
-        {
-            var box = Prefabs.Child(parent, "Collider").AddComponent<BoxCollider>();
-            box.center = center;
-            box.size = size;
-            box.isTrigger = trigger;
-            return box;
-        }
+        /// <summary>A solid box on a child of its own.</summary>
+        static BoxCollider Box(GameObject parent, Vector3 center, Vector3 size) => Prefabs.Box(Prefabs.Child(parent, "Collider"), size, false, center);
 
         /// <summary>A door's box on the door itself, across its cell's face.</summary>
-        static BoxCollider Panel(GameObject door, bool trigger)
-        {
-            var box = door.AddComponent<BoxCollider>();
-            (box.center, box.size, box.isTrigger) = (new Vector3(0, 0.5f, 0), new Vector3(1, 1, 0.1f), trigger);
-            return box;
-        }
+        static BoxCollider Panel(GameObject door, bool trigger) => Prefabs.Box(door, new Vector3(1, 1, 0.1f), trigger, new Vector3(0, 0.5f, 0));
 
         /// <summary>A tile's cell spans y 0..1 and x, z ±0.5 around it; a floor lies at its bottom, a wall faces +z.</summary>
         public static void Tiles()
@@ -40,7 +22,7 @@ namespace Host
             foreach (var (name, floor) in new[] { ("Floor", true), ("Wall", false), ("Door", false) })
             {
                 var tile = Assets.Find<GameObject>("Tile " + name);
-                Model(tile, "Model", mat);
+                Prefabs.Model(tile, "Model", Vector3.zero, mat);
                 tile.AddComponent<Holeable>().isFloor = floor;
                 if (floor) Box(tile, new Vector3(0, -0.05f, 0), new Vector3(1, 0.1f, 1));
                 else if (name == "Wall") Box(tile, new Vector3(0, 0.5f, 0.5f), new Vector3(1, 1, 0.1f));
@@ -55,18 +37,17 @@ namespace Host
             Prefabs.Audio(wide, Prefabs.Clip("Wide Door", 1));
             var slide = wide.AddComponent<WideDoorInteractable>();
             (slide.doorL, slide.doorR) = (Prefabs.Child(wide, "Door L").transform, Prefabs.Child(wide, "Door R").transform);
-            Model(slide.doorL.gameObject, "Model", mat).transform.localPosition = new Vector3(-0.25f, 0.5f, 0);
-            Model(slide.doorR.gameObject, "Model", mat).transform.localPosition = new Vector3(0.25f, 0.5f, 0);
+            Prefabs.Model(slide.doorL.gameObject, "Model", new Vector3(-0.25f, 0.5f, 0), mat);
+            Prefabs.Model(slide.doorR.gameObject, "Model", new Vector3(0.25f, 0.5f, 0), mat);
             var garage = Prefabs.Part(Prefabs.Tile("Garage Door"), "Door", new Vector3(0, 0, 0.5f));
             Prefabs.Audio(garage, Prefabs.Clip("Garage Door", 0.5f));
             var gate = garage.AddComponent<WideDoorGarageInteractable>();
-            gate.slider = Model(garage, "Slider", Prefabs.Mat("Garage Slider"));
-            gate.slider.transform.localPosition = new Vector3(0, 0.5f, 0);
+            gate.slider = Prefabs.Model(garage, "Slider", new Vector3(0, 0.5f, 0), Prefabs.Mat("Garage Slider"));
             gate.collision = Panel(garage, false);
             Panel(garage, true);
 
             var pump = Prefabs.Tile("Pump");
-            Model(pump, "Model");
+            Prefabs.Model(pump, "Model", Vector3.zero);
             var rst = pump.GetComponent<RenderedSubTile>();
             pump.AddComponent<PumpBehavior>();
             for (int i = 0; i < 2; i++)
@@ -77,21 +58,19 @@ namespace Host
                 part.AddComponent<BoxCollider>().size = Vector3.one * 0.25f; // on the part itself: the drill repairs what its strike touches
                 var m = part.AddComponent<MechRepairable>();
                 m.ix = i;
-                m.rendererA = Model(part, "Hint A");
-                m.rendererB = Model(part, "Hint B");
-                m.clipRepair = new AudioClip { name = "Repair", length = 1 };
+                m.rendererA = Prefabs.Model(part, "Hint A", Vector3.zero);
+                m.rendererB = Prefabs.Model(part, "Hint B", Vector3.zero);
+                m.clipRepair = Prefabs.Clip("Repair", 1);
                 rst.mechFailures.Add(part);
             }
 
             foreach (var round in new[] { false, true })
             {
                 var go = Prefabs.New(round ? "Round Hole" : "Hole", typeof(NetworkObject));
-                var trigger = go.AddComponent<BoxCollider>();
-                trigger.isTrigger = true;
-                trigger.size = new Vector3(0.75f, 0.75f, 0.2f);
+                Prefabs.Box(go, new Vector3(0.75f, 0.75f, 0.2f));
                 var hole = go.AddComponent<HoleBehavior>();
                 hole.isRound = round;
-                hole.weldHint = Model(go, "Weld Hint");
+                hole.weldHint = Prefabs.Model(go, "Weld Hint", Vector3.zero);
                 var leak = Prefabs.Child(go, "Leak");
                 var leaky = leak.AddComponent<LeakyWaterEmitterBehavior>();
                 leaky.twoLayerParticleSystemA = Prefabs.Child(leak, "Spray A").AddComponent<TwoLayerParticleSystem>();
@@ -100,7 +79,7 @@ namespace Host
             }
 
             var smoke = Prefabs.New("Smoke Particle");
-            Model(smoke, "Puff");
+            Prefabs.Model(smoke, "Puff", Vector3.zero);
             smoke.AddComponent<SmokeParticle>();
         }
 

@@ -15,22 +15,6 @@ namespace Host
     {
         public const int LightSwitch = 10, Chair = 11, Tutorial = 12;
 
-        static BoxCollider Box(GameObject go, Vector3 center, Vector3 size, bool trigger)
-        {
-            var box = go.AddComponent<BoxCollider>();
-            (box.center, box.size, box.isTrigger) = (center, size, trigger);
-            return box;
-        }
-
-        static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
-
-        static AudioSource Audio(GameObject go, AudioClip clip)
-        {
-            var source = go.AddComponent<AudioSource>();
-            (source.clip, source.playOnAwake) = (clip, false);
-            return source;
-        }
-
         /// <summary>A seat on go, where the body sits: T with go as its spot, a camera point at eye (none when null: the
         /// seat finds or is given one), hand spots before it and the interactor that takes it, prompting text.</summary>
         public static T Seat<T>(GameObject go, string text, Vector3? eye) where T : Seat
@@ -45,7 +29,7 @@ namespace Host
             seat.rightHandSpot = Part(go, "Right Hand Spot", new Vector3(0.15f, 0.4f, 0.2f)).transform;
             seat.leftHandSpot = Part(go, "Left Hand Spot", new Vector3(-0.15f, 0.4f, 0.2f)).transform;
             var interactor = Part(go, "Seat Interactor", Vector3.zero).AddComponent<SeatInteractor>();
-            Box(interactor.gameObject, new Vector3(0, 0.3f, 0), new Vector3(0.4f, 0.6f, 0.4f), true);
+            Box(interactor.gameObject, new Vector3(0.4f, 0.6f, 0.4f), true, new Vector3(0, 0.3f, 0));
             (interactor.seatDisplayText, interactor.seatDisplayTextTaken) = (text, "Seat Taken");
             return seat;
         }
@@ -60,13 +44,13 @@ namespace Host
 
             // The door tile's opening (Hull.Tiles) gets its panel: solid while closed; open, it phases out and lets walkers through.
             var door = Part(Assets.Find<GameObject>("Tile Door"), "Door", new Vector3(0, 0, 0.5f));
-            Box(door, new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.1f), false);
+            Box(door, new Vector3(0.6f, 1, 0.1f), false, new Vector3(0, 0.5f, 0));
             Audio(door, Clip("Door", 1));
             door.AddComponent<DoorInteractable>();
             Model(door, "Model", new Vector3(0, 0.5f, 0)).sharedMaterial = Mat("Door");
 
             var sw = Part(Tile("Light Switch"), "Switch", new Vector3(0, 0.75f, 0.42f));
-            Box(sw, Vector3.zero, new Vector3(0.12f, 0.18f, 0.06f), true);
+            Box(sw, new Vector3(0.12f, 0.18f, 0.06f));
             Audio(sw, null);
             var lightSwitch = sw.AddComponent<LightSwitchBehavior>();
             (lightSwitch.clipOn, lightSwitch.clipOff) = (Clip("Switch On", 0.2f), Clip("Switch Off", 0.2f));
@@ -85,7 +69,7 @@ namespace Host
         static ContainerSpawner ShapeSlot(GameObject tile, string name, Vector3 pos, Item item)
         {
             var go = Part(tile, name, pos);
-            Box(go, Vector3.zero, Vector3.one * 0.12f, true);
+            Box(go, Vector3.one * 0.12f);
             var c = go.AddComponent<ContainerSpawner>();
             (c.debugName, c.data) = (name, new ContainerData { slotCount = 1, slotRestrictions = new ItemSlotRestriction[0] });
             if (item != null) c.initialItems.Add(item);
@@ -109,7 +93,7 @@ namespace Host
                 tutorial.shapeDepositSlots.Add(ShapeSlot(tile, "Shape Deposit " + i, new Vector3(0.1f + 0.15f * i, 0.3f, 0.4f), null));
             }
             tutorial.movementAudioSource = Audio(panel, Clip("Panel Slide", 1.1f));
-            Box(panel, Vector3.zero, new Vector3(0.6f, 0.4f, 0.02f), false);
+            Box(panel, new Vector3(0.6f, 0.4f, 0.02f), false);
             panel.AddComponent<InteractionBlocker>();
             var canvas = Canvas("Canvas", panel.transform);
             canvas.renderMode = RenderMode.WorldSpace;

@@ -55,9 +55,8 @@ namespace Host
         static GameObject Tile(string name, Vector3 size)
         {
             var tile = Prefabs.Tile(name);
-            Prefabs.Child(tile, "Model", typeof(MeshRenderer));
-            var box = tile.AddComponent<BoxCollider>();
-            (box.center, box.size, box.isTrigger) = (new Vector3(0, size.y / 2, 0), size, true);
+            Prefabs.Model(tile, "Model", Vector3.zero);
+            Prefabs.Box(tile, size, true, new Vector3(0, size.y / 2, 0));
             return tile;
         }
 

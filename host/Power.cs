@@ -27,27 +27,6 @@ namespace Host
             return p;
         }
 
-        static Renderer Model(GameObject parent, string name, Vector3 pos, Material mat = null)
-        {
-            var r = Part(parent, name, pos).AddComponent<MeshRenderer>();
-            if (mat != null) r.sharedMaterial = mat;
-            return r;
-        }
-
-        static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true, Vector3 center = default)
-        {
-            var box = go.AddComponent<BoxCollider>();
-            (box.size, box.center, box.isTrigger) = (size, center, trigger);
-            return box;
-        }
-
-        static AudioSource Audio(GameObject go, string clip, float length, bool loop = false)
-        {
-            var a = go.AddComponent<AudioSource>();
-            (a.clip, a.loop, a.playOnAwake) = (new AudioClip { name = clip, length = length }, loop, loop);
-            return a;
-        }
-
         static ContainerSpawner Container(GameObject tile, string name, int slots, params int[] ids)
         {
             var c = tile.AddComponent<ContainerSpawner>();
@@ -108,9 +87,9 @@ namespace Host
             (r.heatBarPrefab, r.neighborIndicatorPrefab) = (bar, indicator);
             (r.indicatorMatNeighbor, r.indicatorMatControl, r.heatBarsMat, r.heatBarsMatFrozen) = (Mat("Indicator Neighbor"), Mat("Indicator Control"), Mat("Heat"), Mat("Heat Frozen"));
             r.heatBarSpot = Part(tile, "Heat Bars", new Vector3(0, 0.3f, -0.31f)).transform;
-            (r.clipInteract, r.clipTake, r.clipPlace) = (new AudioClip { name = "Reactor Interact", length = 0.2f }, new AudioClip { name = "Reactor Take", length = 0.5f }, new AudioClip { name = "Reactor Place", length = 0.5f });
-            r.audioSourceActions = Audio(tile, "Reactor Interact", 0.2f);
-            r.audioSourceBuzz = Audio(Part(tile, "Buzz", Vector3.zero), "Reactor Buzz", 4, true);
+            (r.clipInteract, r.clipTake, r.clipPlace) = (Clip("Reactor Interact", 0.2f), Clip("Reactor Take", 0.5f), Clip("Reactor Place", 0.5f));
+            r.audioSourceActions = Audio(tile, Clip("Reactor Interact", 0.2f));
+            r.audioSourceBuzz = Audio(Part(tile, "Buzz", Vector3.zero), Clip("Reactor Buzz", 4), true);
             r.audioSourceBuzz.volume = 0;
             var core = Part(tile, "Core", new Vector3(0, 0.5f, 0));
             r.cells = new List<ReactorCell>();
@@ -143,7 +122,7 @@ namespace Host
             var door = Part(tile, "Door", new Vector3(-0.35f, 0.1f, 0.2f));
             Box(door, new Vector3(0.7f, 0.8f, 0.02f), false, new Vector3(0.35f, 0.4f, 0));
             Model(door, "Model", new Vector3(0.35f, 0.4f, 0));
-            Audio(door, "Cabinet Door", 0.5f);
+            Audio(door, Clip("Cabinet Door", 0.5f));
             door.AddComponent<ElectricalCabinetDoor>();
             var chargeMat = Mat("Charge Bar");
             for (int i = 0; i < 4; i++)
@@ -161,8 +140,8 @@ namespace Host
                 var plug = go.AddComponent<PlugBehavior>();
                 (plug.pairedSocket, plug.startPaired, plug.cord) = (i, true, cord);
                 plug.chargeBar = Model(go, "Charge Bar", new Vector3(0, 0, -0.05f), chargeMat);
-                (plug.electricAudioSource, plug.effectsAudioSource) = (Audio(go, "Electric Hum", 2), Audio(go, "Plug Effects", 0.5f));
-                (plug.clipPlugin, plug.clipUnplug, plug.clipRelease) = (new AudioClip { name = "Plug In", length = 0.3f }, new AudioClip { name = "Unplug", length = 0.3f }, new AudioClip { name = "Plug Release", length = 0.3f });
+                (plug.electricAudioSource, plug.effectsAudioSource) = (Audio(go, Clip("Electric Hum", 2)), Audio(go, Clip("Plug Effects", 0.5f)));
+                (plug.clipPlugin, plug.clipUnplug, plug.clipRelease) = (Clip("Plug In", 0.3f), Clip("Unplug", 0.3f), Clip("Plug Release", 0.3f));
                 cab.plugs.Add(plug);
             }
         }
@@ -183,12 +162,12 @@ namespace Host
             failure.SetActive(false);
             Box(failure, Vector3.one * 0.2f);
             var m = failure.AddComponent<MechRepairable>();
-            (m.rendererA, m.rendererB, m.clipRepair) = (Model(failure, "Hint A", Vector3.zero), Model(failure, "Hint B", Vector3.zero), new AudioClip { name = "Repair", length = 1 });
+            (m.rendererA, m.rendererB, m.clipRepair) = (Model(failure, "Hint A", Vector3.zero), Model(failure, "Hint B", Vector3.zero), Clip("Repair", 1));
             var sparks = Part(failure, "Sparks", Vector3.zero);
             sparks.transform.localRotation = Quaternion.Euler(90, 0, 0);
             sparks.AddComponent<TwoLayerParticleSystem>().gravity = 9.8f;
             sparks.AddComponent<Light>().intensity = 0;
-            Audio(sparks, "Spark", 0.4f);
+            Audio(sparks, Clip("Spark", 0.4f));
             sparks.AddComponent<Sparker>();
             tile.GetComponent<RenderedSubTile>().mechFailures.Add(failure);
         }

@@ -46,10 +46,27 @@ namespace Host
             return tile;
         }
 
-        public static AudioSource Audio(GameObject go, AudioClip clip)
+        /// <summary>A renderer on a child at pos, with mat if given.</summary>
+        public static Renderer Model(GameObject parent, string name, Vector3 pos, Material mat = null)
+        {
+            var r = Part(parent, name, pos).AddComponent<MeshRenderer>();
+            if (mat != null) r.sharedMaterial = mat;
+            return r;
+        }
+
+        /// <summary>A box on go itself (interaction finds what the hand clicks on the collider's own object), a trigger unless told.</summary>
+        public static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true, Vector3 center = default)
+        {
+            var box = go.AddComponent<BoxCollider>();
+            (box.size, box.center, box.isTrigger) = (size, center, trigger);
+            return box;
+        }
+
+        /// <summary>A source of clip on go: a looping one plays from the start, another waits to be played.</summary>
+        public static AudioSource Audio(GameObject go, AudioClip clip, bool loop = false)
         {
             var source = go.AddComponent<AudioSource>();
-            (source.clip, source.playOnAwake) = (clip, false);
+            (source.clip, source.loop, source.playOnAwake) = (clip, loop, loop);
             return source;
         }
 

@@ -17,28 +17,6 @@ namespace Host
     {
         public const int CompanyPrinter = 70, DroneBay = 71, Grinder = 72, Microwave = 49;
 
-
-        static Renderer Model(GameObject parent, string name, Vector3 pos, Material mat = null)
-        {
-            var r = Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
-            if (mat != null) r.sharedMaterial = mat;
-            return r;
-        }
-
-        static BoxCollider Box(GameObject go, Vector3 size)
-        {
-            var box = go.AddComponent<BoxCollider>();
-            (box.size, box.isTrigger) = (size, true);
-            return box;
-        }
-
-        static AudioSource Audio(GameObject go, AudioClip clip, bool loop = false)
-        {
-            var a = go.AddComponent<AudioSource>();
-            (a.clip, a.loop, a.playOnAwake) = (clip, loop, loop);
-            return a;
-        }
-
         static CameraPoint Point(GameObject parent, string name, Vector3 pos, Vector3 lookAt, int priority, bool active)
         {
             var cp = Part(parent, name, pos, typeof(CameraPoint)).GetComponent<CameraPoint>();

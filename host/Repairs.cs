@@ -12,11 +12,11 @@ namespace Host
     /// starter sub's side. Art is blank.</summary>
     public static class Repairs
     {
-
+        /// <summary>A source in the world that waits to be played, looping or not.</summary>
         static AudioSource Audio(GameObject go, AudioClip clip, bool loop)
         {
-            var source = go.AddComponent<AudioSource>();
-            (source.clip, source.loop, source.playOnAwake, source.spatialBlend) = (clip, loop, false, 1);
+            var source = Prefabs.Audio(go, clip);
+            (source.loop, source.spatialBlend) = (loop, 1);
             return source;
         }
 
@@ -75,7 +75,7 @@ namespace Host
             var rock = Prefabs.New("Mineable");
             rock.AddComponent<Mineable>();
             rock.AddComponent<BoxCollider>().size = Vector3.one * 0.6f;
-            Part(rock, "Model", Vector3.zero, typeof(MeshRenderer)).GetComponent<Renderer>().sharedMaterial = Mat("Rock");
+            Model(rock, "Model", Vector3.zero, Mat("Rock"));
         }
 
         /// <summary>Rocks off the starter sub's right side, a short swim from its airlock and clear of its course.</summary>

@@ -87,8 +87,6 @@ namespace Host
             go.GetComponent<TransportManager>().Transport = multipass;
         }
 
-        static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
-
         /// <summary>The connection messages overlay with its OK button; it keeps itself across scene loads.</summary>
         static void ConnectionManagerObject()
         {
@@ -121,7 +119,7 @@ namespace Host
 
             var stuff = Go("MainMenuSceneStuff", null, typeof(AudioSource));
             var music = stuff.GetComponent<AudioSource>();
-            music.clip = Clip("MenuMusic", 96f);
+            music.clip = Prefabs.Clip("MenuMusic", 96f);
             music.loop = true;
             stuff.AddComponent<MainMenuSceneStuff>().music = music;
 

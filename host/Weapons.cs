@@ -30,15 +30,6 @@ namespace Host
             return p;
         }
 
-        static Renderer Model(GameObject parent, string name, Vector3 pos) => Part(parent, name, pos, typeof(MeshRenderer)).GetComponent<Renderer>();
-
-        static AudioSource Audio(GameObject go, AudioClip clip)
-        {
-            var source = go.AddComponent<AudioSource>();
-            (source.clip, source.playOnAwake) = (clip, false);
-            return source;
-        }
-
         static Light Lamp(GameObject parent, string name, Vector3 pos, LightType type, float intensity, float range)
         {
             var light = Part(parent, name, pos, typeof(Light)).GetComponent<Light>();
@@ -110,8 +101,7 @@ namespace Host
             (c.debugName, c.itemFromRST) = ("Ammo Container", true);
             tile.AddComponent<DiegeticContainer>().slots = new List<Diegetic_InteractableSlot>();
             var slot = Part(tile, "Slot", new Vector3(0, 0.55f, 0));
-            var box = slot.AddComponent<BoxCollider>();
-            (box.size, box.isTrigger) = (new Vector3(0.3f, 0.15f, 0.3f), true);
+            Box(slot, new Vector3(0.3f, 0.15f, 0.3f));
             slot.AddComponent<Diegetic_InteractableSlot>().index = 0;
             Part(slot, "Item", Vector3.zero).AddComponent<Diegetic_ItemRenderer>().index = 0;
         }
