@@ -39,7 +39,7 @@ namespace Host
             Part(tile, "Desk", new Vector3(0, 0.35f, 0.25f), typeof(MeshRenderer));
             Part(tile, "Keyboard", new Vector3(0, 0.42f, -0.05f), typeof(MeshRenderer));
             var computer = tile.AddComponent<ComputerBehavior>();
-            computer.seat = Interaction.Seat<Seat>(Part(tile, "Seat", new Vector3(0, 0, -0.35f)), "Use Computer", new Vector3(0, 0.7f, 0));
+            computer.seat = Seat<Seat>(Part(tile, "Seat", new Vector3(0, 0, -0.35f)), "Use Computer", new Vector3(0, 0.7f, 0));
             (computer.clipUp, computer.clipRight, computer.clipDown, computer.clipLeft) = (Clip("Beep Up", 0.1f), Clip("Beep Right", 0.1f), Clip("Beep Down", 0.1f), Clip("Beep Left", 0.1f));
 
             var canvas = Canvas("Screen", tile.transform);

@@ -40,21 +40,6 @@ namespace Host
                 Model(Assets.Find<GameObject>(name), "Radar Pip", Vector3.zero).gameObject.AddComponent<LiveRadarPip>().GetComponent<Renderer>().sharedMaterial = Mat("Radar Pip");
         }
 
-        /// <summary>A seat at spot with its interactor; its camera point is set here or found by the seat itself.</summary>
-        static T AddSeat<T>(GameObject tile, Vector3 spot, CameraPoint cameraPoint, string text) where T : Seat
-        {
-            var go = Part(tile, "Seat", spot);
-            var seat = go.AddComponent<T>();
-            seat.spot = go.transform;
-            seat.cameraPoint = cameraPoint;
-            var interactor = Part(go, "Seat Interactor", new Vector3(0, 0.3f, 0));
-            Box(interactor, new Vector3(0.4f, 0.6f, 0.4f));
-            var si = interactor.AddComponent<SeatInteractor>();
-            si.seatDisplayText = text;
-            si.seatDisplayTextTaken = "Taken";
-            return seat;
-        }
-
         static RectTransform Rect(Transform parent, string name, Vector2 size)
         {
             var rt = Scenes.Rect(name, parent, new Vector2(0.5f, 0.5f), Vector2.zero, size);
@@ -90,7 +75,7 @@ namespace Host
             orbit.radar = radar;
             orbit.camDist = 0.4f;
 
-            var seat = AddSeat<DriversSeat>(tile, new Vector3(0, 0, -0.25f), null, "Drive");
+            var seat = Seat<DriversSeat>(Part(tile, "Seat", new Vector3(0, 0, -0.25f)), "Drive", null, false, "Taken");
             var overlay = Scenes.Canvas("Water Overlay", seat.transform);
             overlay.renderMode = RenderMode.WorldSpace;
             overlay.transform.localPosition = new Vector3(-0.3f, 0.75f, 0.45f);
@@ -165,7 +150,7 @@ namespace Host
             var periscope = tile.AddComponent<PeriscopeBehaviour>();
             periscope.camControlPoint = cp;
             periscope.spotLight = light;
-            AddSeat<Seat>(tile, new Vector3(0, 0, -0.3f), cp, "Use Periscope");
+            Seat<Seat>(Part(tile, "Seat", new Vector3(0, 0, -0.3f)), "Use Periscope", null, false, "Taken").cameraPoint = cp;
         }
     }
 }

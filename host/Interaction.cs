@@ -15,25 +15,6 @@ namespace Host
     {
         public const int LightSwitch = 10, Chair = 11, Tutorial = 12;
 
-        /// <summary>A seat on go, where the body sits: T with go as its spot, a camera point at eye (none when null: the
-        /// seat finds or is given one), hand spots before it and the interactor that takes it, prompting text.</summary>
-        public static T Seat<T>(GameObject go, string text, Vector3? eye) where T : Seat
-        {
-            var seat = go.AddComponent<T>();
-            seat.spot = go.transform;
-            if (eye is Vector3 e)
-            {
-                seat.cameraPoint = Part(go, "Camera Point", e).AddComponent<CameraPoint>();
-                seat.cameraPoint.priority = 20;
-            }
-            seat.rightHandSpot = Part(go, "Right Hand Spot", new Vector3(0.15f, 0.4f, 0.2f)).transform;
-            seat.leftHandSpot = Part(go, "Left Hand Spot", new Vector3(-0.15f, 0.4f, 0.2f)).transform;
-            var interactor = Part(go, "Seat Interactor", Vector3.zero).AddComponent<SeatInteractor>();
-            Box(interactor.gameObject, new Vector3(0.4f, 0.6f, 0.4f), true, new Vector3(0, 0.3f, 0));
-            (interactor.seatDisplayText, interactor.seatDisplayTextTaken) = (text, "Seat Taken");
-            return seat;
-        }
-
         public static void BuildPrefabs()
         {
             var human = Assets.Find<GameObject>("Human");

@@ -38,6 +38,29 @@ namespace Host
             return go;
         }
 
+        /// <summary>A seat on go, where the body sits: T with go as its spot, a camera point at eye (none when null: the
+        /// seat finds or is given one), hand spots before it (none without hands) and the interactor that takes it,
+        /// prompting text, or taken while someone sits.</summary>
+        public static T Seat<T>(GameObject go, string text, Vector3? eye, bool hands = true, string taken = "Seat Taken") where T : Seat
+        {
+            var seat = go.AddComponent<T>();
+            seat.spot = go.transform;
+            if (eye is Vector3 e)
+            {
+                seat.cameraPoint = Part(go, "Camera Point", e).AddComponent<CameraPoint>();
+                seat.cameraPoint.priority = 20;
+            }
+            if (hands)
+            {
+                seat.rightHandSpot = Part(go, "Right Hand Spot", new Vector3(0.15f, 0.4f, 0.2f)).transform;
+                seat.leftHandSpot = Part(go, "Left Hand Spot", new Vector3(-0.15f, 0.4f, 0.2f)).transform;
+            }
+            var interactor = Part(go, "Seat Interactor", Vector3.zero).AddComponent<SeatInteractor>();
+            Box(interactor.gameObject, new Vector3(0.4f, 0.6f, 0.4f), true, new Vector3(0, 0.3f, 0));
+            (interactor.seatDisplayText, interactor.seatDisplayTextTaken) = (text, taken);
+            return seat;
+        }
+
         /// <summary>A tile's root: its network object and its RenderedSubTile, with no mech failures.</summary>
         public static GameObject Tile(string name)
         {

@@ -91,7 +91,7 @@ namespace Host
             var ladder = Part(tile, "Ladder", new Vector3(-0.35f, 0.45f, 0), typeof(Prototype_Ladder), typeof(MeshRenderer));
             Box(ladder, new Vector3(0.2f, 0.9f, 0.5f));
 
-            var seat = Interaction.Seat<Seat>(Part(tile, "Console Seat", new Vector3(0.2f, 0, -0.3f)), "Use Printer Console", new Vector3(0, 0.5f, 0));
+            var seat = Seat<Seat>(Part(tile, "Console Seat", new Vector3(0.2f, 0, -0.3f)), "Use Printer Console", new Vector3(0, 0.5f, 0));
             seat.cameraPoint.hideHotbar = true;
             Model(tile, "Console", new Vector3(0.2f, 0.45f, -0.05f));
         }
@@ -132,7 +132,7 @@ namespace Host
                 return hinge.transform;
             }
             (spawner.dome1, spawner.dome2) = (Dome("Dome 1", 0.3f), Dome("Dome 2", -0.3f));
-            Interaction.Seat<Seat>(Part(tile, "Bay Seat", new Vector3(0, 0, -0.4f)), "Use Drone Bay", null).cameraPoint = cp;
+            Seat<Seat>(Part(tile, "Bay Seat", new Vector3(0, 0, -0.4f)), "Use Drone Bay", null).cameraPoint = cp;
         }
 
         /// <summary>A housing against the back wall (+z) with two wheel sets turning against each other under its mouth;

@@ -113,7 +113,7 @@ namespace Host
             var tile = Tile("Gunner Seat");
             tile.AddComponent<PoweredTileBehavior>();
             Model(tile, "Chair", new Vector3(0, 0.2f, -0.1f));
-            var seat = Interaction.Seat<GunnerSeat>(tile, "Use Guns", null);
+            var seat = Seat<GunnerSeat>(tile, "Use Guns", null);
             seat.guns = new List<HardpointGunBehavior>();
             seat.content = Part(tile, "Console", new Vector3(0, 0.6f, 0.3f)).transform;
             Model(seat.content.gameObject, "Gun Model", Vector3.zero);
