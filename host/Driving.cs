@@ -115,7 +115,6 @@ namespace Host
         static void Engine()
         {
             var tile = Tile("Engine");
-            var rst = tile.GetComponent<RenderedSubTile>();
             tile.AddComponent<PoweredTileBehavior>();
             var engine = tile.AddComponent<EngineBehavior>();
             engine.cylinders = new List<Transform>();
@@ -123,15 +122,7 @@ namespace Host
             {
                 var x = -0.3f + 0.2f * i;
                 engine.cylinders.Add(Model(tile, "Cylinder " + i, new Vector3(x, 0.4f, 0)).transform);
-                var part = Part(tile, "Failure " + i, new Vector3(x, 0.7f, 0));
-                part.SetActive(false);
-                Box(part, Vector3.one * 0.15f, false); // solid, so the drill's strike lands on it
-                var m = part.AddComponent<MechRepairable>();
-                m.ix = i;
-                m.rendererA = Model(part, "Hint A", Vector3.zero);
-                m.rendererB = Model(part, "Hint B", Vector3.zero);
-                m.clipRepair = Clip("Repair", 1);
-                rst.mechFailures.Add(part);
+                MechFailure(tile, "Failure " + i, new Vector3(x, 0.7f, 0), 0.15f);
             }
         }
 

@@ -48,21 +48,8 @@ namespace Host
 
             var pump = Prefabs.Tile("Pump");
             Prefabs.Model(pump, "Model", Vector3.zero);
-            var rst = pump.GetComponent<RenderedSubTile>();
             pump.AddComponent<PumpBehavior>();
-            for (int i = 0; i < 2; i++)
-            {
-                var part = Prefabs.Child(pump, "Failure " + i);
-                part.SetActive(false);
-                part.transform.localPosition = new Vector3(0.4f * i - 0.2f, 0.5f, 0);
-                part.AddComponent<BoxCollider>().size = Vector3.one * 0.25f; // on the part itself: the drill repairs what its strike touches
-                var m = part.AddComponent<MechRepairable>();
-                m.ix = i;
-                m.rendererA = Prefabs.Model(part, "Hint A", Vector3.zero);
-                m.rendererB = Prefabs.Model(part, "Hint B", Vector3.zero);
-                m.clipRepair = Prefabs.Clip("Repair", 1);
-                rst.mechFailures.Add(part);
-            }
+            for (int i = 0; i < 2; i++) Prefabs.MechFailure(pump, "Failure " + i, new Vector3(0.4f * i - 0.2f, 0.5f, 0), 0.25f);
 
             foreach (var round in new[] { false, true })
             {

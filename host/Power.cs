@@ -158,18 +158,13 @@ namespace Host
             (light.intensity, light.range) = (1.5f, 4);
             Part(tile, "Box Light", new Vector3(0, 0.5f, 0), typeof(BoxLight));
             lamp.AddComponent<CeilingLightBehavior>().lightRenderer = shade;
-            var failure = Part(tile, "Broken Wire", new Vector3(0.2f, 0.9f, 0));
-            failure.SetActive(false);
-            Box(failure, Vector3.one * 0.2f);
-            var m = failure.AddComponent<MechRepairable>();
-            (m.rendererA, m.rendererB, m.clipRepair) = (Model(failure, "Hint A", Vector3.zero), Model(failure, "Hint B", Vector3.zero), Clip("Repair", 1));
+            var failure = MechFailure(tile, "Broken Wire", new Vector3(0.2f, 0.9f, 0), 0.2f, true);
             var sparks = Part(failure, "Sparks", Vector3.zero);
             sparks.transform.localRotation = Quaternion.Euler(90, 0, 0);
             sparks.AddComponent<TwoLayerParticleSystem>().gravity = 9.8f;
             sparks.AddComponent<Light>().intensity = 0;
             Audio(sparks, Clip("Spark", 0.4f));
             sparks.AddComponent<Sparker>();
-            tile.GetComponent<RenderedSubTile>().mechFailures.Add(failure);
         }
     }
 }

@@ -93,6 +93,20 @@ namespace Host
             return source;
         }
 
+        /// <summary>The tile's next mech failure part at pos, hidden until it fails: a box of side size on the part itself (the
+        /// drill repairs what its strike touches), solid unless told, and the repairable with its two hints and its sound.</summary>
+        public static GameObject MechFailure(GameObject tile, string name, Vector3 pos, float size, bool trigger = false)
+        {
+            var part = Part(tile, name, pos);
+            part.SetActive(false);
+            Box(part, Vector3.one * size, trigger);
+            var failures = tile.GetComponent<RenderedSubTile>().mechFailures;
+            var m = part.AddComponent<MechRepairable>();
+            (m.ix, m.rendererA, m.rendererB, m.clipRepair) = (failures.Count, Model(part, "Hint A", Vector3.zero), Model(part, "Hint B", Vector3.zero), Clip("Repair", 1));
+            failures.Add(part);
+            return part;
+        }
+
         public static Material Mat(string name) => new Material(Shader.Find("Lit")) { name = name };
         public static AudioClip Clip(string name, float length) => new AudioClip { name = name, length = length };
 
