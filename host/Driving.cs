@@ -13,7 +13,7 @@ namespace Host
     /// radar pips on the creatures. A tile's cell spans y 0..1 and x, z ±0.5; its console faces +z. Art is blank.</summary>
     public static class Driving
     {
-        public const int EngineTile = 30, PeriscopeTile = 31;
+        public const int StationTile = 6, EngineTile = 30, PeriscopeTile = 31;
 
         public static void BuildPrefabs()
         {
