@@ -7,7 +7,8 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>The prefabs the scenes and the assets name, built once at the start under an inactive holder and
-    /// registered by name, with the field values an inspector would set. Art is blank.</summary>
+    /// registered by name, with the field values an inspector would set, and the helpers their builders share. Art is
+    /// blank.</summary>
     public static partial class Prefabs
     {
         static GameObject holder;
@@ -77,7 +78,8 @@ namespace Host
             return r;
         }
 
-        /// <summary>A box on go itself (interaction finds what the hand clicks on the collider's own object), a trigger unless told.</summary>
+        /// <summary>A box on go itself (interaction finds what the hand clicks on the collider's own object), a trigger
+        /// unless told.</summary>
         public static BoxCollider Box(GameObject go, Vector3 size, bool trigger = true, Vector3 center = default)
         {
             var box = go.AddComponent<BoxCollider>();
@@ -93,8 +95,9 @@ namespace Host
             return source;
         }
 
-        /// <summary>The tile's next mech failure part at pos, hidden until it fails: a box of side size on the part itself (the
-        /// drill repairs what its strike touches), solid unless told, and the repairable with its two hints and its sound.</summary>
+        /// <summary>The tile's next mech failure part at pos, hidden until it fails: a box of side size on the part
+        /// itself (the drill repairs what its strike touches), solid unless told, and the repairable with its two hints
+        /// and its sound.</summary>
         public static GameObject MechFailure(GameObject tile, string name, Vector3 pos, float size, bool trigger = false)
         {
             var part = Part(tile, name, pos);
