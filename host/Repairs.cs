@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using static Host.Prefabs;
@@ -74,12 +75,9 @@ namespace Host
             // A rock the drill mines: solid, so a strike lands on it; hidden until the drill reveals it.
             var rock = Prefabs.New("Mineable");
             rock.AddComponent<Mineable>();
-            rock.AddComponent<BoxCollider>().size = Vector3.one * 0.6f;
+            Box(rock, Vector3.one * 0.6f, false);
             Model(rock, "Model", Vector3.zero, Mat("Rock"));
         }
-
-        /// <summary>Rocks off the starter sub's right side, a short swim from its airlock and clear of its course.</summary>
-        public static readonly Vector3 Rocks = new Vector3(7, 0, 3);
 
         /// <summary>After the cursor and the audio system exist.</summary>
         public static void BuildGame(Stuff stuff, CursorManager cursor)
@@ -90,8 +88,8 @@ namespace Host
             drill.mixer = Object.FindObjectOfType<AudioSystem>().mixer;
             stuff.mineablePrefab = Assets.Find<GameObject>("Mineable");
             var rocks = Scenes.Go("Mineables", null, typeof(FishNet.Object.NetworkObject)).AddComponent<MineableManager>();
-            rocks.transform.position = Rocks;
-            rocks.spots = new System.Collections.Generic.List<Vector3> { Vector3.zero, new Vector3(0.5f, 0.8f, 1.2f), new Vector3(-0.3f, -0.6f, 2.2f) };
+            rocks.transform.position = new Vector3(7, 0, 3); // off the starter sub's right side, a short swim from its airlock, clear of its course
+            rocks.spots = new List<Vector3> { Vector3.zero, new Vector3(0.5f, 0.8f, 1.2f), new Vector3(-0.3f, -0.6f, 2.2f) };
         }
     }
 }

@@ -215,11 +215,7 @@ namespace UnityEngine
 
         /// <summary>The project's layer collision matrix: pairs of layers whose colliders pass through each other.</summary>
         static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            if (ignore) ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-            else ignoredLayers.Remove((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
-        }
+        public static void IgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Add((Math.Min(layer1, layer2), Math.Max(layer1, layer2)));
         internal static bool Collides(Collider a, Collider b)
             => !ignoredLayers.Contains((Math.Min(a.gameObject.layer, b.gameObject.layer), Math.Max(a.gameObject.layer, b.gameObject.layer)));
 
