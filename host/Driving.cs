@@ -21,11 +21,12 @@ namespace Host
             proxy.AddComponent<NetworkObject>();
             proxy.AddComponent<Rigidbody>().linearDamping = 0.2f; // the water's drag: full throttle levels off at 10 units a second
             proxy.AddComponent<SubCollisionDetector>();
-            // The starter sub's hull in tile space (the root sits at -centerOfMass): the floor's bottom to the roof's top, wall to wall.
+            // The starter sub's hull in tile space (the root sits at -centerOfMass): the floor's bottom to the roof's top, wall to
+            // wall, the airlock (cell (4, 0, 4)) included, so that none of the sub's own tiles stands in its way as it turns.
             // On Ignore Raycast: it takes part in collisions only, and the project's settings let the bodies walking inside pass it.
             var hull = Prefabs.Child(proxy, "Piece Phys Root").AddComponent<BoxCollider>();
             hull.gameObject.layer = 2;
-            (hull.center, hull.size) = (new Vector3(2.5f, 0.45f, 1.5f), new Vector3(6.1f, 1.1f, 4.1f));
+            (hull.center, hull.size) = (new Vector3(2.5f, 0.45f, 2), new Vector3(6.1f, 1.1f, 5.1f));
             var sub = Assets.Find<GameObject>("Sub");
             var physics = sub.AddComponent<SubPhysics>();
             physics.rbProxyPrefab = proxy;

@@ -84,7 +84,7 @@ public class DrivingTests
         Play.Run("action Rise 0 -1", "frames 60", "release Rise", "action Move 0 1", "frames 300", "action Rise 0 1", "frames 60", "release Rise", "frames 420");
         Console.SetOut(stdout);
         Assert.Contains("Crash at velChange=", log.ToString());
-        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 2.05f, 0.01f); // the bow at the outpost's wall
+        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 3.05f, 0.01f); // the bow, the airlock's, at the outpost's wall
         var contact = Physics.crashAudioSource.transform.position; // where the crash sound plays
         Near(Enemies.Outpost.z - 1, contact.z, 0.1f);
         var holes = Object.FindObjectsOfType<HoleBehavior>().Where(h => h.subId.Value == sub.id.Value).ToArray();
@@ -97,13 +97,28 @@ public class DrivingTests
     }
 
     [Fact]
+    public void Driving_at_speed_and_turning_in_open_water_the_sub_meets_none_of_its_own_tiles()
+    {
+        var (log, stdout) = (new System.IO.StringWriter(), Console.Out);
+        Drive();
+        var water = sub.waterGrid.segments.Sum(s => s.water);
+        Console.SetOut(log);
+        Play.Run("action Rise 0 -1", "frames 60", "release Rise", "action Move 0 1", "frames 240", "action Move 1 1", "frames 1200");
+        Console.SetOut(stdout);
+        Assert.InRange(Yaw, 75, 180); // past every angle at which the sub's box stands widest
+        Assert.DoesNotContain("Crash at", log.ToString());
+        Assert.DoesNotContain(Object.FindObjectsOfType<HoleBehavior>(), h => h.subId.Value == sub.id.Value);
+        Assert.Equal(water, sub.waterGrid.segments.Sum(s => s.water));
+    }
+
+    [Fact]
     public void Driving_into_the_outpost_at_a_crawl_stops_the_sub_at_it_with_no_crash()
     {
-        Physics.rb.transform.position = Enemies.Outpost - new Vector3(0, 0, 4); // the bow a unit short of the outpost's wall
+        Physics.rb.transform.position = Enemies.Outpost - new Vector3(0, 0, 5); // the bow a unit short of the outpost's wall
         Play.Run("frames 2");
         Drive();
         Play.Run("action Move 0 1", "frames 20", "release Move", "frames 300");
-        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 2.05f, 0.01f);
+        Near(Enemies.Outpost.z - 1.05f, sub.transform.position.z + 3.05f, 0.01f);
         Assert.True(Physics.rb.GetComponent<SubCollisionDetector>().lastCollideTime > 0);
         Assert.DoesNotContain(Object.FindObjectsOfType<HoleBehavior>(), h => h.subId.Value == sub.id.Value);
     }
