@@ -50,13 +50,13 @@ public class WorldCanvasButton : NetworkBehaviour
                 var ptLocal = pt - transform.position;
                 var localPt =
                     new Vector2(Vector3.Dot(ptLocal, transform.right), Vector3.Dot(ptLocal, transform.up));
-                // The rect is scaled by the local scale, since the hit point is measured in world
-                // units.
+                // The rect is scaled by the world scale, the canvas's included, since the hit point is
+                // measured in world units.
                 var rektt = new Rect(
-                    rt.rect.x * transform.localScale.x,
-                    rt.rect.y * transform.localScale.y,
-                    rt.rect.width * transform.localScale.x,
-                    rt.rect.height * transform.localScale.y);
+                    rt.rect.x * transform.lossyScale.x,
+                    rt.rect.y * transform.lossyScale.y,
+                    rt.rect.width * transform.lossyScale.x,
+                    rt.rect.height * transform.lossyScale.y);
                 isHoveringLMAO = rektt.Contains(localPt);
             }
         }

@@ -187,6 +187,23 @@ public class InteractionTests
         Assert.Contains("text \"Pick an animal\"", Screen);
     }
 
+    [Fact]
+    public void Tutorial_button_on_a_scaled_down_canvas_takes_a_click_on_itself_and_none_beside_it()
+    {
+        Printed();
+        var tutorial = Mine<TutorialScreenBehavior>();
+        var (canvas, button) = ((RectTransform)tutorial.GetComponentInChildren<Canvas>().transform, (RectTransform)tutorial.btnState0.transform);
+        // The usual world-space layout: the canvas in pixels scaled down, the button at unit scale, in the same place.
+        (canvas.localScale, canvas.sizeDelta, button.localScale, button.anchoredPosition) = (Vector3.one * 0.001f, canvas.sizeDelta * 1000, Vector3.one, button.anchoredPosition * 1000);
+        Play.Teleport(new Vector3(-1.5f, -0.45f, -0.5f));
+        Play.Face(button.position + button.right * 0.12f);
+        Play.Run("click", "frames 10");
+        Assert.Equal(0, tutorial.state.Value);
+        Play.Face(button.position);
+        Play.Run("click", "frames 10");
+        Assert.Equal(1, tutorial.state.Value);
+    }
+
     /// <summary>Counts its interactions; takes items when told.</summary>
     class Target : Interactable
     {
