@@ -46,14 +46,15 @@ public class EscapeMenuLobbyPage : MonoBehaviour
     {
         var playerInfos = SessionInfo.instance?.playerInfos;
         if (playerInfos == null) { return; }
-        // One row fewer than players because the local player gets no row; the Count > 0 guard
-        // stops removal when playerInfos is empty.
-        while (playerRows.Count > 0 && playerRows.Count > playerInfos.Count - 1)
+        // One row per player but the local one, who gets no row once its own entry is listed; the
+        // Count > 0 guard stops removal when playerInfos is empty.
+        int others = playerInfos.Count - (SessionInfo.Me != null ? 1 : 0);
+        while (playerRows.Count > 0 && playerRows.Count > others)
         {
             Destroy(playerRows[playerRows.Count - 1].gameObject);
             playerRows.RemoveAt(playerRows.Count - 1);
         }
-        while (playerRows.Count < playerInfos.Count - 1)
+        while (playerRows.Count < others)
         {
             var row = Instantiate(playerRowPrefab).GetComponent<EscapeMenuPlayerRowBehavior>();
             int index = playerRows.Count;
