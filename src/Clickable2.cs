@@ -33,7 +33,7 @@ public class Clickable2 : MonoBehaviour
     void OnEnable()
     {
         bgInner = GetComponent<Image>();
-        bgOuter = GetComponentInChildren<Image>();
+        bgOuter = System.Array.Find(GetComponentsInChildren<Image>(), i => i != bgInner);
         actionClick = InputSystem.actions.FindAction("Select");
         // Captured only on the first enable so a clicked tint left on the Image is never taken as
         // the default.
