@@ -24,19 +24,18 @@ public class EscapeMenuSettingsPage : MonoBehaviour
     void OnEnable()
     {
         instance = this;
-        // The flag skips saving and label updates while the stored value is loaded into the
-        // slider.
+        // The flag skips saving while the stored value is loaded into the slider and its label.
         initializing = true;
 
         senseSlider.t = Mathf.Clamp(SettingsManager.Get("mouse_sensitivity", 0.1f), 0.0001f, 1);
         senseSlider.OnChange = SenseChanged;
+        SenseChanged();
 
         initializing = false;
     }
 
     void SenseChanged()
     {
-        if (initializing) { return; }
         // Slider value in tenths of a percent, so 0.0523 shows "5.2%".
         int pct = Mathf.RoundToInt(senseSlider.t * 1000);
         if (pct != lastPct)
@@ -44,6 +43,7 @@ public class EscapeMenuSettingsPage : MonoBehaviour
             lastPct = pct;
             txtPct.text = $"{pct * 0.1f}%";
         }
+        if (initializing) { return; }
         SettingsManager.Set("mouse_sensitivity", senseSlider.t);
     }
 }
