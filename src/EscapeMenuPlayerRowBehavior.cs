@@ -73,17 +73,19 @@ public class EscapeMenuPlayerRowBehavior : MonoBehaviour
                 mutedIcon.enabled = lastVoipFollower.MuteOutput;
                 notMutedIcon.enabled = !lastVoipFollower.MuteOutput;
             }
+        }
 
-            bool host = SessionInfo.Me?.isHost ?? false;
-            if (host != lastHost)
-            {
-                btnKick.gameObject.SetActive(host);
-            }
+        bool host = SessionInfo.Me?.isHost ?? false;
+        if (host != lastHost)
+        {
+            btnKick.gameObject.SetActive(host);
+            lastHost = host;
         }
     }
 
     void VolChanged()
     {
+        if (lastVoipFollower == null) { return; }
         SettingsManager.Set(lastVolKey, volumeDrag.t);
         lastVoipFollower.Volume = volumeDrag.t;
     }
