@@ -28,16 +28,26 @@ public class FishBehavior : MonoBehaviour
     private void OnEnable()
     {
         var rend = GetComponentInChildren<Renderer>();
-        // Own material copy so each fish's _WiggleT stays separate.
-        mat = rend.material = Instantiate(rend.material);
+        // The first enable varies the speed and size once and adds the light once.
+        bool first = mat == null;
+        // The renderer's own material copy, so each fish's _WiggleT stays separate.
+        mat = rend.material;
         goingRight = UnityEngine.Random.Range(0, 2) == 0;
         wiggleT = UnityEngine.Random.Range(0f, 100f);
-        baseSpeed += UnityEngine.Random.Range(-0.2f, 0.2f);
-        transform.localScale *= UnityEngine.Random.Range(0.5f, 1.5f);
-        if (triggerTimes.Count > 0)
+        if (first)
+        {
+            baseSpeed += UnityEngine.Random.Range(-0.2f, 0.2f);
+            transform.localScale *= UnityEngine.Random.Range(0.5f, 1.5f);
+        }
+        if (first && triggerTimes.Count > 0)
         {
             sublight = gameObject.AddComponent<Light>();
         }
+    }
+
+    void OnDestroy()
+    {
+        Destroy(mat);
     }
 
     void Update()
@@ -63,7 +73,7 @@ public class FishBehavior : MonoBehaviour
             transform.position += Vector3.right * Time.deltaTime * baseSpeed * (goingRight ? 1 : -1);
             transform.localEulerAngles = Vector3.up * (goingRight ? 90 : -90);
             // Turns once the fish goes past the edge it is heading toward.
-            if ((other > 0 && transform.localPosition.x > other) || (other < 0 && transform.localPosition.x < other))
+            if ((goingRight && transform.localPosition.x > other) || (!goingRight && transform.localPosition.x < other))
             {
                 turnAroundStartTime = Time.time;
                 goingRight = !goingRight; 
