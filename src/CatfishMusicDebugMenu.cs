@@ -27,7 +27,7 @@ public class CatfishMusicDebugMenu : CustomDebugSection
             foreach (AudioSource src in audioSources)
             {
                 allSources.Add(src);
-                var keys = ("debug_catfish_" + src.clip.name + "_volume", "debug_catfish_" + src.clip.name + "_spatialblend");
+                var keys = ("debug_catfish_" + src.clip?.name + "_volume", "debug_catfish_" + src.clip?.name + "_spatialblend");
                 settingsKeys.Add(keys);
                 src.volume = SettingsManager.Get(keys.Item1, src.volume);
                 src.spatialBlend = SettingsManager.Get(keys.Item2, src.spatialBlend);

@@ -23,6 +23,7 @@ public class EnemyCinematicsDebugMenu : CustomDebugSection
             if(!orderedTypes.Contains(mgr.bodyType)) orderedTypes.Add(mgr.bodyType);
         }
         orderedTypes.Sort();
+        if (orderedTypes.Count == 0) return;
         var next = orderedTypes[0];
         if (lastBody != null)
         {
