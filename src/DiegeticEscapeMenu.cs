@@ -111,7 +111,7 @@ public class DiegeticEscapeMenu : MonoBehaviour
 			var mag = v.magnitude;
 			// The menu closes beyond 8 m, or beyond 4 m when the camera is not facing back toward
 			// it.
-			if (mag > 8f || (mag > 4f && Vector3.Dot(v, cam.forward) > -0.8f)) showing = false;
+			if (mag > 8f || (mag > 4f && Vector3.Dot(v.normalized, cam.forward) > -0.8f)) showing = false;
 		}
 	}
 	InputAction actionEscape;
