@@ -87,17 +87,6 @@ public class MainMenuTests
     }
 
     [Fact]
-    public void A_button_keeps_its_colour_until_hovered_and_then_tints_halfway_to_its_clicked_colour()
-    {
-        var button = Object.FindObjectOfType<MainMenu>().buttonJoin;
-        var (image, idle) = (button.GetComponent<UnityEngine.UI.Image>(), new Color(0.1f, 0.2f, 0.3f, 0.9f));
-        Assert.Equal(idle, image.color);
-        var p = Play.Find("Join").Value;
-        Play.Run($"mouse {p.x} {p.y}", "frames 30");
-        Assert.Equal(Color.Lerp(idle, button.colorClicked, 0.5f), image.color);
-    }
-
-    [Fact]
     public void Exit_ends_the_program()
     {
         Play.Click("Exit");

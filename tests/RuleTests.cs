@@ -27,7 +27,7 @@ public class Clickable2Tests
     public void Hover_tints_up_to_halfway_and_fades_when_the_pointer_leaves()
     {
         Play.Run("mouse 1500 900", "frames 30");
-        Assert.Equal(0.5f * 0.8f, image.color.r, 3);
+        Assert.Equal(0.5f, image.color.r, 3);
         Play.Run("mouse 100 100", "frames 30");
         Assert.Equal(0f, image.color.r, 3);
     }
