@@ -44,12 +44,20 @@ public class PeriscopeBehaviour : NetworkBehaviour
     {
         lookAction = InputSystem.actions.FindAction("Look");
         zoomAction = InputSystem.actions.FindAction("Zoom");
-        // Light settings are captured once so zoom scaling always starts from the authored values
-        // rather than compounding.
+        // Light settings are captured on each enable and OnDisable puts them back, so zoom scaling
+        // always starts from the authored values rather than compounding.
         originalRange = spotLight.range;
         originalIntensity = spotLight.intensity;
         originalInnerAngle = spotLight.innerSpotAngle;
         originalSpotAngle = spotLight.spotAngle;
+    }
+
+    private void OnDisable()
+    {
+        spotLight.range = originalRange;
+        spotLight.intensity = originalIntensity;
+        spotLight.innerSpotAngle = originalInnerAngle;
+        spotLight.spotAngle = originalSpotAngle;
     }
 
     private void LateUpdate()

@@ -216,6 +216,20 @@ public class DrivingTests
     }
 
     [Fact]
+    public void Periscope_disabled_and_enabled_again_its_spotlight_still_scales_from_the_authored_values()
+    {
+        var periscope = Mine<PeriscopeBehaviour>();
+        periscope.zoom.Value = 0.25f; // another viewer zoomed it
+        Play.Run("frames 120");
+        periscope.enabled = false;
+        Play.Run("frames 2");
+        periscope.enabled = true;
+        Play.Run("frames 2");
+        Assert.Equal(40, periscope.originalRange); // as the start authors it
+        Assert.Equal(40 * Mathf.Pow(2, -periscope.zoomSmoothed), periscope.spotLight.range, 3);
+    }
+
+    [Fact]
     public void Radar_zoom_is_shared_pips_carry_their_own_material_ids_and_the_course_marker_leads_the_sub()
     {
         var (orbit, radar, marker) = (AtStation<Prototype_OrbitCam>(), AtStation<Prototype_RadarCamCubemapExtras>(), AtStation<SubPredictionMarker>());
