@@ -70,7 +70,7 @@ public class Holeable : NetworkBehaviour
 	public void AddHole(HoleBehavior hole)
 	{
 		// SyncList writes must happen on the server side.
-		if (!IsController) 
+		if (!IsServerInitialized)
 		{
 			Debug.LogError("AddHole can only be called on the server.");
 			return;
