@@ -63,20 +63,24 @@ public class DoorInteractable : NetInteractable
 		originalLocalPos = base.transform.localPosition;
 		changeTime = -100f;
 		base.gameObject.GetComponentsInChildren(childRenderers);
-		isOpen.OnChange += delegate(bool pval, bool nval, bool asServer)
+		isOpen.OnChange += OnIsOpenChange;
+	}
+
+	private void OnIsOpenChange(bool pval, bool nval, bool asServer)
+	{
+		if (!openLocal.HasValue || !(openLocal == nval))
 		{
-			if (!openLocal.HasValue || !(openLocal == nval))
-			{
-				changeTime = Time.time;
-				openLocal = null;
-				source.PlayOneShot(source.clip);
-			}
-		};
+			changeTime = Time.time;
+			openLocal = null;
+			source.PlayOneShot(source.clip);
+		}
 	}
 
 	private void OnDisable()
 	{
 		base.transform.localPosition = originalLocalPos;
+		isOpen.OnChange -= OnIsOpenChange;
+		openLocal = null;
 	}
 
 	public override string ActionDisplayText(PController_Interactor.Mod modifier)
