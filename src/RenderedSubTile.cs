@@ -96,14 +96,17 @@ public class RenderedSubTile : NetworkBehaviour
     private void OnEnable()
     {
         updateLPs = true;
-        localEulers.OnChange += (_, _, _) =>
-        {
-            updateLPs = true;
-        };
-        localPos.OnChange += (_, _, _) =>
-        {
-            updateLPs = true;
-        };
+        localEulers.OnChange += OnPlacementChange;
+        localPos.OnChange += OnPlacementChange;
+    }
+    private void OnDisable()
+    {
+        localEulers.OnChange -= OnPlacementChange;
+        localPos.OnChange -= OnPlacementChange;
+    }
+    private void OnPlacementChange<T>(T prev, T next, bool asServer)
+    {
+        updateLPs = true;
     }
     private bool updateLPs = true;
 
