@@ -111,6 +111,7 @@ public class Prototype_RadarCamCubemapExtras : NetworkBehaviour
         cubemapB?.Release();
         sphereSamplesBuffer?.Release();
         radarMaterialsBuffer?.Release();
+        Destroy(renderParams.material);
     }
 
     public void SetMaterialProps(Material mat)

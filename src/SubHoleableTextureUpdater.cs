@@ -54,6 +54,8 @@ public class SubHoleableTextureUpdater : MonoBehaviour
                 {
                     if (diff.magnitude > 0)
                     {
+                        // The texture it replaces, the placeholder from Get or an old size, is freed.
+                        if (tex != null) Destroy(tex);
                         tex = subToHoleTex[kvp.Key] = new Texture3D(diff.x, diff.y, diff.z, TextureFormat.R8, false);
                         tex.name = $"HoleTex {kvp.Key}";
                         Debug.Log($"Hole texture - created tex for sub.Key=" + kvp.Key + " size=" + diff);
