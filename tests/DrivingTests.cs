@@ -175,6 +175,19 @@ public class DrivingTests
     }
 
     [Fact]
+    public void Water_display_disabled_and_enabled_again_still_scales_from_its_full_height()
+    {
+        var display = AtStation<WaterDisplay>();
+        sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]].water = 100;
+        Play.Run("frames 2");
+        display.enabled = false;
+        Play.Run("frames 2");
+        display.enabled = true;
+        Play.Run("frames 2");
+        Assert.Equal(0.4f * 0.25f, display.transform.localScale.y, 3);
+    }
+
+    [Fact]
     public void Engine_cylinders_beat_faster_as_the_sub_speeds_up()
     {
         var engine = Mine<EngineBehavior>();

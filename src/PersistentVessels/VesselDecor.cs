@@ -337,6 +337,11 @@ public class WaterDisplay : MonoBehaviour
         originalScale = transform.localScale;
     }
 
+    void OnDisable()
+    {
+        transform.localScale = originalScale;
+    }
+
     void Update()
     {
         if (rst.Sub == null) return;
