@@ -175,6 +175,19 @@ public class DrivingTests
     }
 
     [Fact]
+    public void Water_display_disabled_and_enabled_again_still_scales_from_its_full_height()
+    {
+        var display = AtStation<WaterDisplay>();
+        sub.waterGrid.segments[sub.waterGrid.tileToSegmentId[new Vector3Int(1, 0, 1)]].water = 100;
+        Play.Run("frames 2");
+        display.enabled = false;
+        Play.Run("frames 2");
+        display.enabled = true;
+        Play.Run("frames 2");
+        Assert.Equal(0.4f * 0.25f, display.transform.localScale.y, 3);
+    }
+
+    [Fact]
     public void Engine_cylinders_beat_faster_as_the_sub_speeds_up()
     {
         var engine = Mine<EngineBehavior>();
@@ -213,6 +226,20 @@ public class DrivingTests
         Assert.Equal(new Vector3(350, 90, 0), head.localEulerAngles);
         Assert.InRange(periscope.zoomSmoothed, 0.25f, 0.3f);
         Assert.True(periscope.spotLight.range > periscope.originalRange * 0.8f);
+    }
+
+    [Fact]
+    public void Periscope_disabled_and_enabled_again_its_spotlight_still_scales_from_the_authored_values()
+    {
+        var periscope = Mine<PeriscopeBehaviour>();
+        periscope.zoom.Value = 0.25f; // another viewer zoomed it
+        Play.Run("frames 120");
+        periscope.enabled = false;
+        Play.Run("frames 2");
+        periscope.enabled = true;
+        Play.Run("frames 2");
+        Assert.Equal(40, periscope.originalRange); // as the start authors it
+        Assert.Equal(40 * Mathf.Pow(2, -periscope.zoomSmoothed), periscope.spotLight.range, 3);
     }
 
     [Fact]
