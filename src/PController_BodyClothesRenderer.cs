@@ -14,6 +14,7 @@ public class PController_BodyClothesRenderer : PController
     private bool lastWearingSuit;
     private bool lastHideMouth;
     private bool lastAlive;
+    private PlayerCustomizationInfo lastCustomization;
     [HideInInspector]
     public Transform beard1;
     [HideInInspector]
@@ -137,15 +138,16 @@ public class PController_BodyClothesRenderer : PController
                 wearingSuit = true;
         // Zero or negative health counts as dead.
         var isAlive = mgr.health.hp.Value > 0;
-        // Rebuilds only when suit, mouth, life state or the first frame after enable changes,
-        // since Apply sets every piece's active state and colour each time; customization changes
-        // alone do not trigger a rebuild.
-        if (!forceRefresh && wearingSuit == lastWearingSuit && hideMouth == lastHideMouth && isAlive == lastAlive)
+        // Rebuilds only when suit, mouth, life state, the networked customization or the first
+        // frame after enable changes, since Apply sets every piece's active state and colour each
+        // time.
+        if (!forceRefresh && wearingSuit == lastWearingSuit && hideMouth == lastHideMouth && isAlive == lastAlive && mgr.playerCustomization?.Value == lastCustomization)
             return;
         forceRefresh = false;
         lastWearingSuit = wearingSuit;
         lastHideMouth = hideMouth;
         lastAlive = isAlive;
+        lastCustomization = mgr.playerCustomization?.Value;
         // Falls back to the default looks until the networked customization has a value.
         Apply(mgr.playerCustomization?.Value ?? defaultCustomization, wearingSuit);
     }

@@ -117,6 +117,17 @@ public class BodyTests
     }
 
     [Fact]
+    public void Looks_that_reach_a_printed_body_later_show_on_it()
+    {
+        var body = Printed();
+        var character = body.animator.transform;
+        body.playerCustomization.Value = new PlayerCustomizationInfo { hairType = 1 };
+        Play.Run("frames 2");
+        Assert.True(character.Find("hair_02").gameObject.activeSelf);
+        Assert.False(character.Find("hair_01").gameObject.activeSelf);
+    }
+
+    [Fact]
     public void The_menu_body_walks_to_the_hovered_button_and_back_to_idle_two_seconds_after_the_last_hover()
     {
         var brain = Object.FindObjectOfType<PBrain_MainMenu>();
