@@ -24,10 +24,10 @@ public class PController_EquipmentRenderer : PController
         charRenderers.Clear();
         foreach (var r in listo)
             charRenderers.Add(r.gameObject);
-        // Meshes active in the prefab are always-on body parts; only the ones inactive at enable
-        // are toggled by equipment.
+        // Meshes active in the prefab are always-on body parts; only the ones inactive at enable,
+        // or shown by equipment worn then, are toggled by equipment.
         for (int i = charRenderers.Count - 1; i >= 0; i--)
-            if (charRenderers[i].gameObject.activeSelf)
+            if (charRenderers[i].gameObject.activeSelf && !namesToShow.Contains(charRenderers[i].name))
                 charRenderers.RemoveAt(i);
         firstRender = true;
     }
@@ -37,8 +37,8 @@ public class PController_EquipmentRenderer : PController
         for (int i = 0; i < wornObjects.Count; i++)
             if (wornObjects[i])
             {
-                // Spawned items are destroyed on disable; their ids stay recorded, so a slot is
-                // only respawned when its item changes.
+                // Spawned items are destroyed on disable; the first Perform after enable spawns
+                // them again.
                 Destroy(wornObjects[i]);
                 wornObjects[i] = null;
             }
@@ -65,7 +65,7 @@ public class PController_EquipmentRenderer : PController
             var item = playerInv.equipment[i];
             // Id 0 means an empty slot.
             var newId = item?.id ?? 0;
-            if (renderedIds[i] == newId)
+            if (renderedIds[i] == newId && !firstRender)
             {
                 // Same item, so the spawned object is kept and only its item reference refreshed.
                 if (wornObjects[i] && wornObjects[i].TryGetComponent(out RenderedItem ri))
@@ -115,6 +115,7 @@ public class PController_EquipmentRenderer : PController
         if (namesChanged || firstRender)
             foreach (var r in charRenderers)
                 r.gameObject.SetActive(namesToShow.Contains(r.name));
+        firstRender = false;
     }
 
     public override void LatePerform()
