@@ -134,7 +134,7 @@ public class P_PlayerInvController : NetworkBehaviour
                 sourceItem = hands[0],
                 sourceAmt = hands[0]?.count ?? 0,
                 //  destination
-                destContainerId = me.hotbar.containerId.Value,
+                destContainerId = hotbar.containerId.Value,
                 destIndex = 0,
                 destExpectedItem = new() { id = ContainerManager.SPECIALDESTID_ANYOPEN },
                 dropWp = transform.position,
