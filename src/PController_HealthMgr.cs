@@ -136,8 +136,9 @@ public class PController_HealthMgr:PController{
 					deathCamera.transform.localEulerAngles=angles;
 					deathCamera.transform.localPosition=Vector3.zero;
 					
-					// Casts backward up to 3 units so the camera stops in front of the first
-					// blocking collider, skipping ones with PController_TerrainExclHandler.
+					// Casts backward up to 3 units so the camera stops in front of the nearest
+					// blocking collider, skipping ones with PController_TerrainExclHandler; the
+					// hits come in no particular order.
 					var numHits=Physics.RaycastNonAlloc(new Ray(
 					transform.position,-deathCamera.transform.forward
 					),hitResults,3,~0,QueryTriggerInteraction.Ignore);
@@ -146,9 +147,8 @@ public class PController_HealthMgr:PController{
 					for(int i=0;i<numHits;i++){
 						var hit=hitResults[i];
 						var c=hit.collider.GetComponent<PController_TerrainExclHandler>();
-						if(c!=null)continue;
+						if(c!=null||hit.distance>finalDist)continue;
 						finalDist=hit.distance;
-						break;
 					}
 					
 					deathCamera.transform.position-=deathCamera.transform.forward*finalDist;
