@@ -261,6 +261,7 @@ public class Diegetic_InteractableSlot : Interactable
     {
         if (actionSelect.WasReleasedThisFrame()) {
             ixSetDragOnMove = null;
+            mouseNeverReleased = false;
         }
         if (ixSetDragOnMove != null) {
             var movedDist = MouseFix.pos - clickMp;
