@@ -406,8 +406,8 @@ private void OnEnable()
                 cStr = nToStr[count] = $"{count}";
             
             slot.countText.text = count > 1 ? cStr : "";
-            slot.countText.color = slot.countText.color.WithA(alpha);
         }
+        slot.countText.color = slot.countText.color.WithA(alpha);
         
         Image nestInd = slot.nestedIndicator;
         nestInd.enabled = index > 0 && item?.container?.Count > 0;
