@@ -30,7 +30,8 @@ public class MouseDraggedItem : MonoBehaviour
             // Combined index 0 is the hand, which holds the dragged item.
             var (_, ix, cont) = P_PlayerInvController.me.CombinedIxToContainerIdAndIndex(0);
             var item = cont[ix];
-            // Hidden while the cursor is within 180 pixels of the bottom, over the hotbar.
+            // Shown only while the cursor is within 180 pixels of the bottom, over the hotbar;
+            // above it the hand holds the dragged item in the world.
             if (MouseFix.pos.y >= 180)
                 item = null;
             if ((item?.id ?? 0) != displayedId)

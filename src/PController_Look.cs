@@ -50,8 +50,8 @@ public class PController_Look : PController
         // or minus 89 works.
         var pa = headTransform.localEulerAngles.x - (headTransform.localEulerAngles.x > 180 ? 360 : 0);
 
-        // Non-owners receive no look input anyway; 0.1 is only a placeholder multiplier for that
-        // zero.
+        // Only the owner's look input is the mouse; another's is zero or, offline, a brain's
+        // steering (the menu body's), which the fixed 0.1 scales.
         var sense = IsOwner ? EscapeMenuSettingsPage.sense : 0.1f;
 
         pa = Mathf.Clamp(pa - lookInput.y * sense, -89, 89);

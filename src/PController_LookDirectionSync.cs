@@ -33,8 +33,8 @@ public class PController_LookDirectionSync : PController
         lookProxy.Value?.GiveOwnership(Owner);
     }
     public override void LatePerform() {
-        // Runs on every client, but only an owner's moves of the proxy are expected to reach
-        // others.
+        // Runs only for the owner (or offline), as ShouldRun allows; observers read the proxy's
+        // synced position.
         if (NetworkObject == null) return;
         if (lookProxy.Value == null) return;
         Vector3 targetPos;
