@@ -43,9 +43,9 @@ public class Interactable_InfiniteItemBox : Interactable
             Debug.LogWarning("Container null");
             return;
         }
-        // The selected slot is used when it is in range and empty; otherwise the first open slot;
-        // null means the hotbar is full.
-        var hotbarSlot = (player.SelectedHotbarSlot < player.hotbar.container.Count && player.SelectedItem == null) ? player.SelectedHotbarSlot : (int?)null;
+        // The selected slot is used when it is a hotbar slot (combined index n is hotbar slot n-1)
+        // and empty; otherwise the first open slot; null means the hotbar is full.
+        var hotbarSlot = (player.SelectedHotbarSlot > 0 && player.SelectedHotbarSlot <= player.hotbar.container.Count && player.SelectedItem == null) ? player.SelectedHotbarSlot - 1 : (int?)null;
         hotbarSlot ??= player.hotbar.container.FirstOpenSlot();
         if (hotbarSlot == null)
         {

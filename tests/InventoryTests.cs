@@ -77,6 +77,15 @@ public class InventoryTests
     }
 
     [Fact]
+    public void The_scrap_box_fills_the_selected_hotbar_slot_when_it_is_empty()
+    {
+        var inv = Printed();
+        Play.Run("key 4", "frames 2");
+        Use(One<Interactable_InfiniteItemBox>());
+        Assert.Equal("- - - 20x1 - - - - - - -", Slots(inv));
+    }
+
+    [Fact]
     public void Dragging_merges_stacks_up_to_the_stack_size_moves_swaps_and_a_restricted_slot_refuses_the_item()
     {
         var inv = Printed();
