@@ -26,8 +26,8 @@ public class Interactable_InfiniteItemBox : Interactable
             go.transform.localScale = Vector3.one * 0.75f;
             // The previews are local copies, so their network components are removed before
             // activation.
-            Destroy(go.GetComponent<NetworkObject>());
-            Destroy(go.GetComponent<FishNet.Component.Transforming.NetworkTransform>());
+            DestroyImmediate(go.GetComponent<NetworkObject>());
+            DestroyImmediate(go.GetComponent<FishNet.Component.Transforming.NetworkTransform>());
             go.SetActive(true);
         }
     }

@@ -34,6 +34,7 @@ namespace UnityEngine
         public override int GetHashCode() => instanceId;
 
         public static void Destroy(Object obj, float t = 0) { if (obj != null) Engine.Destroy(obj, t); }
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) { if (obj != null) Engine.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object obj)
         {
             var go = obj as GameObject ?? (obj as Component)?.gameObject;
