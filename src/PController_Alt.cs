@@ -322,13 +322,13 @@ public class PController_Alt : PController
         for(int i = 0; i < diegeticCont.slots.Count; i++)
         {
             var match = diegeticCont.slots[i].item;
-            if(diegeticCont.slots[i].container.container.DisallowItem(i, args.sourceItem)) continue;
+            if(diegeticCont.slots[i].container.container.DisallowItem(diegeticCont.slots[i].index, args.sourceItem)) continue;
             if (match == null) { emptyIx = emptyIx == null ? i : emptyIx; }
             else
             {
                 if (match?.id == args.sourceItem.id)
                 {
-                    var remainingContCapacity = match.RemainingCapacity(args.destContainerId);
+                    var remainingContCapacity = match.RemainingCapacity(diegeticCont.slots[i].container.container);
                     if (remainingContCapacity == 0) continue;
                     if (remainingContCapacity >= args.sourceItem.count && idealIx == null) idealIx = i;
                     if (remainingContCapacity < args.sourceItem.count && secondaryIx == null) secondaryIx = i;
