@@ -36,7 +36,12 @@ public class PController_MouthAnimator : PController
             }
         }
     }
-    void OnDisable() {}
+    void OnDisable() {
+        // Detaches from the voice input, so a disabled or destroyed body is no longer called;
+        // LatePerform attaches again after a re-enable.
+        if (attached && VOIPFollower.me?.metaVc?.audioInput != null) VOIPFollower.me.metaVc.audioInput.OnFrameReady -= OnAudioFrame;
+        attached = false;
+    }
     public float ambientResetPeriod = 5f;
     public float ambientCutoff = 0.1f;
     public float recentWeight = 0.01f;
@@ -113,9 +118,8 @@ public class PController_MouthAnimator : PController
             if (mouthProxy.Value != null) {
                 mouthProxy.Value.transform.position = headTransform.position;
                 mouthProxy.Value.transform.rotation = Quaternion.identity;
-                // Openness 0..1 is sent as 0..60 degrees about X; the raw strength is sent, not
-                // the smoothed one.
-                mouthProxy.Value.transform.localEulerAngles = Vector3.right * mouthStrength * 60f;
+                // Openness 0..1 is sent as 0..60 degrees about X; the smoothed strength is sent.
+                mouthProxy.Value.transform.localEulerAngles = Vector3.right * smoothedMouthStrength * 60f;
             }
             // When the camera sits in the head the mouth is hidden and the owner skips positioning
             // it.
