@@ -65,7 +65,7 @@ public class PController_HandSync:PController{
 	,ref Vector3 dummyPos,Vector3? destWP,Vector3 baseWP,ref bool lastIsMoved,System.Action<bool> setIsMoved
 	){
 		// Without a proxy the hand follows a local dummy point and no moved flag is sent to the
-		// server.
+		// server; the dummy is a world point, returned local to the sub as the proxy's is.
 		if(proxy==null){
 			var startPos=dummyPos;
 			var delta=(destWP??baseWP)-dummyPos;
@@ -80,7 +80,7 @@ public class PController_HandSync:PController{
 			if(isMoved!=lastIsMoved){
 				lastIsMoved=isMoved;
 			}
-			return (dummyPos,offset);
+			return (mgr.SubLocal(dummyPos),offset);
 		}
 		
 		var proxyStartPos=proxy.WorldPos;
