@@ -49,6 +49,11 @@ public class NetTransformProxy : NetworkBehaviour {
 		};
 	}
 	
+	void OnDestroy() {
+		// A destroyed proxy leaves the map, unless its id already names another one.
+		if (idToProxy.TryGetValue(id.Value, out var proxy) && proxy == this) idToProxy.Remove(id.Value);
+	}
+	
 	public static bool TryGet(int id, out NetTransformProxy proxy) {
 		return idToProxy.TryGetValue(id, out proxy);
 	}
