@@ -15,16 +15,28 @@ public class P_RelativeToBone : MonoBehaviour
     RenderedItem ri;
     Vector3 localOffset, localRotation;
     /// <summary>
-    /// The starting local pose is captured once and used as the offset for non-owners.
+    /// The starting local pose is captured once, at the first enable, and used as the offset for
+    /// non-owners.
     /// </summary>
     private void OnEnable()
     {
-        localOffset = transform.localPosition;
-        localRotation = transform.localEulerAngles;
+        if (ri == null)
+        {
+            localOffset = transform.localPosition;
+            localRotation = transform.localEulerAngles;
+        }
         ri = GetComponentInParent<RenderedItem>();
         if (ri)
         {
             ri.afterBodyUpdate += AfterBodyUpdate;
+        }
+    }
+
+    private void OnDisable()
+    {
+        if (ri)
+        {
+            ri.afterBodyUpdate -= AfterBodyUpdate;
         }
     }
 
