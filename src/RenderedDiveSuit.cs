@@ -9,10 +9,17 @@ public class RenderedDiveSuit : MonoBehaviour
         renderedItem = GetComponent<RenderedItem>();
         // Hooked after the body update so the suit's value replaces the one set during that update
         // each frame.
-        renderedItem.afterBodyUpdate += () =>
-        {
-            //Don't do blur underwater for the player (annoying)
-            renderedItem.pControllerManager.headCameraPoint.blurryUnderWater = false;
-        };
+        renderedItem.afterBodyUpdate += AfterBodyUpdate;
+    }
+
+    private void OnDisable()
+    {
+        renderedItem.afterBodyUpdate -= AfterBodyUpdate;
+    }
+
+    void AfterBodyUpdate()
+    {
+        //Don't do blur underwater for the player (annoying)
+        renderedItem.pControllerManager.headCameraPoint.blurryUnderWater = false;
     }
 }
