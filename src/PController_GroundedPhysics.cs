@@ -27,7 +27,7 @@ public class PController_GroundedPhysics : PController
     {
         pController_Alt = GetComponent<PController_Alt>();
 
-        if (debugShowGroundDetectionSphere)
+        if (debugShowGroundDetectionSphere && dbgSphere == null)
         {
             dbgSphere = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             dbgSphere.transform.parent = transform;
