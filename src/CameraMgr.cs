@@ -84,6 +84,7 @@ public class CameraMgr : MonoBehaviour {
 					Vector2 randomOffset = Random.insideUnitCircle;
 					for (int i = 0; i < 3; i++) {
 						if ((randomOffset - shakeOffset).magnitude <= 0.3f) break;
+						randomOffset = Random.insideUnitCircle;
 					}
 					lastShakeOffset = shakeOffset;
 					shakeOffset = randomOffset * highestPriority.shakeIntensity;
