@@ -19,7 +19,8 @@ public class ItemPrintBehavior : NetworkBehaviour
 	private async void TryPrintObjectAsync(int id, NetworkConnection caller)
 	{
 		CompanyPrinterBehavior printer = GetComponentInParent<RenderedSubTile>().GetComponentInChildren<CompanyPrinterBehavior>();
-		if (!printer.StartPrintServer())
+		// Only an item the console offers, a defined one with a print cost, is printed.
+		if (!(ItemDefinition.TryGet(id, out var definition) && definition.Get<ItemDataPrintCost>()?.costs?.Count > 0) || !printer.StartPrintServer())
 		{
 			ClientPrintStatus(caller, success: false);
 			return;
