@@ -124,7 +124,8 @@ public class MicrowaveIngredientsBehavior : NetworkBehaviour
         foreach (var (k, v) in idToReqAndPresent) lastReqAndPresent[k] = v;
         lastBPDef = printItemDef;
 
-        // With no print item name, requirementsMet keeps its previous value.
+        // With no print item name there is nothing to cook, so the requirements are not met.
+        requirementsMet = false;
         if((printItemDef?.displayName ?? "") == "") // <-- clear ingredient case 
             return; // <-- skip processing this time around
 

@@ -211,6 +211,7 @@ public class PrintingTests
         Assert.False(mw.isPrinting.Value);
         Near(mw.printOutputSpot.position, Dropped(3).transform.position, 0.6f);
         Assert.Null(ingredients.ingredients[0]);
+        Assert.Equal("", mw.microwaveButton.message);
         Assert.Empty(Debug.Errors);
     }
 
