@@ -87,6 +87,8 @@ public class MicrowaveIngredientsBehavior : NetworkBehaviour
                 // edge case for PODs... this is ugly i know
                 if(ingredients[i].id == 33 && PControllerManager.TryGet(Mathf.RoundToInt(ingredients[i].durability), out var pm) && pm.bodyType == "human"){
                     dropExcess = true;
+                    // The whole pod drops, however many the recipe asks for.
+                    residual = ingredients[i].count;
                     a.Item2 = 0;
                     idToReqAndPresent[ingredients[i].id] = a;
                 }
