@@ -36,6 +36,9 @@ public class CarbonBlobEmitter : MonoBehaviour
             particles[i].mat.SetColor("_Color", Color.Lerp(startColor, endColor, t));
             if (t == 1)
             {
+                // The particle's two material copies go with it.
+                Destroy(particles[i].mat);
+                Destroy(obj.transform.GetChild(0).GetComponent<Renderer>().sharedMaterial);
                 Destroy(obj);
                 particles.RemoveAt(i);
                 
@@ -51,11 +54,11 @@ public class CarbonBlobEmitter : MonoBehaviour
             obj.transform.position = transform.position;
             obj.transform.localScale = Vector3.zero;
             var renderer = obj.GetComponent<Renderer>();
-            var material = renderer.material = Instantiate(renderer.material);
+            var material = renderer.material = Instantiate(renderer.sharedMaterial);
             material.SetInt("_MeshIx", totalParticleCount);
             var lightRend = obj.transform.GetChild(0).GetComponent<Renderer>();
-            lightRend.material = Instantiate(lightRend.material);
-            lightRend.material.SetInt("_MeshIx", totalParticleCount);
+            lightRend.material = Instantiate(lightRend.sharedMaterial);
+            lightRend.sharedMaterial.SetInt("_MeshIx", totalParticleCount);
             totalParticleCount++;
             particles.Add((Time.time, obj, material, Random.onUnitSphere));
         }

@@ -91,6 +91,18 @@ public class PrintingTests
     }
 
     [Fact]
+    public void The_printers_carbon_blobs_free_both_their_material_copies_as_they_fade()
+    {
+        var printer = One<CompanyPrinterBehavior>();
+        Assert.True(printer.StartPrintServer());
+        Play.Run("frames 5");
+        var mats = printer.emitterL.particles.SelectMany(p => new[] { p.mat, p.obj.transform.GetChild(0).GetComponent<Renderer>().sharedMaterial }).ToList();
+        Assert.NotEmpty(mats);
+        Play.Run("frames 60");
+        Assert.All(mats, m => Assert.True(m == null));
+    }
+
+    [Fact]
     public void The_print_cost_must_be_carried_whole_a_busy_printer_takes_nothing_and_the_cost_is_paid_across_stacks()
     {
         TakeScrap(one: true);
