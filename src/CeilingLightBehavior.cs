@@ -37,6 +37,12 @@ public class CeilingLightBehavior : MonoBehaviour
 
 	private void OnEnable()
 	{
+		// The first enable takes the lights' full intensities and colours and copies the surface material; a later
+		// one would take the dimmed values as full and copy the material again.
+		if (lightSurfaceMaterial != null)
+		{
+			return;
+		}
 		rst = GetComponentInParent<RenderedSubTile>();
 		rst.GetComponentsInChildren(lights);
 		lightIntensities.Clear();
@@ -55,6 +61,11 @@ public class CeilingLightBehavior : MonoBehaviour
 		lightRenderer.GetSharedMaterials(list);
 		lightSurfaceMaterial = (list[1] = Object.Instantiate<Material>(list[1]));
 		lightRenderer.SetSharedMaterials(list);
+	}
+
+	private void OnDestroy()
+	{
+		Object.Destroy(lightSurfaceMaterial);
 	}
 
 	private void FixedUpdate()

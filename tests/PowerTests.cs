@@ -189,6 +189,19 @@ public class PowerTests
     }
 
     [Fact]
+    public void A_ceiling_light_disabled_and_enabled_again_while_dark_lights_fully_when_its_power_returns()
+    {
+        var lamp = Tile<PoweredTileBehavior>(Power.Light, 1, 1).GetComponentInChildren<CeilingLightBehavior>().gameObject;
+        Unseat(Bridge, 0, 1, 2);
+        Play.Run("frames 2");
+        lamp.SetActive(false);
+        lamp.SetActive(true);
+        Bridge.plugs[0].socket.Value = 0;
+        Play.Run("frames 2");
+        Assert.Equal(1.5f, lamp.GetComponentInChildren<Light>().intensity);
+    }
+
+    [Fact]
     public void Cabinet_works_while_one_of_its_first_three_plugs_is_seated_and_the_reactor_is_powered()
     {
         var cab = Bridge;
