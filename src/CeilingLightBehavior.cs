@@ -103,7 +103,7 @@ public class CeilingLightBehavior : MonoBehaviour
 			}
 			foreach (BoxLight boxlight in boxlights)
 			{
-				boxlight.transform.localScale = subTileLightData.boxLightVolume;
+				boxlight.transform.localScale = ((subTileLightData != null) ? subTileLightData.boxLightVolume : boxlight.transform.localScale);
 			}
 		}
 		bool lightsOn = channel < 0 || !rst.Sub.disabledLightChannels.Contains(channel);
