@@ -39,6 +39,8 @@ public class ComputerBehavior : NetworkBehaviour
     public MicrowaveBehavior microwaveBehavior;
     public readonly SyncList<int> menuStack = new();
     readonly List<int> sitterMenuStack = new();
+    // The synced stack's length when the controller, with nobody seated, sent its change; -1 once that change is in.
+    int sentAtMenuCount = -1;
 
     [ServerRpc(RequireOwnership = false)]
     void AddMenuStackRPC(int v)
@@ -142,8 +144,10 @@ public class ComputerBehavior : NetworkBehaviour
                 handJiggle -= (((float)inp.y)*transform.forward + ((float)inp.x)*transform.right) * 0.1f;
             }
         }
-        else
+        else if (menuStack.Count != sentAtMenuCount)
         {
+            // Skipped while the controller's own change is on its way: the local stack keeps it, so it is not sent again.
+            sentAtMenuCount = -1;
             sitterMenuStack.Clear();
             foreach (var o in menuStack)
             {
@@ -195,6 +199,8 @@ public class ComputerBehavior : NetworkBehaviour
         {
             if (IsSitter || seat.sitterConnId.Value == -1 && IsController)
             {
+                if (!IsSitter)
+                    sentAtMenuCount = menuStack.Count;
                 AddMenuStack(next);
             }
         }
