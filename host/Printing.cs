@@ -76,7 +76,8 @@ namespace Host
             printer.audioSourceClips = Audio(Part(head, "Clips", Vector3.zero), Clip("Printer Chirp", 0.5f));
             printer.audioSourceBuzzing = Audio(Part(root, "Buzz", new Vector3(0.25f, 0.9f, 0.25f)), Clip("Printer Buzz", 4), true);
             printer.audioSourceBuzzing.volume = 0;
-            printer.detectionArea = Part(root, "Detection Area", new Vector3(0, 0.5f, 0)).transform;
+            // The area reaches a little under the floor, so a body standing by the printer (placed at its feet) is in it.
+            printer.detectionArea = Part(root, "Detection Area", new Vector3(0, 0.4f, 0)).transform;
             printer.detectionArea.localScale = new Vector3(3, 1, 3);
 
             // The tank's view: the Player Spawner's camera pose in this cell; above the spawner's (5), under a body's head (10).
