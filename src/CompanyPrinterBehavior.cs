@@ -106,8 +106,8 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 	private void FixedUpdate()
 	{
 		// Fades the buzz in at 0.25 per second when a player is nearby and out at twice that rate,
-		// then halves the result; it runs on every peer, not just the controller.
-		audioSourceBuzzing.volume = 0.5f * Mathf.Clamp01(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1));
+		// between silence and half volume; it runs on every peer, not just the controller.
+		audioSourceBuzzing.volume = Mathf.Clamp(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1), 0f, 0.5f);
 		if (!base.IsController)
 		{
 			return;

@@ -103,6 +103,15 @@ public class PrintingTests
     }
 
     [Fact]
+    public void The_printers_buzz_fades_in_to_half_volume_while_a_player_stands_near_it()
+    {
+        var printer = One<CompanyPrinterBehavior>();
+        Play.Run("frames 150");
+        Assert.True(printer.playerNearby.Value);
+        Assert.Equal(0.5f, printer.audioSourceBuzzing.volume, 2);
+    }
+
+    [Fact]
     public void The_print_cost_must_be_carried_whole_a_busy_printer_takes_nothing_and_the_cost_is_paid_across_stacks()
     {
         TakeScrap(one: true);
