@@ -29,14 +29,14 @@ public class ReactorBehavior : NetworkBehaviour
     bool[] cellIsControlRodded = null;
 
     /// <summary>
-    /// Creates one indicator per neighbour pair, only for i &lt; j, so each pair is built once. The
-    /// last cell is skipped, and so never gets its slot callbacks hooked up.
+    /// Creates one indicator per neighbour pair, only for i &lt; j, so each pair is built once, and
+    /// hooks up every cell's slot callbacks.
     /// </summary>
     void OnEnable()
     {
         container = GetComponent<ContainerSpawner>();
 
-        for (int i = 0; i < cells.Count - 1; i++)
+        for (int i = 0; i < cells.Count; i++)
         {
             foreach (var j in cells[i].neighbors)
             {
