@@ -10,6 +10,7 @@ public class ElectricalCabinetDoor : NetInteractable
 
     private float doorChangeTime;
     private AudioSource audioSource;
+    private SyncVar<bool>.OnChanged doorChanged;
 
     [ServerRpc(RequireOwnership = false)]
     private void SetDoor(bool val)
@@ -39,13 +40,18 @@ public class ElectricalCabinetDoor : NetInteractable
         doorChangeTime = -9999;
 
         audioSource = GetComponent<AudioSource>();
-        doorOpen.OnChange += (pval, nval, asserver) =>
+        doorOpen.OnChange += doorChanged = (pval, nval, asserver) =>
         {
             doorChangeTime = Time.time;
             if (asserver)
                 return;
             audioSource.Play();
         }; 
+    }
+
+    private void OnDisable()
+    {
+        doorOpen.OnChange -= doorChanged;
     }
 
     private void Update()
