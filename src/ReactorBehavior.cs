@@ -70,6 +70,10 @@ public class ReactorBehavior : NetworkBehaviour
             Destroy(rend.gameObject);
         }
         neighborIndicators.Clear();
+        foreach (var cell in cells)
+        {
+            cell.GetComponent<Diegetic_InteractableSlot>().afterPerform -= AfterInteractWithCell;
+        }
         // Resets the power tick so re-enabling does not run a burst of missed one-second ticks.
         lastPowerTick = Time.time;
     }
