@@ -59,10 +59,16 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 
 	public Light readyLight;
 
+	private SyncVar<bool>.OnChanged playerNearbyChanged, printRunningChanged;
+
+	private SyncVar<NetworkObject>.OnChanged printObjectChanged;
+
+	private SyncVar<int>.OnChanged lookAtPlayerIdChanged;
+
 	private void OnEnable()
 	{
 		animator = GetComponentInChildren<Animator>();
-		playerNearby.OnChange += delegate(bool pval, bool nval, bool asServer)
+		playerNearby.OnChange += playerNearbyChanged = delegate(bool pval, bool nval, bool asServer)
 		{
 			if (!asServer)
 			{
@@ -71,14 +77,14 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		};
 		readyLightRenderer.material = Object.Instantiate(readyLightRenderer.material);
 		lastIdleAnimTime = Time.time;
-		printRunning.OnChange += delegate(bool pval, bool nval, bool asServer)
+		printRunning.OnChange += printRunningChanged = delegate(bool pval, bool nval, bool asServer)
 		{
 			if (!base.IsController)
 			{
 				localPrintStartTime = (nval ? Time.time : (-9999f));
 			}
 		};
-		printObject.OnChange += delegate(NetworkObject pval, NetworkObject nval, bool asServer)
+		printObject.OnChange += printObjectChanged = delegate(NetworkObject pval, NetworkObject nval, bool asServer)
 		{
 			// The body that was being printed is made fully visible again when it is replaced or
 			// cleared.
@@ -92,13 +98,21 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 				}
 			}
 		};
-		lookAtPlayerId.OnChange += delegate(int pval, int nval, bool asServer)
+		lookAtPlayerId.OnChange += lookAtPlayerIdChanged = delegate(int pval, int nval, bool asServer)
 		{
 			if (!asServer && nval == -1)
 			{
 				animator.ResetTrigger("Wave");
 			}
 		};
+	}
+
+	private void OnDisable()
+	{
+		playerNearby.OnChange -= playerNearbyChanged;
+		printRunning.OnChange -= printRunningChanged;
+		printObject.OnChange -= printObjectChanged;
+		lookAtPlayerId.OnChange -= lookAtPlayerIdChanged;
 	}
 
 	public bool Ready => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle");
