@@ -18,13 +18,14 @@ public class MicrowaveBehavior : NetworkBehaviour
     [HideInInspector]
     public MicrowaveIngredientsBehavior ingredientsBehavior;
     bool pendingSpawn;
+    SyncVar<bool>.OnChanged doorStateChanged;
 
     void OnEnable()
     {
         microwaveButton.onClick = new UnityEngine.Events.UnityAction(StartButtonClicked);
         doorButton.onClick = new UnityEngine.Events.UnityAction(DoorButtonClicked);
 
-        doorState.OnChange += (pval, nval, asServer) =>
+        doorState.OnChange += doorStateChanged = (pval, nval, asServer) =>
         {
             doorStateChangeTime = Time.time;
             if (!asServer)
@@ -37,7 +38,7 @@ public class MicrowaveBehavior : NetworkBehaviour
     
     void OnDisable()
     {
-        
+        doorState.OnChange -= doorStateChanged;
     }
 
     [ServerRpc(RequireOwnership = false)]
