@@ -59,10 +59,16 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 
 	public Light readyLight;
 
+	private SyncVar<bool>.OnChanged playerNearbyChanged, printRunningChanged;
+
+	private SyncVar<NetworkObject>.OnChanged printObjectChanged;
+
+	private SyncVar<int>.OnChanged lookAtPlayerIdChanged;
+
 	private void OnEnable()
 	{
 		animator = GetComponentInChildren<Animator>();
-		playerNearby.OnChange += delegate(bool pval, bool nval, bool asServer)
+		playerNearby.OnChange += playerNearbyChanged = delegate(bool pval, bool nval, bool asServer)
 		{
 			if (!asServer)
 			{
@@ -71,14 +77,14 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		};
 		readyLightRenderer.material = Object.Instantiate(readyLightRenderer.material);
 		lastIdleAnimTime = Time.time;
-		printRunning.OnChange += delegate(bool pval, bool nval, bool asServer)
+		printRunning.OnChange += printRunningChanged = delegate(bool pval, bool nval, bool asServer)
 		{
 			if (!base.IsController)
 			{
 				localPrintStartTime = (nval ? Time.time : (-9999f));
 			}
 		};
-		printObject.OnChange += delegate(NetworkObject pval, NetworkObject nval, bool asServer)
+		printObject.OnChange += printObjectChanged = delegate(NetworkObject pval, NetworkObject nval, bool asServer)
 		{
 			// The body that was being printed is made fully visible again when it is replaced or
 			// cleared.
@@ -92,7 +98,7 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 				}
 			}
 		};
-		lookAtPlayerId.OnChange += delegate(int pval, int nval, bool asServer)
+		lookAtPlayerId.OnChange += lookAtPlayerIdChanged = delegate(int pval, int nval, bool asServer)
 		{
 			if (!asServer && nval == -1)
 			{
@@ -101,13 +107,21 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		};
 	}
 
+	private void OnDisable()
+	{
+		playerNearby.OnChange -= playerNearbyChanged;
+		printRunning.OnChange -= printRunningChanged;
+		printObject.OnChange -= printObjectChanged;
+		lookAtPlayerId.OnChange -= lookAtPlayerIdChanged;
+	}
+
 	public bool Ready => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle");
 
 	private void FixedUpdate()
 	{
 		// Fades the buzz in at 0.25 per second when a player is nearby and out at twice that rate,
-		// then halves the result; it runs on every peer, not just the controller.
-		audioSourceBuzzing.volume = 0.5f * Mathf.Clamp01(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1));
+		// between silence and half volume; it runs on every peer, not just the controller.
+		audioSourceBuzzing.volume = Mathf.Clamp(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1), 0f, 0.5f);
 		if (!base.IsController)
 		{
 			return;

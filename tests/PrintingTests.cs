@@ -91,6 +91,27 @@ public class PrintingTests
     }
 
     [Fact]
+    public void The_printers_carbon_blobs_free_both_their_material_copies_as_they_fade()
+    {
+        var printer = One<CompanyPrinterBehavior>();
+        Assert.True(printer.StartPrintServer());
+        Play.Run("frames 5");
+        var mats = printer.emitterL.particles.SelectMany(p => new[] { p.mat, p.obj.transform.GetChild(0).GetComponent<Renderer>().sharedMaterial }).ToList();
+        Assert.NotEmpty(mats);
+        Play.Run("frames 60");
+        Assert.All(mats, m => Assert.True(m == null));
+    }
+
+    [Fact]
+    public void The_printers_buzz_fades_in_to_half_volume_while_a_player_stands_near_it()
+    {
+        var printer = One<CompanyPrinterBehavior>();
+        Play.Run("frames 150");
+        Assert.True(printer.playerNearby.Value);
+        Assert.Equal(0.5f, printer.audioSourceBuzzing.volume, 2);
+    }
+
+    [Fact]
     public void The_print_cost_must_be_carried_whole_a_busy_printer_takes_nothing_and_the_cost_is_paid_across_stacks()
     {
         TakeScrap(one: true);
@@ -211,6 +232,7 @@ public class PrintingTests
         Assert.False(mw.isPrinting.Value);
         Near(mw.printOutputSpot.position, Dropped(3).transform.position, 0.6f);
         Assert.Null(ingredients.ingredients[0]);
+        Assert.Equal("", mw.microwaveButton.message);
         Assert.Empty(Debug.Errors);
     }
 
