@@ -223,7 +223,7 @@ public class HardpointGunBehavior : NetworkBehaviour
 	
 	public void ShootClicked()
 	{
-		if (seat.ammoContainer[0] == null || seat.ammoContainer[0].durability <= 0)
+		if (seat.ammoContainer?[0] == null || seat.ammoContainer[0].durability <= 0)
 		{
 			seat.triggerAudio.Play();
 			ClickServer(null);

@@ -96,6 +96,29 @@ public class WeaponTests
     }
 
     [Fact]
+    public void Guns_of_a_sub_whose_ammo_container_is_on_another_channel_only_click()
+    {
+        Game.Start();
+        SettingsManager.Set("debug_fastspawn", "true");
+        Play.Run("frames 2", "mouse 260 640", "frames 2", "click");
+        // The ammo container is laid on channel 1, as a piece's data is put on its tile, before the seat looks for it.
+        var ammo = Object.FindObjectsOfType<RenderedSubTile>().Single(t => t.typeId.Value == Weapons.AmmoContainer);
+        ammo.overrideDatas.Add(JsonUtility.ToJson(new HardpointChannelData { channel = 1 }));
+        ammo.overrideDataTypes.Add(typeof(HardpointChannelData).FullName);
+        Play.Run("frames 120");
+        var seat = One<GunnerSeat>();
+        Play.Teleport(new Vector3(-1.5f, -0.45f, -1.2f));
+        Play.Face(seat.GetComponentInChildren<SeatInteractor>().transform.position + Vector3.up * 0.3f);
+        Play.Run("click", "frames 30");
+        Assert.Equal(seat.guns[0].camControlPoint.transform.position, Camera.main.transform.position);
+        Assert.Null(seat.ammoContainer);
+        Play.Run("click", "frames 1");
+        Assert.Empty(Object.FindObjectsOfType<BulletBehavior>());
+        Assert.True(seat.triggerAudio.isPlaying);
+        Assert.Empty(Debug.Errors);
+    }
+
+    [Fact]
     public void Gunner_seat_aims_fast_while_its_cabinet_powers_it_slowly_with_the_plugs_pulled_and_its_bottom_gun_hits_below_the_sub()
     {
         var seat = One<GunnerSeat>();
