@@ -13,6 +13,7 @@ public class PC_Pufferfish_AI : PController
     public override void ServerInit()
     {
         transform.localEulerAngles = Vector3.up * Random.Range(0, 360);
+        home = transform.position;
     }
 
     float swimSpeed = 4;

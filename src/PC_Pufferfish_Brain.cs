@@ -10,6 +10,13 @@ public class PC_Pufferfish_Brain : PBrain
     private Vector3 home;
     private float stateTime;
 
+    public override void OnStartServer()
+    {
+        base.OnStartServer();
+        // Home is where the fish is spawned.
+        home = transform.position;
+    }
+
     public override bool ShouldControlBehavior()
     {
         // Takes control only while its owner is not active.

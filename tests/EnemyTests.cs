@@ -149,13 +149,14 @@ public class EnemyTests
         Vector3 start = t.position, forward = t.forward;
         Play.Run("frames 120");
         Near(start + forward * 2, t.position, 0.05f);
-        Until(() => fish.state == 1, 2);
+        Until(() => fish.state == 1, 8);
+        Assert.True((t.position - start).WithY(0).magnitude > 8);
         Until(() => fish.state == 0, 20);
-        // Its home is never set: the world's origin, where the starter sub lies.
-        var away = -t.position.WithY(0);
-        Assert.True(Vector3.Dot(t.forward, away.normalized) >= 0.9f);
-        Play.Run("frames 600");
-        Assert.True(t.position.WithY(0).magnitude < away.magnitude - 4);
+        // Its home is where it was spawned.
+        var home = (start - t.position).WithY(0);
+        Assert.True(Vector3.Dot(t.forward, home.normalized) >= 0.9f);
+        Play.Run("frames 1800");
+        Assert.True((t.position - start).WithY(0).magnitude < 12);
     }
 
     [Fact]
