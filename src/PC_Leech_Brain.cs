@@ -62,6 +62,7 @@ public class PC_Leech_Brain : PBrain
             initialized = true;
             stateTime = Time.time + UnityEngine.Random.Range(0, 8);
             transform.localEulerAngles = Vector3.up * UnityEngine.Random.Range(0, 360);
+            home = transform.position;
         }
 
         // Set every frame so the synced flag follows the state even after a death return.

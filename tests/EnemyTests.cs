@@ -86,7 +86,7 @@ public class EnemyTests
         var states = new List<int> { leech.state };
         void Track() { if (states[^1] != leech.state) states.Add(leech.state); }
         Until(() => leech.state == 4, 40, Track);
-        Assert.Equal(new[] { 0, 1, 0, 2, 3, 4 }, states);
+        Assert.Equal(new[] { 0, 1, 2, 3, 4 }, states);
         var wall = leech.latchedHoleable;
         Assert.Same(SubBehaviour.idToSub.Values.Single(s => s.isPlayerSub.Value), wall.sub);
         float latched = leech.GetComponent<PC_Leech_Attack>().latchTime.Value, start = Time.time;
