@@ -30,6 +30,11 @@ public class WornFlashlightBehavior : MonoBehaviour
         flashlightRenderer.SetSharedMaterials(mats);
     }
 
+    private void OnDisable()
+    {
+        ri.afterBodyUpdate -= AfterBodyUpdate;
+    }
+
     private void AfterBodyUpdate()
     {
         if (head == null)
@@ -55,7 +60,7 @@ public class WornFlashlightBehavior : MonoBehaviour
             toggleLight = GetComponentInParent<PController_ToggleLight>();
             // First-time setup syncs lastLit and the material so turning it on does not play a
             // click straight away.
-            lastLit = toggleLight.LightsLit && item?.durability > 0;
+            lastLit = toggleLight != null && toggleLight.LightsLit && item?.durability > 0;
 
             flashlightRenderer.GetSharedMaterials(mats);
             mats[1] = lastLit ? litMaterial : unlitMaterial;
@@ -83,8 +88,8 @@ public class WornFlashlightBehavior : MonoBehaviour
 
         if (item != null && ContainerManager.instance.IsController && lit)
         {
-            // Drains a full charge over 30 minutes. This assumes one call per fixed step.
-            item.durability = Mathf.Clamp01(item.durability - Time.fixedDeltaTime / (30 * 60));
+            // Drains a full charge over 30 minutes of being lit.
+            item.durability = Mathf.Clamp01(item.durability - Time.deltaTime / (30 * 60));
             ContainerManager.SERVER_MarkDirty(ri.item.containerId);
         }
     }

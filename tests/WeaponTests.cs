@@ -285,6 +285,23 @@ public class WeaponTests
     }
 
     [Fact]
+    public void Lights_a_lit_worn_flashlight_drains_a_full_battery_in_30_minutes_also_once_disabled_and_enabled_again()
+    {
+        var inv = body.GetComponent<P_PlayerInvController>();
+        Give(inv.equipment.container, 1, 10);
+        var flashlight = inv.equipment[1];
+        Give(flashlight.container, 0, 11, 1);
+        Play.Run("frames 3", "action ToggleLight", "frames 2", "release ToggleLight", "frames 2");
+        var worn = One<WornFlashlightBehavior>();
+        worn.enabled = false;
+        worn.enabled = true;
+        var charge = flashlight.container[0].durability;
+        Play.Run("frames 60");
+        Assert.Equal(charge - 1f / 1800, flashlight.container[0].durability, 5);
+        NoNewErrors();
+    }
+
+    [Fact]
     public void Bullet_passes_triggers_without_health_hits_once_hurting_health_within_half_a_unit_and_an_empty_container_only_clicks()
     {
         var seat = One<GunnerSeat>();
