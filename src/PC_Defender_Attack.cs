@@ -128,7 +128,7 @@ public class PC_Defender_Attack : PController
         if (mgr.brain.attackInput && chargeTime > attackDelay)
         {
             //We're going to try spending our charge, in the hopes that we have enough charge on the server and all
-            attackChargeStartTimeServer.Value = Time.time;
+            attackChargeStartTimeServer.Value = ServerTimeManager.ToServerTime(Time.time);
             debutAttackStartTime = Time.time;
         }
 

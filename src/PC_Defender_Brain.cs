@@ -95,7 +95,7 @@ public class PC_Defender_Brain : PBrain
             // Zero means unset; the first controller frame stamps the idle sway's start time.
             if (serverStartTime.Value == 0)
             {
-                serverStartTime.Value = Time.time;
+                serverStartTime.Value = ServerTimeManager.ToServerTime(Time.time);
             }
         }
         float wanderStart = ServerTimeManager.ToLocalTime(serverStartTime.Value);
