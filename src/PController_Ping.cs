@@ -154,6 +154,7 @@ public class PController_Ping : PController {
 			isLaserDotActive = IsPinging;
 			
 			laserDotRenderer.enabled = IsPinging;
+			laserDotParticles.emitting = IsPinging;
 			laserBodyRenderer.enabled = IsPinging;
 		}
 
