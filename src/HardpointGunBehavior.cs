@@ -189,8 +189,6 @@ public class HardpointGunBehavior : NetworkBehaviour
 				SetZoom(zoomLocal);
 			}
 
-			zoomSmoothed += (Zoom - zoomSmoothed) * Mathf.Min(Mathf.Abs(Zoom - zoomSmoothed), Time.deltaTime * 5);
-
 			if (toggleLightAction.WasPressedThisFrame())
 			{
 				localLightOn = !localLightOn;
@@ -199,6 +197,8 @@ public class HardpointGunBehavior : NetworkBehaviour
 				SetLightOn(localLightOn);
 			}
 		}
+
+		zoomSmoothed += (Zoom - zoomSmoothed) * Mathf.Min(Mathf.Abs(Zoom - zoomSmoothed), Time.deltaTime * 5);
 
 		transform.localEulerAngles = new Vector3(0, localRot.y, 0);
 		gunTransform.localEulerAngles = new Vector3(localRot.x, 0, 0);
@@ -279,7 +279,7 @@ public class HardpointGunBehavior : NetworkBehaviour
 	{
 		audioSource.Play();
 		muzzleFlash.Play();
-		var bullet = Instantiate(bulletPrefab, camControlPoint.transform.position, camControlPoint.transform.rotation).GetComponent<BulletBehavior>();
+		var bullet = Instantiate(bulletPrefab, pos, rot).GetComponent<BulletBehavior>();
 		bullet.momentum = worldMomentum;
 		bullet.speed = bulletSpeed;
 		bullet.Move(Mathf.Max(0, Time.time - ServerTimeManager.ToLocalTime(serverTime)));
