@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using TMPro;
 using UnityEngine;
@@ -48,6 +49,9 @@ public class GunnerSeat : Seat
 
     int GunIndex => IsCameraAnyGun ? localGunIndex : gunIndex.Value;
 
+    [ServerRpc(RequireOwnership = false)]
+    void SetGunIndex(int index) => gunIndex.Value = index;
+
     protected override void SeatEnable()
     {
         poweredTileBehavior = GetComponent<PoweredTileBehavior>();
@@ -88,6 +92,7 @@ public class GunnerSeat : Seat
                     {
                         idx = i;
                         localGunIndex = i;
+                        SetGunIndex(i);
 
                         cameraPoint.isActive = false;
                         gun = guns[idx];
@@ -120,7 +125,7 @@ public class GunnerSeat : Seat
             float bounceIntensity = Mathf.Clamp01((Time.time - lastFire)*3);
             if (bounceIntensity < 0.1f)
             {
-                bounceIntensity = 1f - bounceIntensity * 10f;
+                bounceIntensity = bounceIntensity * 10f;
             }
             else
             {
