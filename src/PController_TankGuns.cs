@@ -31,6 +31,7 @@ public class PController_TankGuns : PController
         handSync = GetComponent<PController_HandSync>();
         inv = GetComponent<P_PlayerInvController>();
 
+        if (audioSource != null) return;
         audioSource = gameObject.AddComponent<AudioSource>();
         // Takes the first mixer group matching "SoundFX"; an empty result throws here.
         audioSource.outputAudioMixerGroup = AudioSystem.instance.mixer.FindMatchingGroups("SoundFX")[0];
