@@ -57,6 +57,7 @@ public class PController_Melee : PController
     // Swing state (synced to observers)
     public readonly SyncVar<float> networkSwingProgress = new ();
     public readonly SyncVar<float> networkSwingAngle = new ();
+    public readonly SyncVar<bool> networkStabbing = new ();
 
     // Animation
     private bool isSwinging;
@@ -121,6 +122,7 @@ public class PController_Melee : PController
 
         // Broadcast to all observers
         SetSwingState(swingAngleRad, 0.001f);
+        SetStabbing(false);
     }
 
     /// <summary>
@@ -130,6 +132,11 @@ public class PController_Melee : PController
     void SetSwingState(float angle, float progress) {
         networkSwingAngle.Value = angle;
         networkSwingProgress.Value = progress;
+    }
+
+    [ServerRpc]
+    void SetStabbing(bool stabbing) {
+        networkStabbing.Value = stabbing;
     }
 
     public override void Perform()
@@ -146,7 +153,7 @@ public class PController_Melee : PController
             }
         } else {
             // network side
-            if (isStabbing) {
+            if (networkStabbing.Value) {
                 RemoteStabPerform();
             } else {
                 RemotePerform();
@@ -385,8 +392,9 @@ public class PController_Melee : PController
         stabStartTime = Time.time;
         isStabbing = true;
 
-        // Broadcast to observers — progress 0.001 signals stab to remote clients
+        // Broadcast to observers; the stab flag tells remote clients it is a stab
         SetSwingState(0f, 0.001f);
+        SetStabbing(true);
     }
 
     void OwnerStabPerform()
