@@ -312,7 +312,7 @@ public class PController_Melee : PController
     void SetHeldItemForward(Vector3 swingDir, float t)
     {
         if (heldItemRenderer == null) return;
-        Camera cam = Camera.main;
+        var cam = mgr.headCameraPoint;
         if (cam == null) return;
 
         // Example with the defaults 40 and -30: t = 0.5 gives a 5 degree wrist tilt.
@@ -336,7 +336,7 @@ public class PController_Melee : PController
     /// </summary>
     Vector3 ComputeSwingDirection(float startAngleRad)
     {
-        Camera cam = Camera.main;
+        var cam = mgr.headCameraPoint;
         Vector3 camRight = cam.transform.right;
         Vector3 camUp = cam.transform.up;
 
@@ -351,9 +351,9 @@ public class PController_Melee : PController
 
     Vector3 ComputeHandPosition(float startAngleRad, float radius, float t)
     {
-        // Uses the viewing client's main camera, so observers place the hand relative to their own
-        // camera.
-        Camera cam = Camera.main;
+        // Uses the swinging player's head camera point, so observers place the hand in front of
+        // its owner.
+        var cam = mgr.headCameraPoint;
         Vector3 center = cam.transform.position +
                         cam.transform.forward * forwardOffset +
                         Vector3.up * verticalOffset;
@@ -446,7 +446,7 @@ public class PController_Melee : PController
     void SetStabOrientation()
     {
         if (heldItemRenderer == null) return;
-        Camera cam = Camera.main;
+        var cam = mgr.headCameraPoint;
         if (cam == null) return;
         // Blade points along camera right and its up faces forward for a thrust pose.
         heldItemRenderer.overrideFwd = mgr.SubLocalDir(cam.transform.right);
@@ -455,7 +455,7 @@ public class PController_Melee : PController
 
     Vector3 ComputeStabHandPosition(float stabDistance, float t)
     {
-        Camera cam = Camera.main;
+        var cam = mgr.headCameraPoint;
         Vector3 center = cam.transform.position +
                         cam.transform.forward * forwardOffset +
                         Vector3.up * verticalOffset;

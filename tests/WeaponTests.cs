@@ -224,6 +224,19 @@ public class WeaponTests
     }
 
     [Fact]
+    public void Melee_another_players_stab_is_shown_as_a_thrust_along_their_own_view()
+    {
+        var bob = Bob();
+        var melee = bob.GetComponent<PController_Melee>();
+        Play.Run("action Look 1800 0", "frames 1", "release Look", "frames 2");
+        (melee.networkStabbing.Value, melee.networkSwingProgress.Value) = (true, 0.5f);
+        Play.Run("frames 1");
+        var (held, head) = (bob.GetComponent<PController_HeldItemRenderer>(), bob.headCameraPoint.transform);
+        Near(bob.SubLocalDir(head.right), held.overrideFwd);
+        Near(bob.SubLocalDir(head.forward), held.overrideUp);
+    }
+
+    [Fact]
     public void Ping_the_owner_lasers_what_it_looks_at_every_peer_draws_the_beam_and_another_players_dot_dazzles()
     {
         var bob = Bob().GetComponent<PController_Ping>();
