@@ -215,7 +215,9 @@ public class PrintingTests
     {
         var mw = One<MicrowaveBehavior>();
         TakeScrap();
-        mw.printItemId.Value = 3;
+        // The Flashlight, by name: a recipe the computer offers, whatever its id.
+        int flashlight = ItemDefinition.definitions.Single(d => d.Value.displayName == "Flashlight").Key;
+        mw.printItemId.Value = flashlight;
         Put(new Vector3(1.45f, -0.45f, -0.75f));
         Use(At("Deposit"));
         var ingredients = mw.ingredientsBehavior;
@@ -230,7 +232,7 @@ public class PrintingTests
         Assert.False(mw.doorState.Value);
         Play.Run("frames 460");
         Assert.False(mw.isPrinting.Value);
-        Near(mw.printOutputSpot.position, Dropped(3).transform.position, 0.6f);
+        Near(mw.printOutputSpot.position, Dropped(flashlight).transform.position, 0.6f);
         Assert.Null(ingredients.ingredients[0]);
         Assert.Equal("", mw.microwaveButton.message);
         Assert.Empty(Debug.Errors);

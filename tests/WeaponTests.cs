@@ -275,7 +275,7 @@ public class WeaponTests
         var icon = One<HeldLightUI>().lightImg;
         Play.Run("frames 2");
         Assert.False(icon.enabled);
-        Give(inv.equipment.container, 1, 10);
+        Give(inv.equipment.container, 1, 17);
         var flashlight = inv.equipment[1];
         Give(flashlight.container, 0, 11, 1);
         Play.Run("frames 3");
@@ -301,7 +301,7 @@ public class WeaponTests
     public void Lights_a_lit_worn_flashlight_drains_a_full_battery_in_30_minutes_also_once_disabled_and_enabled_again()
     {
         var inv = body.GetComponent<P_PlayerInvController>();
-        Give(inv.equipment.container, 1, 10);
+        Give(inv.equipment.container, 1, 17);
         var flashlight = inv.equipment[1];
         Give(flashlight.container, 0, 11, 1);
         Play.Run("frames 3", "action ToggleLight", "frames 2", "release ToggleLight", "frames 2");
