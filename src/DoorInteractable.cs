@@ -55,6 +55,8 @@ public class DoorInteractable : NetInteractable
 		isOpen.Value = newIsOpen;
 	}
 
+	private SyncVar<bool>.OnChanged isOpenChanged;
+
 	private void OnEnable()
 	{
 		renderedSubTile = GetComponentInParent<RenderedSubTile>();
@@ -63,23 +65,21 @@ public class DoorInteractable : NetInteractable
 		originalLocalPos = base.transform.localPosition;
 		changeTime = -100f;
 		base.gameObject.GetComponentsInChildren(childRenderers);
-		isOpen.OnChange += OnIsOpenChange;
-	}
-
-	private void OnIsOpenChange(bool pval, bool nval, bool asServer)
-	{
-		if (!openLocal.HasValue || !(openLocal == nval))
+		isOpen.OnChange += isOpenChanged = delegate(bool pval, bool nval, bool asServer)
 		{
-			changeTime = Time.time;
-			openLocal = null;
-			source.PlayOneShot(source.clip);
-		}
+			if (!openLocal.HasValue || !(openLocal == nval))
+			{
+				changeTime = Time.time;
+				openLocal = null;
+				source.PlayOneShot(source.clip);
+			}
+		};
 	}
 
 	private void OnDisable()
 	{
 		base.transform.localPosition = originalLocalPos;
-		isOpen.OnChange -= OnIsOpenChange;
+		isOpen.OnChange -= isOpenChanged;
 		openLocal = null;
 	}
 

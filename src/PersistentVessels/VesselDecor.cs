@@ -552,6 +552,7 @@ public class WideDoorInteractable : NetInteractable
         isOpen.Value = newIsOpen;
     }
 
+    SyncVar<bool>.OnChanged isOpenChanged;
     void OnEnable()
     {
         renderedSubTile = GetComponentInParent<RenderedSubTile>();
@@ -562,23 +563,22 @@ public class WideDoorInteractable : NetInteractable
         // A change time far in the past means the door starts fully settled in its synced state,
         // and it can be used straight away.
         changeTime = -100;
-        isOpen.OnChange += OnIsOpenChange;
-    }
-    void OnIsOpenChange(bool prev, bool nval, bool asServer)
-    {
-        // Ignore if local value already matches server value
-        if (openLocal != null && openLocal.Value == nval) return;
-        changeTime = Time.time;
-        // Clearing the prediction hands control back to the server value, including when the
-        // server rejects or overrides a local change.
-        openLocal = null;
-        source.PlayOneShot(source.clip);
+        isOpen.OnChange += isOpenChanged = (_, nval, _) =>
+        {
+            // Ignore if local value already matches server value
+            if (openLocal != null && openLocal.Value == nval) return;
+            changeTime = Time.time;
+            // Clearing the prediction hands control back to the server value, including when the
+            // server rejects or overrides a local change.
+            openLocal = null;
+            source.PlayOneShot(source.clip);
+        };
     }
     void OnDisable()
     {
         transform.localPosition = originalLocalPos;
         // The handler goes with the prediction it would have cleared; OnEnable adds it again.
-        isOpen.OnChange -= OnIsOpenChange;
+        isOpen.OnChange -= isOpenChanged;
         openLocal = null;
     }
     public override string ActionDisplayText(PController_Interactor.Mod modifier)
