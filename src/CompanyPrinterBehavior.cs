@@ -79,19 +79,18 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		lastIdleAnimTime = Time.time;
 		printRunning.OnChange += printRunningChanged = delegate(bool pval, bool nval, bool asServer)
 		{
-			if (!base.IsController)
+			if (!IsController)
 			{
-				localPrintStartTime = (nval ? Time.time : (-9999f));
+				localPrintStartTime = nval ? Time.time : -9999f;
 			}
 		};
 		printObject.OnChange += printObjectChanged = delegate(NetworkObject pval, NetworkObject nval, bool asServer)
 		{
 			// The body that was being printed is made fully visible again when it is replaced or
 			// cleared.
-			if ((bool)pval)
+			if (pval)
 			{
-				var clonedChildMaterials = pval.gameObject.GetClonedChildMaterials();
-				foreach (Material material in clonedChildMaterials)
+				foreach (Material material in pval.gameObject.GetClonedChildMaterials())
 				{
 					material.SetInt("_PrintYCutoffSet", 0);
 					material.SetFloat("_PrintYCutoff", 1000000000f);
@@ -121,83 +120,83 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 	{
 		// Fades the buzz in at 0.25 per second when a player is nearby and out at twice that rate,
 		// between silence and half volume; it runs on every peer, not just the controller.
-		audioSourceBuzzing.volume = Mathf.Clamp(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * ((!playerNearby.Value) ? (-2) : 1), 0f, 0.5f);
-		if (!base.IsController)
+		audioSourceBuzzing.volume = Mathf.Clamp(audioSourceBuzzing.volume + Time.deltaTime * 0.25f * (playerNearby.Value ? 1 : -2), 0f, 0.5f);
+		if (!IsController)
 		{
 			return;
 		}
 		// Walks backwards so RemoveAt does not skip the entry after a removed connection.
-		for (int num = playersInTheTank.Count - 1; num >= 0; num--)
+		for (int i = playersInTheTank.Count - 1; i >= 0; i--)
 		{
-			if (!playersInTheTank[num].IsActive)
+			if (!playersInTheTank[i].IsActive)
 			{
-				playersInTheTank.RemoveAt(num);
+				playersInTheTank.RemoveAt(i);
 			}
 		}
-		bool flag = playersInTheTank.Count > 0;
-		bool flag2 = false;
-		float num2 = 100f;
-		int num3 = -1;
-		foreach (PControllerManager aLL_PLAYER_BODY in PControllerManager.ALL_PLAYER_BODIES)
+		bool anyPlayerNearby = playersInTheTank.Count > 0;
+		bool watchedPlayerLooking = false;
+		float closestDistance = 100f;
+		int closestPlayerId = -1;
+		foreach (PControllerManager body in PControllerManager.ALL_PLAYER_BODIES)
 		{
-			if (aLL_PLAYER_BODY.Owner == null)
+			if (body.Owner == null)
 			{
 				continue;
 			}
-			Vector3 vector = detectionArea.worldToLocalMatrix.MultiplyPoint(aLL_PLAYER_BODY.transform.position);
+			Vector3 localPos = detectionArea.worldToLocalMatrix.MultiplyPoint(body.transform.position);
 			// The detection area is a unit cube in its own local space, so a body counts as nearby
 			// only when every local axis lies within plus or minus 0.5.
-			if (!(Mathf.Abs(vector.x) > 0.5f) && !(Mathf.Abs(vector.y) > 0.5f) && !(Mathf.Abs(vector.z) > 0.5f))
+			if (!(Mathf.Abs(localPos.x) > 0.5f) && !(Mathf.Abs(localPos.y) > 0.5f) && !(Mathf.Abs(localPos.z) > 0.5f))
 			{
-				flag = true;
-				float magnitude = (aLL_PLAYER_BODY.transform.position - base.transform.position).magnitude;
-				if (magnitude < num2)
+				anyPlayerNearby = true;
+				float distance = (body.transform.position - transform.position).magnitude;
+				if (distance < closestDistance)
 				{
-					num2 = magnitude;
-					num3 = aLL_PLAYER_BODY.OwnerId;
+					closestDistance = distance;
+					closestPlayerId = body.OwnerId;
 				}
 				// A dot product above 0.98 means the watched player is looking almost straight at
 				// the printer head, which makes a wave possible.
-				if (aLL_PLAYER_BODY.OwnerId == localLookAtPlayerId && aLL_PLAYER_BODY.TryGetComponent<PController_PlayerHeadTiltSync>(out var component) && Vector3.Dot((headTransform.position - component.HeadPosWorld).normalized, component.LookDirectionWorld) > 0.98)
+				if (body.OwnerId == localLookAtPlayerId && body.TryGetComponent<PController_PlayerHeadTiltSync>(out var headTilt) && Vector3.Dot((headTransform.position - headTilt.HeadPosWorld).normalized, headTilt.LookDirectionWorld) > 0.98)
 				{
-					flag2 = true;
+					watchedPlayerLooking = true;
 				}
 			}
 		}
 		// Waves only within 3 seconds of choosing a player, at most once per 5 seconds, and only
 		// from Idle. After 5 seconds the look is dropped, and a new target is chosen only 15
 		// seconds after the last change.
-		if (localLookAtPlayerId >= 0 && Time.time - lastLookChange < 3f && flag2 && Time.time - lastWaveTime > 5f && NoAnimPlaying)
+		if (localLookAtPlayerId >= 0 && Time.time - lastLookChange < 3f && watchedPlayerLooking && Time.time - lastWaveTime > 5f && NoAnimPlaying)
 		{
 			lastWaveTime = Time.time;
 			TriggerAnim("Wave");
 		}
 		else if (localLookAtPlayerId >= 0 && Time.time - lastLookChange > 5f)
 		{
-			lookAtPlayerId.Value = (localLookAtPlayerId = -1);
+			lookAtPlayerId.Value = localLookAtPlayerId = -1;
 			lastLookChange = Time.time;
 		}
-		else if (localLookAtPlayerId == -1 && num3 >= 0 && Time.time - lastLookChange > 15f)
+		else if (localLookAtPlayerId == -1 && closestPlayerId >= 0 && Time.time - lastLookChange > 15f)
 		{
-			lookAtPlayerId.Value = (localLookAtPlayerId = num3);
+			lookAtPlayerId.Value = localLookAtPlayerId = closestPlayerId;
 			lastLookChange = Time.time;
 		}
-		if (flag != playerNearby.Value)
+		if (anyPlayerNearby != playerNearby.Value)
 		{
-			playerNearby.Value = flag;
+			playerNearby.Value = anyPlayerNearby;
 		}
 		if (!printRunning.Value && Time.time - lastIdleAnimTime > 30f)
 		{
 			lastIdleAnimTime = Time.time;
 			// Range(0, 2) gives 0 or 1; bumping a repeat yields 1 or 2, so two idles in a row
 			// always differ, and the trigger names run from Idle_1 to Idle_3.
-			int num4 = Random.Range(0, 2);
-			if (num4 == lastIdleAnim)
+			int idleAnim = Random.Range(0, 2);
+			if (idleAnim == lastIdleAnim)
 			{
-				num4++;
+				idleAnim++;
 			}
-			lastIdleAnim = num4;
-			TriggerAnim($"Idle_{num4 + 1}");
+			lastIdleAnim = idleAnim;
+			TriggerAnim($"Idle_{idleAnim + 1}");
 		}
 	}
 
@@ -205,27 +204,26 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 	{
 		// Clients set the start time from the printRunning change; the controller sets it in
 		// StartPrintServer.
-		float num = Time.time - localPrintStartTime;
+		float printTime = Time.time - localPrintStartTime;
 		if (SettingsManager.Get("debug_fastspawn", "false") == "true")
 		{
-			num *= 10f;
+			printTime *= 10f;
 			animator.speed = 10f;
 		}
 		// Print phases: -1 idle, 0 for the first 3 s (emitting), 1 until 5 s (ending), 2 when
 		// done.
-		int num2 = ((!printRunning.Value) ? (-1) : ((num < 3f) ? 0 : ((num < 5f) ? 1 : 2)));
+		int printPhase = !printRunning.Value ? -1 : printTime < 3f ? 0 : printTime < 5f ? 1 : 2;
 		// Reveal fraction: at 1.75 s it is 0.5, so the cutoff sits 0.875 above printSpot; it
 		// reaches 1 at 3.5 s.
-		float num3 = Mathf.Clamp01(num / 3.5f);
+		float reveal = Mathf.Clamp01(printTime / 3.5f);
 		if (printObject.Value != null)
 		{
 			printObject.Value.transform.position = printSpot.transform.position;
-			var clonedChildMaterials = printObject.Value.gameObject.GetClonedChildMaterials();
-			foreach (Material material in clonedChildMaterials)
+			foreach (Material material in printObject.Value.gameObject.GetClonedChildMaterials())
 			{
 				// Once fully revealed, the cutoff is switched off and pushed far above the body so
 				// nothing is clipped.
-				if (num3 == 1f)
+				if (reveal == 1f)
 				{
 					material.SetInt("_PrintYCutoffSet", 0);
 					material.SetFloat("_PrintYCutoff", 1000000000f);
@@ -233,31 +231,31 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 				else
 				{
 					material.SetInt("_PrintYCutoffSet", 1);
-					material.SetFloat("_PrintYCutoff", printSpot.transform.position.y + 1.75f * num3);
+					material.SetFloat("_PrintYCutoff", printSpot.transform.position.y + 1.75f * reveal);
 				}
 			}
 		}
-		emitterL.emitting = num2 == 0;
-		emitterR.emitting = num2 == 0;
-		if (num2 != localPrintState)
+		emitterL.emitting = printPhase == 0;
+		emitterR.emitting = printPhase == 0;
+		if (printPhase != localPrintState)
 		{
 			// Runs every phase skipped since the last frame, so a late frame still fires
 			// PrintPerform before PrintEnd.
-			for (int j = localPrintState + 1; j <= num2; j++)
+			for (int phase = localPrintState + 1; phase <= printPhase; phase++)
 			{
-				if (j == 0)
+				if (phase == 0)
 				{
 					animator.SetTrigger("PrintPerform");
 					audioSourcePrint.Play();
 				}
-				if (j == 1)
+				if (phase == 1)
 				{
 					animator.SetTrigger("PrintEnd");
 					// Jumps the print sound to its last second so the end part plays with
 					// PrintEnd.
 					audioSourcePrint.time = audioSourcePrint.clip.length - 1f;
 				}
-				if (j == 2 && base.IsController)
+				if (phase == 2 && IsController)
 				{
 					PrintFinished();
 					// Phase 2 is reached only by the controller; clients keep localPrintState at 2
@@ -265,7 +263,7 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 					localPrintState = -1;
 				}
 			}
-			localPrintState = num2;
+			localPrintState = printPhase;
 		}
 		animator.SetBool("_PlayerNearby", playerNearby.Value);
 		if (localLookAtPlayerId != lookAtPlayerId.Value)
@@ -275,34 +273,34 @@ public class CompanyPrinterBehavior : NetworkBehaviour
 		}
 		// Any head turn away from the body, such as one from an animation, restarts the blend
 		// timer and stores the head direction it starts from.
-		bool flag = Vector3.Dot(headTransform.forward, base.transform.forward) < 0.9975f;
-		if (flag != lastLookPosOverriden)
+		bool headTurnedAway = Vector3.Dot(headTransform.forward, transform.forward) < 0.9975f;
+		if (headTurnedAway != lastLookPosOverriden)
 		{
-			lastLookPosOverriden = flag;
+			lastLookPosOverriden = headTurnedAway;
 			lastLookChange = Time.time;
 			lastLookAtDir = headTransform.forward;
 		}
 		// Blend weight goes from 0 to 1 over half a second after the last look change.
-		float num4 = Mathf.Clamp01(2f * (Time.time - lastLookChange));
-		if (!flag && !printRunning.Value && lookAtPlayerId.Value >= 0 && PControllerManager.TryGet(lookAtPlayerId.Value, out var mgr))
+		float lookBlend = Mathf.Clamp01(2f * (Time.time - lastLookChange));
+		if (!headTurnedAway && !printRunning.Value && lookAtPlayerId.Value >= 0 && PControllerManager.TryGet(lookAtPlayerId.Value, out var mgr))
 		{
 			// Aims one unit above the player's position.
 			lastLookAtDir = (Vector3.up + mgr.transform.position - headTransform.position).normalized;
-			headTransform.rotation = Quaternion.Lerp(headTransform.rotation, Quaternion.LookRotation(lastLookAtDir), num4);
+			headTransform.rotation = Quaternion.Lerp(headTransform.rotation, Quaternion.LookRotation(lastLookAtDir), lookBlend);
 		}
-		else if (num4 < 1f && lastLookAtDir != Vector3.zero)
+		else if (lookBlend < 1f && lastLookAtDir != Vector3.zero)
 		{
 			// Eases the head from the stored direction back toward its animated pose.
-			headTransform.rotation = Quaternion.Lerp(Quaternion.LookRotation(lastLookAtDir), headTransform.rotation, num4);
+			headTransform.rotation = Quaternion.Lerp(Quaternion.LookRotation(lastLookAtDir), headTransform.rotation, lookBlend);
 		}
 	}
 
 	public bool NoAnimPlaying => animator.GetCurrentAnimatorStateInfo(0).IsName("Idle");
 
 	[ObserversRpc]
-	private void TriggerAnim(string s)
+	private void TriggerAnim(string trigger)
 	{
-		animator.SetTrigger(s);
+		animator.SetTrigger(trigger);
 	}
 
 	public bool StartPrintServer()
