@@ -21,7 +21,7 @@ public class CeilingLightBehavior : MonoBehaviour
 
 	private Vector2 momentum;
 
-	private int prevP = 2;
+	private int prevPower = 2;
 
 	private List<Light> lights = new List<Light>();
 
@@ -57,10 +57,10 @@ public class CeilingLightBehavior : MonoBehaviour
 			boxLightColors.Add(boxlight.color);
 		}
 		poweredTileBehavior = GetComponentInParent<PoweredTileBehavior>();
-		List<Material> list = new List<Material>();
-		lightRenderer.GetSharedMaterials(list);
-		lightSurfaceMaterial = (list[1] = Object.Instantiate<Material>(list[1]));
-		lightRenderer.SetSharedMaterials(list);
+		List<Material> materials = new List<Material>();
+		lightRenderer.GetSharedMaterials(materials);
+		lightSurfaceMaterial = materials[1] = Object.Instantiate(materials[1]);
+		lightRenderer.SetSharedMaterials(materials);
 	}
 
 	private void OnDestroy()
@@ -71,7 +71,7 @@ public class CeilingLightBehavior : MonoBehaviour
 	private void FixedUpdate()
 	{
 		Rigidbody rigidbody = rst?.Sub?.physics?.rb;
-		if (!(rigidbody == null))
+		if (rigidbody != null)
 		{
 			posI = (posI + 1) % recentPos.Length;
 			recentPos[posI] = rigidbody.transform.position;
@@ -86,7 +86,7 @@ public class CeilingLightBehavior : MonoBehaviour
 		}
 		Rigidbody rigidbody = rst.Sub.physics?.rb;
 		SubTileLightData subTileLightData = rst.Get<SubTileLightData>();
-		int channel = ((subTileLightData != null) ? subTileLightData.channel : (-1));
+		int channel = subTileLightData != null ? subTileLightData.channel : -1;
 		if (!initialized)
 		{
 			initialized = true;
@@ -103,19 +103,19 @@ public class CeilingLightBehavior : MonoBehaviour
 			}
 			foreach (BoxLight boxlight in boxlights)
 			{
-				boxlight.transform.localScale = ((subTileLightData != null) ? subTileLightData.boxLightVolume : boxlight.transform.localScale);
+				boxlight.transform.localScale = subTileLightData != null ? subTileLightData.boxLightVolume : boxlight.transform.localScale;
 			}
 		}
 		bool lightsOn = channel < 0 || !rst.Sub.disabledLightChannels.Contains(channel);
-		int p = poweredTileBehavior.Power;
+		int power = poweredTileBehavior.Power;
 		if (!lightsOn)
 		{
-			p = 0;
+			power = 0;
 		}
-		if (p != prevP)
+		if (power != prevPower)
 		{
-			prevP = p;
-			float brightness = ((p == 2) ? 1f : ((p == 1) ? 0.25f : 0f));
+			prevPower = power;
+			float brightness = power == 2 ? 1f : power == 1 ? 0.25f : 0f;
 			lightSurfaceMaterial.SetColor("_Emission", Color.white * 2f * brightness);
 			lightSurfaceMaterial.SetColor("_BaseColor", new Color(brightness, brightness, brightness, 1f));
 			for (int j = 0; j < lights.Count; j++)
@@ -131,7 +131,7 @@ public class CeilingLightBehavior : MonoBehaviour
 				boxLight.color = boxLightColors[k] * brightness;
 			}
 		}
-		if (!(rigidbody != null))
+		if (rigidbody == null)
 		{
 			return;
 		}
@@ -140,8 +140,8 @@ public class CeilingLightBehavior : MonoBehaviour
 		int newIndex = posI;
 		Vector3 oldVelocity = (recentPos[midIndex] - recentPos[oldIndex]) / (Time.fixedDeltaTime * 10f);
 		Vector3 acceleration = ((recentPos[newIndex] - recentPos[midIndex]) / (Time.fixedDeltaTime * 10f) - oldVelocity) / (Time.fixedDeltaTime * 10f);
-		Vector2 push = new Vector2(Vector3.Dot(acceleration, rigidbody.transform.forward), 0f - Vector3.Dot(acceleration, rigidbody.transform.right));
-		Vector2 angles = new Vector2(base.transform.localEulerAngles.x - (float)((base.transform.localEulerAngles.x > 180f) ? 360 : 0), base.transform.localEulerAngles.z - (float)((base.transform.localEulerAngles.z > 180f) ? 360 : 0));
+		Vector2 push = new Vector2(Vector3.Dot(acceleration, rigidbody.transform.forward), -Vector3.Dot(acceleration, rigidbody.transform.right));
+		Vector2 angles = new Vector2(transform.localEulerAngles.x - (transform.localEulerAngles.x > 180f ? 360f : 0f), transform.localEulerAngles.z - (transform.localEulerAngles.z > 180f ? 360f : 0f));
 		momentum -= angles * Time.deltaTime * 3f;
 		momentum += push * Time.deltaTime * accel;
 		if (Mathf.Abs(push.x) < 0.1f && Mathf.Abs(angles.x) < dampening && Mathf.Sign(angles.x) == Mathf.Sign(momentum.x))
@@ -152,14 +152,14 @@ public class CeilingLightBehavior : MonoBehaviour
 		{
 			momentum -= new Vector2(0f, 1f) * Mathf.Sign(momentum.y) * Mathf.Min(Mathf.Abs(momentum.y), Time.deltaTime * 40f);
 		}
-		if ((angles.x > maxAngle || angles.x < 0f - maxAngle) && Mathf.Sign(momentum.x) == Mathf.Sign(angles.x))
+		if ((angles.x > maxAngle || angles.x < -maxAngle) && Mathf.Sign(momentum.x) == Mathf.Sign(angles.x))
 		{
 			momentum.x = 0f;
 		}
-		if ((angles.y > maxAngle || angles.y < 0f - maxAngle) && Mathf.Sign(momentum.y) == Mathf.Sign(angles.y))
+		if ((angles.y > maxAngle || angles.y < -maxAngle) && Mathf.Sign(momentum.y) == Mathf.Sign(angles.y))
 		{
 			momentum.y = 0f;
 		}
-		base.transform.localEulerAngles = new Vector3(angles.x + momentum.x * Time.deltaTime, 0f, angles.y + momentum.y * Time.deltaTime);
+		transform.localEulerAngles = new Vector3(angles.x + momentum.x * Time.deltaTime, 0f, angles.y + momentum.y * Time.deltaTime);
 	}
 }
