@@ -28,12 +28,12 @@ public class PrinterStagingCamera : NetworkBehaviour
 
 	private void Update()
 	{
-		if (!base.IsClientInitialized)
+		if (!IsClientInitialized)
 		{
 			return;
 		}
 		// The Spawn prompt is hidden from the player whose print is already pending.
-		if (cameraPoint.IsCameraHere && printConn.Value != base.LocalConnection && printer.Ready)
+		if (cameraPoint.IsCameraHere && printConn.Value != LocalConnection && printer.Ready)
 		{
 			InteractionDisplay.overrideActionText = "Spawn";
 			if (actionClick.WasPressedThisFrame())
@@ -43,7 +43,7 @@ public class PrinterStagingCamera : NetworkBehaviour
 		}
 		// Tank membership is re-sent at most once per second while the local view and the server
 		// list disagree.
-		if (printer.playersInTheTank.Contains(base.LocalConnection) != cameraPoint.IsCameraHere && Time.time - lastUpdateTime > 1f)
+		if (printer.playersInTheTank.Contains(LocalConnection) != cameraPoint.IsCameraHere && Time.time - lastUpdateTime > 1f)
 		{
 			lastUpdateTime = Time.time;
 			printer.UpdatePlayerInTank(cameraPoint.IsCameraHere);
@@ -75,13 +75,13 @@ public class PrinterStagingCamera : NetworkBehaviour
 			return;
 		}
 		printConn.Value = caller;
-		GameObject gameObject = Object.Instantiate(Stuff.HumanPrefab, printer.printSpot.position, printer.printSpot.rotation);
-		PControllerManager component = gameObject.GetComponent<PControllerManager>();
+		GameObject body = Object.Instantiate(Stuff.HumanPrefab, printer.printSpot.position, printer.printSpot.rotation);
+		PControllerManager manager = body.GetComponent<PControllerManager>();
 		if (SessionInfo.TryGetPlayerInfo(caller, out var info))
 		{
-			component.playerCustomization.Value = info.customizationInfo;
+			manager.playerCustomization.Value = info.customizationInfo;
 		}
-		NetworkObject nob = gameObject.GetComponent<NetworkObject>();
+		NetworkObject nob = body.GetComponent<NetworkObject>();
 		Spawn(nob);
 		printer.SetPrintObjectServer(nob);
 		// Ownership passes only after the print finishes, so the caller cannot take the body while

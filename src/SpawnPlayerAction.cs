@@ -51,7 +51,7 @@ public class SpawnPlayerAction : NetworkBehaviour
 		}
 		if (tankPoint.IsCameraHere && actionSpawn.WasPressedThisFrame())
 		{
-			PrinterUIRoot.instance.content.SetActive(value: true);
+			PrinterUIRoot.instance.content.SetActive(true);
 			printUICatItemSelection = PrinterUIRoot.instance.content.GetComponentInChildren<PrintUICatItemSelection>();
 			printUICatItemSelection.bodyMode = true;
 		}
@@ -89,8 +89,8 @@ public class SpawnPlayerAction : NetworkBehaviour
 		ClientPrintStatus(caller, status: true);
 		// Switches the caller's view to the print point for the length of the print.
 		SetPrintLookClient(caller, active: true);
-		GameObject gameObject = UnityEngine.Object.Instantiate(playerPrefab, printer.printSpot.position, printer.printSpot.rotation);
-		NetworkObject nob = gameObject.GetComponent<NetworkObject>();
+		GameObject body = UnityEngine.Object.Instantiate(playerPrefab, printer.printSpot.position, printer.printSpot.rotation);
+		NetworkObject nob = body.GetComponent<NetworkObject>();
 		Spawn(nob);
 		printer.SetPrintObjectServer(nob);
 		while (printer.printRunning.Value)
@@ -106,10 +106,10 @@ public class SpawnPlayerAction : NetworkBehaviour
 	{
 		// Runs on the caller's client; printUICatItemSelection is set only there, when the console
 		// is opened.
-		if (status && (bool)printUICatItemSelection)
+		if (status && printUICatItemSelection)
 		{
 			printUICatItemSelection.bodyMode = false;
-			PrinterUIRoot.instance.content.SetActive(value: false);
+			PrinterUIRoot.instance.content.SetActive(false);
 			printUICatItemSelection = null;
 		}
 	}
