@@ -26,9 +26,9 @@ public class ItemPrintBehavior : NetworkBehaviour
 			return;
 		}
 		ClientPrintStatus(caller, success: true);
-		GameObject gameObject = Object.Instantiate(Stuff.DroppedObjectPrefab, printer.printSpot.position, printer.printSpot.rotation);
-		NetworkObject networkObject = gameObject.GetComponent<NetworkObject>();
-		DroppedItemBehavior droppedItemBehavior = gameObject.GetComponent<DroppedItemBehavior>();
+		GameObject printed = Object.Instantiate(Stuff.DroppedObjectPrefab, printer.printSpot.position, printer.printSpot.rotation);
+		NetworkObject networkObject = printed.GetComponent<NetworkObject>();
+		DroppedItemBehavior droppedItemBehavior = printed.GetComponent<DroppedItemBehavior>();
 		RenderedSubTile subTile = GetComponentInParent<RenderedSubTile>();
 		droppedItemBehavior.InitializeServer(subTile.subId.Value, printer.printSpot.position, new Item
 		{
@@ -37,11 +37,11 @@ public class ItemPrintBehavior : NetworkBehaviour
 			durability = 1f,
 			id = id
 		});
-		Spawn(networkObject, (NetworkConnection)null, default(Scene));
+		Spawn(networkObject);
 		printer.SetPrintObjectServer(networkObject);
 		while (printer.printRunning.Value)
 		{
-			await Awaitable.NextFrameAsync(default(CancellationToken));
+			await Awaitable.NextFrameAsync();
 		}
 	}
 
@@ -53,7 +53,7 @@ public class ItemPrintBehavior : NetworkBehaviour
 			Seat seat = Seat.MySeat();
 			if (seat != null)
 			{
-				seat.LeaveSeat(null);
+				seat.LeaveSeat();
 			}
 		}
 	}
