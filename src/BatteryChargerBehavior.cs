@@ -6,8 +6,8 @@ public class BatteryChargerBehavior : NetworkBehaviour {
 	ContainerSpawner cont;
 	PoweredTileBehavior poweredTileBehavior;
 	private void OnEnable() {
-		cont = this.GetComponent<ContainerSpawner>();
-		poweredTileBehavior = this.GetComponent<PoweredTileBehavior>();
+		cont = GetComponent<ContainerSpawner>();
+		poweredTileBehavior = GetComponent<PoweredTileBehavior>();
 	}
 	void Update() {
 		if (!IsController) return;

@@ -40,17 +40,17 @@ public class LightSwitchBehavior : NetInteractable
 	private void Update()
 	{
 		SubTileLightData subTileLightData = rst.Get<SubTileLightData>();
-		channel = ((subTileLightData != null) ? subTileLightData.channel : 0);
+		channel = subTileLightData != null ? subTileLightData.channel : 0;
 		bool disabled = DisabledLightChannels.Contains(channel);
 		if (disabled != lastDisabled)
 		{
 			lastDisabled = disabled;
 			source.PlayOneShot(disabled ? clipOff : clipOn);
 		}
-		int direction = (disabled ? (-1) : 1);
-		animT = Mathf.Clamp01(animT + (float)direction * Time.deltaTime * 10f);
+		int direction = disabled ? -1 : 1;
+		animT = Mathf.Clamp01(animT + direction * Time.deltaTime * 10f);
 		pole.transform.localEulerAngles = Vector3.right * (-45f + 90f * animT);
-		indicator.sharedMaterial = (disabled ? matOff : matOn);
+		indicator.sharedMaterial = disabled ? matOff : matOn;
 	}
 
 	private SyncHashSet<int> DisabledLightChannels => rst.Sub.disabledLightChannels;
