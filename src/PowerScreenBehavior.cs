@@ -40,25 +40,25 @@ public class PowerScreenBehavior : NetworkBehaviour {
 
     void RedrawScreen() {
         cabinets.Clear();
-        foreach (var rst in rst.Sub.tiler.allTiles) {
+        foreach (var tile in rst.Sub.tiler.allTiles) {
             // Only tiles whose type id is 48 are treated as cabinets; cabinets with no room id are
             // skipped.
-            if (rst.typeId.Value == 48) {
+            if (tile.typeId.Value == 48) {
                 bool placed = false;
-                var data = rst.Get<ElectricalCabinetBehavior.ElectricalCabinetTileData>();
+                var data = tile.Get<ElectricalCabinetBehavior.ElectricalCabinetTileData>();
                 int id = data?.roomId ?? -1;
                 if (id != -1) {
                     // Insertion sort by room id, so the rooms cycle in ascending order; equal ids
                     // keep their scan order.
                     for (int i = 0; i < cabinets.Count; i++) {
                         if (id < cabinets[i].Get<ElectricalCabinetBehavior.ElectricalCabinetTileData>().roomId) {
-                            cabinets.Insert(i, rst);
+                            cabinets.Insert(i, tile);
                             placed = true;
                             break;
                         }
                     }
                     if (!placed) {
-                        cabinets.Add(rst);
+                        cabinets.Add(tile);
                     }
                 }
             }
@@ -72,19 +72,19 @@ public class PowerScreenBehavior : NetworkBehaviour {
         tiles.Clear();
         namePowerMaxToCount.Clear();
         var theCabinet = cabinets[roomIndex];
-        var cabBehav = theCabinet.Get<ElectricalCabinetBehavior.ElectricalCabinetTileData>();
-        foreach (var rst in rst.Sub.tiler.allTiles) {
+        var cabData = theCabinet.Get<ElectricalCabinetBehavior.ElectricalCabinetTileData>();
+        foreach (var tile in rst.Sub.tiler.allTiles) {
             // Tiles without a room assignment get -1 and never match, since cabinets with -1 were
             // left out.
-            if ((rst.Get<ElectricalCabinetBehavior.ElectricalRoomAssignmentTileData>()?.roomId ?? -1) == cabBehav.roomId) {
-                var name = rst.Def?.displayName ?? "unknown";
-                var max = rst.Get<ElectricalCabinetBehavior.ElectricalRoomPowerUsageData>()?.maxPower ?? 0;
-                var pb = rst.GetComponent<PoweredTileBehavior>();
+            if ((tile.Get<ElectricalCabinetBehavior.ElectricalRoomAssignmentTileData>()?.roomId ?? -1) == cabData.roomId) {
+                var name = tile.Def?.displayName ?? "unknown";
+                var max = tile.Get<ElectricalCabinetBehavior.ElectricalRoomPowerUsageData>()?.maxPower ?? 0;
+                var pb = tile.GetComponent<PoweredTileBehavior>();
                 var key = (name, pb == null ? 0 : pb.configuredPower.Value, max);
                 namePowerMaxToCount.TryGetValue(key, out var count);
                 namePowerMaxToCount[key] = count + 1;
 
-                tiles.Add(rst);
+                tiles.Add(tile);
             }
         }
         
@@ -98,7 +98,7 @@ public class PowerScreenBehavior : NetworkBehaviour {
                 hud += "X";
         }
         
-        string result = $"{cabBehav.roomId} {cabBehav.roomName} {hud}\n";
+        string result = $"{cabData.roomId} {cabData.roomName} {hud}\n";
         // Line order follows the dictionary, not the order of the tiles.
         foreach (var kvp in namePowerMaxToCount) {
             var (name, power, max) = kvp.Key;
