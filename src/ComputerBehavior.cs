@@ -141,7 +141,7 @@ public class ComputerBehavior : NetworkBehaviour
             if (inp != Vector2Int.zero)
             {
                 InputSound(inp);
-                handJiggle -= (((float)inp.y)*transform.forward + ((float)inp.x)*transform.right) * 0.1f;
+                handJiggle -= (inp.y*transform.forward + inp.x*transform.right) * 0.1f;
             }
         }
         else if (menuStack.Count != sentAtMenuCount)

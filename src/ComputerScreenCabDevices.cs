@@ -34,7 +34,7 @@ public class ComputerScreenCabDevices : ComputerScreenBehavior {
     /// Setting the local copy first lets the sitter filter tiles before the RPC round trip updates
     /// cabId.
     /// </summary>
-    public void SetCabId(int v) { this.sitterCabId = v; SetCabIdRpc(v); }
+    public void SetCabId(int v) { sitterCabId = v; SetCabIdRpc(v); }
 
     public override void ScreenDisabled() { cptr.HideStandardTexts(); }
     public override void ScreenEnabled() {

@@ -27,7 +27,7 @@ public class Sparker : MonoBehaviour
         twoLayerParticleSystem.emitting = sparkTimer > 0f;
         sparkTimer = Mathf.Max(0f, sparkTimer - Time.deltaTime);
         // The light rises or falls 50 per second within 0 to 10, so a full fade takes 0.2 s.
-        l.intensity = Mathf.Clamp(l.intensity + (Time.deltaTime * 50f * ((sparkTimer > 0f) ? 1 : -1)), 0f, 10);
+        l.intensity = Mathf.Clamp(l.intensity + Time.deltaTime * 50f * (sparkTimer > 0f ? 1 : -1), 0f, 10);
 
 
         if (Time.time > nextSpark)
