@@ -1,19 +1,8 @@
 using FishNet;
 using FishNet.Connection;
-using FishNet.Managing;
-using FishNet.Managing.Logging;
 using FishNet.Object;
-using FishNet.Object.Delegating;
 using FishNet.Object.Synchronizing;
-using FishNet.Object.Synchronizing.Internal;
-using FishNet.Serializing;
-using FishNet.Serializing.Helping;
-using FishNet.Transporting;
-using GameKit.Dependencies.Utilities;
-using System;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 /// <summary>
 /// Keeps the player tied to a vehicle (SubBehaviour): the controller stores its pose in the
@@ -30,8 +19,8 @@ public class PController_PosSync : PController
     [HideInInspector]
     public Vector3 ownerLocalRot;
 
-    public readonly SyncVar<int> parentSubId = new SyncVar<int>(default(SyncTypeSettings));
-    public readonly SyncVar<NetTransformProxy> proxy = new SyncVar<NetTransformProxy>(default(SyncTypeSettings));
+    public readonly SyncVar<int> parentSubId = new SyncVar<int>();
+    public readonly SyncVar<NetTransformProxy> proxy = new SyncVar<NetTransformProxy>();
 
     /// <summary>
     /// Use this to know the PSub host, even when that sub is not active/enabled.
