@@ -48,31 +48,31 @@ public class PController_Look : PController
 
         // Maps euler angles from 0..360 to -180..180, e.g. 350 becomes -10, so the clamp to plus
         // or minus 89 works.
-        var pa = headTransform.localEulerAngles.x - (headTransform.localEulerAngles.x > 180 ? 360 : 0);
+        var pitch = headTransform.localEulerAngles.x - (headTransform.localEulerAngles.x > 180 ? 360 : 0);
 
         // Only the owner's look input is the mouse; another's is zero or, offline, a brain's
         // steering (the menu body's), which the fixed 0.1 scales.
         var sense = IsOwner ? EscapeMenuSettingsPage.sense : 0.1f;
 
-        pa = Mathf.Clamp(pa - lookInput.y * sense, -89, 89);
-        headTransform.localEulerAngles = new Vector3(pa, 0, 0);
+        pitch = Mathf.Clamp(pitch - lookInput.y * sense, -89, 89);
+        headTransform.localEulerAngles = new Vector3(pitch, 0, 0);
 
         // Hold the angle of animator.y to not make them face random direction
-        var angs = mgr.animator.transform.eulerAngles;
+        var animatorAngles = mgr.animator.transform.eulerAngles;
         transform.eulerAngles += Vector3.up * lookInput.x * sense;
-        mgr.animator.transform.eulerAngles = angs;
+        mgr.animator.transform.eulerAngles = animatorAngles;
 
-        var pay = mgr.animator.transform.localEulerAngles.y - (mgr.animator.transform.localEulerAngles.y > 180 ? 360 : 0);
-        var absPay = Mathf.Abs(pay);
+        var animatorYaw = mgr.animator.transform.localEulerAngles.y - (mgr.animator.transform.localEulerAngles.y > 180 ? 360 : 0);
+        var absAnimatorYaw = Mathf.Abs(animatorYaw);
         // Past 60 degrees of twist, or when moving above 0.1, the body starts aligning and keeps
         // going until within 1 degree.
-        if (absPay > 60) aligningYRot = true;
+        if (absAnimatorYaw > 60) aligningYRot = true;
 
         if (mgr.lastUpdateLocalMovementSpeed > 0.1f)
             aligningYRot = true;
-        if (aligningYRot && absPay < 1) aligningYRot = false;
+        if (aligningYRot && absAnimatorYaw < 1) aligningYRot = false;
         if (aligningYRot)
-            mgr.animator.transform.localEulerAngles -= Vector3.up * Mathf.Min(absPay, Time.deltaTime * 360) * Mathf.Sign(pay);
+            mgr.animator.transform.localEulerAngles -= Vector3.up * Mathf.Min(absAnimatorYaw, Time.deltaTime * 360) * Mathf.Sign(animatorYaw);
     }
 
     public bool forceInputs;
