@@ -13,9 +13,9 @@ public class PC_LookSimple : PController
         {
             rawLook = mgr.brain.LookInput;
         }
-        var unsignedXAngle = transform.localEulerAngles.x - (transform.localEulerAngles.x > 180 ? 360 : 0);
+        var signedXAngle = transform.localEulerAngles.x - (transform.localEulerAngles.x > 180 ? 360 : 0);
         float sense = IsOwner ? EscapeMenuSettingsPage.sense : 0.1f;
-        unsignedXAngle = Mathf.Clamp(unsignedXAngle - rawLook.y * sense, -89, 89);
-        transform.localEulerAngles = transform.localEulerAngles.WithX(unsignedXAngle) + rawLook.x * sense * Vector3.up;
+        signedXAngle = Mathf.Clamp(signedXAngle - rawLook.y * sense, -89, 89);
+        transform.localEulerAngles = transform.localEulerAngles.WithX(signedXAngle) + rawLook.x * sense * Vector3.up;
     }
 }
