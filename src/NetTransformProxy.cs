@@ -32,17 +32,17 @@ public class NetTransformProxy : NetworkBehaviour {
 	public readonly SyncVar<SubBehaviour> lastSub = new SyncVar<SubBehaviour>();
 	
 	void OnEnable() {
-		id.OnChange += (o, nv, asServer) => {
-			idToProxy[nv] = this;
+		id.OnChange += (prevId, newId, asServer) => {
+			idToProxy[newId] = this;
 			
 			// Assumes both dummies already hold values when the id arrives, since Init assigns
 			// them before the id.
-			wpDummy.Value.gameObject.name = $"WPDummy {nv}";
-			lpDummy.Value.gameObject.name = $"LPDummy {nv}";
-			gameObject.name = $"Net Transform Proxy {nv}";
+			wpDummy.Value.gameObject.name = $"WPDummy {newId}";
+			lpDummy.Value.gameObject.name = $"LPDummy {newId}";
+			gameObject.name = $"Net Transform Proxy {newId}";
 		};
 		
-		sub.OnChange += (o, nv, asServer) => {
+		sub.OnChange += (prevSub, newSub, asServer) => {
 			// A sub change opens a three fixed-tick window in which StableSub reports the previous
 			// state.
 			ticksUntilStable = 3;
@@ -95,13 +95,13 @@ public class NetTransformProxy : NetworkBehaviour {
 	}
 	
 	public static NetTransformProxy ServerCreate(NetworkBehaviour caller) {
-		var a = Instantiate(Stuff.NetworkTransformProxyPrefabForReal);
+		var proxyObject = Instantiate(Stuff.NetworkTransformProxyPrefabForReal);
 		
-		var b = a.GetComponent<NetTransformProxy>();
-		b.Init(caller);
+		var proxy = proxyObject.GetComponent<NetTransformProxy>();
+		proxy.Init(caller);
 		
-		caller.Spawn(a, caller.Owner);
-		return b;
+		caller.Spawn(proxyObject, caller.Owner);
+		return proxy;
 	}
 	
 	[ServerRpc]
@@ -151,11 +151,11 @@ public class NetTransformProxy : NetworkBehaviour {
 		
 		// After leaving a sub the local dummy keeps tracking relative to the last one, so it stays
 		// valid for the stable window.
-		var sss = sub != null ? sub : ownerLastSub;
-		if (sss != null) {
+		var frameSub = sub != null ? sub : ownerLastSub;
+		if (frameSub != null) {
 			pos = lpDummy.Value.transform.position;
-			lpDummy.Value.transform.position = sss.transform.worldToLocalMatrix.MultiplyPoint(wp);
-			lpDummy.Value.transform.rotation = Quaternion.Inverse(sss.transform.rotation) * rot;
+			lpDummy.Value.transform.position = frameSub.transform.worldToLocalMatrix.MultiplyPoint(wp);
+			lpDummy.Value.transform.rotation = Quaternion.Inverse(frameSub.transform.rotation) * rot;
 			
 			if ((lpDummy.Value.transform.position - pos).magnitude > 6) {
 				lpDummy.Value.Teleport();
@@ -172,15 +172,15 @@ public class NetTransformProxy : NetworkBehaviour {
 	public SubBehaviour StableSub {
 		get {
 			// The owner reads its own fields at once; others read the synced values.
-			var ss = IsOwner ? ownerSub : sub.Value;
+			var stableSub = IsOwner ? ownerSub : sub.Value;
 			
 			if (ticksUntilStable > 0) {
 				// While unstable the result is inverted: entering a sub still reads null, leaving
 				// reads the last sub, matching the dummy that was last valid.
-				ss = ss == null ? (IsOwner ? ownerLastSub : lastSub.Value) : null;
+				stableSub = stableSub == null ? (IsOwner ? ownerLastSub : lastSub.Value) : null;
 			}
 			
-			return ss;
+			return stableSub;
 		}
 	}
 	
