@@ -33,8 +33,8 @@ public class PController_GroundedPhysics : PController
             dbgSphere.transform.parent = transform;
             dbgSphere.transform.localPosition = Vector3.up * 0.25f;
             dbgSphere.transform.localScale = Vector3.one * 2 * groundSphereRadius;
-            var mat = dbgSphere.GetComponent<Renderer>();
-            mat.material = debugGroundSphereMat = Instantiate(mat.material);
+            var sphereRenderer = dbgSphere.GetComponent<Renderer>();
+            sphereRenderer.material = debugGroundSphereMat = Instantiate(sphereRenderer.material);
             Destroy(dbgSphere.GetComponent<Collider>());
         }
     }
