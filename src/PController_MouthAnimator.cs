@@ -131,11 +131,10 @@ public class PController_MouthAnimator : PController
             }
             if (mouthHidden) return;
         }
-        float recieved_mouthAnimation;
-        recieved_mouthAnimation = 0f;
+        float receivedMouthAnimation = 0f;
         // 0.06 per degree maps 60 degrees back to 3.6, then the divide by 60 below gives at most
         // 0.06 units of movement.
-        if (mouthProxy.Value != null) recieved_mouthAnimation = mouthProxy.Value.transform.localEulerAngles.x * 0.06f;
+        if (mouthProxy.Value != null) receivedMouthAnimation = mouthProxy.Value.transform.localEulerAngles.x * 0.06f;
         // position mouth meshes
         foreach (var mouthTransform in mouthTransforms) {
             mouthTransform.position = headTransform.position; // head pos and rot since mouths areALLWAYS offset by those
@@ -147,7 +146,7 @@ public class PController_MouthAnimator : PController
                 + mouthLocalPos.y * mouthTransform.up
                 + mouthLocalPos.z * mouthTransform.forward;
             // animate mouth back
-            mouthTransform.position -= mouthTransform.forward * recieved_mouthAnimation / 60;
+            mouthTransform.position -= mouthTransform.forward * receivedMouthAnimation / 60;
         }
     }
 }
