@@ -13,7 +13,7 @@ public class Prototype_OrbitCam : NetworkBehaviour
     static public readonly float ZOOM_MAX = 4.0f;
 
     public Transform target;
-    Vector3 tScale;
+    Vector3 targetBaseScale;
 
     public float yRot = 30;
     public float camDist = 1.5f;
@@ -42,7 +42,7 @@ public class Prototype_OrbitCam : NetworkBehaviour
     }
 
     void OnEnable() {
-        tScale = target.localScale;
+        targetBaseScale = target.localScale;
 
         camControlPoint = GetComponent<CameraPoint>();
         lookAction = InputSystem.actions.FindAction("Look");
@@ -53,9 +53,9 @@ public class Prototype_OrbitCam : NetworkBehaviour
     void LateUpdate()
     {
         // Position is set from last frame's angles, before this frame's input is read.
-        var dist = new Vector3(0, 0, -camDist);
-        dist = Quaternion.Euler(xRot, yRot, 0) * dist;
-        transform.position = target.position + dist;
+        var offset = new Vector3(0, 0, -camDist);
+        offset = Quaternion.Euler(xRot, yRot, 0) * offset;
+        transform.position = target.position + offset;
         transform.LookAt(target);
 
         if (!camControlPoint.IsCameraHere)
@@ -64,14 +64,14 @@ public class Prototype_OrbitCam : NetworkBehaviour
         var sense = EscapeMenuSettingsPage.sense;
         var look = CameraMgr.ReadInputIfActive<Vector2>(lookAction, camControlPoint);
         // Pitch is kept within ±89 so LookAt never aims straight up or down and flips.
-        xRot = Mathf.Clamp((xRot - look.y * sense), -89, 89);
+        xRot = Mathf.Clamp(xRot - look.y * sense, -89, 89);
         yRot += look.x * sense;
 
-        float zo = CameraMgr.ReadInputIfActive<Vector2>(zoomAction, camControlPoint).y;
-        if (zo != 0) {
+        float zoomInput = CameraMgr.ReadInputIfActive<Vector2>(zoomAction, camControlPoint).y;
+        if (zoomInput != 0) {
             // Each scroll step scales zoom by 25%: zoom 1 with input 1 becomes 1.25, and with -1
             // becomes 0.75.
-            zoomLocal = Mathf.Clamp(zoomLocal * (1 + zo * 0.25f), ZOOM_MIN, ZOOM_MAX);
+            zoomLocal = Mathf.Clamp(zoomLocal * (1 + zoomInput * 0.25f), ZOOM_MIN, ZOOM_MAX);
             SetZoom(zoomLocal);
         }
 
@@ -79,6 +79,6 @@ public class Prototype_OrbitCam : NetworkBehaviour
         // small gaps close slowly.
         zoomSmoothed += (Zoom - zoomSmoothed) * Mathf.Min(Mathf.Abs(Zoom - zoomSmoothed), Time.deltaTime * 5);
         radar.zoom = zoomSmoothed;
-        target.localScale = tScale * zoomSmoothed;
+        target.localScale = targetBaseScale * zoomSmoothed;
     }
 }
