@@ -5,12 +5,12 @@ public class HealthUI : MonoBehaviour
 {
     public RawImage img;
     public Color colorDead = Color.red, colorMax = Color.green;
-    float a;
+    float baseAlpha;
     bool lastShow = true;
 
     private void OnEnable()
     {
-        a = img.color.a;
+        baseAlpha = img.color.a;
     }
     private void Update()
     {
@@ -24,8 +24,8 @@ public class HealthUI : MonoBehaviour
         if (show == true)
         {
             var mgr = PControllerManager.me.health;
-            var perc = (float)mgr.hp.Value / (float)mgr.maxHp.Value;
-            img.color = Color.Lerp(colorDead, colorMax, perc).WithA(a);
+            var perc = (float)mgr.hp.Value / mgr.maxHp.Value;
+            img.color = Color.Lerp(colorDead, colorMax, perc).WithA(baseAlpha);
         }
 
     }
