@@ -19,10 +19,10 @@ public class PController_EquipmentRenderer : PController
     void OnEnable()
     {
         playerInv = GetComponent<P_PlayerInvController>();
-        var listo = new List<Renderer>();
-        character.GetComponentsInChildren(true, listo);
+        var renderers = new List<Renderer>();
+        character.GetComponentsInChildren(true, renderers);
         charRenderers.Clear();
-        foreach (var r in listo)
+        foreach (var r in renderers)
             charRenderers.Add(r.gameObject);
         // Meshes active in the prefab are always-on body parts; only the ones inactive at enable,
         // or shown by equipment worn then, are toggled by equipment.
@@ -98,13 +98,13 @@ public class PController_EquipmentRenderer : PController
             }
             if (equipData?.equippedPrefab)
             {
-                var wo = Instantiate(equipData.equippedPrefab);
-                wo.transform.parent = transform;
-                wo.transform.localPosition = Vector3.zero;
-                wo.transform.localRotation = Quaternion.identity;
-                if (wo.TryGetComponent(out RenderedItem newItem))
+                var wornObject = Instantiate(equipData.equippedPrefab);
+                wornObject.transform.parent = transform;
+                wornObject.transform.localPosition = Vector3.zero;
+                wornObject.transform.localRotation = Quaternion.identity;
+                if (wornObject.TryGetComponent(out RenderedItem newItem))
                     newItem.item = item;
-                wornObjects[i] = wo;
+                wornObjects[i] = wornObject;
             }
 
             renderedIds[i] = newId;
