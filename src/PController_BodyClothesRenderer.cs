@@ -152,37 +152,37 @@ public class PController_BodyClothesRenderer : PController
         Apply(mgr.playerCustomization?.Value ?? defaultCustomization, wearingSuit);
     }
 
-    public void Apply(PlayerCustomizationInfo i, bool wearingSuit)
+    public void Apply(PlayerCustomizationInfo looks, bool wearingSuit)
     {
         // The suit is toggled before the null check so it still shows when there are no looks to
         // apply.
         suit.gameObject.SetActive(wearingSuit);
-        if (i == null)
+        if (looks == null)
             return;
         // Treats a missing manager, health or value as alive, so live eyes show unless health is
         // known to be zero or below.
-        var lifeOrDeathEyes = !(mgr?.health?.hp?.Value <= 0);
-        beard1.gameObject.SetActive(i.beardType == 0 && !hideMouth);
-        beard2.gameObject.SetActive(i.beardType == 1 && !hideMouth);
-        beard2Mat.color = beard1Mat.color = i.beardColor;
-        eyes1.gameObject.SetActive(i.eyeType == 0 && lifeOrDeathEyes);
-        eyes2.gameObject.SetActive(i.eyeType == 1 && lifeOrDeathEyes);
-        eyesDead.gameObject.SetActive(!lifeOrDeathEyes);
-        eyes1Mat.color = eyes2Mat.color = eyesDeadMat.color = i.eyeColor;
+        var showLiveEyes = !(mgr?.health?.hp?.Value <= 0);
+        beard1.gameObject.SetActive(looks.beardType == 0 && !hideMouth);
+        beard2.gameObject.SetActive(looks.beardType == 1 && !hideMouth);
+        beard2Mat.color = beard1Mat.color = looks.beardColor;
+        eyes1.gameObject.SetActive(looks.eyeType == 0 && showLiveEyes);
+        eyes2.gameObject.SetActive(looks.eyeType == 1 && showLiveEyes);
+        eyesDead.gameObject.SetActive(!showLiveEyes);
+        eyes1Mat.color = eyes2Mat.color = eyesDeadMat.color = looks.eyeColor;
         // Glasses type 0 shows no glasses, unlike the other types where 0 is the first variant.
-        glasses1.gameObject.SetActive(i.glassesType == 1);
-        glasses2.gameObject.SetActive(i.glassesType == 2);
-        glasses1Mat.color = glasses2Mat.color = i.glassesColor;
-        hair1.gameObject.SetActive(i.hairType == 0 && !wearingSuit);
-        hair2.gameObject.SetActive(i.hairType == 1 && !wearingSuit);
+        glasses1.gameObject.SetActive(looks.glassesType == 1);
+        glasses2.gameObject.SetActive(looks.glassesType == 2);
+        glasses1Mat.color = glasses2Mat.color = looks.glassesColor;
+        hair1.gameObject.SetActive(looks.hairType == 0 && !wearingSuit);
+        hair2.gameObject.SetActive(looks.hairType == 1 && !wearingSuit);
         // Eyebrows share the hair colour.
-        eyebrowsMat.color = hair1Mat.color = hair2Mat.color = i.hairColor;
-        pants1.gameObject.SetActive(i.pantsType == 0 && !wearingSuit);
-        pants2.gameObject.SetActive(i.pantsType == 1 && !wearingSuit);
-        pants1Mat.color = pants2Mat.color = i.pantsColor;
-        shirt1.gameObject.SetActive(i.shirtType == 0 && !wearingSuit);
-        shirt2.gameObject.SetActive(i.shirtType == 1 && !wearingSuit);
-        shirt1Mat.color = shirt2Mat.color = i.shirtColor;
-        bodyArmsMat.color = bodyLegsMat.color = bodyTorsoMat.color = bodyHeadMat.color = i.skinColor;
+        eyebrowsMat.color = hair1Mat.color = hair2Mat.color = looks.hairColor;
+        pants1.gameObject.SetActive(looks.pantsType == 0 && !wearingSuit);
+        pants2.gameObject.SetActive(looks.pantsType == 1 && !wearingSuit);
+        pants1Mat.color = pants2Mat.color = looks.pantsColor;
+        shirt1.gameObject.SetActive(looks.shirtType == 0 && !wearingSuit);
+        shirt2.gameObject.SetActive(looks.shirtType == 1 && !wearingSuit);
+        shirt1Mat.color = shirt2Mat.color = looks.shirtColor;
+        bodyArmsMat.color = bodyLegsMat.color = bodyTorsoMat.color = bodyHeadMat.color = looks.skinColor;
     }
 }
