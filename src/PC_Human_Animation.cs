@@ -51,21 +51,21 @@ public class PC_Human_Animation : PC_Animation // specialized (overridden) anima
             mgr.animator?.SetBool("Swimming", waterPhysics?.inWater ?? false);
         }
 
-        var ai = mgr.animator.GetCurrentAnimatorStateInfo(0);
+        var stateInfo = mgr.animator.GetCurrentAnimatorStateInfo(0);
 
         var type = 0; //0 none, 1 walk, 2 run, 3 swim
-        if (ai.shortNameHash == hashWalk)
+        if (stateInfo.shortNameHash == hashWalk)
             type = 1;
-        if (ai.shortNameHash == hashRun)
+        if (stateInfo.shortNameHash == hashRun)
             type = 2;
-        if (ai.shortNameHash == hashSwim)
+        if (stateInfo.shortNameHash == hashSwim)
             type = 3;
 
         if (lastState == 1 || lastState == 2)
         {
             if (type == 1 || type == 2)
             {
-                int stepNow = StepCount(ai.normalizedTime);
+                int stepNow = StepCount(stateInfo.normalizedTime);
                 int stepLast = StepCount(lastNormalizedTime);
                 if (stepNow > stepLast && Time.time - lastStepSound > 0.1f)
                 {
@@ -76,7 +76,7 @@ public class PC_Human_Animation : PC_Animation // specialized (overridden) anima
         }
         if (lastState == 3 && type == 3)
         {
-            int stepNow = WaterSteps(ai.normalizedTime);
+            int stepNow = WaterSteps(stateInfo.normalizedTime);
             int stepLast = WaterSteps(lastNormalizedTime);
             if (stepNow > stepLast && Time.time - lastStepSound > 0.1f)
             {
@@ -86,7 +86,7 @@ public class PC_Human_Animation : PC_Animation // specialized (overridden) anima
 
         }
 
-        lastNormalizedTime = ai.normalizedTime;
+        lastNormalizedTime = stateInfo.normalizedTime;
         lastState = type;
     }
 }
