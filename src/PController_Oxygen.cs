@@ -76,7 +76,7 @@ public class PController_Oxygen : PController {
 		// every 2 s, because the start time is moved to now minus 10.
 		if (Time.time - drowningStartTime - 10 >= timeBetweenDamageTicks) {
 			// damage. we start being hurt 10 seconds after starting drowning
-			foreach (var v in SessionInfo.instance.playerInfos) PlayDrownSound_Client(v.conn);
+			foreach (var info in SessionInfo.instance.playerInfos) PlayDrownSound_Client(info.conn);
 			drowningStartTime = Time.time - 10;
 			health.TakeHit(10);
 		}
