@@ -146,8 +146,8 @@ public class PController_HealthMgr:PController{
 					float finalDist=3;
 					for(int i=0;i<numHits;i++){
 						var hit=hitResults[i];
-						var c=hit.collider.GetComponent<PController_TerrainExclHandler>();
-						if(c!=null||hit.distance>finalDist)continue;
+						var exclHandler=hit.collider.GetComponent<PController_TerrainExclHandler>();
+						if(exclHandler!=null||hit.distance>finalDist)continue;
 						finalDist=hit.distance;
 					}
 					
