@@ -36,9 +36,9 @@ public class Health : NetworkBehaviour
         hp.Value = Mathf.Clamp(hp.Value - dmg, 0, maxHp.Value);
     }
     [ServerRpc(RequireOwnership = false)]
-    public void SetHP(int val)
+    public void SetHP(int newHp)
     {
-        hp.Value = Mathf.Clamp(val, 0, maxHp.Value);
+        hp.Value = Mathf.Clamp(newHp, 0, maxHp.Value);
     }
 
     private void OnTriggerStay(Collider other)
