@@ -60,11 +60,11 @@ public class P_RelativeToBone : MonoBehaviour
 
         // The owner values apply only when offsetForOwner is non-zero; rotationForOwner alone is
         // ignored.
-        var offs = isOwner && offsetForOwner != Vector3.zero ? offsetForOwner : localOffset;
+        var offset = isOwner && offsetForOwner != Vector3.zero ? offsetForOwner : localOffset;
         var rot = isOwner && offsetForOwner != Vector3.zero ? rotationForOwner : localRotation;
 
         // The offset is applied along the bone's axes, not in world space.
-        transform.position += transform.up * offs.y + transform.forward * offs.z + transform.right * offs.x;
+        transform.position += transform.up * offset.y + transform.forward * offset.z + transform.right * offset.x;
 
         transform.rotation *= Quaternion.Euler(rot);
     }
