@@ -40,7 +40,7 @@ public class WorldCanvasButton : NetworkBehaviour
         var ray = Camera.main.ScreenPointToRay(MouseFix.pos);
         plane.SetNormalAndPosition(canvas.transform.forward, canvas.transform.position);
         var rt = (RectTransform)transform;
-        var isHoveringLMAO = false;
+        var hovering = false;
         if (plane.Raycast(ray, out var enter))
         {
             // Hits only within 2 units in front of the camera count.
@@ -52,20 +52,20 @@ public class WorldCanvasButton : NetworkBehaviour
                     new Vector2(Vector3.Dot(ptLocal, transform.right), Vector3.Dot(ptLocal, transform.up));
                 // The rect is scaled by the world scale, the canvas's included, since the hit point is
                 // measured in world units.
-                var rektt = new Rect(
+                var rect = new Rect(
                     rt.rect.x * transform.lossyScale.x,
                     rt.rect.y * transform.lossyScale.y,
                     rt.rect.width * transform.lossyScale.x,
                     rt.rect.height * transform.lossyScale.y);
-                isHoveringLMAO = rektt.Contains(localPt);
+                hovering = rect.Contains(localPt);
             }
         }
 
         // Fades in or out over 1/20 second.
-        hoverT = Mathf.Clamp01(hoverT + Time.deltaTime * 20 * (isHoveringLMAO ? 1 : -1));
+        hoverT = Mathf.Clamp01(hoverT + Time.deltaTime * 20 * (hovering ? 1 : -1));
         img.color = Color.Lerp(baseColor, hoverColor, hoverT);
 
-        if (isHoveringLMAO)
+        if (hovering)
         {
             if (actionClick.WasPressedThisFrame())
             {
