@@ -53,17 +53,17 @@ public class FishBehavior : MonoBehaviour
     void Update()
     {
         wiggleT += Time.deltaTime;
-        var other = (goingRight ? 1 : -1) * swimDist + xOffset;
+        var edgeX = (goingRight ? 1 : -1) * swimDist + xOffset;
         // Turnaround lasts 2 seconds; speed goes from -1 to +1 along x and wiggle peaks halfway.
         if (turnAroundStartTime > 0)
         {
-            var lol = Mathf.Clamp01((Time.time - turnAroundStartTime) / 2);
-            wiggleT += (1 - Mathf.Pow(Mathf.Abs(2 * (lol - .5f)), 2)) * Time.deltaTime;
+            var turnT = Mathf.Clamp01((Time.time - turnAroundStartTime) / 2);
+            wiggleT += (1 - Mathf.Pow(Mathf.Abs(2 * (turnT - .5f)), 2)) * Time.deltaTime;
 
-            transform.localEulerAngles = Vector3.up * (goingRight ? (-90 + 180 * lol) : (90 + 180 * lol));
-            transform.position += Vector3.right * Time.deltaTime * baseSpeed * (lol * 2 - 1) * (goingRight ? 1 : -1) +
+            transform.localEulerAngles = Vector3.up * (goingRight ? (-90 + 180 * turnT) : (90 + 180 * turnT));
+            transform.position += Vector3.right * Time.deltaTime * baseSpeed * (turnT * 2 - 1) * (goingRight ? 1 : -1) +
                                   new Vector3(0, 0, transform.forward.z) * Time.deltaTime * baseSpeed;
-            if (lol == 1)
+            if (turnT == 1)
             {
                 turnAroundStartTime = 0;
             }
@@ -73,7 +73,7 @@ public class FishBehavior : MonoBehaviour
             transform.position += Vector3.right * Time.deltaTime * baseSpeed * (goingRight ? 1 : -1);
             transform.localEulerAngles = Vector3.up * (goingRight ? 90 : -90);
             // Turns once the fish goes past the edge it is heading toward.
-            if ((goingRight && transform.localPosition.x > other) || (!goingRight && transform.localPosition.x < other))
+            if ((goingRight && transform.localPosition.x > edgeX) || (!goingRight && transform.localPosition.x < edgeX))
             {
                 turnAroundStartTime = Time.time;
                 goingRight = !goingRight; 
@@ -85,10 +85,10 @@ public class FishBehavior : MonoBehaviour
         float t = 0f;
         foreach (var triggerTime in triggerTimes)
         {
-            var lol = MainMenuSceneStuff.instance.music.time < triggerTime
+            var flash = MainMenuSceneStuff.instance.music.time < triggerTime
                 ? 0
                 : Mathf.Clamp01(1f - ((MainMenuSceneStuff.instance.music.time - triggerTime) / 4));
-            t = Mathf.Max(t, lol);
+            t = Mathf.Max(t, flash);
         }
 
         float attackTime = 0.05f;

@@ -40,10 +40,10 @@ public class GlowWormBehavior : MonoBehaviour
         float t = 0f;
         foreach (var triggerTime in triggerTimes)
         {
-            var lol = MainMenuSceneStuff.instance.music.time < triggerTime
+            var flash = MainMenuSceneStuff.instance.music.time < triggerTime
                 ? 0
                 : Mathf.Clamp01(1f - ((MainMenuSceneStuff.instance.music.time - triggerTime) / glowDuration));
-            t = Mathf.Max(t, lol);
+            t = Mathf.Max(t, flash);
         }
         if (t > 0)
         {
