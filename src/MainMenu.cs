@@ -40,11 +40,11 @@ public class MainMenu : MonoBehaviour {
 	
 	void OnDisable() {
 		if (InstanceFinder.NetworkManager?.ClientManager != null) {
-			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState -= OnClientConnnectionState;
+			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState -= OnClientConnectionState;
 		}
 	}
 
-	void OnClientConnnectionState(ClientConnectionStateArgs args) {
+	void OnClientConnectionState(ClientConnectionStateArgs args) {
 		if (args.ConnectionState == LocalConnectionState.Started) {
 			SceneManager.LoadScene("Game");
 		}
@@ -72,7 +72,7 @@ public class MainMenu : MonoBehaviour {
 
 		if (!inited) {
 			inited = true;
-			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState += OnClientConnnectionState;
+			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState += OnClientConnectionState;
 		}
 		
 		Cursor.lockState = CursorLockMode.None;
