@@ -91,13 +91,13 @@ public class MainMenu : MonoBehaviour {
 				Steamworks.CSteamID steamID = Steamworks.SteamFriends.GetFriendByIndex(i, Steamworks.EFriendFlags.k_EFriendFlagImmediate);
 				
 				// Friends not in a game are skipped before their connect string is read.
-				if (!Steamworks.SteamFriends.GetFriendGamePlayed(steamID, out var fgi)) continue;
+				if (!Steamworks.SteamFriends.GetFriendGamePlayed(steamID, out var gameInfo)) continue;
 				
 				var connectStr = Steamworks.SteamFriends.GetFriendRichPresence(steamID, "connect");
 				
 				// Only friends whose game ID is 480 get a row; their "connect" rich presence
 				// becomes the row's address.
-				if (fgi.m_gameID.m_GameID == 480UL) {
+				if (gameInfo.m_gameID.m_GameID == 480UL) {
 					var friendName = Steamworks.SteamFriends.GetFriendPersonaName(steamID);
 					CreateJoinClickable(friendName, connectStr);
 				}
@@ -131,7 +131,7 @@ public class MainMenu : MonoBehaviour {
 	void JoinRowSelected(object data) {
 		// On a Multipass transport the Steam client transport is chosen and given the friend's
 		// address before connecting.
-		if (InstanceFinder.NetworkManager.TransportManager.Transport as Multipass is Multipass m) {
+		if (InstanceFinder.NetworkManager.TransportManager.Transport is Multipass m) {
 			m.SetClientTransport<FishySteamworks.FishySteamworks>().SetClientAddress((string)data);
 		}
 		InstanceFinder.NetworkManager.ClientManager.StartConnection();
@@ -143,7 +143,7 @@ public class MainMenu : MonoBehaviour {
 	public void HostSelected(object a) {
 		InstanceFinder.NetworkManager.ServerManager.StartConnection();
 		
-		if (InstanceFinder.NetworkManager.TransportManager.Transport as Multipass is Multipass m) {
+		if (InstanceFinder.NetworkManager.TransportManager.Transport is Multipass m) {
 			m.SetClientTransport<FishySteamworks.FishySteamworks>();
 		}
 		InstanceFinder.NetworkManager.ClientManager.StartConnection();
