@@ -96,8 +96,7 @@ public class ConnectionManager : MonoBehaviour {
 	/// </summary>
 	public static string GetServerSteamID() {
 		if (InstanceFinder.ServerManager.IsAnyServerStarted()) {
-			var m_SteamID = SteamUser.GetSteamID();
-			return m_SteamID.m_SteamID.ToString();
+			return SteamUser.GetSteamID().m_SteamID.ToString();
 		} else if (InstanceFinder.ClientManager.Connection.IsActive) {
 			return InstanceFinder.TransportManager.Transport.GetClientAddress();
 		} else {
@@ -129,12 +128,12 @@ public class ConnectionManager : MonoBehaviour {
 			Clickable.RegisterInteractableCanvas(canvas);
 		}
 		
-		var server_SteamID = GetServerSteamID();
+		var serverSteamID = GetServerSteamID();
 		
-		if (server_SteamID != "") {
-			SteamFriends.SetRichPresence("connect", server_SteamID);
+		if (serverSteamID != "") {
+			SteamFriends.SetRichPresence("connect", serverSteamID);
 			
-			SteamFriends.SetRichPresence("steam_player_group", server_SteamID);
+			SteamFriends.SetRichPresence("steam_player_group", serverSteamID);
 			SteamFriends.SetRichPresence("steam_player_group_size", (SessionInfo.instance?.playerInfos?.Count ?? 0).ToString());
 		} else {
 			SteamFriends.SetRichPresence("connect", "");
@@ -152,7 +151,7 @@ public class ConnectionManager : MonoBehaviour {
 		if (args.ConnectionState == LocalConnectionState.Stopping || args.ConnectionState == LocalConnectionState.Stopped) {
 			// A stop within 3 s of timeDisconnectExpected counts as intended, so no error is
 			// shown.
-			if (timeDisconnectExpected is {} t && Time.time - t < 3f) {
+			if (timeDisconnectExpected is {} expectedTime && Time.time - expectedTime < 3f) {
 				if (args.ConnectionState == LocalConnectionState.Stopping) {
 					message = "Disconnecting...";
 				} else {
