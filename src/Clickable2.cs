@@ -81,13 +81,13 @@ public class Clickable2 : MonoBehaviour
 
         if (clickTime != null)
         {
-            float j = Mathf.Clamp01((Time.time - clickTime.Value) * animationSpeed);
+            float blend = Mathf.Clamp01((Time.time - clickTime.Value) * animationSpeed);
 
-            bool done = j == 1;
+            bool done = blend == 1;
 
-            j = Mathf.Sin((Mathf.PI - Mathf.Asin(1 / overshoot)) * j) * overshoot;
+            blend = Mathf.Sin((Mathf.PI - Mathf.Asin(1 / overshoot)) * blend) * overshoot;
 
-            bgInner.color = Color.LerpUnclamped(colorDefault.Value, colorClicked, j);
+            bgInner.color = Color.LerpUnclamped(colorDefault.Value, colorClicked, blend);
             if (done)
             {
                 if (!stayClicked)
@@ -108,9 +108,8 @@ public class Clickable2 : MonoBehaviour
         }
         else
         {
-            float j = hoverT;
             // Hover reaches at most halfway to the clicked color.
-            bgInner.color = Color.LerpUnclamped(colorDefault.Value, colorClicked, j * 0.5f);
+            bgInner.color = Color.LerpUnclamped(colorDefault.Value, colorClicked, hoverT * 0.5f);
             if (contained && actionClick.WasPressedThisFrame())
             {
                 clickTime = Time.time;
