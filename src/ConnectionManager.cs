@@ -112,9 +112,9 @@ public class ConnectionManager : MonoBehaviour {
 		
 		if (message != "") {
 			// Fades the overlay in or out over about 0.1 s; the backdrop reaches alpha 0.69.
-			t = Mathf.Clamp01(t + (Time.deltaTime * 10));
+			t = Mathf.Clamp01(t + Time.deltaTime * 10);
 		} else {
-			t = Mathf.Clamp01(t - (Time.deltaTime * 10));
+			t = Mathf.Clamp01(t - Time.deltaTime * 10);
 		}
 		
 		bg.color = new Color(0, 0, 0, t * 0.69f);

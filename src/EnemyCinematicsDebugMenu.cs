@@ -135,7 +135,7 @@ public class EnemyCinematicsDebugMenu : CustomDebugSection
                 }
                 else
                 {
-                    brainsToReenable = (bodiesWithBrainsDisabled[lastBody] = new List<PBrain>());
+                    brainsToReenable = bodiesWithBrainsDisabled[lastBody] = new List<PBrain>();
                     lastBody.GetComponentsInChildren(brainsToReenable);
                     foreach (var brain in brainsToReenable)
                     {

@@ -24,7 +24,7 @@ public class SliderBar : MonoBehaviour
             Vector2 size = Vector2.Scale(bar.rect.size, bar.transform.lossyScale);
             pip.SetInsetAndSizeFromParentEdge(
                 RectTransform.Edge.Left,
-                (size.x) * value - pip.sizeDelta.x * 0.5f,
+                size.x * value - pip.sizeDelta.x * 0.5f,
                 pip.sizeDelta.x
             );
             _t = value;
