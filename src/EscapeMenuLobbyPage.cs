@@ -88,6 +88,6 @@ public class EscapeMenuLobbyPage : MonoBehaviour
 
             newRowIndex += 1;
         }
-        this.txtYoureAlone.enabled = newRowIndex == 0;
+        txtYoureAlone.enabled = newRowIndex == 0;
     }
 }

@@ -22,6 +22,6 @@ public class ScreenFadeToBlack : MonoBehaviour
 	void Update() {
 		// A full fade in either direction takes 0.5 s.
 		t = Mathf.Clamp01(t + Time.deltaTime * 2f * (isBlack ? 1 : -1));
-		img.color = new Color(0,0,0, t * 1);
+		img.color = new Color(0,0,0, t);
 	}
 }
