@@ -78,7 +78,7 @@ public class ConnectionManager : MonoBehaviour {
 		InstanceFinder.ClientManager.StartConnection();
 	}
 	
-	void OKSelected(object a) {
+	void OKSelected(object data) {
 		if (confirmToClear) {
 			message = "";
 		}

@@ -140,7 +140,7 @@ public class MainMenu : MonoBehaviour {
 	/// <summary>
 	/// The local server starts first, then the local client joins it through the Steam transport.
 	/// </summary>
-	public void HostSelected(object a) {
+	public void HostSelected(object data) {
 		InstanceFinder.NetworkManager.ServerManager.StartConnection();
 		
 		if (InstanceFinder.NetworkManager.TransportManager.Transport is Multipass m) {
@@ -149,11 +149,11 @@ public class MainMenu : MonoBehaviour {
 		InstanceFinder.NetworkManager.ClientManager.StartConnection();
 	}
 	
-	public void JoinSelected(object a) {
+	public void JoinSelected(object data) {
 		menuState = 1;
 	}
 	
-	public void BackSelected(object a) {
+	public void BackSelected(object data) {
 		menuState = 0;
 		
 		ClearJoinButtons();
@@ -167,7 +167,7 @@ public class MainMenu : MonoBehaviour {
 		joinBtnsInitialized = false;
 	}
 	
-	public void ExitSelected(object a) {
+	public void ExitSelected(object data) {
 		Application.Quit();
 	}
 	
