@@ -26,11 +26,11 @@ public class EscapeMenuMouseSense : MonoBehaviour
 		}
 	}
 
-	void Multiply(float val) {
+	void Multiply(float factor) {
 		if (sense < 0) sense = SettingsManager.Get<float>("mouse_sensitivity");
 		// Clamped to the range 0.0001..1. The displayed value is the sensitivity times 100 to one
 		// decimal, so 0.25 shows as 25.
-		sense = Mathf.Clamp(sense * val, 0.0001f, 1f);
+		sense = Mathf.Clamp(sense * factor, 0.0001f, 1f);
 		SettingsManager.Set("mouse_sensitivity", sense);
 		senseText.text = (Mathf.RoundToInt(sense * 1000) / 10f).ToString();
 	}
