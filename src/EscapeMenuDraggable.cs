@@ -44,8 +44,8 @@ public class EscapeMenuDraggable : MonoBehaviour {
 		if (volumeMixerGroup != null) {
 			// Linear volume is turned into decibels: t of 0.5 gives about -6 dB and t of 1 gives 0
 			// dB.
-			float val = t < 0.0001f ? 0 : Mathf.Log10(Mathf.Clamp01(t)) * 20;
-			volumeMixerGroup.audioMixer.SetFloat(volumeKey, val);
+			float decibels = t < 0.0001f ? 0 : Mathf.Log10(Mathf.Clamp01(t)) * 20;
+			volumeMixerGroup.audioMixer.SetFloat(volumeKey, decibels);
 			SettingsManager.Set(volumeKey, t);
 		}
 	}
