@@ -40,11 +40,11 @@ public class MainMenu : MonoBehaviour {
 	
 	void OnDisable() {
 		if (InstanceFinder.NetworkManager?.ClientManager != null) {
-			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState -= OnClientConnnectionState;
+			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState -= OnClientConnectionState;
 		}
 	}
 
-	void OnClientConnnectionState(ClientConnectionStateArgs args) {
+	void OnClientConnectionState(ClientConnectionStateArgs args) {
 		if (args.ConnectionState == LocalConnectionState.Started) {
 			SceneManager.LoadScene("Game");
 		}
@@ -72,7 +72,7 @@ public class MainMenu : MonoBehaviour {
 
 		if (!inited) {
 			inited = true;
-			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState += OnClientConnnectionState;
+			InstanceFinder.NetworkManager.ClientManager.OnClientConnectionState += OnClientConnectionState;
 		}
 		
 		Cursor.lockState = CursorLockMode.None;
@@ -91,13 +91,13 @@ public class MainMenu : MonoBehaviour {
 				Steamworks.CSteamID steamID = Steamworks.SteamFriends.GetFriendByIndex(i, Steamworks.EFriendFlags.k_EFriendFlagImmediate);
 				
 				// Friends not in a game are skipped before their connect string is read.
-				if (!Steamworks.SteamFriends.GetFriendGamePlayed(steamID, out var fgi)) continue;
+				if (!Steamworks.SteamFriends.GetFriendGamePlayed(steamID, out var gameInfo)) continue;
 				
 				var connectStr = Steamworks.SteamFriends.GetFriendRichPresence(steamID, "connect");
 				
 				// Only friends whose game ID is 480 get a row; their "connect" rich presence
 				// becomes the row's address.
-				if (fgi.m_gameID.m_GameID == 480UL) {
+				if (gameInfo.m_gameID.m_GameID == 480UL) {
 					var friendName = Steamworks.SteamFriends.GetFriendPersonaName(steamID);
 					CreateJoinClickable(friendName, connectStr);
 				}
@@ -131,7 +131,7 @@ public class MainMenu : MonoBehaviour {
 	void JoinRowSelected(object data) {
 		// On a Multipass transport the Steam client transport is chosen and given the friend's
 		// address before connecting.
-		if (InstanceFinder.NetworkManager.TransportManager.Transport as Multipass is Multipass m) {
+		if (InstanceFinder.NetworkManager.TransportManager.Transport is Multipass m) {
 			m.SetClientTransport<FishySteamworks.FishySteamworks>().SetClientAddress((string)data);
 		}
 		InstanceFinder.NetworkManager.ClientManager.StartConnection();
@@ -140,20 +140,20 @@ public class MainMenu : MonoBehaviour {
 	/// <summary>
 	/// The local server starts first, then the local client joins it through the Steam transport.
 	/// </summary>
-	public void HostSelected(object a) {
+	public void HostSelected(object data) {
 		InstanceFinder.NetworkManager.ServerManager.StartConnection();
 		
-		if (InstanceFinder.NetworkManager.TransportManager.Transport as Multipass is Multipass m) {
+		if (InstanceFinder.NetworkManager.TransportManager.Transport is Multipass m) {
 			m.SetClientTransport<FishySteamworks.FishySteamworks>();
 		}
 		InstanceFinder.NetworkManager.ClientManager.StartConnection();
 	}
 	
-	public void JoinSelected(object a) {
+	public void JoinSelected(object data) {
 		menuState = 1;
 	}
 	
-	public void BackSelected(object a) {
+	public void BackSelected(object data) {
 		menuState = 0;
 		
 		ClearJoinButtons();
@@ -167,7 +167,7 @@ public class MainMenu : MonoBehaviour {
 		joinBtnsInitialized = false;
 	}
 	
-	public void ExitSelected(object a) {
+	public void ExitSelected(object data) {
 		Application.Quit();
 	}
 	
