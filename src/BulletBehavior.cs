@@ -13,7 +13,7 @@ public class BulletBehavior : MonoBehaviour
     public float maxDistance = 500f;
     private float travelTime;
     private float killTime;
-    public BulletBehavior.OnHit onHit;
+    public OnHit onHit;
 
     private void Update()
     {

@@ -48,7 +48,7 @@ public class BulletExplosionBehavior : NetworkBehaviour
         var ft = Mathf.Clamp01((Time.time - timeCreated) / 0.1f);
         visuals.transform.localScale = Vector3.one * (1 - ft);
         
-        if (base.IsServerStarted && Time.time - timeCreated > 2)
+        if (IsServerStarted && Time.time - timeCreated > 2)
         {
             Despawn(gameObject);
             Destroy(gameObject);

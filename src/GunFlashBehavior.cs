@@ -30,7 +30,7 @@ public class GunFlashBehavior : NetworkBehaviour
         visuals.transform.localScale = Vector3.one * (1 - ft);
         
         // Only the server despawns, after 2 seconds.
-        if (base.IsServerStarted && Time.time - timeCreated > 2)
+        if (IsServerStarted && Time.time - timeCreated > 2)
         {
             Despawn(gameObject);
             Destroy(gameObject);

@@ -14,7 +14,7 @@ using Random = UnityEngine.Random;
 
 public class HardpointGunBehavior : NetworkBehaviour
 {
-	public readonly SyncVar<FishNet.Object.NetworkObject> lookProxy = new SyncVar<FishNet.Object.NetworkObject>();
+	public readonly SyncVar<NetworkObject> lookProxy = new SyncVar<NetworkObject>();
 	bool initialized;
 
 	public Transform rotator;

@@ -20,7 +20,7 @@ public class PC_Pufferfish_Brain : PBrain
     public override bool ShouldControlBehavior()
     {
         // Takes control only while its owner is not active.
-        return !base.Owner.IsActive;
+        return !Owner.IsActive;
     }
 
     public override void Do()
