@@ -62,7 +62,7 @@ public class BulletExplosionBehavior : NetworkBehaviour
         controllerStarted = true;
         
         // Trigger colliders are included, so existing hole colliders are found too.
-        var potential = Physics.OverlapSphereNonAlloc(transform.position, 0.33749998f, hitColliders,
+        var hitCount = Physics.OverlapSphereNonAlloc(transform.position, 0.33749998f, hitColliders,
             -1, QueryTriggerInteraction.Collide);
 
         holeables.Clear();
@@ -72,7 +72,7 @@ public class BulletExplosionBehavior : NetworkBehaviour
         float closestHoleableDist = 0;
         var toleranceSize = new Vector3(0.75f, 0.35f, 0.75f);
         
-        for (var i = 0; i < potential; i++)
+        for (var i = 0; i < hitCount; i++)
         {
             var potentialCol = hitColliders[i];
             if (potentialCol.TryGetOrParent(out Holeable holeable) && holeable.holes.Count < Holeable.MAX_HOLES)

@@ -251,10 +251,10 @@ public class HardpointGunBehavior : NetworkBehaviour
 		int hitCount = Physics.OverlapSphereNonAlloc(pos, 0.5f, results);
 		for (int i = 0; i < hitCount; i++)
 		{
-			var hth = results[i].GetComponent<Health>();
-			if (hth != null)
+			var health = results[i].GetComponent<Health>();
+			if (health != null)
 			{
-				hth.TakeHit(1);
+				health.TakeHit(1);
 			}
 		}
 	}

@@ -17,7 +17,7 @@ public class HurtBox : NetworkBehaviour
         mgr = GetComponentInParent<PControllerManager>();
     }
 
-    Dictionary<Health, float> hpTpLastDamageTime = new Dictionary<Health, float>();
+    Dictionary<Health, float> lastDamageTimes = new Dictionary<Health, float>();
 
     private void OnTriggerStay(Collider other)
     {
@@ -25,12 +25,12 @@ public class HurtBox : NetworkBehaviour
         var hp = other.GetComponentInParent<Health>();
         if (hp == null || hp == mgr.health) return;
         if (hp.Owner.IsActive && !hp.IsOwner) return; // only call on the client!
-        var lastDamage = hpTpLastDamageTime.TryGetValue(hp, out var ldt) ? ldt : -99;
+        var lastDamage = lastDamageTimes.TryGetValue(hp, out var ldt) ? ldt : -99;
         if(Time.time - lastDamage < 3)
         {
             return;
         }
-        hpTpLastDamageTime[hp] = Time.time;
+        lastDamageTimes[hp] = Time.time;
         if(hp.IsController)
             Hit(hp);
     }
