@@ -143,23 +143,23 @@ public class GunnerSeat : Seat
         rst.Sub.tiler.TryGetTiles(35, allTiles);
 
         guns.Clear();
-        foreach (var rst in allTiles)
+        foreach (var tile in allTiles)
         {
-            if (rst.Get<HardpointChannelData>()?.channel == channel)
+            if (tile.Get<HardpointChannelData>()?.channel == channel)
             {
-                var bhvr = rst.GetComponent<HardpointGunBehavior>();
-                bhvr.seat = this;
-                guns.Add(bhvr);
+                var hardpointGun = tile.GetComponent<HardpointGunBehavior>();
+                hardpointGun.seat = this;
+                guns.Add(hardpointGun);
             }
         }
         
         allTiles.Clear();
         rst.Sub.tiler.TryGetTiles(54, allTiles);
-        foreach (var rst in allTiles)
+        foreach (var tile in allTiles)
         {
-            if (rst.Get<HardpointChannelData>()?.channel == channel)
+            if (tile.Get<HardpointChannelData>()?.channel == channel)
             {
-                ammoContainer = rst.GetComponent<ContainerSpawner>();
+                ammoContainer = tile.GetComponent<ContainerSpawner>();
                 break;
             }
         }
