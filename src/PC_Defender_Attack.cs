@@ -98,10 +98,10 @@ public class PC_Defender_Attack : PController
                 hitHealths.Clear();
                 // Hits are checked only on the controller; the buffer caps results at 100
                 // colliders.
-                var num = Physics.OverlapSphereNonAlloc(attackSpot, 0.4f, this.attackResults);
-                for (int i = 0; i < num; i++)
+                var hitCount = Physics.OverlapSphereNonAlloc(attackSpot, 0.4f, attackResults);
+                for (int i = 0; i < hitCount; i++)
                 {
-                    Health health = this.attackResults[i].GetComponentInParent<Health>();
+                    Health health = attackResults[i].GetComponentInParent<Health>();
                     if (health != null)
                     {
                         // Skips the guard's own health and any target already hit through another

@@ -60,22 +60,22 @@ public class PC_Defender_Brain : PBrain
 
         Vector3 diff = target - eyes;
         bool blocked = false;
-        var num = Physics.RaycastNonAlloc(eyes, diff.normalized, hits, diff.magnitude, Stuff.EnemySightMaskNoTerrain, QueryTriggerInteraction.Ignore);
-        for (int i = 0; i < num; i++)
+        var hitCount = Physics.RaycastNonAlloc(eyes, diff.normalized, hits, diff.magnitude, Stuff.EnemySightMaskNoTerrain, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < hitCount; i++)
         {
             Transform hitT = hits[i].collider.transform;
-            bool isithim = false;
+            bool isSelfOrTarget = false;
             // Walks parents so hits on child colliders of either body don't count as blockers.
             for (; hitT != null; hitT = hitT.parent)
             {
                 if (hitT == this.transform || hitT == mgr.transform || hitT == mgr.physicsProxy.transform)
                 {
-                    isithim = true;
+                    isSelfOrTarget = true;
                     break;
                 }
             }
 
-            if (!isithim)
+            if (!isSelfOrTarget)
             {
                 UnityEngine.Debug.DrawLine(hits[i].point, hits[i].point + Vector3.up * 0.5f, Color.black);
                 blocked = true;
@@ -115,10 +115,9 @@ public class PC_Defender_Brain : PBrain
 
         if (IsController)
         {
-            // Despite the names these hold plain distances; starting just past wakeRange means
-            // nobody farther can count.
-            float minDistSqr = this.wakeRange + 1.0f;
-            float minTargetDistSqr = this.wakeRange + 1.0f;
+            // Starting just past wakeRange means nobody farther can count.
+            float minDist = wakeRange + 1.0f;
+            float minTargetDist = wakeRange + 1.0f;
             PControllerManager attackTarget = null;
             if (this.mgr.health.hp.Value > 0)
             {
@@ -133,17 +132,17 @@ public class PC_Defender_Brain : PBrain
                         // acos 0.45 is about 63.
                         if (Vector3.Dot(this.transform.forward, diff.normalized) > 0.45f)
                         {
-                            if (dist < minTargetDistSqr)
+                            if (dist < minTargetDist)
                             {
                                 canSee = CanSee(other);
                                 if (canSee.Value)
                                 {
-                                    minTargetDistSqr = dist;
+                                    minTargetDist = dist;
                                     attackTarget = other;
                                 }
                             }
                         }
-                        if (dist < minDistSqr)
+                        if (dist < minDist)
                         {
                             // canSee is cached so a player checked for targeting isn't raycast
                             // twice.
@@ -153,7 +152,7 @@ public class PC_Defender_Brain : PBrain
                             }
                             if (canSee.Value)
                             {
-                                minDistSqr = dist;
+                                minDist = dist;
                             }
                         }
                     }
@@ -161,10 +160,10 @@ public class PC_Defender_Brain : PBrain
             }
 
             // Ranges nest: wake at 15, track at 10, strike at 5 by default.
-            brain.attackInput = minTargetDistSqr < attackRange;
-            this.wdAnimation.awake.Value = minDistSqr < wakeRange;
-            this.targetObj.Value = minTargetDistSqr < detectRange ? attackTarget?.NetworkObject : null;
-            dbgNearest = minDistSqr;
+            brain.attackInput = minTargetDist < attackRange;
+            wdAnimation.awake.Value = minDist < wakeRange;
+            targetObj.Value = minTargetDist < detectRange ? attackTarget?.NetworkObject : null;
+            dbgNearest = minDist;
         }
 
         this.audioSource.enabled = mgr.health.hp.Value > 0;
