@@ -44,13 +44,13 @@ public class PC_Leech_Attack : PController
         // Keeps the current grip; holeables and otherHoleNearby then keep their last values.
         if (leechBrain.latchedHoleable != null) return;
 
-        int num = Physics.OverlapSphereNonAlloc(mouth.position,0.75f, colliders, -1,QueryTriggerInteraction.Collide);
+        int hitCount = Physics.OverlapSphereNonAlloc(mouth.position,0.75f, colliders, -1,QueryTriggerInteraction.Collide);
         holeables.Clear();
         Holeable nearestHoleable = null;
         otherHoleNearby = false;
-        // Stores a plain distance despite the name; the null check makes the first candidate win.
-        float minSqDist = 0.0f;
-        for (int i = 0; i < num; i++)
+        // The null check makes the first candidate win.
+        float minDist = 0.0f;
+        for (int i = 0; i < hitCount; i++)
         {
             Collider c = colliders[i];
             if (c.TryGetOrParent(out Holeable holeable))
@@ -63,9 +63,9 @@ public class PC_Leech_Attack : PController
                         holeables.Add(holeable);
 
                         float dist = (c.ClosestPoint(transform.position) - transform.position).magnitude;
-                        if (nearestHoleable == null || dist < minSqDist)
+                        if (nearestHoleable == null || dist < minDist)
                         {
-                            minSqDist = dist;
+                            minDist = dist;
                             nearestHoleable = holeable;
                         }
                     }
