@@ -166,7 +166,7 @@ public class PC_Leech_Brain : PBrain
                         var hitCount = Physics.RaycastNonAlloc(new Ray(transform.position, dir.normalized),
                             hits, m, Stuff.EnemySightMask);
 
-                        var hitSelfOrPlayer = false;
+                        var blocked = false;
                         for (var i = 0; i < hitCount; i++)
                         {
                             if (hits[i].collider.gameObject == mgr.gameObject) continue;
@@ -174,10 +174,10 @@ public class PC_Leech_Brain : PBrain
                                 continue;
                             var hitMgr = hits[i].collider.gameObject.GetComponentInParent<PControllerManager>();
                             if (hitMgr != null && hitMgr == mgr) continue;
-                            hitSelfOrPlayer = true;
+                            blocked = true;
                         }
 
-                        if (hitSelfOrPlayer) continue;
+                        if (blocked) continue;
 
                         // A visible swimmer closer than the best sub wins and clears the sub
                         // choice.
@@ -282,31 +282,31 @@ public class PC_Leech_Brain : PBrain
             var posDirNorm = posDir.normalized;
             // Picks whichever of the sub's ±right and ±up axes best matches the direction to the
             // waypoint. The staging point is 20 units back from the waypoint along that axis.
-            var dist = Vector3.Dot(posDirNorm, t.right);
-            var newWp = t.right;
+            var bestDot = Vector3.Dot(posDirNorm, t.right);
+            var bestAxis = t.right;
 
-            var newDist = Vector3.Dot(posDirNorm, -t.right);
-            if (newDist > dist)
+            var dot = Vector3.Dot(posDirNorm, -t.right);
+            if (dot > bestDot)
             {
-                dist = newDist;
-                newWp = -t.right;
+                bestDot = dot;
+                bestAxis = -t.right;
             }
 
-            newDist = Vector3.Dot(posDirNorm, t.up);
-            if (newDist > dist)
+            dot = Vector3.Dot(posDirNorm, t.up);
+            if (dot > bestDot)
             {
-                dist = newDist;
-                newWp = t.up;
+                bestDot = dot;
+                bestAxis = t.up;
             }   
 
-            newDist = Vector3.Dot(posDirNorm, -t.up);
-            if (newDist > dist)
+            dot = Vector3.Dot(posDirNorm, -t.up);
+            if (dot > bestDot)
             {
-                dist = newDist;
-                newWp = -t.up;
+                bestDot = dot;
+                bestAxis = -t.up;
             }
             
-            wp += newWp * -20;
+            wp += bestAxis * -20;
             
             brain.SetLookDir(wp - transform.position);
             Debug.DrawLine(transform.position, wp);
@@ -323,8 +323,8 @@ public class PC_Leech_Brain : PBrain
         if (state == 3)
         {
             var t = target;
-            var t2 = cOffset.x * t.right + cOffset.y * t.up + cOffset.z * t.forward;
-            var wp = t.position + t2;
+            var offsetRotated = cOffset.x * t.right + cOffset.y * t.up + cOffset.z * t.forward;
+            var wp = t.position + offsetRotated;
             brain.SetMove(wp, 0.15f);
             brain.SetLookDir(wp - transform.position);
             Debug.DrawLine(transform.position, wp);
@@ -413,11 +413,11 @@ public class PC_Leech_Brain : PBrain
             var rawDir = target.transform.position - transform.position;
             var dir = rawDir.normalized;
             // Aims the mouth one unit above the target's position.
-            var dir2 = (transform.position - leechAttack.mouth.position) + Vector3.up;
+            var aimOffset = (transform.position - leechAttack.mouth.position) + Vector3.up;
             
             latchDir = dir;
             brain.SetLookDir(dir);
-            brain.SetMove(target.transform.position + dir2, 0.15f);
+            brain.SetMove(target.transform.position + aimOffset, 0.15f);
         }
     }
 
