@@ -82,16 +82,16 @@ public class PController_Ping : PController {
 
 		eyeAreaMatrix = eyeArea.transform.worldToLocalMatrix;
 
-		bool l_canIPing = false;
+		bool canPing = false;
 		// Pinging is allowed only when the active look controller has lower priority than this one
 		// and no seat is active.
 		if (mgr.activeLookInputController != null && mgr.activeLookInputController.priority < priority && !Seat.anyActiveSeats && pingAction.IsPressed()) {
-			l_canIPing = true;
+			canPing = true;
 			var ray = mgr.LookRay();
-			int hits = Physics.RaycastNonAlloc(ray, raycastHits, 50f, Stuff.HandInteractLayerMask, QueryTriggerInteraction.Ignore);
+			int hitCount = Physics.RaycastNonAlloc(ray, raycastHits, 50f, Stuff.HandInteractLayerMask, QueryTriggerInteraction.Ignore);
 			// Starts at the ray length, so a ray with no valid hit places the dot 50 units out.
 			float hitDist = 50;
-			for (int i = 0; i < hits; i++) {
+			for (int i = 0; i < hitCount; i++) {
 				var hit = raycastHits[i];
 				if (hit.distance < hitDist &&
 						hit.collider.gameObject != mgr.physicsProxy.gameObject &&
@@ -101,19 +101,19 @@ public class PController_Ping : PController {
 					// other players.
 					if (hit.collider.isTrigger && hit.collider.GetComponentInParent<PControllerManager>() == null) continue;
 					var tp = hit.collider.gameObject.GetComponent<TransparentToPing>();
-					if (tp != null && tp != null) continue;
+					if (tp != null) continue;
 					hitDist = hit.distance;
 				}
 			}
 			Vector3 hitPoint = ray.origin + ray.direction * hitDist;
-			var sub = SubBehaviour.SubAt(hitPoint);
-			// If the point is not inside a sub, sb stays null and the point is set without a sub.
-			SubBehaviour.idToSub.TryGetValue(sub, out var sb);
-			proxy.Value.Set(sb, hitPoint);
+			var subId = SubBehaviour.SubAt(hitPoint);
+			// If the point is not inside a sub, sub stays null and the point is set without a sub.
+			SubBehaviour.idToSub.TryGetValue(subId, out var sub);
+			proxy.Value.Set(sub, hitPoint);
 		}
 		// The RPC is sent only on a change, not every frame.
-		if (l_canIPing != ownerIsPinging) {
-			ownerIsPinging = l_canIPing;
+		if (canPing != ownerIsPinging) {
+			ownerIsPinging = canPing;
 			SetIsPinging(ownerIsPinging);
 		}
 
