@@ -38,7 +38,7 @@ public class PController_TankGuns : PController
         audioSource.spatialBlend = 1;
         audioSource.volume = 0.8f;
 
-        AudioEffectsManager a = gameObject.AddComponent<AudioEffectsManager>();
+        gameObject.AddComponent<AudioEffectsManager>();
     }
 
     [ServerRpc]
@@ -47,7 +47,7 @@ public class PController_TankGuns : PController
         shotCount.Value++;
     }
 
-    public override bool ShouldLookInputBeActive() => ((useAction?.IsPressed() ?? false) && inv.UsableSelectedItem?.def?.Get<UseData>()?.useType == "tank_gun" && !Seat.anyActiveSeats && !HotbarUI.instance.isControllingMouse);
+    public override bool ShouldLookInputBeActive() => (useAction?.IsPressed() ?? false) && inv.UsableSelectedItem?.def?.Get<UseData>()?.useType == "tank_gun" && !Seat.anyActiveSeats && !HotbarUI.instance.isControllingMouse;
     public override bool ShouldRun() => true;
 
     public LayerMask collisionMask;
@@ -75,7 +75,7 @@ public class PController_TankGuns : PController
         if (!active) return;
 
         mgr.MouseBoundaryCameraRotation();
-        Vector3 rhProg = mgr.PositionRightHandForToolUse(0.000f);
+        mgr.PositionRightHandForToolUse(0.000f);
 
         if (actionClick.WasPressedThisFrame() && Time.time - lastFireTime > fireDelay)
         {
@@ -103,18 +103,18 @@ public class PController_TankGuns : PController
             ownerShotCount++;
             Shoot();
 
-            CameraPoint mf = GetComponentInChildren<CameraPoint>();
-            mf.shakeIntensity = 1;
-            mf.shakeTime = 0.3f;
+            CameraPoint cameraPoint = GetComponentInChildren<CameraPoint>();
+            cameraPoint.shakeIntensity = 1;
+            cameraPoint.shakeTime = 0.3f;
 
-            GameObject go2 = Instantiate(muzzleFlashPrefab);
+            GameObject muzzleFlash = Instantiate(muzzleFlashPrefab);
             Vector3 diff = (handSync.lastRenderedRHWP - transform.position);
             // Flattened horizontal direction from the body to the hand, used to push the muzzle
             // flash 0.3 units outward.
             diff = (diff - (Vector3.up * diff.y)).normalized;
-            go2.transform.position = handSync.lastRenderedRHWP + diff * 0.3f + Camera.main.transform.up * 0.05f;
-            go2.transform.rotation = Quaternion.LookRotation(rCamera.direction);
-            Spawn(go2);
+            muzzleFlash.transform.position = handSync.lastRenderedRHWP + diff * 0.3f + Camera.main.transform.up * 0.05f;
+            muzzleFlash.transform.rotation = Quaternion.LookRotation(rCamera.direction);
+            Spawn(muzzleFlash);
         }
     }
 }
