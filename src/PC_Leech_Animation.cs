@@ -70,14 +70,14 @@ public class PC_Leech_Animation : PC_Animation
             segments[i].position = prevPos[i];
         }
 
-        var doing = pcLeechAttack.latchTime.Value != 0 || pcLeechBrain.chasingPlayer.Value;
-        int spind = doing ? 1 : -1;
-        spinT = Mathf.Clamp01(spinT + spind * Time.deltaTime);
+        var grinding = pcLeechAttack.latchTime.Value != 0 || pcLeechBrain.chasingPlayer.Value;
+        int spinDir = grinding ? 1 : -1;
+        spinT = Mathf.Clamp01(spinT + spinDir * Time.deltaTime);
         // Spin speed ramps up almost instantly once spinT passes 0.2.
         spinAngle += Mathf.Clamp01((spinT - 0.2f) * 360 ) * Time.deltaTime;
         teeth.localEulerAngles = Vector3.up * spinAngle * 360;
 
-        if (doing)
+        if (grinding)
         {
             if (!grindSource.isPlaying)
             {
@@ -85,7 +85,7 @@ public class PC_Leech_Animation : PC_Animation
             }
         }
 
-        if (doing)
+        if (grinding)
         {
             if (grindSource.time > gloopB)
             {
