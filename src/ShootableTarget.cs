@@ -32,8 +32,8 @@ public class ShootableTarget : NetworkBehaviour
         // Hits 1/3 unit or more off centre give full torque; the sign flips with the shot
         // direction relative to forward, and spin is capped at ±6.
         var fac = Mathf.Clamp(localPos.x * 3, -1, 1);
-        var dot = Vector3.Dot(dir, transform.forward) < 0 ? 1 : -1;
-        spinStrength = Mathf.Clamp(spinStrength + fac * dot * 3, -6, 6);
+        var side = Vector3.Dot(dir, transform.forward) < 0 ? 1 : -1;
+        spinStrength = Mathf.Clamp(spinStrength + fac * side * 3, -6, 6);
     }
 
     void Update()
