@@ -91,8 +91,8 @@ public class PC_Defender_Animation : PC_Animation
 
         if (IsController)
         {
-            proxy.Value.transform.position = this.transform.position;
-            proxy.Value.transform.rotation = this.transform.rotation;
+            proxy.Value.transform.position = transform.position;
+            proxy.Value.transform.rotation = transform.rotation;
             upDir.Value = originalUp;
             // The flag is synced on its own because a proxy position alone can't say the look spot
             // is absent.
@@ -112,7 +112,7 @@ public class PC_Defender_Animation : PC_Animation
             lookSpot = lookspotProxySet.Value ? lookspotProxy.Value.transform.position : null;
         }
 
-        head.position = this.transform.position + this.headOffsetWP;
+        head.position = transform.position + headOffsetWP;
 
         // Bones are posed in world space from the resting up axis toward the head's forward
         // direction.

@@ -27,12 +27,12 @@ public class PC_Defender_Attack : PController
     public float debugChargeTime = 0.0f;
     public AudioSource hitSfxSource;
 
-    private PC_Defender_Animation wdAnimation;
+    private PC_Defender_Animation defenderAnimation;
     private AnimMgr strikeAnim = new AnimMgr();
 
     void OnEnable()
     {
-        wdAnimation = GetComponent<PC_Defender_Animation>();
+        defenderAnimation = GetComponent<PC_Defender_Animation>();
     }
     public override bool ShouldRun()
     {
@@ -54,40 +54,40 @@ public class PC_Defender_Attack : PController
 
         float charge = Mathf.Clamp01(chargeTime / attackChargeDuration);
         // Charge 0..1 is split into frames whose counts below add up to the 36 given here.
-        this.strikeAnim.FrameBegin(charge, 36);
+        strikeAnim.FrameBegin(charge, 36);
         if (strikeAnim.IsInFrame(14))
         {
             // Wind-up: over the first 14 frames the tilt goes from 0.3 to 1.5.
-            wdAnimation.overRot = 0.3f + 1.2f * strikeAnim.subT;
+            defenderAnimation.overRot = 0.3f + 1.2f * strikeAnim.subT;
         }
         if (strikeAnim.IsInFrame(8))
         {
-            wdAnimation.overRot = 1.5f;
+            defenderAnimation.overRot = 1.5f;
         }
         if (strikeAnim.IsInFrame(4))
         {
             // The lunge swings tilt from 1.5 to -1.0 while the neck extends.
-            wdAnimation.overRot = 1.5f - 2.5f * strikeAnim.subT;
+            defenderAnimation.overRot = 1.5f - 2.5f * strikeAnim.subT;
             attackInProgress = true;
         }
         if (strikeAnim.IsInFrame(4, out var n, out var ext))
         {
-            wdAnimation.extension = strikeAnim.subT;
+            defenderAnimation.extension = strikeAnim.subT;
             // ext marks the frame that ends the extension, so damage lands once per strike.
             attack = ext;
         }
         if (strikeAnim.IsInFrame(2))
         {
-            wdAnimation.overRot = -1.0f;
-            wdAnimation.extension = 1.0f;
+            defenderAnimation.overRot = -1.0f;
+            defenderAnimation.extension = 1.0f;
         }
         if (strikeAnim.IsInFrame(2))
         {
-            wdAnimation.extension = 1.0f - strikeAnim.subT;
+            defenderAnimation.extension = 1.0f - strikeAnim.subT;
         }
         if (strikeAnim.IsInFrame(2))
         {
-            wdAnimation.overRot = -1f + 1.3f * strikeAnim.subT;
+            defenderAnimation.overRot = -1f + 1.3f * strikeAnim.subT;
             attackInProgress = false;
         }
 
@@ -108,7 +108,7 @@ public class PC_Defender_Attack : PController
                         // collider.
                         if (health != mgr.health && hitHealths.Add(health))
                         {
-                            health.TakeHit(this.damage);
+                            health.TakeHit(damage);
                         }
                     }
                 }

@@ -32,14 +32,14 @@ public class PC_Defender_Brain : PBrain
     private Vector3 originalFwd;
     private RaycastHit[] hits = new RaycastHit[100];
 
-    private PC_Defender_Animation wdAnimation;
-    private PC_Defender_Attack wdAttack;
+    private PC_Defender_Animation defenderAnimation;
+    private PC_Defender_Attack defenderAttack;
     void OnEnable()
     {
-        originalUp = this.transform.up;
-        originalFwd = this.transform.forward;
-        wdAttack = GetComponent<PC_Defender_Attack>();
-        wdAnimation = GetComponent<PC_Defender_Animation>();
+        originalUp = transform.up;
+        originalFwd = transform.forward;
+        defenderAttack = GetComponent<PC_Defender_Attack>();
+        defenderAnimation = GetComponent<PC_Defender_Animation>();
         audioSource = GetComponent<AudioSource>();
         startingPitch = audioSource.pitch = UnityEngine.Random.Range(0.9f, 1.2f);
     }
@@ -55,7 +55,7 @@ public class PC_Defender_Brain : PBrain
     /// </summary>
     bool CanSee(PControllerManager mgr)
     {
-        Vector3 eyes = this.transform.position + wdAnimation.bones[0].up * 2f;
+        Vector3 eyes = transform.position + defenderAnimation.bones[0].up * 2f;
         Vector3 target = mgr.transform.position + (Vector3.up * 0.5f);
 
         Vector3 diff = target - eyes;
@@ -68,7 +68,7 @@ public class PC_Defender_Brain : PBrain
             // Walks parents so hits on child colliders of either body don't count as blockers.
             for (; hitT != null; hitT = hitT.parent)
             {
-                if (hitT == this.transform || hitT == mgr.transform || hitT == mgr.physicsProxy.transform)
+                if (hitT == transform || hitT == mgr.transform || hitT == mgr.physicsProxy.transform)
                 {
                     isSelfOrTarget = true;
                     break;
@@ -119,18 +119,18 @@ public class PC_Defender_Brain : PBrain
             float minDist = wakeRange + 1.0f;
             float minTargetDist = wakeRange + 1.0f;
             PControllerManager attackTarget = null;
-            if (this.mgr.health.hp.Value > 0)
+            if (mgr.health.hp.Value > 0)
             {
                 foreach (var other in PControllerManager.ALL_PLAYER_BODIES)
                 {
                     bool? canSee = null;
                     if (other.bodyType == "human" && other.health.hp.Value > 0)
                     {
-                        Vector3 diff = other.transform.position - this.transform.position;
+                        Vector3 diff = other.transform.position - transform.position;
                         float dist = diff.magnitude;
                         // A target must sit roughly within 63 degrees of the guard's facing, since
                         // acos 0.45 is about 63.
-                        if (Vector3.Dot(this.transform.forward, diff.normalized) > 0.45f)
+                        if (Vector3.Dot(transform.forward, diff.normalized) > 0.45f)
                         {
                             if (dist < minTargetDist)
                             {
@@ -161,23 +161,23 @@ public class PC_Defender_Brain : PBrain
 
             // Ranges nest: wake at 15, track at 10, strike at 5 by default.
             brain.attackInput = minTargetDist < attackRange;
-            wdAnimation.awake.Value = minDist < wakeRange;
+            defenderAnimation.awake.Value = minDist < wakeRange;
             targetObj.Value = minTargetDist < detectRange ? attackTarget?.NetworkObject : null;
             dbgNearest = minDist;
         }
 
-        this.audioSource.enabled = mgr.health.hp.Value > 0;
+        audioSource.enabled = mgr.health.hp.Value > 0;
 
         Vector3 targetDir = Vector3.zero;
         float strVel = -1.0f;
         if (targetObj.Value != null)
         {
             Vector3 targetAimPos = targetObj.Value.transform.position + (Vector3.up * 0.8f);
-            Vector3 headPos = wdAnimation.bones[1].position;
+            Vector3 headPos = defenderAnimation.bones[1].position;
             targetDir = (targetAimPos - headPos).normalized;
 
             ofs *= 0.5f;
-            if (wdAttack.attackInProgress)
+            if (defenderAttack.attackInProgress)
             {
                 // During a strike the jitter is removed so the bite lands on the aim point.
                 ofs *= 0.0f;
@@ -189,8 +189,8 @@ public class PC_Defender_Brain : PBrain
             if (targetStr == 1.0f)
             {
                 Vector3 attackTargetFromCamRight = Vector3.Cross(Vector3.up, targetDir).normalized;
-                wdAnimation.lookSpot = targetAimPos + ofs.x * attackTargetFromCamRight + ofs.y * Vector3.up;
-                wdAttack.attackSpot = wdAnimation.lookSpot.Value;
+                defenderAnimation.lookSpot = targetAimPos + ofs.x * attackTargetFromCamRight + ofs.y * Vector3.up;
+                defenderAttack.attackSpot = defenderAnimation.lookSpot.Value;
             }
         }
 
