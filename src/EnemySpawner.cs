@@ -24,17 +24,17 @@ public class EnemySpawner : NetworkBehaviour
         // Set before the data checks, so a tile without valid spawner data is not checked again
         // every frame.
         spawned = true;
-        var enemySpawner = rst.Get<EnemySpawnerTileData>();
+        var spawnerData = rst.Get<EnemySpawnerTileData>();
 
-        if (enemySpawner == null || !EntityDefinition.TryGet(enemySpawner.enemyId, out var enemyDef))
+        if (spawnerData == null || !EntityDefinition.TryGet(spawnerData.enemyId, out var enemyDef))
             return;
 
-        Quaternion rot = transform.rotation * Quaternion.Euler(enemySpawner.localRot);
+        Quaternion rot = transform.rotation * Quaternion.Euler(spawnerData.localRot);
         // The offset is in the tile's local axes, so it turns with the tile.
         Vector3 pos = transform.position +
-                      (transform.right * enemySpawner.offset.x) +
-                      (transform.up * enemySpawner.offset.y) +
-                      (transform.forward * enemySpawner.offset.z);
+                      (transform.right * spawnerData.offset.x) +
+                      (transform.up * spawnerData.offset.y) +
+                      (transform.forward * spawnerData.offset.z);
         var newEnemy = Instantiate(enemyDef.prefab, pos, rot);
         Spawn(newEnemy);
     }
