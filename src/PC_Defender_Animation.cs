@@ -135,7 +135,7 @@ public class PC_Defender_Animation : PC_Animation
                 bones[3].rotation = Quaternion.FromToRotation(Vector3.up, (lookSpot.Value - bones[3].position).normalized);
                 // Half the distance beyond 0.1 units; a spot 2.1 units from bones[1] gives len
                 // 1.0.
-                float len = (Mathf.Max(0.0f, ((lookSpot.Value - bones[1].transform.position).magnitude) - 0.1f)/2.0f);
+                float len = Mathf.Max(0.0f, (lookSpot.Value - bones[1].position).magnitude - 0.1f) / 2.0f;
                 bones[1].localPosition = Vector3.up * 0.01f;
                 // With extension 1 and len 1 the bone offset doubles to 0.02, stretching the neck
                 // toward the target.
