@@ -58,7 +58,7 @@ public class PC_Leech_Attack : PController
                 if (holeable.holes.Count < Holeable.MAX_HOLES)
                 {
                     // Only surfaces belonging to the vessel the leech is on qualify.
-                    if (holeable.GetComponentInParent<SubBehaviour>() == this.mgr.sub)
+                    if (holeable.GetComponentInParent<SubBehaviour>() == mgr.sub)
                     {
                         holeables.Add(holeable);
 
@@ -106,7 +106,7 @@ public class PC_Leech_Attack : PController
         // latchTime zero means not latched, so reaching a vessel starts the timer.
         if (mgr.sub != null && latchTime.Value == 0.0f)
         {
-            this.latchTime.Value = Time.time;
+            latchTime.Value = Time.time;
             readyToBite = true;
         }
 
