@@ -137,14 +137,14 @@ public class PC_Leech_Brain : PBrain
             {
                 if (!sub.isPlayerSub.Value) continue;
                 var dir = sub.transform.position - transform.position;
-                var m = dir.magnitude;
-                if (m < closestDistance)
+                var distance = dir.magnitude;
+                if (distance < closestDistance)
                 {
                     // Subs with no floor cells are skipped because state 2 needs a floor cell to
                     // aim at.
                     if (sub.waterGrid.floorPositions.Count > 0)
                     {
-                        closestDistance = m;
+                        closestDistance = distance;
                         closestSub = sub;
                     }
                 }
@@ -157,14 +157,14 @@ public class PC_Leech_Brain : PBrain
                     // Only swimmers outside a sub are chased.
                     if (body.sub != null) continue;
                     var dir = body.transform.position - transform.position;
-                    var m = dir.magnitude;
+                    var distance = dir.magnitude;
 
-                    if (m < closestDistance)
+                    if (distance < closestDistance)
                     {
                         // Line of sight check. Any hit that is not this leech or its physics proxy
                         // blocks the chase.
                         var hitCount = Physics.RaycastNonAlloc(new Ray(transform.position, dir.normalized),
-                            hits, m, Stuff.EnemySightMask);
+                            hits, distance, Stuff.EnemySightMask);
 
                         var blocked = false;
                         for (var i = 0; i < hitCount; i++)
@@ -181,7 +181,7 @@ public class PC_Leech_Brain : PBrain
 
                         // A visible swimmer closer than the best sub wins and clears the sub
                         // choice.
-                        closestDistance = m;
+                        closestDistance = distance;
                         closestSub = null;
                         closestPlayer = body;
                     }
