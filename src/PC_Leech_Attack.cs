@@ -44,13 +44,13 @@ public class PC_Leech_Attack : PController
         // Keeps the current grip; holeables and otherHoleNearby then keep their last values.
         if (leechBrain.latchedHoleable != null) return;
 
-        int num = Physics.OverlapSphereNonAlloc(mouth.position,0.75f, colliders, -1,QueryTriggerInteraction.Collide);
+        int hitCount = Physics.OverlapSphereNonAlloc(mouth.position,0.75f, colliders, -1,QueryTriggerInteraction.Collide);
         holeables.Clear();
         Holeable nearestHoleable = null;
         otherHoleNearby = false;
-        // Stores a plain distance despite the name; the null check makes the first candidate win.
-        float minSqDist = 0.0f;
-        for (int i = 0; i < num; i++)
+        // The null check makes the first candidate win.
+        float minDist = 0.0f;
+        for (int i = 0; i < hitCount; i++)
         {
             Collider c = colliders[i];
             if (c.TryGetOrParent(out Holeable holeable))
@@ -58,14 +58,14 @@ public class PC_Leech_Attack : PController
                 if (holeable.holes.Count < Holeable.MAX_HOLES)
                 {
                     // Only surfaces belonging to the vessel the leech is on qualify.
-                    if (holeable.GetComponentInParent<SubBehaviour>() == this.mgr.sub)
+                    if (holeable.GetComponentInParent<SubBehaviour>() == mgr.sub)
                     {
                         holeables.Add(holeable);
 
                         float dist = (c.ClosestPoint(transform.position) - transform.position).magnitude;
-                        if (nearestHoleable == null || dist < minSqDist)
+                        if (nearestHoleable == null || dist < minDist)
                         {
-                            minSqDist = dist;
+                            minDist = dist;
                             nearestHoleable = holeable;
                         }
                     }
@@ -106,7 +106,7 @@ public class PC_Leech_Attack : PController
         // latchTime zero means not latched, so reaching a vessel starts the timer.
         if (mgr.sub != null && latchTime.Value == 0.0f)
         {
-            this.latchTime.Value = Time.time;
+            latchTime.Value = Time.time;
             readyToBite = true;
         }
 
