@@ -17,9 +17,9 @@ public class SwingingDoorBehavior : MonoBehaviour
 
         // Runs a 0.5 second ease from the time isOpen last changed; a toggle mid-swing restarts
         // the ease from its end pose.
-        var closedness = Mathf.Clamp01((Time.time - timeIsOpenChanged) / 0.5f);
-        if (!isOpen) closedness = 1 - closedness;
+        var openness = Mathf.Clamp01((Time.time - timeIsOpenChanged) / 0.5f);
+        if (!isOpen) openness = 1 - openness;
         transform.localEulerAngles =
-            Vector3.up * 90 * Extensions.EaseInOut(closedness);
+            Vector3.up * 90 * Extensions.EaseInOut(openness);
     }
 }
