@@ -279,16 +279,15 @@ public class SubSpawner : NetworkBehaviour
         {
             // Only holeables within 100 units that do not already have a hole are candidates, so
             // two markers never pick the same tile.
-            float clostestDist = 100;
+            float closestDist = 100;
             Holeable closestHoleable = null;
             foreach (var tile in sub.tiler.allTiles)
             {
-                var tileT = tile as Component;
-                var dist = (tileT.transform.position - holeTransform.position).magnitude;
-                if (!tileT.TryGetComponent<Holeable>(out var holeable)) continue;
+                var dist = (tile.transform.position - holeTransform.position).magnitude;
+                if (!tile.TryGetComponent<Holeable>(out var holeable)) continue;
                 if (holeable.holes.Count > 0) continue;
-                if (dist >= clostestDist) continue;
-                clostestDist = dist;
+                if (dist >= closestDist) continue;
+                closestDist = dist;
                 closestHoleable = holeable;
             }
             if (closestHoleable != null)
