@@ -82,7 +82,7 @@ public class PController_Sprayers : PController
         if (!active) return;
 
         mgr.MouseBoundaryCameraRotation();
-        Vector3 rhProg = mgr.PositionRightHandForToolUse(0.000f);
+        Vector3 handPos = mgr.PositionRightHandForToolUse(0f);
 
         // lastRepair marks when continuous spraying started; repair begins only once it has run
         // longer than repairDelay, and it resets to zero after a pause longer than repairDelay.
@@ -91,20 +91,20 @@ public class PController_Sprayers : PController
         if (!doesFire && Time.time - lastRepair > repairDelay) lastRepair = 0;
         bool doesRepair = isFiring && Time.time - lastRepair > repairDelay;
 
-        Ray r = mgr.ScreenPointToRay(MouseFix.pos);
+        Ray ray = mgr.ScreenPointToRay(MouseFix.pos);
         // The ray keeps the cursor direction but starts at the head, so hits are measured from the
         // player rather than the camera.
-        r.origin = mgr.headTransform.position;
+        ray.origin = mgr.headTransform.position;
         float closestDist = 5f;
-        int num = Physics.SphereCastNonAlloc(r, 0.5f, raycastHits, 5f, handCollisionMask, QueryTriggerInteraction.Collide);
+        int hitCount = Physics.SphereCastNonAlloc(ray, 0.5f, raycastHits, 5f, handCollisionMask, QueryTriggerInteraction.Collide);
 
-        for (int j = 0; j < num; j++)
+        for (int j = 0; j < hitCount; j++)
         {
-            var item = raycastHits[j];
+            var hit = raycastHits[j];
 
             // Holes are found as trigger colliders, which is why the cast uses
             // QueryTriggerInteraction.Collide.
-            if (doesRepair && item.collider.isTrigger && item.collider.TryGetComponent<HoleBehavior>(out HoleBehavior holeBehavior))
+            if (doesRepair && hit.collider.isTrigger && hit.collider.TryGetComponent<HoleBehavior>(out HoleBehavior holeBehavior))
             {
                 holeBehavior.TickRepair(0.075f);
                 // Each repair tick restarts the delay, so a hole is repaired at most once per
@@ -112,24 +112,24 @@ public class PController_Sprayers : PController
                 lastRepair = Time.time;
             }
 
-            if (!item.collider.isTrigger && item.distance < closestDist)
+            if (!hit.collider.isTrigger && hit.distance < closestDist)
             {
                 // Skips the player's own colliders and physics proxy so the aim distance is not
                 // cut short by the shooter's body.
-                if (item.collider.gameObject.GetComponentInParent<PControllerManager>() == null &&
-                !item.collider.gameObject.TryGetComponent<PControllerManager>(out _) &&
-                item.collider.gameObject != mgr.physicsProxy.gameObject)
+                if (hit.collider.gameObject.GetComponentInParent<PControllerManager>() == null &&
+                !hit.collider.gameObject.TryGetComponent<PControllerManager>(out _) &&
+                hit.collider.gameObject != mgr.physicsProxy.gameObject)
                 {
-                    closestDist = item.distance;
+                    closestDist = hit.distance;
                 }
             }
         }
 
         Transform tip = heldItemRenderer.renderedGo == null ? null : heldItemRenderer.renderedGo.transform.Find("TipPoint");
-        Vector3 fireOrigin = tip == null ? rhProg : tip.position;
+        Vector3 fireOrigin = tip == null ? handPos : tip.position;
         // Aims at least 2 units out, so a close wall cannot swing the nozzle sharply sideways;
         // with no hit, closestDist stays at 5.
-        Vector3 fwd = (r.origin + r.direction * Mathf.Max(2f, closestDist) - fireOrigin).normalized;
+        Vector3 fwd = (ray.origin + ray.direction * Mathf.Max(2f, closestDist) - fireOrigin).normalized;
         heldItemRenderer.overrideFwd = mgr.SubLocalDir(fwd);
     }
 }
