@@ -36,15 +36,15 @@ public class PController_PneumaticDrill : PController
     public AudioClip clipCharged;
     public float fireDelay = 0.4f;
 
-    public readonly SyncVar<float> chargeStartTime = new SyncVar<float>(-1f, default(SyncTypeSettings));
-    public readonly SyncVar<Vector3?> releaseStrikePos = new SyncVar<Vector3?>(default(Vector3?), default(SyncTypeSettings));
+    public readonly SyncVar<float> chargeStartTime = new SyncVar<float>(-1f);
+    public readonly SyncVar<Vector3?> releaseStrikePos = new SyncVar<Vector3?>();
 
     private InputAction useAction;
     private InputAction actionClick;
     private P_PlayerInvController inv;
     private AudioSource releaseAudioSource;
     private AudioSource whirringAudioSource;
-    private float lastStrikeEllapsed;
+    private float lastSinceRelease;
     private float ownerChargeStartTime = -1f;
     private Vector3? ownerReleaseStrikePos;
     private float localChargeReleaseTime = -1f;
@@ -69,17 +69,17 @@ public class PController_PneumaticDrill : PController
     /// Drops calls from any connection other than the owner.
     /// </summary>
     [ServerRpc]
-    private void SetChargeStartTime(float f)
+    private void SetChargeStartTime(float time)
     {
-        this.chargeStartTime.Value = f;
+        chargeStartTime.Value = time;
     }
 
     private Vector3? ReleaseStrikePos => mgr.NotNetOrIsOwner ? ownerReleaseStrikePos : releaseStrikePos.Value;
 
     [ServerRpc]
-    private void SetReleaseStrikePos(Vector3? p)
+    private void SetReleaseStrikePos(Vector3? pos)
     {
-        this.releaseStrikePos.Value = p;
+        releaseStrikePos.Value = pos;
     }
 
     public override void OnOwnershipClient(NetworkConnection prevOwner)
@@ -191,9 +191,9 @@ public class PController_PneumaticDrill : PController
         float strikeT = CalcT(sinceRelease, 0.05f, 0.4f);
         // Fires exactly once, on the frame the time since release crosses 0.05 s, which is the
         // peak of strikeT.
-        if (ReleaseStrikePos.HasValue && lastStrikeEllapsed < 0.05f && sinceRelease >= 0.05f)
+        if (ReleaseStrikePos.HasValue && lastSinceRelease < 0.05f && sinceRelease >= 0.05f)
             PerformStrike();
-        lastStrikeEllapsed = sinceRelease;
+        lastSinceRelease = sinceRelease;
 
         if (!drillData.isHammer)
         {
