@@ -217,16 +217,16 @@ public class SubPhysics : NetworkBehaviour
 
         if (isDriver)
         {
-            float raiseH = this.wasdAction.ReadValue<Vector2>().y;
-            float raiseV = this.riseAction.ReadValue<Vector2>().y;
+            float forward = this.wasdAction.ReadValue<Vector2>().y;
+            float rise = this.riseAction.ReadValue<Vector2>().y;
             float turnH = this.wasdAction.ReadValue<Vector2>().x;
             float rotateH = this.rotateAction.ReadValue<Vector2>().x;
 
-            var inputsPlx = new Vector4(rotateH, raiseV, raiseH, turnH);
-            if (lastSentInputs != inputsPlx)
+            var newInputs = new Vector4(rotateH, rise, forward, turnH);
+            if (lastSentInputs != newInputs)
             {
-                SetInputs(inputsPlx);
-                this.localInputs = inputsPlx;
+                SetInputs(newInputs);
+                this.localInputs = newInputs;
             }
 
             if (this.resetAction.WasPressedThisFrame())
@@ -404,12 +404,11 @@ public class SubPhysics : NetworkBehaviour
             int holesLeft = 10;
             for (int i = 0; i < 3 && holesLeft > 0; i++) // 3 passes - opportunity to check each tile 3 times
             {
-                GameKit.Dependencies.Utilities.Arrays.Shuffle(subBehavior.tiler.allTiles);
+                Arrays.Shuffle(subBehavior.tiler.allTiles);
                 foreach (RenderedSubTile subTile in subBehavior.tiler.allTiles)
                 {
-                    Component c = subTile;
-                    float dist = (c.transform.position - locus).magnitude;
-                    if (c.TryGetComponent<Holeable>(out var holeable) && holeable.holes.Count <= 0 && dist < distFromLocusToFailureChance && UnityEngine.Random.Range(0f, 1f) > 0.2f + (dist / distFromLocusToFailureChance))
+                    float dist = (subTile.transform.position - locus).magnitude;
+                    if (subTile.TryGetComponent<Holeable>(out var holeable) && holeable.holes.Count <= 0 && dist < distFromLocusToFailureChance && UnityEngine.Random.Range(0f, 1f) > 0.2f + (dist / distFromLocusToFailureChance))
                     {
                         // Spawn hole in this guy
                         GameObject holeGo = Instantiate(Stuff.HolePrefab);
