@@ -163,11 +163,11 @@ public class Holeable : NetworkBehaviour
 			return;
 
 		var r = (SubTiler.TilerPiece.TilePieceRotation)subTile.effectiveRot.Value;
-		var (fwd, right, a) = SubTiler.RotToFwdRightAngle(r);
+		var (fwd, right, _) = SubTiler.RotToFwdRightAngle(r);
 
 		var center = subTile.localPos.Value + offset;
-        var pftf = st.offsetFlags[0].p;
-        pos = center + pftf.x * right + pftf.z * fwd + pftf.y * Vector3Int.up;
+        var cellOffset = st.offsetFlags[0].p;
+        pos = center + cellOffset.x * right + cellOffset.z * fwd + cellOffset.y * Vector3Int.up;
 
 		// If no neighbour is chosen both ends are the same cell.
 		otherPos = pos; // 1 cell, so doesn't write anything (exterior cell)
@@ -198,17 +198,17 @@ public class Holeable : NetworkBehaviour
 			Debug.LogError("Hole in tile with no wall/floor?");
 		}
 
-        var f = WaterGrid.SEGMENT_EXTERIOR;
-		var t = WaterGrid.SEGMENT_EXTERIOR;
-		var ttsi = subTile.Sub.waterGrid.tileToSegmentId;
+        var segment = WaterGrid.SEGMENT_EXTERIOR;
+		var otherSegment = WaterGrid.SEGMENT_EXTERIOR;
+		var tileToSegmentId = subTile.Sub.waterGrid.tileToSegmentId;
 		// Cells missing from the segment map count as exterior, so a breach to outside connects to
 		// SEGMENT_EXTERIOR.
 		if (otherPos != pos)
 		{
-			if (!ttsi.TryGetValue(pos, out f)) f = WaterGrid.SEGMENT_EXTERIOR;
-            if (!ttsi.TryGetValue(otherPos, out t)) t = WaterGrid.SEGMENT_EXTERIOR;
+			if (!tileToSegmentId.TryGetValue(pos, out segment)) segment = WaterGrid.SEGMENT_EXTERIOR;
+            if (!tileToSegmentId.TryGetValue(otherPos, out otherSegment)) otherSegment = WaterGrid.SEGMENT_EXTERIOR;
 		}
 
-		segments = new(f, t);
+		segments = new(segment, otherSegment);
 	}
 }
