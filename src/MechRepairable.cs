@@ -36,10 +36,10 @@ public class MechRepairable : MonoBehaviour
 
     private void Update()
     {
-        this.UpdateMineableAlpha();
+        this.UpdateHintAlpha();
     }
 
-    private void UpdateMineableAlpha()
+    private void UpdateHintAlpha()
     {
 	    var delta = -1f;
         // Reveal stays active for 0.1 s after the last trigger; fades in at 3 per second and out
