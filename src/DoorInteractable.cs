@@ -62,12 +62,12 @@ public class DoorInteractable : NetInteractable
 		renderedSubTile = GetComponentInParent<RenderedSubTile>();
 		boxCollider = GetComponent<BoxCollider>();
 		source = GetComponent<AudioSource>();
-		originalLocalPos = base.transform.localPosition;
+		originalLocalPos = transform.localPosition;
 		changeTime = -100f;
-		base.gameObject.GetComponentsInChildren(childRenderers);
+		gameObject.GetComponentsInChildren(childRenderers);
 		isOpen.OnChange += isOpenChanged = delegate(bool pval, bool nval, bool asServer)
 		{
-			if (!openLocal.HasValue || !(openLocal == nval))
+			if (!openLocal.HasValue || openLocal != nval)
 			{
 				changeTime = Time.time;
 				openLocal = null;
@@ -78,7 +78,7 @@ public class DoorInteractable : NetInteractable
 
 	private void OnDisable()
 	{
-		base.transform.localPosition = originalLocalPos;
+		transform.localPosition = originalLocalPos;
 		isOpen.OnChange -= isOpenChanged;
 		openLocal = null;
 	}
@@ -120,8 +120,7 @@ public class DoorInteractable : NetInteractable
 		{
 			lastIsOpen = IsOpen;
 			boxCollider.isTrigger = IsOpen;
-			var clonedChildMaterials = base.gameObject.GetClonedChildMaterials();
-			foreach (Material material in clonedChildMaterials)
+			foreach (Material material in gameObject.GetClonedChildMaterials())
 			{
 				material.SetFloat("_PhaseOutAnimDuration", animationDuration);
 				material.SetFloat("_PhaseOutAnimStart", changeTime);
@@ -138,7 +137,7 @@ public class DoorInteractable : NetInteractable
 			}
 		}
 		bool shouldWallOff = progress < 0.5f;
-		if (!base.IsController || shouldWallOff == wasWalledOff)
+		if (!IsController || shouldWallOff == wasWalledOff)
 		{
 			return;
 		}
