@@ -57,24 +57,24 @@ public class DriversSeat : Seat
 
         // Adjust fill bar / airlock marker
 
-        int v = 0, w = 0;
-        foreach (var s in rst.Sub.waterGrid.segments)
+        int volume = 0, water = 0;
+        foreach (var segment in rst.Sub.waterGrid.segments)
         {
-            v += s.volume;
-            w += s.water;
+            volume += segment.volume;
+            water += segment.water;
         }
         var rt = (RectTransform)barFg.parent;
         
         // Fill is total water over total capacity, e.g. 30 water in 5 cells with a capacity of 10
         // per cell gives 0.6. Nothing here guards against a sub with zero volume.
-        var fill = (float)w / (v * WaterGrid.MAX_PER_CELL);
+        var fill = (float)water / (volume * WaterGrid.MAX_PER_CELL);
         // The bar is inset 8 units from the bottom and may use the parent height minus 8 at both
         // ends, e.g. a height of 116 leaves 100 units, so a fill of 0.6 draws 60.
         barFg.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Bottom, 8, (rt.sizeDelta.y - 8 * 2) * fill);
 
         // The marker height is 24 volume units as a share of the total volume, e.g. 24 over 96
         // places it a quarter of the way up the same inset range.
-        fill = 24f / v;
+        fill = 24f / volume;
         airlockMarker.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Bottom, 8, (rt.sizeDelta.y - 8 * 2) * fill);
     }
 }
@@ -191,10 +191,10 @@ public class RiseLever : MonoBehaviour
         // The smoothed value moves toward the input by at most LagStopSpeed per second and never
         // overshoots. Going from -1 to 1 takes two seconds.
         smoothedRise = Mathf.Clamp(smoothedRise + Mathf.Sign(diff) * Mathf.Min(Time.deltaTime * LagStopSpeed, Mathf.Abs(diff)), -1, 1);
-        var adv = rst.Sub.physics.riseOffsetFromWater.Value;
+        var riseOffset = rst.Sub.physics.riseOffsetFromWater.Value;
         // The synced rise offset from water is added after smoothing and the sum is clamped to the
         // lever's -1 to 1 range, so the offset is not smoothed.
-        transform.localPosition = localStart + maxOffset * Mathf.Clamp(smoothedRise + adv, -1, 1);
+        transform.localPosition = localStart + maxOffset * Mathf.Clamp(smoothedRise + riseOffset, -1, 1);
     }
 }
 
@@ -350,10 +350,10 @@ public class WaterDisplay : MonoBehaviour
         // (total water in sub) / (total volume in sub * max_per_cell)
 
         int volume = 0, waterTotal = 0;
-        foreach (var f in rst.Sub.waterGrid.segments)
+        foreach (var segment in rst.Sub.waterGrid.segments)
         {
-            volume += f.volume;
-            waterTotal += f.water;
+            volume += segment.volume;
+            waterTotal += segment.water;
         }
 
         // A sub with zero volume reads as empty instead of dividing by zero.
@@ -512,7 +512,7 @@ public class WideDoorInteractable : NetInteractable
     public readonly SyncVar<bool> isOpen = new();
 
     /// <summary>
-    /// The local's <see cref="RenderedSubTile"/>, for finding a <see cref="Submarine"/> to modify hole flows on.
+    /// The local's <see cref="RenderedSubTile"/>, for finding a <see cref="SubBehaviour"/> to modify hole flows on.
     /// </summary>
     RenderedSubTile renderedSubTile;
     /// <summary>
@@ -659,7 +659,7 @@ public class WideDoorGarageInteractable : NetInteractable
     Vector3 originalLP;
 
     /// <summary>
-    /// The local's <see cref="RenderedSubTile"/>, for finding a <see cref="Submarine"/> to modify hole flows on.
+    /// The local's <see cref="RenderedSubTile"/>, for finding a <see cref="SubBehaviour"/> to modify hole flows on.
     /// </summary>
     RenderedSubTile rst;
     /// <summary>
