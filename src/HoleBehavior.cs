@@ -90,14 +90,14 @@ public class HoleBehavior : NetworkBehaviour
 
 	public Renderer weldHint;
 
-	public void InitHoleServerPreSpawn(Vector3 wp, SubBehaviour sb, Holeable nh) {
-		subId.Value = sb.id.Value;
-		subLocalPos.Value = sb.transform.worldToLocalMatrix.MultiplyPoint(wp);
+	public void InitHoleServerPreSpawn(Vector3 worldPos, SubBehaviour sub, Holeable holeable) {
+		subId.Value = sub.id.Value;
+		subLocalPos.Value = sub.transform.worldToLocalMatrix.MultiplyPoint(worldPos);
 		// Moves from sub-local space to the frame the water grid uses, relative to the centre of
 		// mass.
-		var com = subLocalPos.Value + sb.centerOfMass.Value; // local pos -> com pos
+		var com = subLocalPos.Value + sub.centerOfMass.Value; // local pos -> com pos
 
-		var bll = sb.waterGrid.GetMinMax().Item1; // com pos -> bll pos
+		var bll = sub.waterGrid.GetMinMax().Item1; // com pos -> bll pos
 		var p = com - bll;
 
 		// Texture cell of the hole, at 8 cells per unit; a point 1.3 units above the grid's min
@@ -108,7 +108,7 @@ public class HoleBehavior : NetworkBehaviour
 			Mathf.FloorToInt(p.z * 8));
 
 		size.Value = new Vector3(0.75f, 0.35f, 0.75f);
-		nearestHoleable.Value = nh;
+		nearestHoleable.Value = holeable;
 	}
 
 	private Vector2Int? holeSegs;
