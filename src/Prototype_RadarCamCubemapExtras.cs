@@ -88,14 +88,12 @@ public class Prototype_RadarCamCubemapExtras : NetworkBehaviour
         cubemapB.name = gameObject.name + " Render Texture B";
         
         sphereSamplesBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, BUFFER_SIZE, sizeof(float) * 3);
-        List<Vector3> arr = new List<Vector3>();
+        List<Vector3> samples = new List<Vector3>();
         for (int i = 0; i < BUFFER_SIZE; i++) {
-            var p = Random.onUnitSphere;
-            p = new Vector3(p.x, p.y, p.z);
-            arr.Add(p);
+            samples.Add(Random.onUnitSphere);
         }
         
-        sphereSamplesBuffer.SetData(arr, 0, 0, arr.Count);
+        sphereSamplesBuffer.SetData(samples, 0, 0, samples.Count);
 
         // 512 entries of two Vector3s each, so at most 256 material entries fit.
         radarMaterialsBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured, 512, sizeof(float) * 3 * 2);
@@ -171,21 +169,21 @@ public class Prototype_RadarCamCubemapExtras : NetworkBehaviour
         
         radarMaterialPropsSource.Clear();
         for (int i = 0; i < radarMaterialProps.Count; i++) {
-            var found = radarMaterialProps[i];
+            var props = radarMaterialProps[i];
             // A transparent colour is sent as -1,-1,-1 so the shader can tell the entry apart.
-            if (found.color.a == 0) {
+            if (props.color.a == 0) {
                 radarMaterialPropsSource.Add(new Vector3(-1, -1, -1));
             } else {
-                radarMaterialPropsSource.Add(new Vector3(found.color.r, found.color.g, found.color.b));
+                radarMaterialPropsSource.Add(new Vector3(props.color.r, props.color.g, props.color.b));
             }
             // Each entry takes two slots: colour, then shape, size and pulse period.
-            radarMaterialPropsSource.Add(new Vector3(found.dotShape, found.dotSize, found.pulsePeriod));
+            radarMaterialPropsSource.Add(new Vector3(props.dotShape, props.dotSize, props.pulsePeriod));
         }
         
         radarMaterialsBuffer.SetData(radarMaterialPropsSource);
         
         // 0 just after a pulse, 1 once the scan time has passed.
-        var lag = Mathf.Clamp01((Time.time - lastBlip) / Mathf.Max(0.01f, scanTimeS.Value));
+        var pulseProgress = Mathf.Clamp01((Time.time - lastBlip) / Mathf.Max(0.01f, scanTimeS.Value));
         
         renderParams.layer = gameObject.layer;
         renderParams.worldBounds = new Bounds(transform.position, Vector3.one * 20);
@@ -205,7 +203,7 @@ public class Prototype_RadarCamCubemapExtras : NetworkBehaviour
         // The filter is a face bit mask; 0 means waiting for the scan time to end, then capture
         // starts at face bit 1.
         if (cubemapFaceFilter == 0) {
-            if (lag == 1f) {
+            if (pulseProgress == 1f) {
                 cubemapFaceFilter = 1;
                 return;
             }
@@ -240,8 +238,8 @@ public class Prototype_RadarCamCubemapExtras : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    public void OffsetScanTime(float d) {
+    public void OffsetScanTime(float delta) {
         // Clamped at 0 on the server; the shader side raises it to at least 0.01.
-        scanTimeS.Value = Mathf.Max(0, scanTimeS.Value + d);
+        scanTimeS.Value = Mathf.Max(0, scanTimeS.Value + delta);
     }
 }
