@@ -26,17 +26,17 @@ public class SmokeParticle : MonoBehaviour
     {
         // Reflects only the part of the direction pointing into the surface (dot below zero), so
         // puffs never travel into it.
-        Vector3 dir2 = dir - 2 * Mathf.Clamp(Vector3.Dot(dir, normal), -1, 0) * normal;
+        Vector3 reflectedDir = dir - 2 * Mathf.Clamp(Vector3.Dot(dir, normal), -1, 0) * normal;
         if(!jumped)
         {
             jumped = true;
-        transform.position += dir2 *0.5f;
+        transform.position += reflectedDir *0.5f;
         }
 
         transform.LookAt(transform.position + (transform.position - lookAt.position));
         float slowDownDur = 2.5f;
         float timeSinceStart = Time.time - startTime;
-        transform.position += Time.deltaTime * dir2 * (1-(timeSinceStart/slowDownDur)) * 0.5f;
+        transform.position += Time.deltaTime * reflectedDir * (1-(timeSinceStart/slowDownDur)) * 0.5f;
         transform.position += Vector3.up * Time.deltaTime * (0.3f + sizeModifier);
         // Shrink starts one second before the slow-down ends: t is 0 until 1.5s, reaches 1 at
         // 2.5s.
