@@ -26,7 +26,7 @@ public class LeakyWaterEmitterBehavior : MonoBehaviour
 
         var segments = h.holeSegments.Value;
 
-        var wgr = h.sub.waterRenderer;
+        var waterRenderer = h.sub.waterRenderer;
         if (h.isFloor)
         {
             // Floor with one side exterior: direction depends only on which side is outside.
@@ -35,8 +35,7 @@ public class LeakyWaterEmitterBehavior : MonoBehaviour
 
             if (segments.x != WaterGrid.SEGMENT_EXTERIOR && segments.y != WaterGrid.SEGMENT_EXTERIOR)
             {
-                var bl = h.pos;
-                if (!wgr.cellToFloorPos.TryGetValue(bl, out var floorPos) || !wgr.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
+                if (!waterRenderer.cellToFloorPos.TryGetValue(h.pos, out var floorPos) || !waterRenderer.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
                 {
                     // With unknown water height on a floor between two segments, spray in
                     // direction A.
@@ -57,17 +56,17 @@ public class LeakyWaterEmitterBehavior : MonoBehaviour
             var bothGone = false;
             if (segments.x != WaterGrid.SEGMENT_EXTERIOR && segments.y != WaterGrid.SEGMENT_EXTERIOR)
             {
-                if (wgr.cellToFloorPos.TryGetValue(h.pos, out var floorPos))
+                if (waterRenderer.cellToFloorPos.TryGetValue(h.pos, out var floorPos))
                 {
-                    if (wgr.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
+                    if (waterRenderer.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
                     {
                         a = floorPos.y + ht;
                     }
                 }
 
-                if (wgr.cellToFloorPos.TryGetValue(h.otherPos, out floorPos))
+                if (waterRenderer.cellToFloorPos.TryGetValue(h.otherPos, out floorPos))
                 {
-                    if (wgr.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
+                    if (waterRenderer.floorToRenderedHeight.TryGetValue(floorPos, out var ht))
                     {
                         b = floorPos.y + ht;
                     }
