@@ -16,7 +16,7 @@ public class SubHoleableTextureUpdater : MonoBehaviour
     public static SubHoleableTextureUpdater instance;
 
     public Dictionary<int, Texture3D> subToHoleTex = new();
-    public Dictionary<int, List<HoleBehavior>> subtoHoles = new();
+    public Dictionary<int, List<HoleBehavior>> subToHoles = new();
     private HashSet<int> subsWithChangedHoles = new();
     private Dictionary<int, byte[]> subToTexData = new();
 
@@ -121,8 +121,8 @@ public class SubHoleableTextureUpdater : MonoBehaviour
     {
 	    if (instance == null) return null;
 
-	    if (!instance.subtoHoles.TryGetValue(subId, out var list))
-		    list = instance.subtoHoles[subId] = new();
+	    if (!instance.subToHoles.TryGetValue(subId, out var list))
+		    list = instance.subToHoles[subId] = new();
 
 	    // Any access marks the sub dirty, so the texture is rebuilt next frame even if the list
 	    // was only read.
