@@ -14,8 +14,8 @@ public class EngineBehavior : NetworkBehaviour {
 	public PoweredTileBehavior poweredTileBehavior;
 	void OnEnable() {
 		lastWearTime = Time.time;
-		poweredTileBehavior = this.GetComponent<PoweredTileBehavior>();
-		rst = this.GetComponent<RenderedSubTile>();
+		poweredTileBehavior = GetComponent<PoweredTileBehavior>();
+		rst = GetComponent<RenderedSubTile>();
 		startLPs.Clear();
 		foreach (var t in cylinders) startLPs.Add(t.localPosition);
 		cylinderTs.Clear();
