@@ -32,7 +32,7 @@ public class BlowTorchBehavior : MonoBehaviour
     private void Update()
     {
         // Holding the torch under a sprayer controller counts as toggled on.
-        var toggled = (pController_Sprayers != null);
+        var toggled = pController_Sprayers != null;
         var firing = pController_Sprayers?.IsFiring ?? false;
 
         if (toggled && !audioFireClicks.isPlaying)
@@ -59,7 +59,7 @@ public class BlowTorchBehavior : MonoBehaviour
                 audioTorchBase.time = torchBaseTimeLoopStart;
             }
         }
-        else if (audioTorchBase.isPlaying && (audioTorchBase.time < torchBaseTimeLoopStart))
+        else if (audioTorchBase.isPlaying && audioTorchBase.time < torchBaseTimeLoopStart)
         {
             audioTorchBase.time = torchBaseTimeLoopStart;
         }
