@@ -44,7 +44,7 @@ public class SubPhysics : NetworkBehaviour
     {
         get
         {
-            if (driversSeat?.sitterConnId?.Value == base.LocalConnection.ClientId && localInputs != null) return localInputs.Value;
+            if (driversSeat?.sitterConnId?.Value == LocalConnection.ClientId && localInputs != null) return localInputs.Value;
             return inputs.Value;
         }
     }
@@ -53,7 +53,7 @@ public class SubPhysics : NetworkBehaviour
         get
         {
             if (!persistentMode.Value) return RawInputs;
-            if (driversSeat?.sitterConnId?.Value == base.LocalConnection.ClientId)
+            if (driversSeat?.sitterConnId?.Value == LocalConnection.ClientId)
                 return localPersistentInputs;
             return persistentInputs.Value;
         }
@@ -98,7 +98,7 @@ public class SubPhysics : NetworkBehaviour
         acceleration += del;
         foreach (SessionInfo.PlayerInfo info in SessionInfo.instance.playerInfos)
         {
-            if (info.conn != base.LocalConnection)
+            if (info.conn != LocalConnection)
                 DEBUG_AdjustAccelClients(info.conn, acceleration);
         }
     }
@@ -115,7 +115,7 @@ public class SubPhysics : NetworkBehaviour
         linearDrag += del;
         foreach (SessionInfo.PlayerInfo info in SessionInfo.instance.playerInfos)
         {
-            if (info.conn != base.LocalConnection)
+            if (info.conn != LocalConnection)
                 DEBUG_AdjustDragClients(info.conn, linearDrag);
         }
     }
@@ -254,7 +254,7 @@ public class SubPhysics : NetworkBehaviour
         else this.localPersistentInputs = this.persistentInputs.Value;
 
 
-        if (base.IsController)
+        if (IsController)
         {
             if (lastSitter != driversSeat.sitterConnId.Value)
             {
@@ -368,7 +368,7 @@ public class SubPhysics : NetworkBehaviour
         transform.position = rb.transform.position;
         transform.rotation = rb.transform.rotation;
 
-        if (!base.IsController) return;
+        if (!IsController) return;
 
         float velChange = (rb.linearVelocity - lastVel).magnitude;
         lastVel = rb.linearVelocity;
