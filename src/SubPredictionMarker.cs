@@ -19,8 +19,8 @@ public class SubPredictionMarker : MonoBehaviour {
         if (rst?.Sub?.physics?.rb == null)
             return;
 
-        var v = rst.Sub.velSync.Value.transform.position;
+        var velocity = rst.Sub.velSync.Value.transform.position;
         // Example: velocity 2, dist 5 and zoom 1.5 put the marker 15 units ahead.
-        transform.position = subModel.transform.position + v * dist * radar.zoom;
+        transform.position = subModel.transform.position + velocity * dist * radar.zoom;
     }
 }
