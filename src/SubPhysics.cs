@@ -44,7 +44,7 @@ public class SubPhysics : NetworkBehaviour
     {
         get
         {
-            if (driversSeat?.sitterConnId?.Value == base.LocalConnection.ClientId && localInputs != null) return localInputs.Value;
+            if (driversSeat?.sitterConnId?.Value == LocalConnection.ClientId && localInputs != null) return localInputs.Value;
             return inputs.Value;
         }
     }
@@ -53,7 +53,7 @@ public class SubPhysics : NetworkBehaviour
         get
         {
             if (!persistentMode.Value) return RawInputs;
-            if (driversSeat?.sitterConnId?.Value == base.LocalConnection.ClientId)
+            if (driversSeat?.sitterConnId?.Value == LocalConnection.ClientId)
                 return localPersistentInputs;
             return persistentInputs.Value;
         }
@@ -98,7 +98,7 @@ public class SubPhysics : NetworkBehaviour
         acceleration += del;
         foreach (SessionInfo.PlayerInfo info in SessionInfo.instance.playerInfos)
         {
-            if (info.conn != base.LocalConnection)
+            if (info.conn != LocalConnection)
                 DEBUG_AdjustAccelClients(info.conn, acceleration);
         }
     }
@@ -115,7 +115,7 @@ public class SubPhysics : NetworkBehaviour
         linearDrag += del;
         foreach (SessionInfo.PlayerInfo info in SessionInfo.instance.playerInfos)
         {
-            if (info.conn != base.LocalConnection)
+            if (info.conn != LocalConnection)
                 DEBUG_AdjustDragClients(info.conn, linearDrag);
         }
     }
@@ -217,16 +217,16 @@ public class SubPhysics : NetworkBehaviour
 
         if (isDriver)
         {
-            float raiseH = this.wasdAction.ReadValue<Vector2>().y;
-            float raiseV = this.riseAction.ReadValue<Vector2>().y;
+            float forward = this.wasdAction.ReadValue<Vector2>().y;
+            float rise = this.riseAction.ReadValue<Vector2>().y;
             float turnH = this.wasdAction.ReadValue<Vector2>().x;
             float rotateH = this.rotateAction.ReadValue<Vector2>().x;
 
-            var inputsPlx = new Vector4(rotateH, raiseV, raiseH, turnH);
-            if (lastSentInputs != inputsPlx)
+            var newInputs = new Vector4(rotateH, rise, forward, turnH);
+            if (lastSentInputs != newInputs)
             {
-                SetInputs(inputsPlx);
-                this.localInputs = inputsPlx;
+                SetInputs(newInputs);
+                this.localInputs = newInputs;
             }
 
             if (this.resetAction.WasPressedThisFrame())
@@ -254,7 +254,7 @@ public class SubPhysics : NetworkBehaviour
         else this.localPersistentInputs = this.persistentInputs.Value;
 
 
-        if (base.IsController)
+        if (IsController)
         {
             if (lastSitter != driversSeat.sitterConnId.Value)
             {
@@ -368,7 +368,7 @@ public class SubPhysics : NetworkBehaviour
         transform.position = rb.transform.position;
         transform.rotation = rb.transform.rotation;
 
-        if (!base.IsController) return;
+        if (!IsController) return;
 
         float velChange = (rb.linearVelocity - lastVel).magnitude;
         lastVel = rb.linearVelocity;
@@ -404,12 +404,11 @@ public class SubPhysics : NetworkBehaviour
             int holesLeft = 10;
             for (int i = 0; i < 3 && holesLeft > 0; i++) // 3 passes - opportunity to check each tile 3 times
             {
-                GameKit.Dependencies.Utilities.Arrays.Shuffle(subBehavior.tiler.allTiles);
+                Arrays.Shuffle(subBehavior.tiler.allTiles);
                 foreach (RenderedSubTile subTile in subBehavior.tiler.allTiles)
                 {
-                    Component c = subTile;
-                    float dist = (c.transform.position - locus).magnitude;
-                    if (c.TryGetComponent<Holeable>(out var holeable) && holeable.holes.Count <= 0 && dist < distFromLocusToFailureChance && UnityEngine.Random.Range(0f, 1f) > 0.2f + (dist / distFromLocusToFailureChance))
+                    float dist = (subTile.transform.position - locus).magnitude;
+                    if (subTile.TryGetComponent<Holeable>(out var holeable) && holeable.holes.Count <= 0 && dist < distFromLocusToFailureChance && UnityEngine.Random.Range(0f, 1f) > 0.2f + (dist / distFromLocusToFailureChance))
                     {
                         // Spawn hole in this guy
                         GameObject holeGo = Instantiate(Stuff.HolePrefab);
