@@ -54,16 +54,16 @@ public class Item
             if ((durability == _displayNameDurability || def?.durabilityReplacementType == ItemDefinition.DurabilityReplacementType.None) && _displayName != null) return _displayName;
             if (def?.durabilityReplacementType == ItemDefinition.DurabilityReplacementType.PlayerId)
             {
-                if (!SessionInfo.TryGetName(Mathf.RoundToInt(durability), out var s)) s = "Player";
-                _displayName = def.displayName.Replace("{d}", s);
+                if (!SessionInfo.TryGetName(Mathf.RoundToInt(durability), out var playerName)) playerName = "Player";
+                _displayName = def.displayName.Replace("{d}", playerName);
                 _displayNameDurability = durability;
                 return _displayName;
             }
             if (def?.durabilityReplacementType == ItemDefinition.DurabilityReplacementType.ItemId)
             {
-                if (ItemDefinition.TryGet(Mathf.RoundToInt(durability), out var id))
+                if (ItemDefinition.TryGet(Mathf.RoundToInt(durability), out var namedDef))
                 {
-                    _displayName = def.displayName.Replace("{d}", id.displayName);
+                    _displayName = def.displayName.Replace("{d}", namedDef.displayName);
                     _displayNameDurability = durability;
                     return _displayName;
                 }
