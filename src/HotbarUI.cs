@@ -47,7 +47,7 @@ public class HotbarUI : MonoBehaviour
 
     InputAction clickAction;
 
-    ContainerSpawner drag;
+    ContainerSpawner hands;
     ContainerSpawner hotbar;
     ContainerSpawner equipment;
     InvSlotUI handSlot;
@@ -59,8 +59,8 @@ public class HotbarUI : MonoBehaviour
     /// <summary>
     /// Combined index of the slot under the mouse this frame; null when none.
     /// </summary>
-    public System.Nullable<int> hoveredIx;
-    public System.Nullable<int> lastHoveredIx;
+    public int? hoveredIx;
+    public int? lastHoveredIx;
 
 
     bool dropZoneShowing = true;
@@ -99,30 +99,30 @@ private void OnEnable()
         if(handSlot != null)
             Destroy(handSlot.gameObject);
         handSlot = null;
-        foreach (var item in hotbarSlots)
+        foreach (var slot in hotbarSlots)
         {
-            Destroy(item.gameObject);
+            Destroy(slot.gameObject);
         }
         hotbarSlots .Clear();
-        foreach (var item in equipSlots)
+        foreach (var slot in equipSlots)
         {
-            Destroy(item.gameObject);
+            Destroy(slot.gameObject);
         }
         equipSlots.Clear();
 
-        foreach (var item in nestedSlots)
+        foreach (var nest in nestedSlots)
         {
-            foreach (var item2 in item)
+            foreach (var slot in nest)
             {
-                Destroy(item2.gameObject);
+                Destroy(slot.gameObject);
             }
-            item.Clear();
+            nest.Clear();
         }
         nestedSlots.Clear();
 
-        drag = P_PlayerInvController.me?.hands;
+        hands = P_PlayerInvController.me?.hands;
 
-        if(drag != null)
+        if(hands != null)
         {
             InvSlotUI slotObj = Instantiate(slotPrefab).GetComponent<InvSlotUI>();
             slotObj.gameObject.transform.SetParent(content);
@@ -199,7 +199,7 @@ private void OnEnable()
         }
         nestedSlotT = Mathf.Clamp01(nestedSlotT + nsDir* Time.deltaTime * 10);
 
-        string usableType = drag?[0]?.def?.Get<UseData>()?.useType ?? "";
+        string usableType = hands?[0]?.def?.Get<UseData>()?.useType ?? "";
         nsDir = clickAction.IsPressed() && (PController_Alt.me?.IsDragging != true) && usableType != "" ? 1 : -1;
         usableWarningT = Mathf.Clamp01(usableWarningT + nsDir* Time.deltaTime * 10);
         usableInHandWarningText.color = usableInHandWarningText.color.WithA(usableWarningT);
@@ -227,23 +227,23 @@ private void OnEnable()
             int count = 1 + hotbar.data.slotCount + (hIx < hotbar.Count + 1 ? 0 : (equipment?.data?.slotCount ?? 0));
             hIx = (hIx + count + scrollDel) % count;
 
-            int? keyDelta = null;
+            int? pressedIx = null;
             for (int i = 0; i < hotbar.data.slotCount + 1; i++)
             {
                 if(selectSlotActions[i].WasPressedThisFrame())
-                keyDelta = i;
+                pressedIx = i;
             }
-            if(keyDelta != null)
+            if(pressedIx != null)
             {
                 // A number key pressed while hovering another slot moves that key's item to the
                 // hovered slot, then selects it.
-                if (hoveredIx != null && keyDelta != hoveredIx)
+                if (hoveredIx != null && pressedIx != hoveredIx)
                 {
                     {
-                        var (srcContId, srcIx, srcCont) = inventory.CombinedIxToContainerIdAndIndex(keyDelta.Value);
-                        var (hContId, hIx2, hCont) = inventory.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
+                        var (srcContId, srcIx, srcCont) = inventory.CombinedIxToContainerIdAndIndex(pressedIx.Value);
+                        var (hContId, hContIx, hCont) = inventory.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
                         Debug.Log($"srcContId={srcContId}, srcIx={srcIx}, srcCont={srcCont}\n" +
-                        $"hContId={hContId}, hIx={hIx2}, hCont={hCont}");
+                        $"hContId={hContId}, hContIx={hContIx}, hCont={hCont}");
                         var mgr = ContainerManager.instance;
                         mgr.TryPerformAction(new ContainerManager.InvAction
                         {
@@ -251,14 +251,14 @@ private void OnEnable()
                             sourceIndex = srcIx,
                             sourceItem = srcCont?[srcIx],
                             destContainerId = hContId,
-                            destIndex = hIx2,
-                            destExpectedItem = hCont?[hIx2]
+                            destIndex = hContIx,
+                            destExpectedItem = hCont?[hContIx]
                         });
                     }
                 
                 }
 
-                hIx = keyDelta.Value;
+                hIx = pressedIx.Value;
             }
             if (hIx != inventory.SelectedHotbarSlot)
             {
@@ -288,10 +288,10 @@ private void OnEnable()
         int totalWidth = totalCount * 64 + (hotbarCount - 2) * 8 + 100;
         int startX = (Screen.width - totalWidth) / 2;
 
-        if (handSlot != null && drag != null)
+        if (handSlot != null && hands != null)
         {
             // Hand slot takes combined index 0, hotbar 1 to N, equipment after the hotbar.
-            UpdateOneSlot(handSlot, 0, startX, 0, drag.container);
+            UpdateOneSlot(handSlot, 0, startX, 0, hands.container);
             startX += 72;
         }
         
@@ -349,7 +349,6 @@ private void OnEnable()
             }
             slotObj = myNest[j];
             slotObj.gameObject.SetActive(true);
-            var cell = otherCont?[j];
 
             // Nested indices start at 1000 with 100 per parent, so they never collide with hotbar
             // or equipment indices.
