@@ -165,12 +165,12 @@ public class PController_Alt : PController
     {
         if (!IsDragging || !selectAction.WasReleasedThisFrame()) return;
 
-        var (dragCont, dragIx, dropCont) = inv.CombinedIxToContainerIdAndIndex(0);
-        if (dropCont[dragIx] != null)
+        var (dragCont, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
+        if (dragSourceCont[dragIx] != null)
         {
             // Container id 0 with a null expected item sends the item to the world at the player's
             // position.
-            var args = new ContainerManager.InvAction() { sourceContainerId = dragCont, sourceIndex = dragIx, sourceItem = dropCont[dragIx], destContainerId = 0, destExpectedItem = null, destIndex = 0, dropWp=transform.position };
+            var args = new ContainerManager.InvAction() { sourceContainerId = dragCont, sourceIndex = dragIx, sourceItem = dragSourceCont[dragIx], destContainerId = 0, destExpectedItem = null, destIndex = 0, dropWp=transform.position };
             if(args.sourceItem != null && args.sourceItem.id == args.destExpectedItem?.id)
             {
                 int amt = Mathf.Min(args.sourceItem.count, args.destExpectedItem.RemainingCapacity(args.destContainerId));
@@ -346,8 +346,8 @@ public class PController_Alt : PController
         int destCtnrId = diegeticCont.slots[destIx.Value].container.container.id.Value;
         // This is the room left in the chosen slot. For example, a stack size of 64 with 60
         // already there gives 4, so at most 4 of the held count move.
-        int overflow = ContainerManager.StackSizeInCont(args.sourceItem, destCtnrId) - (destItem?.count ?? 0);
-        args.sourceAmt = Mathf.Min(args.sourceItem.count, overflow);
+        int room = ContainerManager.StackSizeInCont(args.sourceItem, destCtnrId) - (destItem?.count ?? 0);
+        args.sourceAmt = Mathf.Min(args.sourceItem.count, room);
         args.destContainerId = destCtnrId;
         args.destIndex = diegeticCont.slots[destIx.Value].index;
         // An empty target slot is described with a special id instead of null.
@@ -366,7 +366,7 @@ public class PController_Alt : PController
         interactor.overrideRange = range;
 
 
-        int numHits = Physics.RaycastNonAlloc(ray, raycastHits, range, (int)Stuff.HandInteractLayerMask, QueryTriggerInteraction.Collide);
+        int numHits = Physics.RaycastNonAlloc(ray, raycastHits, range, Stuff.HandInteractLayerMask, QueryTriggerInteraction.Collide);
         // Hits are accepted only within 4 units, independent of range. Each accepted hit shrinks
         // dist, so the nearest relevant hit wins.
         float dist = 4f;
@@ -375,25 +375,25 @@ public class PController_Alt : PController
         Vector3? hitpoint = null, normal = null;
         for (int i = 0; i < numHits; i++)
         {
-            RaycastHit item = raycastHits[i];
-            if (!item.collider.isTrigger && dist < minTriggerDist)
+            RaycastHit hit = raycastHits[i];
+            if (!hit.collider.isTrigger && dist < minTriggerDist)
                 minTriggerDist = dist;
-            if (item.collider.gameObject == mgr.physicsProxy.gameObject)
+            if (hit.collider.gameObject == mgr.physicsProxy.gameObject)
                 continue;
-            if (item.distance > dist)
+            if (hit.distance > dist)
                 continue;
-            if (item.collider.GetComponentInParent<PController_Alt>() == this)
+            if (hit.collider.GetComponentInParent<PController_Alt>() == this)
                 continue;
-            if (item.collider.GetComponentInParent<AltHoverPlane>() is AltHoverPlane y)
+            if (hit.collider.GetComponentInParent<AltHoverPlane>() is AltHoverPlane plane)
             {
-                dist = item.distance;
-                hoverPlaneHit = y;
-                hitpoint = item.point;
-                normal = item.normal;
+                dist = hit.distance;
+                hoverPlaneHit = plane;
+                hitpoint = hit.point;
+                normal = hit.normal;
             }
-            else if (item.collider.GetComponentInParent<InteractionBlocker>() != null || !item.collider.isTrigger)
+            else if (hit.collider.GetComponentInParent<InteractionBlocker>() != null || !hit.collider.isTrigger)
             {
-                dist = item.distance;
+                dist = hit.distance;
                 hoverPlaneHit = null;
                 hitpoint = null;
                 normal = null;
