@@ -83,11 +83,11 @@ public class Diegetic_InteractableSlot : Interactable
         var swapped = action.SwapSrcDst();
         swapped.neverCombineStacks = false;
         
-        var discardAction = action.Clone();
-        discardAction.destExpectedItem = ContainerManager.SPECIALITEM_ANYOPEN;
+        var takeAction = action.Clone();
+        takeAction.destExpectedItem = ContainerManager.SPECIALITEM_ANYOPEN;
         // Lets a take fall back to any open player slot when the selected one cannot hold the
         // item.
-        pinv.AddBackupDestinations(discardAction);
+        pinv.AddBackupDestinations(takeAction);
 
         var sameItem = item?.id == pItem?.id;
         var draggingItemFromHand = pItem != null && PController_Alt.me.IsDragging;
@@ -115,7 +115,7 @@ public class Diegetic_InteractableSlot : Interactable
 
             // With no player container the swap is refused, since the ?? true treats it as
             // disallowed.
-            if ((pCont?.DisallowItem(pIx, item)) ?? true) {
+            if (pCont?.DisallowItem(pIx, item) ?? true) {
                 if (debugLog) debugStr = "disallow b dd";
                 return (null, "");
             }
@@ -165,15 +165,15 @@ public class Diegetic_InteractableSlot : Interactable
             if (mod == PController_Interactor.Mod.Shift) {
                 amt = Mathf.Min(1, amt);
             }
-            discardAction.sourceAmt = amt;
-            (var outInfoSrc, var outInfoDest) = ContainerManager.instance.ValidateAction(discardAction, true);
+            takeAction.sourceAmt = amt;
+            (var outInfoSrc, var outInfoDest) = ContainerManager.instance.ValidateAction(takeAction, true);
 
             var deltaOut = (item?.count ?? 0) - (outInfoSrc?.item?.count ?? 0);
 
             if (debugLog) debugStr = $"take srcInfo={outInfoSrc} dstInfo={outInfoDest}";
 
             if (outInfoSrc != null && outInfoDest != null && deltaOut > 0)
-                return (discardAction, $"Take {item.NameWCount(amt)}");
+                return (takeAction, $"Take {item.NameWCount(amt)}");
         }
         
         return (null, "");
