@@ -113,19 +113,19 @@ public class DroppedItemBehavior : NetInteractable
     public override void Interact(PController_Interactor.Mod modifier)
     {
         var player = P_PlayerInvController.me;
-        var (handsId, handsIndex, _) = PController_Alt.me.SelectedOrDraggedSourceInfo;
+        var (destContId, destIx, _) = PController_Alt.me.SelectedOrDraggedSourceInfo;
         // When the selected source is the hands container, the pickup goes to combined slot 1
         // instead.
-        if (handsId == player.hands.containerId.Value)
+        if (destContId == player.hands.containerId.Value)
         {
-            (handsId, handsIndex, _) = player.CombinedIxToContainerIdAndIndex(1);
+            (destContId, destIx, _) = player.CombinedIxToContainerIdAndIndex(1);
         }
         var action = new ContainerManager.InvAction()
         {
             sourceItem = item.Value,
             sourceContainerId = ContainerManager.SPECIALSOURCEID_SPAWN,
-            destContainerId = handsId,
-            destIndex = handsIndex,
+            destContainerId = destContId,
+            destIndex = destIx,
             destExpectedItem = new Item() { id = ContainerManager.SPECIALDESTID_ANYOPEN },
         };
         player.AddBackupDestinations(action);
