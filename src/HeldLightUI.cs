@@ -20,9 +20,9 @@ public class HeldLightUI : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update() {
-		var c = CameraMgr.instance?.lastActivePoint;
+		var point = CameraMgr.instance?.lastActivePoint;
 		
-		bool lightEquipped = c?.hasAttachedLight ?? false;
+		bool lightEquipped = point?.hasAttachedLight ?? false;
 		
 		if (lightEquipped != lastLightEquipped) {
 			lastLightEquipped = lightEquipped;
@@ -31,7 +31,7 @@ public class HeldLightUI : MonoBehaviour {
 		}
 		
 		// With no camera manager or active point the icon falls back to the unlit texture.
-		var lightOn = c?.attachedLightIsOn ?? false;
+		var lightOn = point?.attachedLightIsOn ?? false;
 		
 		lightImg.texture = lightOn ? texLit : texUnlit;
 	}
