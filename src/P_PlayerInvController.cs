@@ -100,12 +100,12 @@ public class P_PlayerInvController : NetworkBehaviour
     {
         // Renames the object only when the session name changes, to avoid a string allocation and
         // rename every frame.
-        if (SessionInfo.TryGetName(Owner.ClientId, out var nm))
+        if (SessionInfo.TryGetName(Owner.ClientId, out var playerName))
         {
-            if (nm != lastPlayerName)
+            if (playerName != lastPlayerName)
             {
-                lastPlayerName = nm;
-                gameObject.name = $"Player {nm}";
+                lastPlayerName = playerName;
+                gameObject.name = $"Player {playerName}";
             }
         }
 
@@ -305,21 +305,21 @@ public class P_PlayerInvController : NetworkBehaviour
         BackupDest(action, 1) = equipment?.containerId?.Value ?? 0;
         BackupDest(action, 2) = hands?.containerId?.Value ?? 0;
 
-        var seenBD = 3;
+        var nextBackup = 3;
         for (int i = 0; i < (equipment?.Count ?? 0); i++)
         {
-            var tmp = equipment[i];
-            if (tmp != null && tmp.containerId > 0)
+            var item = equipment[i];
+            if (item != null && item.containerId > 0)
             {
-                BackupDest(action, seenBD++) = tmp.containerId;
+                BackupDest(action, nextBackup++) = item.containerId;
             }
         }
         for (int i = 0; i < (hotbar?.Count ?? 0); i++)
         {
-            var tmp = hotbar[i];
-            if (tmp != null && tmp.containerId > 0)
+            var item = hotbar[i];
+            if (item != null && item.containerId > 0)
             {
-                BackupDest(action, seenBD++) = tmp.containerId;
+                BackupDest(action, nextBackup++) = item.containerId;
             }
         }
     }
