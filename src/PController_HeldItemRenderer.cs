@@ -131,19 +131,19 @@ public class PController_HeldItemRenderer : PController
                 renderedGoParent.transform.localScale = Vector3.one;
                 renderedGo = renderedDef.SpawnLocalNonPhysical();
 
-                var hp = renderedGo.transform.Find("HandPoint");
+                var handPoint = renderedGo.transform.Find("HandPoint");
 
-                if (hp != null)
-                    handOffset = hp.transform.localPosition;
+                if (handPoint != null)
+                    handOffset = handPoint.transform.localPosition;
                 else
                     handOffset = Vector3.zero;
 
-                HandSpot hs = renderedGo.GetComponentInChildren<HandSpot>();
+                HandSpot handSpot = renderedGo.GetComponentInChildren<HandSpot>();
 
                 // parent the renderedGo to the rotater
                 renderedGo.transform.parent = renderedGoRotater.transform;
                 // With no HandSpot the item keeps unit scale.
-                renderedGo.transform.localScale = hs?.transform.localScale ?? Vector3.one;
+                renderedGo.transform.localScale = handSpot?.transform.localScale ?? Vector3.one;
                 // The child is shifted by minus the HandPoint offset while the parent is shifted
                 // by plus it, so HandPoint lands on the parent's origin; the parent position is
                 // then overwritten each LatePerform.
@@ -153,8 +153,8 @@ public class PController_HeldItemRenderer : PController
                 renderedGo.transform.localRotation = Quaternion.identity;
 
                 renderedGoRotater.transform.localRotation = Quaternion.identity;
-                if (hs != null && hs.rotateWithHand)
-                    renderedGoRotater.transform.localRotation = hs.transform.localRotation;
+                if (handSpot != null && handSpot.rotateWithHand)
+                    renderedGoRotater.transform.localRotation = handSpot.transform.localRotation;
 
                 renderedGo.name = "Held object - " + renderedGo.name;
             }
