@@ -12,6 +12,6 @@ public class PController_HotbarControls : PController
 
         // The hotbar takes input only when the active look controller has a lower priority number
         // than this one; with none active, int.MaxValue keeps it off.
-        HotbarUI.instance.enableInputs = (mgr.activeLookInputController?.priority ?? int.MaxValue) < this.priority;
+        HotbarUI.instance.enableInputs = (mgr.activeLookInputController?.priority ?? int.MaxValue) < priority;
     }
 }

@@ -88,7 +88,7 @@ public class PController_Interactor : PController
     {
         // When interaction is blocked, hover and all overrides are cleared so nothing stale
         // survives into the next allowed frame.
-        if (mgr.activeLookInputController == null || mgr.activeLookInputController.priority > this.priority || CameraMgr.instance?.lastActivePoint?.allowsActions != true || overrideDisabled || EscapeMenu2.showing)
+        if (mgr.activeLookInputController == null || mgr.activeLookInputController.priority > priority || CameraMgr.instance?.lastActivePoint?.allowsActions != true || overrideDisabled || EscapeMenu2.showing)
         {
             overrideRay = null;
             overrideRange = null;
@@ -127,18 +127,18 @@ public class PController_Interactor : PController
         overrideDisabled = false;
 
         // Results are unsorted, hence the manual closest search; hits past 100 are dropped.
-        var cnt = Physics.RaycastNonAlloc(ori, dir, results, distMax, interactableLayerMask, QueryTriggerInteraction.Collide);
+        var hitCount = Physics.RaycastNonAlloc(ori, dir, results, distMax, interactableLayerMask, QueryTriggerInteraction.Collide);
 
-        for (int i = 0; i < cnt; ++i)
+        for (int i = 0; i < hitCount; ++i)
         {
             var go = results[i].collider.gameObject;
 
             if (go == mgr.physicsProxy?.gameObject)
                 continue;
 
-            var hhr = go.GetComponentInParent<PController_HeldItemRenderer.HeldItemMarker>();
+            var heldMarker = go.GetComponentInParent<PController_HeldItemRenderer.HeldItemMarker>();
 
-            if (hhr != null && hhr.gameObject == heldItemRenderer.renderedGoParent)
+            if (heldMarker != null && heldMarker.gameObject == heldItemRenderer.renderedGoParent)
             {
                 continue;
             }
@@ -156,19 +156,19 @@ public class PController_Interactor : PController
                     nearestName = results[i].collider.gameObject.name;
                 }
 
-                if (go.TryGetComponent(out Interactable l))
+                if (go.TryGetComponent(out Interactable interactable))
                 {
-                    thisFrameTargInteractable = l;
+                    thisFrameTargInteractable = interactable;
                     thisFrameTargNetInteractable = null;
                     best = results[i].distance;
                     nearestName = results[i].collider.gameObject.name;
                 }
 
                 // If one object has both components, the networked one wins.
-                if (go.TryGetComponent(out NetInteractable ni))
+                if (go.TryGetComponent(out NetInteractable netInteractable))
                 {
                     thisFrameTargInteractable = null;
-                    thisFrameTargNetInteractable = ni;
+                    thisFrameTargNetInteractable = netInteractable;
                     best = results[i].distance;
                     nearestName = results[i].collider.gameObject.name;
                 }
