@@ -133,16 +133,16 @@ public class Seat : NetworkBehaviour
 
         if (cameraPoint != null)
         {
-            var b = LocalConnection.IsValid && sitterConnId.Value == LocalConnection.ClientId;
+            var seatedHere = LocalConnection.IsValid && sitterConnId.Value == LocalConnection.ClientId;
             // The camera point and the static flag change only on transitions, so other code can
             // set them in between.
-            if (wasActive != b)
+            if (wasActive != seatedHere)
             {
-                cameraPoint.isActive = b;
-                wasActive = b;
+                cameraPoint.isActive = seatedHere;
+                wasActive = seatedHere;
                 // This is one flag shared by every seat, so it holds whatever the last seat to
                 // change wrote.
-                anyActiveSeats = b;
+                anyActiveSeats = seatedHere;
             }
         }
 
