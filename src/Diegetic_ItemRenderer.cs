@@ -44,18 +44,18 @@ public class Diegetic_ItemRenderer : MonoBehaviour
         if (container.container == null)
             return;
 
-        var i = container.container[index];
+        var slotItem = container.container[index];
 
         // The model is rebuilt only when the item id changes; count or durability changes just
         // update RenderedItem.
-        if (i?.id != renderedId) {
-            renderedId = i?.id ?? 0;
+        if (slotItem?.id != renderedId) {
+            renderedId = slotItem?.id ?? 0;
 
             if (renderedGo)
                 Destroy(renderedGo);
 
-            if (i?.def != null) {
-                renderedGo = i.def.SpawnLocalNonPhysical();
+            if (slotItem?.def != null) {
+                renderedGo = slotItem.def.SpawnLocalNonPhysical();
                 renderedGo.transform.parent = transform;
                 renderedGo.transform.localPosition = Vector3.zero;
                 renderedGo.transform.localEulerAngles = Vector3.zero;
@@ -63,15 +63,15 @@ public class Diegetic_ItemRenderer : MonoBehaviour
             }
         }
         
-        if (renderedGo && renderedGo.TryGetComponent(out RenderedItem ri2))
-            ri2.item = i;
+        if (renderedGo && renderedGo.TryGetComponent(out RenderedItem renderedItem))
+            renderedItem.item = slotItem;
         
         // Fully opaque within 2 units of the camera, fading to zero at 3; at 2.5 units opacity is
         // 0.5.
         var opac = 1f - Mathf.Clamp01(((cam.position - transform.position).magnitude - 2f));
 
         // count text
-        if (renderedGo && opac > 0f && i != null && i.count > 0 && i.def.maxStackSize > 1) {
+        if (renderedGo && opac > 0f && slotItem != null && slotItem.count > 0 && slotItem.def.maxStackSize > 1) {
             countText.transform.position = transform.position + Vector3.up * 0.3f;
             countText.transform.localScale = Vector3.one * 0.015f;
             var camToThis = Camera.main.transform.position - transform.position;
@@ -80,7 +80,7 @@ public class Diegetic_ItemRenderer : MonoBehaviour
             countText.transform.LookAt(transform.position - camToThis);
             var flatForward = new Vector3(countText.transform.forward.x, 0f, countText.transform.forward.z).normalized;
             countText.transform.position -= flatForward * (0.1f + Mathf.Clamp01(camToThis.magnitude - 0.5f) * 0.2f);
-            countText.text = $"x{i?.count ?? 0}";
+            countText.text = $"x{slotItem?.count ?? 0}";
             countText.alignment =
                 TextAlignmentOptions.Center;
             countText.color = new Color(1, 1, 1, opac);
