@@ -46,9 +46,9 @@ public class InvSlotUI : MonoBehaviour
     {
         startingNestedInvAlpha = nestedIndicator.color.a;
         outlineStartingAlpha = new List<float>();
-        foreach (var item in outlines)
+        foreach (var outline in outlines)
         {
-            outlineStartingAlpha.Add(item.color.a);
+            outlineStartingAlpha.Add(outline.color.a);
         }
     }
     public void UpdateHovered(bool hovered)
