@@ -37,7 +37,7 @@ public class CrateBehavior : NetInteractable {
             
             // The capacity shown depends on the container, so the same item can show a different
             // maximum in another crate.
-            if (count > 0 && ItemDefinition.TryGet(item?.id ?? 0, out var iDef)) {
+            if (count > 0 && ItemDefinition.TryGet(item?.id ?? 0, out _)) {
                 textCount.text = $"{count} / {ContainerManager.StackSizeInCont(item, containerSpawner.container)}";
             } else {
                 textCount.text = "";
