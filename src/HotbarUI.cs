@@ -39,7 +39,7 @@ public class HotbarUI : MonoBehaviour
     public TMP_Text selectionNameText;
 
     public bool isControllingMouse;
-    public TMPro.TMP_Text usableInHandWarningText;
+    public TMP_Text usableInHandWarningText;
 
     float usableWarningT;
 
@@ -68,8 +68,8 @@ public class HotbarUI : MonoBehaviour
     float slotChangeTime = -1;
 
     private float dropHoverT;
-    public UnityEngine.UI.Image dropZone;
-    public UnityEngine.UI.Image dropZoneBorder;
+    public Image dropZone;
+    public Image dropZoneBorder;
     float dzAlpha;
     public float mouseDistance = 1000;
 
