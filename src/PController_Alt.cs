@@ -165,12 +165,12 @@ public class PController_Alt : PController
     {
         if (!IsDragging || !selectAction.WasReleasedThisFrame()) return;
 
-        var (dragCont, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
+        var (dragContId, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
         if (dragSourceCont[dragIx] != null)
         {
             // Container id 0 with a null expected item sends the item to the world at the player's
             // position.
-            var args = new ContainerManager.InvAction() { sourceContainerId = dragCont, sourceIndex = dragIx, sourceItem = dragSourceCont[dragIx], destContainerId = 0, destExpectedItem = null, destIndex = 0, dropWp=transform.position };
+            var args = new ContainerManager.InvAction() { sourceContainerId = dragContId, sourceIndex = dragIx, sourceItem = dragSourceCont[dragIx], destContainerId = 0, destExpectedItem = null, destIndex = 0, dropWp=transform.position };
             if(args.sourceItem != null && args.sourceItem.id == args.destExpectedItem?.id)
             {
                 int amt = Mathf.Min(args.sourceItem.count, args.destExpectedItem.RemainingCapacity(args.destContainerId));
@@ -183,20 +183,20 @@ public class PController_Alt : PController
     {
         // Slot 0 is the drag slot itself, so dropping one item onto it is ignored.
         if (hoveredIx == null || !IsDragging || hoveredIx == 0) { return; }
-        var (dragCont, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
+        var (dragContId, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
         var sourceItem = dragSourceCont[dragIx];
         if (sourceItem == null) return;
-        var (destCont, destIx, destSlotCont) = inv.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
+        var (destContId, destIx, destSlotCont) = inv.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
         var destItem = destSlotCont[destIx];
         // Skip when the target holds a different item or has no room left. Otherwise exactly one
         // unit is moved.
         if (destItem != null && destItem.id != sourceItem.id || destItem?.RemainingCapacity(destSlotCont) <= 0) { return; }
         ContainerManager.instance.TryPerformAction(new()
         {
-            sourceContainerId = dragCont,
+            sourceContainerId = dragContId,
             sourceIndex = dragIx,
             sourceItem = sourceItem,
-            destContainerId = destCont,
+            destContainerId = destContId,
             destExpectedItem = destItem,
             destIndex = destIx,
             sourceAmt = 1
@@ -205,7 +205,7 @@ public class PController_Alt : PController
     void HandleDragReleased(int? hoveredIx)
     {
         if (hoveredIx == null) { /*No hovered slot, keep drag source*/ return; }
-        var (dragCont, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
+        var (dragContId, dragIx, dragSourceCont) = inv.CombinedIxToContainerIdAndIndex(0);
 
         // Index 0 means the release happened over the cursor slot itself.
         if (hoveredIx.Value == 0)
@@ -228,17 +228,17 @@ public class PController_Alt : PController
             bool shouldSwapBack = true;
 
             // Dropped in a different slot
-            var (destCont, destIx, destSlotCont) = inv.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
+            var (destContId, destIx, destSlotCont) = inv.CombinedIxToContainerIdAndIndex(hoveredIx.Value);
             // Prioritize combining with dest slot if compatible.
             if(dragSourceCont != null && dragSourceCont[dragIx]?.id != null && dragSourceCont[dragIx].id > 0 && destSlotCont[destIx]?.id == dragSourceCont[dragIx].id && destSlotCont[destIx].RemainingCapacity(destSlotCont) > 0)
             {
                 shouldSwapBack = false;
                 ContainerManager.instance.TryPerformAction(new()
                 {
-                    sourceContainerId = dragCont,
+                    sourceContainerId = dragContId,
                     sourceIndex = dragIx,
                     sourceItem = dragSourceCont[dragIx],
-                    destContainerId = destCont,
+                    destContainerId = destContId,
                     destExpectedItem = destSlotCont[destIx],
                     destIndex = destIx
                 });
@@ -246,14 +246,14 @@ public class PController_Alt : PController
                 // after combining, move what is left in the drag slot back to the empty origin slot
                 if (dragOriginSlot > 0)
                 {
-                    var (origCont, origIx, origSourceCont) = inv.CombinedIxToContainerIdAndIndex(dragOriginSlot);
+                    var (origContId, origIx, origSourceCont) = inv.CombinedIxToContainerIdAndIndex(dragOriginSlot);
                     if (origSourceCont[origIx] == null)
                     ContainerManager.instance.TryPerformAction(new()
                     {
-                        sourceContainerId = origCont,
+                        sourceContainerId = origContId,
                         sourceIndex = origIx,
                         sourceItem = origSourceCont[origIx],
-                        destContainerId = dragCont,
+                        destContainerId = dragContId,
                         destExpectedItem = dragSourceCont[dragIx],
                         destIndex = dragIx
                     });
@@ -262,16 +262,16 @@ public class PController_Alt : PController
             // Otherwise if origin slot is a valid source, just send it back to source.
             else if (dragOriginSlot > 0)
             {
-                var (origCont, origIx, origSourceCont) = inv.CombinedIxToContainerIdAndIndex(dragOriginSlot);
+                var (origContId, origIx, origSourceCont) = inv.CombinedIxToContainerIdAndIndex(dragOriginSlot);
                 // When there is no merge, the empty origin slot is swapped with the target, so the
                 // target's item moves to the origin before the cursor item is placed.
                 if(origSourceCont[origIx] == null)
                     ContainerManager.instance.TryPerformAction(new()
                     {
-                        sourceContainerId = origCont,
+                        sourceContainerId = origContId,
                         sourceIndex = origIx,
                         sourceItem = origSourceCont[origIx],
-                        destContainerId = destCont,
+                        destContainerId = destContId,
                         destExpectedItem = destSlotCont[destIx],
                         destIndex = destIx
                     });
@@ -280,7 +280,7 @@ public class PController_Alt : PController
             // shouldswapback being true = original order of ops did not do item swapping, so do it now
             if (shouldSwapBack && dragSourceCont[dragIx] != null)
             {
-                var args = new ContainerManager.InvAction() { sourceContainerId = dragCont, sourceIndex = dragIx, sourceItem = dragSourceCont[dragIx], destContainerId = destCont, destExpectedItem = destSlotCont[destIx], destIndex = destIx };
+                var args = new ContainerManager.InvAction() { sourceContainerId = dragContId, sourceIndex = dragIx, sourceItem = dragSourceCont[dragIx], destContainerId = destContId, destExpectedItem = destSlotCont[destIx], destIndex = destIx };
                 if (args.sourceItem != null && args.sourceItem.id == args.destExpectedItem?.id)
                 {
                     // With matching ids, only as many units as fit are sent. For example, 10 held
@@ -305,10 +305,10 @@ public class PController_Alt : PController
         // Store the item in the hovered container: prefer a matching stack with room for all, then a matching stack with some room, then an empty slot
         var diegeticCont = PController_Interactor.me.HoveredDiegeticContainer;
         if (diegeticCont == null) { return; }
-        var (srcCont, srcIx, srcContainer) = inv.CombinedIxToContainerIdAndIndex(ix);
+        var (srcContId, srcIx, srcContainer) = inv.CombinedIxToContainerIdAndIndex(ix);
         var args = new ContainerManager.InvAction()
         {
-            sourceContainerId = srcCont,
+            sourceContainerId = srcContId,
             sourceIndex = srcIx,
             sourceItem = srcContainer[srcIx],
         };
